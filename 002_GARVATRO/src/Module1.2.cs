@@ -1,0 +1,902 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using GARVATRO.Device;
+
+internal partial class Module1
+{
+	internal static unsafe void cba(InterfaceDemo.DemoDevice* b, double d)
+	{
+		*(double*)((byte*)b + 144) = d;
+	}
+
+	internal static unsafe void cbb(InterfaceDemo.DemoDevice* b, double d)
+	{
+		*(double*)((byte*)b + 152) = d;
+	}
+
+	internal static unsafe void cbc(InterfaceDemo.DemoDevice* b, double d)
+	{
+		*(double*)((byte*)b + 160) = d;
+	}
+
+	internal static unsafe void cbd(InterfaceDemo.DemoDevice* b, double d)
+	{
+		*(double*)((byte*)b + 168) = d;
+	}
+
+	internal static unsafe void cbe(InterfaceDemo.DemoDevice* b, double d)
+	{
+		*(double*)((byte*)b + 176) = d;
+	}
+
+	internal static unsafe void cbf(InterfaceDemo.DemoDevice* c, [MarshalAs(UnmanagedType.U1)] bool b)
+	{
+		*(bool*)((byte*)c + 16) = b;
+	}
+
+	internal static unsafe void cbg(InterfaceDemo.DemoDevice* b, double dist)
+	{
+		*(double*)((byte*)b + 200) = dist;
+	}
+
+	internal static unsafe void cbh(InterfaceDemo.DemoDevice* b, double time)
+	{
+		*(double*)((byte*)b + 208) = time;
+	}
+
+	internal static unsafe void cbi(InterfaceDemo.DemoDevice* b, double energy)
+	{
+		*(double*)((byte*)b + 216) = energy;
+	}
+
+	internal static unsafe void cbj(InterfaceDemo.DemoDevice* b, double strokes)
+	{
+		*(double*)((byte*)b + 224) = strokes;
+	}
+
+	internal static unsafe void cbk(InterfaceDemo.DemoDevice* b, double rpm)
+	{
+		*(double*)((byte*)b + 192) = rpm;
+	}
+
+	internal static unsafe void cbl(InterfaceDemo* b, int handle, int key)
+	{
+	}
+
+	internal static unsafe void cbm(InterfaceDemo* b, int handle, int key)
+	{
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cbn(InterfaceDemo* b, int handle, int key)
+	{
+		return false;
+	}
+
+	internal static unsafe void cbo(InterfaceDemo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
+	{
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cbp(InterfaceDemo* b, int Handle)
+	{
+		return false;
+	}
+
+	internal static unsafe void cbq()
+	{
+		// Registers cbr to run at process exit; cbr itself does nothing.
+		_atexit_m(&cbr);
+	}
+
+	internal static void cbr()
+	{
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cbv(InterfaceDemo* b, sbyte* filename)
+	{
+		sbyte* p;
+		int len;
+
+		p = filename;
+		// Hand-rolled strlen: an empty name skips the loop and gives length 0, and the name is
+		// still stored and true returned.
+		if (*filename != 0)
+		{
+			do
+			{
+				p = p+1;
+			} while (*p != 0);
+		}
+		len = (int)(p - filename);
+		// The name is copied with its explicit length into the string member at offset 40 of the
+		// interface.
+		azt((std.ao*)((byte*)b + 40), filename, (uint)len);
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cbw(InterfaceDemo* b, sbyte* filename)
+	{
+		return true;
+	}
+
+	internal static unsafe int cby(InterfaceDemo* b)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cca(InterfaceDemo* b)
+	{
+		// The demo always reports 5 here, independent of any device.
+		return 5;
+	}
+
+	internal static unsafe int ccf(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	{
+		return 0;
+	}
+
+	internal static unsafe sbyte* ccg(InterfaceDemo* b, int Handle)
+	{
+		return null;
+	}
+
+	internal static unsafe int cch(InterfaceDemo* b, int index)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cci(InterfaceDemo* b, int Port, int GeraeteID)
+	{
+		return 0;
+	}
+
+	internal static unsafe void ccj(InterfaceDemo* b, int Handle)
+	{
+		// cdm runs between byv and byw so the device list is not changed while it is being
+		// processed.
+		byv((InterfaceBase*)b);
+		cdm(b, Handle);
+		byw((InterfaceBase*)b);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cck(InterfaceDemo* b, int Handle)
+	{
+		return false;
+	}
+
+	internal static unsafe int ccl(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	{
+		return 0;
+	}
+
+	internal static unsafe void ccm(InterfaceDemo* b, int Handle, int Port, int TasterInfos)
+	{
+	}
+
+	internal static unsafe void ccn(InterfaceDemo* b, int Handle)
+	{
+	}
+
+	internal static unsafe int cco(InterfaceDemo* b)
+	{
+		int result;
+
+		byv((InterfaceBase*)b);
+		// Device count comes from the byte span between the begin and end pointers stored at
+		// offsets 20 and 24, divided by 232. For example, a span of 696 bytes means 3 devices. It
+		// is read between byv and byw so the pointers cannot move mid-read.
+		result = (*(int*)((byte*)b + 24) - *(int*)((byte*)b + 20)) / 232;
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool ccr(InterfaceDemo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	{
+		return false;
+	}
+
+	internal static unsafe TypeKursDaten cda(InterfaceDemo* b, int Handle)
+	{
+		return TypeKursDaten.TKD_NONE;
+	}
+
+	internal static unsafe int cdb(InterfaceDemo* b, int Handle)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cdc(InterfaceDemo* b, int Handle, byte* Buffer, int maxDataLen)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cdd(InterfaceDemo* b, int Handle, byte* Buffer, int DataLen)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cde(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int maxDataLen)
+	{
+		return 0;
+	}
+
+	internal static unsafe int cdf(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int DataLen)
+	{
+		return 0;
+	}
+
+	internal static unsafe double cdg(InterfaceDemo* b)
+	{
+		// Fixed 0.1 returned for the demo, with no device state involved.
+		return 0.1;
+	}
+
+	internal static unsafe int cdh(InterfaceDemo* b, int Handle, int iFunktion, int iParam)
+	{
+		// The demo reports 1 only for function 2; every other function and parameter gives 0.
+		return (iFunktion == 2) ?  (int)1 :  (int)0;
+	}
+
+	internal static unsafe void cdn(InterfaceDemo* b, int handle, [MarshalAs(UnmanagedType.U1)] bool stopped)
+	{
+		byv((InterfaceBase*)b);
+		// The device is looked up inside the byv/byw bracket, so the list cannot change between
+		// lookup and write.
+		InterfaceDemo.DemoDevice* device;
+
+		device = cdl(b, handle);
+		// Only devices whose leading validity byte is non-zero are updated; for an invalid device
+		// the call changes nothing.
+		if (*(byte*)device != 0)
+		{
+			*(bool*)((byte*)device + 185) = stopped;
+			// On resume the current tick count is stored at offset 36 of the interface, so elapsed
+			// time is measured from the restart, not from the first start.
+			if ( !stopped)
+			{
+				*(int*)((byte*)b + 36) = (int)GetTickCount();
+			}
+		}
+		byw((InterfaceBase*)b);
+	}
+
+	/// <summary>
+	/// Resets a device as valid: counters at 4, 8 and 12 and the stored totals at 200 to 224 go to
+	/// 0, the leading validity byte is set to 1, then cdp restores the live defaults.
+	/// </summary>
+	internal static unsafe InterfaceDemo.DemoDevice* cdo(InterfaceDemo.DemoDevice* b)
+	{
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 12) = 0;
+		*(int*)((byte*)b + 8) = 0;
+		*(double*)((byte*)b + 200) = 0d;
+		*(double*)((byte*)b + 208) = 0d;
+		*(double*)((byte*)b + 216) = 0d;
+		*(double*)((byte*)b + 224) = 0d;
+		*(sbyte*)b = 1;
+		cdp(b);
+		return b;
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cdo(InterfaceDemo.DemoDevice* b, [MarshalAs(UnmanagedType.U1)] bool invalid)
+	{
+		*(sbyte*)b = (sbyte)(!invalid ? 1 : 0);
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 12) = 0;
+		*(int*)((byte*)b + 8) = 0;
+		*(double*)((byte*)b + 200) = 0d;
+		*(double*)((byte*)b + 208) = 0d;
+		*(double*)((byte*)b + 216) = 0d;
+		*(double*)((byte*)b + 224) = 0d;
+		cdp(b);
+		return b;
+	}
+
+	internal static unsafe void cdp(InterfaceDemo.DemoDevice* b)
+	{
+		*(double*)((byte*)b + 24) = 0d;
+		*(double*)((byte*)b + 32) = 0d;
+		*(double*)((byte*)b + 40) = 0d;
+		*(double*)((byte*)b + 48) = 0d;
+		*(double*)((byte*)b + 56) = 0d;
+		*(double*)((byte*)b + 64) = 0d;
+		*(double*)((byte*)b + 72) = 0d;
+		*(double*)((byte*)b + 80) = 0d;
+		*(double*)((byte*)b + 88) = 0d;
+		*(double*)((byte*)b + 96) = 0d;
+		*(double*)((byte*)b + 104) = 0d;
+		*(double*)((byte*)b + 112) = 0d;
+		*(double*)((byte*)b + 120) = 0d;
+		*(double*)((byte*)b + 128) = 0d;
+		*(double*)((byte*)b + 136) = 0d;
+		*(double*)((byte*)b + 144) = 0d;
+		*(double*)((byte*)b + 152) = 0d;
+		*(double*)((byte*)b + 160) = 0d;
+		*(double*)((byte*)b + 168) = 0d;
+		*(double*)((byte*)b + 176) = 0d;
+		*(double*)((byte*)b + 192) = 90d;
+		*(sbyte*)((byte*)b + 16) = 0;
+		*(sbyte*)((byte*)b + 185) = 1;
+		*(sbyte*)((byte*)b + 184) = 0;
+		// Carries stored totals (distance, energy, strokes, time) into the live fields only when
+		// the stored time at 208 is positive. When reached from either cdo, 208 has just been
+		// zeroed, so the copy happens only if cdp is called on its own after a time was stored.
+		if (*(double*)((byte*)b + 208) > 0d)
+		{
+			*(double*)((byte*)b + 56) = *(double*)((byte*)b + 200);
+			*(double*)((byte*)b + 96) = *(double*)((byte*)b + 216);
+			*(double*)((byte*)b + 160) = *(double*)((byte*)b + 224);
+			*(double*)((byte*)b + 176) = *(double*)((byte*)b + 208);
+		}
+	}
+
+	internal static unsafe std.gk* cdq(std.gk* b)
+	{
+		*(int*)b = 0;
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 8) = 0;
+		return b;
+	}
+
+	internal static unsafe void cdr(std.gk* b)
+	{
+		// Elements are released via cyu and the block is deleted only when begin is non-null. All
+		// three pointers are then zeroed in either case, so calling this twice does nothing more.
+		if (*(int*)b != 0)
+		{
+			cyu((std._Container_base0*)b);
+			delete((void*)*(int*)b);
+		}
+		*(int*)b = 0;
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 8) = 0;
+	}
+
+	internal static unsafe std.gl* cds(std.gk* b, std.gl* c)
+	{
+		*(int*)c = *(int*)b;
+		return c;
+	}
+
+	internal static unsafe uint cdt(std.gk* b)
+	{
+		// Same element-count rule as cco: (end - begin) / 232, with begin at offset 0 and end at
+		// offset 4.
+		return (uint)((*(int*)((byte*)b + 4) - *(int*)b) / 232);
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cdu(std.gk* b, uint _Pos)
+	{
+		// Address of element _Pos is begin + _Pos * 232. There is no bounds check, so _Pos must be
+		// below cdt.
+		return (InterfaceDemo.DemoDevice*)((int)(_Pos * 232u) + *(int*)b);
+	}
+
+	internal static unsafe void cdz(std.gk* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last)
+	{
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cea(std.gk* b, InterfaceDemo.DemoDevice* _Ptr)
+	{
+		// True only for a pointer inside [begin, end). The end pointer itself counts as outside,
+		// and the unsigned compares assume 32-bit addresses.
+		return !((uint)_Ptr >= (uint)*(int*)((byte*)b + 4)) && !((uint)*(int*)b > (uint)_Ptr);
+	}
+
+	internal static unsafe void cec(std.gk* b)
+	{
+		// Same teardown as cdr: free only a non-null buffer, then always reset begin, end and
+		// capacity to 0.
+		if (*(int*)b != 0)
+		{
+			cyu((std._Container_base0*)b);
+			delete((void*)*(int*)b);
+		}
+		*(int*)b = 0;
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 8) = 0;
+	}
+
+	internal static unsafe void ced(std.gk* b, InterfaceDemo.DemoDevice* c, InterfaceDemo.DemoDevice* d)
+	{
+	}
+
+	internal static unsafe std.go* cee(std.go* b, std.gm* _Al)
+	{
+		*(int*)b = 0;
+		*(int*)((byte*)b + 4) = 0;
+		*(int*)((byte*)b + 8) = 0;
+		return b;
+	}
+
+	internal static unsafe void cef(std.go* b)
+	{
+	}
+
+	internal static unsafe std.gm* ceg(std.gm* b)
+	{
+		return b;
+	}
+
+	[SpecialName]
+	internal static unsafe std.gm* ceg(std.gm* b, std.gm* c)
+	{
+		return b;
+	}
+
+	internal static unsafe std.gl* ceh(std.gl* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	{
+		*(int*)b = (int)_Parg;
+		return b;
+	}
+
+	internal static unsafe std.gl* cei(std.gl* b, int _Off)
+	{
+		*(int*)b = *(int*)b + _Off * 232;
+		return b;
+	}
+
+	internal static unsafe uint cek(std.gk* b)
+	{
+		// Capacity uses offset 8, the end of allocated storage, rather than the end of used
+		// elements.
+		return (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
+	}
+
+	internal static unsafe uint cel(std.gk* b)
+	{
+		return 18512790u;
+	}
+
+	internal static unsafe uint cem(std.gk* b, uint _Count)
+	{
+		uint num;
+		uint num2;
+		uint num3;
+
+		// Current capacity in elements: end-of-storage minus begin, divided by the 232-byte
+		// element size.
+		num = (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
+		num2 = num >> 1;
+		// Grow by half the current capacity unless that would pass the 18512790 cap, in which case
+		// the growth candidate drops to 0 so the requested count wins below. For example, capacity
+		// 10 gives 10 + 5 = 15; a request for 20 then returns 20, and a request for 12 returns 15.
+		if (18512790u - num2 < num)
+		{
+			num3 = 0;
+		}
+		else
+		{
+			num3 = num2 + num;
+		}
+		uint num4 = num3;
+		// Never return less than the caller asked for, so a large single request is satisfied in
+		// one allocation.
+		if (num3 < _Count)
+		{
+			num4 = _Count;
+		}
+		return num4;
+	}
+
+	internal static unsafe void ceo(std.gm* b, InterfaceDemo.DemoDevice* _Ptr, uint count)
+	{
+		delete((void*)_Ptr);
+	}
+
+	internal static unsafe std.gj* cep(std.gj* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	{
+		*(int*)b = (int)_Parg;
+		return b;
+	}
+
+	internal static unsafe std.gj* ceq(std.gj* b, int _Off)
+	{
+		*(int*)b = *(int*)b + _Off * 232;
+		return b;
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cer(std.gm* b, uint _Count)
+	{
+		return cez(_Count, 0u);
+	}
+
+	internal static unsafe uint ces(std.gm* b)
+	{
+		return 18512790u;
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cet(InterfaceDemo.DemoDevice* _Val)
+	{
+		return _Val;
+	}
+
+	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.gm* _Al)
+	{
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cey(std.gk* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Ptr)
+	{
+		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
+		return cfk(_First, _Last, _Ptr, (std.gm*)((byte*)b + 12), 0, tag);
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cfb(InterfaceDemo.DemoDevice* _Arg)
+	{
+		return _Arg;
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cfd(InterfaceDemo.DemoDevice* _Arg)
+	{
+		return _Arg;
+	}
+
+	internal static unsafe std._Nonscalar_ptr_iterator_tag cfe(InterfaceDemo.DemoDevice* b, InterfaceDemo.DemoDevice* c)
+	{
+		return default(std._Nonscalar_ptr_iterator_tag);
+	}
+
+	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.gm* _Al, std._Nonscalar_ptr_iterator_tag tag)
+	{
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cff(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, std.gm* _Al)
+	{
+		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
+		return cfk(_First, _Last, _Dest, _Al, 0, tag);
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cfh(InterfaceDemo.DemoDevice* _Arg)
+	{
+		return _Arg;
+	}
+
+	internal static unsafe void cfi(std.gm* _Alval, InterfaceDemo.DemoDevice* _Pdest)
+	{
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cfj(InterfaceDemo.DemoDevice* b)
+	{
+		return null;
+	}
+
+	internal static unsafe void cfl(std.gm* b, InterfaceDemo.DemoDevice* _Ptr)
+	{
+	}
+
+	internal static unsafe void cfn(InterfaceDemo.DemoDevice* _Ptr)
+	{
+	}
+
+	internal static unsafe void* cfo(InterfaceDemo.DemoDevice* b, uint c)
+	{
+		// Bit 0 of the flags decides whether the memory is also freed. The pointer is returned
+		// either way, so callers must not use it after bit 0 was set.
+		if ((c & 1u) != 0u)
+		{
+			delete((void*)b);
+		}
+		return (void*)b;
+	}
+
+	internal static unsafe InterfaceDemo.DemoDevice* cfp(InterfaceDemo.DemoDevice* _Arg)
+	{
+		return _Arg;
+	}
+
+	internal static unsafe long cfr(long* _Time)
+	{
+		return _time64(_Time);
+	}
+
+	internal static unsafe double cfy(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		// Each InterfaceErgo wrapper passes the driver handle stored at offset 8 and brackets the
+		// driver call with byv/byw, so calls from several threads reach the driver one at a time.
+		double result = bve(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cgb(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bvh(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void cgc(InterfaceErgo* b)
+	{
+		// This call is made without the byv/byw bracket, unlike the locked wrappers.
+		bvi(*(int*)((byte*)b + 8));
+	}
+
+	internal static unsafe int cgd(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		int result = bvj(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe sbyte* cge(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		sbyte* result = bvk(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgf(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		int result = bvm(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe sbyte* cgg(InterfaceErgo* b, int index, TrainerStringInfoType iTSIT_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		sbyte* result = bvp(*(int*)((byte*)b + 8), index, iTSIT_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe sbyte* cgh(InterfaceErgo* b, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		sbyte* result = bvq(*(int*)((byte*)b + 8), GeraeteID, iTSIT_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe double cgi(InterfaceErgo* b, int index, TrainerInfoType iTIT_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		double result = bvr(*(int*)((byte*)b + 8), index, iTIT_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe double cgj(InterfaceErgo* b, int GeraeteID, TrainerInfoType iTIT_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		double result = bvs(*(int*)((byte*)b + 8), GeraeteID, iTIT_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void cgl(InterfaceErgo* b)
+	{
+		// Called without the byv/byw bracket, the same as cgc.
+		bvu(*(int*)((byte*)b + 8));
+	}
+
+	internal static unsafe int cgn(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	{
+		byv((InterfaceBase*)b);
+		int result = bvx(*(int*)((byte*)b + 8), Port, biOnlyComTest);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgo(InterfaceErgo* b, long btAddr, [MarshalAs(UnmanagedType.U1)] bool isSmart)
+	{
+		byv((InterfaceBase*)b);
+		// Bluetooth variant: the device address is passed as a 64-bit value, with isSmart
+		// forwarded unchanged.
+		int result = bvw(*(int*)((byte*)b + 8), btAddr, isSmart);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe sbyte* cgp(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		sbyte* result = bvn(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cgq(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bvo(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void cgr(InterfaceErgo* b, int handle, int key)
+	{
+		byv((InterfaceBase*)b);
+		bwj(*(int*)((byte*)b + 8), handle, key);
+		byw((InterfaceBase*)b);
+	}
+
+	internal static unsafe void cgs(InterfaceErgo* b, int handle, int key)
+	{
+		byv((InterfaceBase*)b);
+		bwk(*(int*)((byte*)b + 8), handle, key);
+		byw((InterfaceBase*)b);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cgt(InterfaceErgo* b, int handle, int key)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bwl(*(int*)((byte*)b + 8), handle, key);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgu(InterfaceErgo* b, int index)
+	{
+		byv((InterfaceBase*)b);
+		int result = bvy(*(int*)((byte*)b + 8), index);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgv(InterfaceErgo* b, long btAddr, int GeraeteID, [MarshalAs(UnmanagedType.U1)] bool isSmart)
+	{
+		byv((InterfaceBase*)b);
+		int result = bvz(*(int*)((byte*)b + 8), btAddr, GeraeteID, isSmart);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgw(InterfaceErgo* b, int Port, int GeraeteID)
+	{
+		byv((InterfaceBase*)b);
+		int result = bwa(*(int*)((byte*)b + 8), Port, GeraeteID);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void cgx(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		bwb(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool cgy(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bwc(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int cgz(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	{
+		byv((InterfaceBase*)b);
+		int result = bwd(*(int*)((byte*)b + 8), Port, biOnlyComTest);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void cha(InterfaceErgo* b, int Handle, int Port, int TasterInfos)
+	{
+		byv((InterfaceBase*)b);
+		bwe(*(int*)((byte*)b + 8), Handle, Port, TasterInfos);
+		byw((InterfaceBase*)b);
+	}
+
+	internal static unsafe void chb(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		bwf(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+	}
+
+	internal static unsafe void chc(InterfaceErgo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
+	{
+		byv((InterfaceBase*)b);
+		bww(*(int*)((byte*)b + 8), Handle, standby);
+		byw((InterfaceBase*)b);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chd(InterfaceErgo* b, int Handle)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bwx(*(int*)((byte*)b + 8), Handle);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int che(InterfaceErgo* b)
+	{
+		byv((InterfaceBase*)b);
+		int result = bwg(*(int*)((byte*)b + 8));
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe int chf(InterfaceErgo* b, int Index)
+	{
+		byv((InterfaceBase*)b);
+		int result = bwh(*(int*)((byte*)b + 8), Index);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe void chg(InterfaceErgo* b)
+	{
+		// Called without the byv/byw bracket.
+		bwi(*(int*)((byte*)b + 8));
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chh(InterfaceErgo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	{
+		// The button state goes straight through without the byv/byw bracket; the six flags and
+		// source are written through the caller's pointers, which must be valid.
+		return bwn(*(int*)((byte*)b + 8), Handle, Button1, Button2, Button3, Button4, Button5, Button6, source);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chi(InterfaceErgo* b, int Handle, int* keys, int* wheel, int* panels, ref bool isNew)
+	{
+		// Also unbracketed. isNew is passed by ref so the driver can report whether the keys,
+		// wheel and panels values changed.
+		return bwm(*(int*)((byte*)b + 8), Handle, keys, wheel, panels, ref isNew);
+	}
+
+	internal static unsafe int chj(InterfaceErgo* b, int Handle, GeraeteHandleInfoType iTGH_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		int result = bwo(*(int*)((byte*)b + 8), Handle, iTGH_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chk(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bwq(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	internal static unsafe double chl(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		double result = bwr(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chm(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr)
+	{
+		byv((InterfaceBase*)b);
+		bool result = bws(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool chn(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert)
+	{
+		byv((InterfaceBase*)b);
+		// dWert is forwarded as is; whether it was accepted is known only from the returned bool.
+		bool result = bwt(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr, dWert);
+		byw((InterfaceBase*)b);
+		return result;
+	}
+}

@@ -1,0 +1,1366 @@
+#pragma warning disable 109
+
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using GARVATRO.Device;
+using std;
+using PELLERIX.BrilaNo;
+
+internal partial class Module1
+{
+	unsafe internal static void azj(ao* self)
+	{
+		// Strings use an inline buffer while capacity (offset 20) is below 16; only then is offset
+		// 0 a heap pointer, so only that case is freed.
+		if (16u <= (uint)(*(int*)((byte*)self + 20)))
+		{
+			delete((void*)(*(int*)self));
+		}
+		*(int*)((byte*)self + 20) = 15;
+		*(int*)((byte*)self + 16) = 0;
+		*((sbyte*)self) = 0;
+	}
+
+	[SpecialName]
+	unsafe internal static ar* azk(ar* self, ar* other)
+	{
+		return self;
+	}
+
+	unsafe internal static au* azl(au* self, ar* _Al)
+	{
+		return self;
+	}
+
+	unsafe internal static ar* azk(ar* self)
+	{
+		return self;
+	}
+
+	unsafe internal static void azm(au* self)
+	{
+	}
+
+	/// <summary>
+	/// True only when _Ptr points into the current contents, between the data start and start +
+	/// size (offset 16). Null returns false.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool azn(ao* self, sbyte* _Ptr)
+	{
+		if (_Ptr != null)
+		{
+			sbyte* data;
+			sbyte* start;
+			uint capacity = (uint)(*(int*)((byte*)self + 20));
+			// At a capacity of 16 or more the text is on the heap, otherwise inline in the object
+			// itself.
+			if (16u <= capacity)
+			{
+				start = (sbyte*)(*(int*)self);
+			}
+			else
+			{
+				start = (sbyte*)self;
+			}
+			if ((nuint)_Ptr >= (nuint)start)
+			{
+				if (16u <= capacity)
+				{
+					data = (sbyte*)(*(int*)self);
+				}
+				else
+				{
+					data = (sbyte*)self;
+				}
+				if ((nuint)(*(int*)((byte*)self + 16) + (nint)data) > (nuint)_Ptr)
+				{
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+
+	unsafe internal static uint azo(ao* self)
+	{
+		return (uint)(*(int*)((byte*)self + 16));
+	}
+
+	unsafe internal static sbyte* azq(sbyte* _First1, sbyte* _First2, uint _Count)
+	{
+		return (sbyte*)memmove(_First1, _First2, _Count);
+	}
+
+	unsafe internal static uint azv(ar* self)
+	{
+		return uint.MaxValue;
+	}
+
+	unsafe internal static uint azw(ao* self)
+	{
+		return 4294967294u;
+	}
+
+	unsafe internal static void bad(ar* self, sbyte* _Ptr, uint size)
+	{
+		delete(_Ptr);
+	}
+
+	unsafe internal static void bah(sbyte* _Left, sbyte* _Right)
+	{
+		*_Left = *_Right;
+	}
+
+	unsafe internal static uint baj(sbyte* _First)
+	{
+		sbyte* end = _First;
+		if (*_First != 0)
+		{
+			while (true)
+			{
+				end++;
+				if (*end == 0)
+				{
+					break;
+				}
+			}
+		}
+		return (uint)(int)((nint)end - (nint)_First);
+	}
+
+	/// <summary>
+	/// Measures the zero-terminated length and then appends that many chars.
+	/// </summary>
+	unsafe internal static ao* azt(ao* self, sbyte* _Ptr)
+	{
+		sbyte* end = _Ptr;
+		if (*_Ptr != 0)
+		{
+			do
+			{
+				end = (sbyte*)((nint)end + 1);
+			} while (*end != 0);
+		}
+		int length = (int)((nint)end - (nint)_Ptr);
+		return azt(self, _Ptr, (uint)length);
+	}
+
+	/// <summary>
+	/// Starts from an empty string and assigns _Ptr into it.
+	/// </summary>
+	unsafe internal static ao* bak(ao* self, sbyte* _Ptr)
+	{
+		*(int*)((byte*)self + 20) = 15;
+		*(int*)((byte*)self + 16) = 0;
+		*((sbyte*)self) = 0;
+		sbyte* end = _Ptr;
+		if (*_Ptr != 0)
+		{
+			do
+			{
+				end = (sbyte*)((nint)end + 1);
+			} while (*end != 0);
+		}
+		int length = (int)((nint)end - (nint)_Ptr);
+		azt(self, _Ptr, (uint)length);
+		return self;
+	}
+
+	unsafe internal static ao* bap(ao* self, sbyte* _Ptr)
+	{
+		sbyte* end = _Ptr;
+		if (*_Ptr != 0)
+		{
+			do
+			{
+				end = (sbyte*)((nint)end + 1);
+			} while (*end != 0);
+		}
+		int length = (int)((nint)end - (nint)_Ptr);
+		return azt(self, _Ptr, (uint)length);
+	}
+
+	unsafe internal static an* baq(an* self, char* _Ptr)
+	{
+		char* end = _Ptr;
+		if (*((short*)_Ptr) != 0)
+		{
+			do
+			{
+				end = (char*)((nint)end + 2);
+			} while (*((short*)end) != 0);
+		}
+		uint _Count = (uint)(int)((nint)end - (nint)_Ptr >> 1);
+		return bax(self, _Ptr, _Count);
+	}
+
+	/// <summary>
+	/// Wide form of azn: the inline limit is 8 chars and the size is counted in chars, so the end
+	/// is size * 2 bytes past the start.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bar(an* self, char* _Ptr)
+	{
+		if (_Ptr != null)
+		{
+			char* data;
+			char* start;
+			uint capacity = (uint)(*(int*)((byte*)self + 20));
+			if (8u <= capacity)
+			{
+				start = (char*)(*(int*)self);
+			}
+			else
+			{
+				start = (char*)self;
+			}
+			if ((nuint)_Ptr >= (nuint)start)
+			{
+				if (8u <= capacity)
+				{
+					data = (char*)(*(int*)self);
+				}
+				else
+				{
+					data = (char*)self;
+				}
+				if ((nuint)(*(int*)((byte*)self + 16) * 2 + (nint)data) > (nuint)_Ptr)
+				{
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+
+	unsafe internal static uint bas(an* self)
+	{
+		return (uint)(*(int*)((byte*)self + 16));
+	}
+
+	unsafe internal static char* wmemmove(char* _S1, char* _S2, uint _N)
+	{
+		return (char*)memmove(_S1, _S2, _N * 2);
+	}
+
+	unsafe internal static char* bau(char* _First1, char* _First2, uint _Count)
+	{
+		return (char*)memmove(_First1, _First2, _Count * 2);
+	}
+
+	unsafe internal static uint baz(bd* self)
+	{
+		return int.MaxValue;
+	}
+
+	unsafe internal static uint bba(an* self)
+	{
+		return 2147483646u;
+	}
+
+	unsafe internal static char* bbc(bd* self, uint _Count)
+	{
+		return bbb(_Count, 0);
+	}
+
+	unsafe internal static void bbe(bd* self, char* _Ptr, uint size)
+	{
+		delete(_Ptr);
+	}
+
+	unsafe internal static void bbi(char* _Left, char* _Right)
+	{
+		*((short*)_Left) = *((short*)_Right);
+	}
+
+	/// <summary>
+	/// Sets the size and writes the terminator at index _Newsize. _Newsize must not exceed the
+	/// capacity, or the zero lands outside the buffer.
+	/// </summary>
+	unsafe internal static void bbj(an* self, uint _Newsize)
+	{
+		*(int*)((byte*)self + 16) = unchecked((int)_Newsize);
+		char* text;
+		if (8u <= (uint)(*(int*)((byte*)self + 20)))
+		{
+			text = (char*)(*(int*)self);
+		}
+		else
+		{
+			text = (char*)self;
+		}
+		*(short*)((byte*)text + (int)(_Newsize * 2u)) = 0;
+	}
+
+	unsafe internal static uint bbk(char* _First)
+	{
+		char* end = _First;
+		if (*((short*)_First) != 0)
+		{
+			while (true)
+			{
+				end = (char*)((nint)end + 2);
+				if (*((short*)end) == 0)
+				{
+					break;
+				}
+			}
+		}
+		return (uint)(int)((nint)end - (nint)_First >> 1);
+	}
+
+	unsafe internal static an* bax(an* self, char* _Ptr)
+	{
+		char* end = _Ptr;
+		if (*((short*)_Ptr) != 0)
+		{
+			do
+			{
+				end = (char*)((nint)end + 2);
+			} while (*((short*)end) != 0);
+		}
+		uint length = (uint)(int)((nint)end - (nint)_Ptr >> 1);
+		return bax(self, _Ptr, length);
+	}
+
+	unsafe internal static ao* bbo(ao* self, sbyte _Ch)
+	{
+		return bbn(self, 1u, _Ch);
+	}
+
+	unsafe internal static ao* bak(ao* self)
+	{
+		*(int*)((byte*)self + 20) = 15;
+		*(int*)((byte*)self + 16) = 0;
+		*((sbyte*)self) = 0;
+		return self;
+	}
+
+	unsafe internal static void bbt(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	{
+		*(bool*)((byte*)pivot + 8) = value;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bbu(PivotObject* self)
+	{
+		return *((byte*)self + 8) != 0;
+	}
+
+	unsafe internal static void bbv(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	{
+		*(bool*)((byte*)pivot + 9) = value;
+	}
+
+	unsafe internal static void bbw(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	{
+		*(bool*)((byte*)pivot + 10) = value;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bbx(PivotObject* self)
+	{
+		return *((byte*)self + 9) != 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bby(PivotObject* self)
+	{
+		return *((byte*)self + 10) != 0;
+	}
+
+	/// <summary>
+	/// Changes the device light show only when the flag at offset 9 is set and a device handle
+	/// exists.
+	/// </summary>
+	unsafe internal static void bbz(PivotObject* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	{
+		if (*((byte*)self + 9) != 0)
+		{
+			uint handle = (uint)(*(int*)((byte*)self + 72));
+			if (handle != 0u)
+			{
+				bff((ap*)handle).HasLightShow = on;
+			}
+		}
+	}
+
+	unsafe internal static int bca(PivotObject* self)
+	{
+		return *(int*)((byte*)self + 1692);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bcb(PivotObject* self)
+	{
+		return *((byte*)self + 67) != 0;
+	}
+
+	unsafe internal static void bcg(ConnectionList* self, int id)
+	{
+		*(int*)((byte*)self + 40) = id;
+	}
+
+	unsafe internal static int bch(ConnectionList* self)
+	{
+		return *(int*)((byte*)self + 44);
+	}
+
+	unsafe internal static long bci(ConnectionList* self)
+	{
+		return *(long*)((byte*)self + 48);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bcj(ConnectionList* self)
+	{
+		return *((byte*)self + 56) != 0;
+	}
+
+	unsafe internal static void bck(ConnectionList* self, [MarshalAs(UnmanagedType.U1)] bool v)
+	{
+		*(bool*)((byte*)self + 57) = v;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bcl(ConnectionList* self)
+	{
+		return *((byte*)self + 57) != 0;
+	}
+
+	unsafe internal static void bcm()
+	{
+		_atexit_m((delegate*<void>)&bcn);
+	}
+
+	internal static int bco()
+	{
+		return th;
+	}
+
+	/// <summary>
+	/// Frees a heap-held text and resets it to empty. self is not used.
+	/// </summary>
+	unsafe internal static void bcs(Connection* self, ao* text)
+	{
+		if (16u <= (uint)(*(int*)((byte*)text + 20)))
+		{
+			delete((void*)(*(int*)text));
+		}
+		*(int*)((byte*)text + 20) = 15;
+		*(int*)((byte*)text + 16) = 0;
+		*((sbyte*)text) = 0;
+	}
+
+	/// <summary>
+	/// Binds the connection to a port. Port numbers of 0 or below are stored but get no port setup
+	/// or flags.
+	/// </summary>
+	unsafe internal static void bcw(Connection* self, int iNewTPport, int iTPflags)
+	{
+		PivotObject* port = cti(ctg(), ctl(ctg(), iNewTPport));
+		*(int*)((byte*)self + 320) = (int)port;
+		*(int*)((byte*)self + 312) = iNewTPport;
+		if (0 < iNewTPport)
+		{
+			cqe(port, iNewTPport);
+			cqy((PivotObject*)(*(int*)((byte*)self + 320)), iTPflags);
+		}
+		// The shared list is created on first use, as in bfb.
+		if (td == null)
+		{
+			ConnectionList* memory = (ConnectionList*)@new(136u);
+			bool constructed = false;
+			ConnectionList* list;
+			try
+			{
+				if (memory != null)
+				{
+					list = bej(memory);
+					constructed = true;
+				}
+				else
+				{
+					list = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					delete(memory);
+				}
+			}
+			td = list;
+		}
+		// Counters are cleared so completeness starts fresh on the new port.
+		beo(td);
+		*(int*)((byte*)self + 36) = 0;
+		*(int*)((byte*)self + 32) = 0;
+	}
+
+	unsafe internal static int bcx(Connection* self)
+	{
+		return cqx((PivotObject*)(*(int*)((byte*)self + 320)));
+	}
+
+	/// <summary>
+	/// Complete only when all four low bits of the flags at offset 36 are set. Both counters are
+	/// cleared on every call, so each result can be read only once.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bcy(Connection* self)
+	{
+		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
+		*(int*)((byte*)self + 36) = 0;
+		*(int*)((byte*)self + 32) = 0;
+		return (byte)(complete ? 1 : 0) != 0;
+	}
+
+	/// <summary>
+	/// Milliseconds since dwStart, kept to the low 28 bits. Example: start 100, now 350 gives 250.
+	/// A tick count below dwStart gives a negative result.
+	/// </summary>
+	internal static int bcz(uint dwStart)
+	{
+		uint tickCount = GetTickCount();
+		if (tickCount >= dwStart)
+		{
+			return (int)(tickCount - dwStart) & 0xfffffff;
+		}
+		return -((int)(dwStart - tickCount) & 0xfffffff);
+	}
+
+	/// <summary>
+	/// Scans the ten short entries at offsets 58 to 76 of the shared list for eIndex.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bdh(Connection* self, eTypErgo eIndex)
+	{
+		bool found = false;
+		int offset = 58;
+		do
+		{
+			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			{
+				found = true;
+			}
+			offset = offset + 2;
+		}
+		while (offset < 78);
+		return found;
+	}
+
+	/// <summary>
+	/// Moves eIndex to the front of the ten-entry priority list and shifts the earlier entries back
+	/// by one.
+	/// </summary>
+	unsafe internal static void bdi(Connection* self, eTypErgo eIndex, [MarshalAs(UnmanagedType.U1)] bool bAllowNew)
+	{
+		// When eIndex is absent, entries 0 to 8 shift into 1 to 9 and the last entry drops off.
+		// Absent with bAllowNew false leaves the list unchanged.
+		int count = 9;
+		int position = 0;
+		int offset = 58;
+		bool found = false;
+		do
+		{
+			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			{
+				found = true;
+				break;
+			}
+			position++;
+			offset = offset + 2;
+		}
+		while (offset < 78);
+		if (found)
+		{
+			// Found at position p, only the p entries before it shift, overwriting the old slot.
+			// Example: [A,B,C,D] with C gives [C,A,B,D].
+			count = position;
+		}
+		else if (!bAllowNew)
+		{
+			return;
+		}
+		int slot = count - 1;
+		if (0 <= slot)
+		{
+			int slotOffset = slot * 2 + 58;
+			do
+			{
+				if (*(short*)((byte*)bfb() + slotOffset) != (int)eIndex)
+				{
+					ConnectionList* source = (ConnectionList*)((byte*)bfb() + slotOffset);
+					*(short*)((byte*)bfb() + slotOffset + 2) = *(short*)source;
+				}
+				slot--;
+				slotOffset = slotOffset - 2;
+			}
+			while (0 <= slot);
+		}
+		*(short*)((byte*)bfb() + 58) = unchecked((short)((int)eIndex));
+	}
+
+	/// <summary>
+	/// Converts one training value and stores it as an int at offset 608 + iTDS_InfoNr * 4.
+	/// </summary>
+	unsafe internal static void bdk(Connection* self, int iTDS_InfoNr, double fWert)
+	{
+		switch (iTDS_InfoNr - 1)
+		{
+		case 0:
+			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert, 0));
+			break;
+		case 1:
+			fWert = csh((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert * 10.0, 0));
+			break;
+		case 2:
+			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert * 10.0, 0));
+			break;
+		case 3:
+			break;
+		case 4:
+			break;
+		case 5:
+			break;
+		case 6:
+			break;
+		case 7:
+			break;
+		// Tenths are stored as whole numbers, so 2.5 becomes 25. Values of -1 or below pass
+		// through unscaled and keep their meaning as markers.
+		case 8:
+			double scaled;
+			if (fWert > -1.0)
+			{
+				scaled = unchecked((int)Math.Round(fWert * 10.0));
+			}
+			else
+			{
+				scaled = fWert;
+			}
+			fWert = scaled;
+			break;
+		case 9:
+			break;
+		// This info number also drives the light show, which is on only when the value rounds to
+		// 1.
+		case 10:
+			byte isOn;
+			if (cpq(fWert, 0) == 1.0)
+			{
+				isOn = 1;
+			}
+			else
+			{
+				isOn = 0;
+			}
+			bdb(self, isOn != 0);
+			break;
+		}
+		*(int*)((byte*)self + iTDS_InfoNr * 4 + 608) = (int)cpq(fWert, 0);
+	}
+
+	/// <summary>
+	/// Fills the display fields from the stored raw values. Integer division happens before
+	/// rounding, so 1234 / 100 gives 12.
+	/// </summary>
+	unsafe internal static void bdp(Connection* self)
+	{
+		GARVATRO.DeviceList.DeviceClass deviceClass = DeviceFactory.DeviceList.classes[*(int*)((byte*)self + 12)];
+		// Device type 4 reports in a tenfold finer unit than the other types.
+		if (deviceClass.devType == 4)
+		{
+			*(int*)((byte*)self + 92) = (int)cpq(*(int*)((byte*)self + 628) / 10, 0);
+		}
+		else
+		{
+			*(int*)((byte*)self + 92) = (int)cpq(*(int*)((byte*)self + 628) / 100, 0);
+		}
+		*(int*)((byte*)self + 100) = (int)cpq(*(int*)((byte*)self + 632) / 1000, 0);
+		*(int*)((byte*)self + 104) = (int)cpq(*(int*)((byte*)self + 636), 0);
+		*(int*)((byte*)self + 152) = (int)cpq(*(int*)((byte*)self + 640), 0);
+		GARVATRO.DeviceList.DeviceClass limits = DeviceFactory.DeviceList.classes[*(int*)((byte*)self + 12)];
+		*(int*)((byte*)self + 612) = unchecked((int)limits.minValue);
+		*(int*)((byte*)self + 616) = -127;
+		*(int*)((byte*)self + 620) = 0;
+	}
+
+	unsafe internal static void bdq(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	{
+		*(bool*)((byte*)self + 4) = on;
+		cqc((PivotObject*)(*(int*)((byte*)self + 316)), on);
+	}
+
+	/// <summary>
+	/// A feature counts only when the device type at offset 0 matches the type at offset 340.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool bdu(Connection* self, [MarshalAs(UnmanagedType.U1)] bool bFeature)
+	{
+		byte supported;
+		if (*(int*)self == *(int*)((byte*)self + 340) && bFeature)
+		{
+			supported = 1;
+		}
+		else
+		{
+			supported = 0;
+		}
+		return supported != 0;
+	}
+
+	/// <summary>
+	/// Reads course data into Buffer. It returns -4 when the buffer is shorter than 384, -21 when
+	/// the device lacks the binary course format, and -1 for any failure from the device.
+	/// </summary>
+	unsafe internal static int bdv(Connection* self, short* Buffer, int maxDataLen)
+	{
+		int result;
+		if (maxDataLen < 384)
+		{
+			result = -4;
+		}
+		else
+		{
+			GARVATRO.DeviceList.Device device = DeviceFactory.DeviceList.devices[*(int*)((byte*)self + 8)];
+			int supported;
+			if (*(int*)self == *(int*)((byte*)self + 340) && device.features.DeviceCoursesBinaryFormat)
+			{
+				supported = 1;
+			}
+			else
+			{
+				supported = 0;
+			}
+			if ((byte)supported == 0)
+			{
+				result = -21;
+			}
+			else
+			{
+				result = cry((PivotObject*)(*(int*)((byte*)self + 316)), Buffer, *(int*)((byte*)bfb() + 124));
+				if (result < 0)
+				{
+					result = -1;
+				}
+			}
+		}
+		return result;
+	}
+
+	unsafe internal static PivotObject* beb(Connection* self)
+	{
+		return (PivotObject*)(*(int*)((byte*)self + 316));
+	}
+
+	unsafe internal static int bec(Connection* self)
+	{
+		return *(int*)((byte*)self + 308);
+	}
+
+	unsafe internal static eTypErgo bed(Connection* self)
+	{
+		return (eTypErgo)(*(int*)self);
+	}
+
+	unsafe internal static int bee(Connection* self)
+	{
+		return *(int*)((byte*)self + 312);
+	}
+
+	unsafe internal static int bef(Connection* self)
+	{
+		return cqx((PivotObject*)(*(int*)((byte*)self + 320)));
+	}
+
+	unsafe internal static int beg(Connection* self)
+	{
+		return *(int*)((byte*)self + 32);
+	}
+
+	/// <summary>
+	/// Same read-once completeness check as bcy.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	unsafe internal static bool beh(Connection* self)
+	{
+		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
+		*(int*)((byte*)self + 36) = 0;
+		*(int*)((byte*)self + 32) = 0;
+		return (byte)(complete ? 1 : 0) != 0;
+	}
+
+	unsafe internal static int bei(Connection* self)
+	{
+		return *(int*)((byte*)self + 8);
+	}
+
+	unsafe internal static void bez(bu* self)
+	{
+		bu* inner = (bu*)((byte*)self + 96);
+		bgk(inner);
+		dab((cu*)inner);
+	}
+
+	/// <summary>
+	/// Returns the shared list, creating it on first use. If the constructor throws, the finally
+	/// block frees the raw memory so it cannot leak.
+	/// </summary>
+	unsafe internal static ConnectionList* bfb()
+	{
+		if (td == null)
+		{
+			ConnectionList* memory = (ConnectionList*)@new(136u);
+			bool constructed = false;
+			ConnectionList* list;
+			try
+			{
+				if (memory != null)
+				{
+					list = bej(memory);
+					constructed = true;
+				}
+				else
+				{
+					list = null;
+					constructed = true;
+				}
+			}
+			finally
+			{
+				if (!constructed)
+				{
+					delete(memory);
+				}
+			}
+			td = list;
+		}
+		return td;
+	}
+
+	/// <summary>
+	/// Starts from an empty string and copies all of _Right, since uint.MaxValue means to the end.
+	/// </summary>
+	[SpecialName]
+	unsafe internal static ao* bak(ao* self, ao* _Right)
+	{
+		*(int*)((byte*)self + 20) = 15;
+		*(int*)((byte*)self + 16) = 0;
+		*((sbyte*)self) = 0;
+		azt(self, _Right, 0u, uint.MaxValue);
+		return self;
+	}
+
+	unsafe internal static ao* bap(ao* self, ao* _Right)
+	{
+		return dfx(self, _Right);
+	}
+
+	unsafe internal static uint bfc(ao* self)
+	{
+		return (uint)(*(int*)((byte*)self + 16));
+	}
+
+	unsafe internal static uint bfd(ao* self, sbyte* _Ptr, uint _Off)
+	{
+		sbyte* end = _Ptr;
+		if (*_Ptr != 0)
+		{
+			do
+			{
+				end = (sbyte*)((nint)end + 1);
+			} while (*end != 0);
+		}
+		int length = (int)((nint)end - (nint)_Ptr);
+		return bfd(self, _Ptr, _Off, (uint)length);
+	}
+
+	unsafe internal static an* baq(an* self, an* _Right)
+	{
+		return dfw(self, _Right);
+	}
+
+	/// <summary>
+	/// The handle holds a GCHandle whose target must be an ZalvevexDevice2, or the cast throws.
+	/// </summary>
+	[SecuritySafeCritical]
+	unsafe internal static ZalvevexDevice2 bff(ap* handle)
+	{
+		IntPtr handlePointer = new IntPtr(*(int*)handle);
+		GCHandle target = (GCHandle)handlePointer;
+		return (ZalvevexDevice2)target.Target;
+	}
+
+	/// <summary>
+	/// Element count: (end - begin) / 4 for pointer-sized entries.
+	/// </summary>
+	unsafe internal static uint bfg(bw* self)
+	{
+		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
+	}
+
+	unsafe internal static PivotObject** bfh(bw* self, uint _Pos)
+	{
+		return (PivotObject**)((int)(_Pos * 4u) + *(int*)self);
+	}
+
+	unsafe internal static bx* bfi(bx* self)
+	{
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+		return self;
+	}
+
+	/// <summary>
+	/// Frees the storage and then clears all three pointers, so a second call does nothing.
+	/// </summary>
+	unsafe internal static void bfj(bx* self)
+	{
+		if (0 != *(int*)self)
+		{
+			cyu((_Container_base0*)self);
+			delete((void*)(*(int*)self));
+		}
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+	}
+
+	unsafe internal static uint bfk(bx* self)
+	{
+		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
+	}
+
+	unsafe internal static int* bfl(bx* self, uint _Pos)
+	{
+		return (int*)((int)(_Pos * 4u) + *(int*)self);
+	}
+
+	/// <summary>
+	/// Appends *_Val. When _Val points into this vector's own storage, its index is saved before
+	/// growing, because growth may move the storage and leave _Val dangling.
+	/// </summary>
+	unsafe internal static void bfm(bx* self, int* _Val)
+	{
+		uint last = (uint)(*(int*)((byte*)self + 4));
+		int inside;
+		if (!((nuint)_Val >= last) && !((uint)(*(int*)self) > (nuint)_Val))
+		{
+			inside = 1;
+		}
+		else
+		{
+			inside = 0;
+		}
+		int* target;
+		void* slot;
+		if ((byte)inside != 0)
+		{
+			nint index = (nint)_Val - *(int*)self >> 2;
+			// Storage grows only when the end (offset 4) has reached the capacity end (offset 8).
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bgy(self, 1u);
+			}
+			int* source = (int*)(index * 4 + *(int*)self);
+			target = (int*)(*(int*)((byte*)self + 4));
+			int* allocated = target;
+			bool stored = false;
+			try
+			{
+				if (target == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*target = *source;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, (void*)target);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+		else
+		{
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bgy(self, 1u);
+			}
+			slot = (void*)(*(int*)((byte*)self + 4));
+			int* allocated = (int*)slot;
+			bool stored = false;
+			try
+			{
+				if (slot == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)slot = *_Val;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, slot);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+	}
+
+	unsafe internal static bz* bfo(bz* self)
+	{
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+		return self;
+	}
+
+	unsafe internal static void bfp(bz* self)
+	{
+		if (0 != *(int*)self)
+		{
+			cyu((_Container_base0*)self);
+			delete((void*)(*(int*)self));
+		}
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+	}
+
+	unsafe internal static uint bfq(bz* self)
+	{
+		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
+	}
+
+	unsafe internal static Connection** bfr(bz* self, uint _Pos)
+	{
+		return (Connection**)((int)(_Pos * 4u) + *(int*)self);
+	}
+
+	/// <summary>
+	/// Same self-referencing append as bfm, for Connection pointers.
+	/// </summary>
+	unsafe internal static void bfs(bz* self, Connection** _Val)
+	{
+		uint last = (uint)(*(int*)((byte*)self + 4));
+		int inside;
+		if (!((nuint)_Val >= last) && !((uint)(*(int*)self) > (nuint)_Val))
+		{
+			inside = 1;
+		}
+		else
+		{
+			inside = 0;
+		}
+		Connection** target;
+		void* slot;
+		if ((byte)inside != 0)
+		{
+			nint index = (nint)_Val - *(int*)self >> 2;
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bhf(self, 1u);
+			}
+			Connection** source = (Connection**)(index * 4 + *(int*)self);
+			target = (Connection**)(*(int*)((byte*)self + 4));
+			Connection** allocated = target;
+			bool stored = false;
+			try
+			{
+				if (target == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)target = *(int*)source;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, (void*)target);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+		else
+		{
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bhf(self, 1u);
+			}
+			slot = (void*)(*(int*)((byte*)self + 4));
+			Connection** allocated = (Connection**)slot;
+			bool stored = false;
+			try
+			{
+				if (slot == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)slot = *(int*)_Val;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, slot);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+	}
+
+	unsafe internal static ce* bfz(ce* self)
+	{
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+		return self;
+	}
+
+	/// <summary>
+	/// Append for 28-byte string elements. The new slot is first set to an empty string so that dfx
+	/// copies into a valid object.
+	/// </summary>
+	unsafe internal static void bga(ce* self, ao* _Val)
+	{
+		uint last = (uint)(*(int*)((byte*)self + 4));
+		int inside;
+		if (!((nuint)_Val >= last) && !((uint)(*(int*)self) > (nuint)_Val))
+		{
+			inside = 1;
+		}
+		else
+		{
+			inside = 0;
+		}
+		ao* target;
+		ao* slot;
+		if ((byte)inside != 0)
+		{
+			// The element index is the byte distance divided by the element size of 28.
+			nint index = ((nint)_Val - *(int*)self) / 28;
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bhu(self, 1u);
+			}
+			ao* source = (ao*)(index * 28 + *(int*)self);
+			target = (ao*)(*(int*)((byte*)self + 4));
+			ao* allocated = target;
+			bool stored = false;
+			try
+			{
+				if (target == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)((byte*)target + 20) = 15;
+					*(int*)((byte*)target + 16) = 0;
+					*((sbyte*)target) = 0;
+					dfx(target, source);
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, (void*)target);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 28;
+		}
+		else
+		{
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bhu(self, 1u);
+			}
+			slot = (ao*)(*(int*)((byte*)self + 4));
+			ao* allocated = slot;
+			bool stored = false;
+			try
+			{
+				if (slot == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)((byte*)slot + 20) = 15;
+					*(int*)((byte*)slot + 16) = 0;
+					*((sbyte*)slot) = 0;
+					dfx(slot, _Val);
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, (void*)slot);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 28;
+		}
+	}
+
+	unsafe internal static void bgb(ce* self)
+	{
+		bhv(self);
+	}
+
+	/// <summary>
+	/// Element count for 28-byte strings.
+	/// </summary>
+	unsafe internal static uint bgc(ce* self)
+	{
+		return unchecked((uint)((*(int*)((byte*)self + 4) - *(int*)self) / 28));
+	}
+
+	unsafe internal static ao* bgd(ce* self, uint _Pos)
+	{
+		return (ao*)((int)(_Pos * 28u) + *(int*)self);
+	}
+
+	unsafe internal static cf* bge(cf* self)
+	{
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+		return self;
+	}
+
+	unsafe internal static void bgf(cf* self)
+	{
+		if (0 != *(int*)self)
+		{
+			cyu((_Container_base0*)self);
+			delete((void*)(*(int*)self));
+		}
+		*(int*)self = 0;
+		*(int*)((byte*)self + 4) = 0;
+		*(int*)((byte*)self + 8) = 0;
+	}
+
+	unsafe internal static uint bgg(cf* self)
+	{
+		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
+	}
+
+	unsafe internal static IXMLDOMNode** bgh(cf* self, uint _Pos)
+	{
+		return (IXMLDOMNode**)((int)(_Pos * 4u) + *(int*)self);
+	}
+
+	/// <summary>
+	/// Same self-referencing append as bfm, for node pointers.
+	/// </summary>
+	unsafe internal static void bgi(cf* self, IXMLDOMNode** _Val)
+	{
+		uint last = (uint)(*(int*)((byte*)self + 4));
+		int inside;
+		if (!((nuint)_Val >= last) && !((uint)(*(int*)self) > (nuint)_Val))
+		{
+			inside = 1;
+		}
+		else
+		{
+			inside = 0;
+		}
+		IXMLDOMNode** target;
+		void* slot;
+		if ((byte)inside != 0)
+		{
+			nint index = (nint)_Val - *(int*)self >> 2;
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bib(self, 1u);
+			}
+			IXMLDOMNode** source = (IXMLDOMNode**)(index * 4 + *(int*)self);
+			target = (IXMLDOMNode**)(*(int*)((byte*)self + 4));
+			IXMLDOMNode** allocated = target;
+			bool stored = false;
+			try
+			{
+				if (target == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)target = *(int*)source;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, (void*)target);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+		else
+		{
+			if ((int)last == *(int*)((byte*)self + 8))
+			{
+				bib(self, 1u);
+			}
+			slot = (void*)(*(int*)((byte*)self + 4));
+			IXMLDOMNode** allocated = (IXMLDOMNode**)slot;
+			bool stored = false;
+			try
+			{
+				if (slot == null)
+				{
+					stored = true;
+				}
+				else
+				{
+					*(int*)slot = *(int*)_Val;
+					stored = true;
+				}
+			}
+			finally
+			{
+				if (!stored)
+				{
+					delete((void*)allocated, slot);
+				}
+			}
+			*(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 4;
+		}
+	}
+}
