@@ -377,6 +377,24 @@ namespace PELLERIX.Binary
             currentPosition += 8;
         }
 
+        public void writeStringValue(string val)
+        {
+            int len = val == null ? -1 : val.Length * 2;
+            while (currentPosition >= bufferLen - 2 - len)
+            {
+                increaseBufferSize();
+            }
+            writeShortValue((short)len);
+            if (len > 0)
+            {
+                fixed (char* text = val)
+                {
+                    copyMemory(buffer + currentPosition, len, (byte*)text, len);
+                }
+                currentPosition += len;
+            }
+        }
+
         public void writeBoolValue(bool val)
         {
             if (currentPosition >= bufferLen - 1)

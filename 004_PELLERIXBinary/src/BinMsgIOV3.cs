@@ -428,6 +428,18 @@ namespace PELLERIX.Binary
             writeStringValue(val, true);
         }
 
+        public unsafe void writeStringValue(string val, [MarshalAs(UnmanagedType.U1)] bool withLength)
+        {
+            int len = val == null ? 0 : val.Length * 2;
+            while (currentPosition >= bufferLen - 4 - len)
+                increaseBufferSize();
+            if (withLength)
+                writeIntValue(val == null ? -1 : len);
+            fixed (char* text = val)
+                memcpy_s(buffer + currentPosition, (uint)len, text, (uint)len);
+            currentPosition += len;
+        }
+
         public unsafe void writeBoolValue([MarshalAs(UnmanagedType.U1)] bool val)
         {
             if (currentPosition >= bufferLen - 1)

@@ -327,6 +327,8 @@ namespace PELLERIX.Binary
                 for (UInt32 round = 0; round < this.messageLen - 6; round++)
                     encrypted[(int) round] = *(this.buffer + (int) round + 6);
                 byte[] decrypted = this.cryptor.decrypt(encrypted, 0, encrypted.Length);
+                if (decrypted.Length != encrypted.Length)
+                    this.messageLen = (UInt32) (decrypted.Length - encrypted.Length) + this.messageLen;
                 for (int i = 0; i < decrypted.Length; i = i + 1)
                     *(this.buffer + i + 6) = decrypted[i];
             }
@@ -339,7 +341,7 @@ namespace PELLERIX.Binary
         [return: MarshalAs(UnmanagedType.U1)] public bool eof()
         {
             int a;
-            if (this.currentPosition < this.bufferLen)
+            if (this.currentPosition < this.messageLen)
             {
                 a = 0;
             }
@@ -649,6 +651,26 @@ namespace PELLERIX.Binary
             this.writeStringValue(val, true);
         }
 
+        public unsafe void writeStringValue(string val,
+                [MarshalAs(UnmanagedType.U1)] bool withLength)
+        {
+            int len = val == null ? 0 : val.Length * 2;
+            int num = -4 - len;
+            while (this.currentPosition >= this.bufferLen + (UInt32)num)
+            {
+                this.increaseBufferSize();
+            }
+            if (withLength)
+            {
+                this.writeIntValue(val == null ? -1 : len);
+            }
+            fixed (char* text = val)
+            {
+                NativeMemory.Copy((void*) (this.buffer + (Int32)this.currentPosition), (UInt32)len, (void*) text, (UInt32)len);
+            }
+            this.currentPosition = this.currentPosition + (UInt32)len;
+        }
+
         public unsafe void writeBoolValue(
                 [MarshalAs(UnmanagedType.U1)] bool val)
         {
@@ -748,6 +770,52 @@ namespace PELLERIX.Binary
                 [MarshalAs(UnmanagedType.U1)] bool withMagic)
         {
             return this.getBuffer(buffer, withMagic, false);
+        }
+
+        public byte[] getBuffer(
+                [MarshalAs(UnmanagedType.U1)] bool withMagic,
+                [MarshalAs(UnmanagedType.U1)] bool crypt)
+        {
+            byte *data;
+            Int32 length = this.getBuffer(&data, withMagic, crypt);
+            byte[] result = new byte[length];
+            for (int i = 0; i < length; i = i + 1)
+                result[i] = data[i];
+            NativeMemory.Free((void*) data);
+            return result;
+        }
+
+        public Int32 getBuffer(ref byte[] buffer,
+                [MarshalAs(UnmanagedType.U1)] bool withMagic,
+                [MarshalAs(UnmanagedType.U1)] bool crypt)
+        {
+            buffer = this.getBuffer(withMagic, crypt);
+            return buffer.Length;
+        }
+
+        // The length at offset 2 counts the bytes as sent (after encryption), so that a reader
+        // can frame the message before it decrypts it.
+        public unsafe Int32 getBuffer(byte **buffer,
+                [MarshalAs(UnmanagedType.U1)] bool withMagic,
+                [MarshalAs(UnmanagedType.U1)] bool crypt)
+        {
+            this.messageLen = this.currentPosition;
+            byte[] body = new byte[(Int32)this.messageLen - 6];
+            for (int i = 0; i < body.Length; i = i + 1)
+                body[i] = *(this.buffer + 6 + i);
+            if (crypt && this.cryptor != null)
+                body = this.cryptor.encrypt(body, 0, body.Length);
+            int length = body.Length + 6;
+            *((int *) (this.buffer + 2)) = this.messageLenOnlyFromData ? length - 6 : length;
+            int magicLength = withMagic ? this.magic.Length : 0;
+            byte *result = (byte*) NativeMemory.Allocate((UInt32)(magicLength + length));
+            *buffer = result;
+            for (int i = 0; i < magicLength; i = i + 1)
+                result[i] = this.magic[i];
+            NativeMemory.Copy((void*) (result + magicLength), 6, (void*) this.buffer, 6);
+            for (int i = 0; i < body.Length; i = i + 1)
+                result[magicLength + 6 + i] = body[i];
+            return magicLength + length;
         }
 
         public unsafe void setBuffer(byte[] buf,

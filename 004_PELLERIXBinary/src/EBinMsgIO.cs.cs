@@ -182,6 +182,30 @@ namespace PELLERIX.Binary
             this.currentPosition++;
         }
 
+        private unsafe void copyObject(EBinMsgIO io)
+        {
+            this.DestroyBuffer();
+            this.bufferLen = 0;
+            this.currentPosition = io.currentPosition;
+            this.messageLen = io.messageLen;
+            if (io.buffer != null)
+            {
+                this.bufferLen = io.bufferLen;
+                this.buffer = (byte*) NativeMemory.Allocate((UInt32) this.bufferLen);
+                NativeMemory.Copy((void*) this.buffer, (UInt32) this.bufferLen, (void*) io.buffer, (UInt32) this.bufferLen);
+            }
+        }
+
+        private unsafe void increaseBufferSize()
+        {
+            Int16 oldLength = this.bufferLen;
+            this.bufferLen = (Int16) (oldLength * 2);
+            byte* old = this.buffer;
+            this.buffer = (byte*) NativeMemory.Allocate((UInt32) this.bufferLen);
+            NativeMemory.Copy((void*) this.buffer, (UInt32) this.bufferLen, (void*) old, (UInt32) oldLength);
+            NativeMemory.Free((void*) old);
+        }
+
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
