@@ -127,7 +127,7 @@ namespace GARVATRO.Database
                 cmd.CommandText += "RecoveryAvailable, RecoveryStartPulse, RecoveryEndPulse, ";
                 cmd.CommandText += "RecoveryDifference, RecoveryNote, realisticCalculation, PowerFactor, ";
                 cmd.CommandText += "UseGeoCoord, GearSet, UseAutoPower, RaceDatabaseID, StartPosition, ";
-                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToTalvaTix, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE ID = @id";
+                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToKettFit, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE ID = @id";
                 cmd.Parameters.AddWithValue("id", trainingID);
                 SQLiteDataReader dr = cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow);
                 // Set before the read so that a caller can tell "no row for this ID" by checking
@@ -170,7 +170,7 @@ namespace GARVATRO.Database
                 cmd.CommandText += "RecoveryAvailable, RecoveryStartPulse, RecoveryEndPulse, ";
                 cmd.CommandText += "RecoveryDifference, RecoveryNote, realisticCalculation, PowerFactor, ";
                 cmd.CommandText += "UseGeoCoord, GearSet, UseAutoPower, RaceDatabaseID, StartPosition, ";
-                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToTalvaTix, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE GUID = @id";                
+                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToKettFit, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE GUID = @id";                
                 cmd.Parameters.AddWithValue("id", guid);
                 // SingleRow reads at most one match; if several rows share a GUID, only one of
                 // them is returned.
@@ -857,7 +857,7 @@ namespace GARVATRO.Database
                 cmd.CommandText += "RecoveryAvailable, RecoveryStartPulse, RecoveryEndPulse, ";
                 cmd.CommandText += "RecoveryDifference, RecoveryNote, realisticCalculation, PowerFactor, ";
                 cmd.CommandText += "UseGeoCoord, GearSet, UseAutoPower, RaceDatabaseID, StartPosition, ";
-                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToTalvaTix, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE PID = @pid";
+                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToKettFit, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE PID = @pid";
                 // Only plain column lists are accepted for the ordering
                 if ((orderBy != null) && (orderBy != "") && Regex.IsMatch(orderBy, @"^[A-Za-z0-9_ ,]+$"))
                     cmd.CommandText += " ORDER BY " + orderBy;
@@ -914,7 +914,7 @@ namespace GARVATRO.Database
                 cmd.CommandText += "UseGeoCoord, GearSet, UseAutoPower, RaceDatabaseID, StartPosition, ";
                 // A SyncVersion of 0 or below marks a training that has not yet been synced with
                 // the portal.
-                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToTalvaTix, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE PID = @pid AND SyncVersion <= 0";
+                cmd.CommandText += "TargetPosition, WithIPN, SoftwareVersion, UploadedToKettFit, DeviceKI, DeviceCA, CreatedUTC, DeviceSN, DeviceVE, GUID, SyncVersion, Strokes FROM Training WHERE PID = @pid AND SyncVersion <= 0";
                 cmd.Parameters.AddWithValue("pid", userID);
                 SQLiteDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())

@@ -496,7 +496,7 @@ namespace GARVATRO.Database {
                     cmd.CommandText += "GearSet, UseAutoGear, MaxAutoGearPower, LimitPowerCross, ";
                     cmd.CommandText += "realisticCalculationCross, PowerFactorCross, MinLimitPowerCross, UseAutoGearCross, ";
                     cmd.CommandText += "MaxAutoGearPowerCross, MaxPulse, SpeedUnit, WeightInputReminder, SportType, IdlePulse, ";
-                    cmd.CommandText += "TalvaTixUsername, TalvaTixPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE GUID = @guid";
+                    cmd.CommandText += "KettFitUsername, KettFitPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE GUID = @guid";
 
                     cmd.Parameters.AddWithValue("guid", guid);
 
@@ -539,7 +539,7 @@ namespace GARVATRO.Database {
                     cmd.CommandText += "GearSet, UseAutoGear, MaxAutoGearPower, LimitPowerCross, ";
                     cmd.CommandText += "realisticCalculationCross, PowerFactorCross, MinLimitPowerCross, UseAutoGearCross, ";
                     cmd.CommandText += "MaxAutoGearPowerCross, MaxPulse, SpeedUnit, WeightInputReminder, SportType, IdlePulse, ";
-                    cmd.CommandText += "TalvaTixUsername, TalvaTixPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE ID = @id";
+                    cmd.CommandText += "KettFitUsername, KettFitPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE ID = @id";
 
                     cmd.Parameters.AddWithValue("id", id);
 
@@ -925,7 +925,7 @@ namespace GARVATRO.Database {
                     cmd.CommandText += "GearSet, UseAutoGear, MaxAutoGearPower, LimitPowerCross, ";
                     cmd.CommandText += "realisticCalculationCross, PowerFactorCross, MinLimitPowerCross, UseAutoGearCross, ";
                     cmd.CommandText += "MaxAutoGearPowerCross, MaxPulse, SpeedUnit, WeightInputReminder, SportType, IdlePulse, ";
-                    cmd.CommandText += "TalvaTixUsername, TalvaTixPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE PID = @id";
+                    cmd.CommandText += "KettFitUsername, KettFitPassword, ExternalKey, AliasName, GUID, SyncVersion, LastSyncVersion, SyncUser, HeartRateDevice FROM User WHERE PID = @id";
 
                     // groupID is matched against the PID column of User, so this returns every
                     // user whose PID equals the group ID.

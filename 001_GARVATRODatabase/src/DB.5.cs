@@ -10,12 +10,8 @@ using File = System.IO.File;
 
 namespace GARVATRO.Database
 {
-    public class DB : IDisposable
+    public partial class DB : IDisposable
     {
-        private SQLiteConnection sqlCon;
-        private Mutex sqlConMutex;
-        private ConcurrentQueue<QueueObject> queue;
-
         public void setUserView(int userID, Common.ViewMode mode, List<UserView> uv)
         {
             // Every public method first checks that the connection exists and is open. If it is
@@ -189,7 +185,7 @@ namespace GARVATRO.Database
                     int intSyncUser = user.SyncUser ? 1 : 0;
                     cmd.Parameters.AddWithValue("SyncUser", intSyncUser);
                     cmd.Parameters.AddWithValue("HeartRateDevice", user.HeartRateDevice);
-                    cmd.Parameters.AddWithValue("ID", user.ID);
+                    cmd.Parameters.AddWithValue("id", user.ID);
                     cmd.ExecuteNonQuery();
                 }
                 finally

@@ -550,11 +550,10 @@ namespace GARVATRO.Database
 
         public bool clearTrackIndex( )
         {
-            bool returnValue = execQuery( "DELETE FROM TrackLangStrings;" );
-            // execQuery reports false when no row was affected. If TrackLangStrings is already
-            // empty, Tracks is not cleared.
-            if ( returnValue )
-                returnValue = execQuery( "DELETE FROM Tracks;" );
+            // execQuery reports false when no row was affected, so Tracks is cleared whatever the
+            // first delete reports; the result tells whether tracks were removed.
+            execQuery( "DELETE FROM TrackLangStrings;" );
+            bool returnValue = execQuery( "DELETE FROM Tracks;" );
             return returnValue;
         }
 
@@ -663,6 +662,7 @@ namespace GARVATRO.Database
         {
             SQLiteDataReader reader = null;
             SQLiteTransaction tran = null;
+            bool result = true;
             try
             {
                 SQLiteCommand srcCommand = source.sqlCon.CreateCommand( );
@@ -716,6 +716,7 @@ namespace GARVATRO.Database
             catch ( Exception xy )
             {
                 Trace.WriteLine( "DB ERROR in " + name + ": " + xy.Message + "\r\n" + xy.StackTrace );
+                result = false;
             }
             finally
             {
@@ -723,11 +724,10 @@ namespace GARVATRO.Database
                     reader.Close( );
             }
             // This commit also runs after a caught error, so rows inserted before the failure are
-            // kept. The method returns true in every case, so callers cannot detect a partial copy
-            // from the result.
+            // kept; the result then reports the failure, so the caller keeps the original file.
             if ( tran != null )
                 tran.Commit( );
-            return true;
+            return result;
         }
 
         private void writeLog( String line, String query )

@@ -157,15 +157,15 @@ namespace GARVATRO.Database
                         query += "GearSet INTEGER, UseAutoGear INTEGER, MaxAutoGearPower INTEGER, StatusBarInTraining INTEGER, ";
                         query += "LimitPowerCross INTEGER, realisticCalculationCross INTEGER, PowerFactorCross INTEGER, MinLimitPowerCross INTEGER, ";
                         query += "UseAutoGearCross INTEGER, MaxAutoGearPowerCross INTEGER, MaxPulse INTEGER, SpeedUnit INTEGER, WeightInputReminder INTEGER, ";
-                        query += "SportType INTEGER, IdlePulse INTEGER, TalvaTixUsername TEXT, TalvaTixPassword TEXT, ExternalKey TEXT, AliasName TEXT, SyncUser INTEGER, ";
+                        query += "SportType INTEGER, IdlePulse INTEGER, KettFitUsername TEXT, KettFitPassword TEXT, ExternalKey TEXT, AliasName TEXT, SyncUser INTEGER, ";
                         query += "HeartRateDevice TEXT ";
                         query += ");";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("UserGroup"))
                     {
                         writeLog("  Need to create UserGroup table", "DB");
-                        DB.execQuery("CREATE TABLE UserGroup (ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, PID INTEGER);");
+                        execQuery("CREATE TABLE UserGroup (ID INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, PID INTEGER);");
                     }
                     if (!tableList.Contains("Training"))
                     {
@@ -179,8 +179,8 @@ namespace GARVATRO.Database
                         query += "UseGeoCoord INTEGER, GearSet INTEGER, UseAutoPower INTEGER, RaceDatabaseID INTEGER, ";
                         // These defaults apply to any Training row inserted without these columns.
                         query += "StartPosition REAL DEFAULT -1, TargetPosition REAL DEFAULT -1, WithIPN INTEGER DEFAULT 0, SoftwareVersion INTEGER DEFAULT 1000, ";
-                        query += "UploadedToTalvaTix INTEGER DEFAULT 0, DeviceKI TEXT DEFAULT '', DeviceCA TEXT DEFAULT '', CreatedUTC TEXT, DeviceSN TEXT DEFAULT '', DeviceVE INTEGER DEFAULT 0);";
-                        DB.execQuery(query);
+                        query += "UploadedToKettFit INTEGER DEFAULT 0, DeviceKI TEXT DEFAULT '', DeviceCA TEXT DEFAULT '', CreatedUTC TEXT, DeviceSN TEXT DEFAULT '', DeviceVE INTEGER DEFAULT 0);";
+                        execQuery(query);
                     }
                     if (!tableList.Contains("TrainingData"))
                     {
@@ -193,7 +193,7 @@ namespace GARVATRO.Database
                         query += "WithPulseArea INTEGER, PulseAreaMin REAL, PulseAreaMax REAL, WithMaxPulse INTEGER, MaxPulse REAL, ";
                         query += "WithRPMArea INTEGER, RPMAreaMin REAL, RPMAreaMax REAL, AutoPower INTEGER, RangeType INTEGER, InShadow INTEGER DEFAULT 0 ";
                         query += ");";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("Configuration"))
                     {
@@ -203,7 +203,7 @@ namespace GARVATRO.Database
                         // integer. For example, 3.0 reads back as the integer 3 and 3.5 stays
                         // real, so readers of VERSION must accept either type.
                         query += "Value NUMERIC);";
-                        DB.execQuery(query);
+                        execQuery(query);
 
                         // The version row is written only when this pass creates Configuration. A
                         // store that already has the table keeps whatever version it holds. This
@@ -220,42 +220,42 @@ namespace GARVATRO.Database
                         writeLog("  Need to create CourseInfo table", "DB");
                         query = "CREATE TABLE CourseInfo (ID INTEGER PRIMARY KEY AUTOINCREMENT, User INTEGER, CourseID TEXT, ";
                         query += "LastUse TEXT, Finished INTEGER, LastPoint INTEGER, LastTime INTEGER, LastTraining INTEGER, LastUseUTC TEXT);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("TrainingCoolDown"))
                     {
                         writeLog("  Need to create TrainingCoolDown table", "DB");
                         query = "CREATE TABLE TrainingCoolDown (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Start INTEGER, ";
                         query += "End INTEGER, Title TEXT, Color INTEGER);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("UserView"))
                     {
                         writeLog("  Need to Create UserView table", "DB");
                         query = "CREATE TABLE UserView (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, ViewMode INTEGER, ";
                         query += "ElementType INTEGER, LineHeight REAL, LineNum INTEGER, ColNum INTEGER, ColWidth REAL, Visible INTEGER);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("UserStatusView"))
                     {
                         writeLog("  Need to create UserStatusView table", "DB");
-                        DB.execQuery("CREATE TABLE UserStatusView (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Position INTEGER, ElementType INTEGER, Visible INTEGER);");
+                        execQuery("CREATE TABLE UserStatusView (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Position INTEGER, ElementType INTEGER, Visible INTEGER);");
                     }
                     if (!tableList.Contains("ContinuedTraining"))
                     {
                         writeLog("  Need to create ContinuedTraining table", "DB");
-                        DB.execQuery("CREATE TABLE ContinuedTraining (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Created TEXT, StartIndex INTEGER, StartDistance REAL, CreatedUTC TEXT);");
+                        execQuery("CREATE TABLE ContinuedTraining (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Created TEXT, StartIndex INTEGER, StartDistance REAL, CreatedUTC TEXT);");
                     }
                     if (!tableList.Contains("TrainingNotice"))
                     {
                         writeLog("  Need to create TrainingNotice Table", "DB");
-                        DB.execQuery("CREATE TABLE TrainingNotice (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Notice BLOB);");
+                        execQuery("CREATE TABLE TrainingNotice (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Notice BLOB);");
                     }
 
                     if (!tableList.Contains("TrackLangStrings"))
                     {
                         writeLog("  Need to create TrackLangStrings table", "DB");
-                        DB.execQuery("CREATE TABLE TrackLangStrings (ID INTEGER PRIMARY KEY AUTOINCREMENT, TrackID INTEGER, LangID INTEGER, Name TEXT, Comment1 TEXT, Comment2 TEXT, VirtualDirectory TEXT);");
+                        execQuery("CREATE TABLE TrackLangStrings (ID INTEGER PRIMARY KEY AUTOINCREMENT, TrackID INTEGER, LangID INTEGER, Name TEXT, Comment1 TEXT, Comment2 TEXT, VirtualDirectory TEXT);");
                     }
                     if (!tableList.Contains("Tracks"))
                     {
@@ -263,7 +263,7 @@ namespace GARVATRO.Database
                         query = "CREATE TABLE Tracks (TrackID INTEGER PRIMARY KEY AUTOINCREMENT, CourseID INTEGER, UserID INTEGER, Name TEXT, Type INTEGER, Length REAL, Comment1 TEXT, Comment2 TEXT, ";
                         query += "Country TEXT, FilePath TEXT, StartX REAL, StartY REAL, Modified TEXT, OnlineCourse INTEGER, VirtualDirectory TEXT, Customizable INTEGER, HasRLV INTEGER, ";
                         query += "MinGrade REAL, MaxGrade REAL, HeightDiff REAL, HeightUp REAL, HeightDown REAL, GUID TEXT);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("TrainingStats"))
                     {
@@ -284,13 +284,13 @@ namespace GARVATRO.Database
                         query += "Height_Avg REAL, Height_Max REAL, Height_Min REAL, ";
                         query += "AutoPower_Avg REAL, AutoPower_Max REAL, AutoPower_Min REAL ";
                         query += ");";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
 
                     if (!tableList.Contains("UserWeight"))
                     {
                         writeLog("  Need to create UserWeight table", "DB");
-                        DB.execQuery("CREATE TABLE UserWeight (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Time TEXT, Weight REAL, TimeUTC TEXT);");
+                        execQuery("CREATE TABLE UserWeight (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, Time TEXT, Weight REAL, TimeUTC TEXT);");
                     }
 
                     if (!tableList.Contains("IPNTestResult"))
@@ -298,7 +298,7 @@ namespace GARVATRO.Database
                         writeLog("  Need to create IPNTestResult table");
                         query = "CREATE TABLE IPNTestResult (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, PulseResult INTEGER, BF INTEGER, ";
                         query += "PowerResult INTEGER, ChainType INTEGER, LastSlot INTEGER, TestAfter12Weeks INTEGER, RandomSeed INTEGER DEFAULT 0);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("UserTrainingSettings"))
                     {
@@ -310,26 +310,26 @@ namespace GARVATRO.Database
                         query += "ShowTargetRPMArea INTEGER, MaxTargetRPM INTEGER, MinTargetRPM INTEGER, CoolDownTarget INTEGER,";
                         query += "PlayMaxPulseSound INTEGER, MaxPulseSoundFile TEXT, StartPower INTEGER, StartSpeed REAL, StartBrakeLevel INTEGER, MaxSpeed REAL,";
                         query += "MaxPitch REAL, ShowPulseZones INTEGER, RecoveryAfterTraining INTEGER);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("UserZones"))
                     {
                         writeLog("  Need to create UserZones table");
                         query = "CREATE TABLE UserZones (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, ";
                         query += "Number INTEGER, Name TEXT, Show INTEGER, Color INTEGER, Minimum REAL, Maximum REAL);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("DeleteTrainingQueue"))
                     {
                         writeLog("  Need to create DeleteTrainingQueue table");
                         query = "CREATE TABLE DeleteTrainingQueue (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, ";
                         query += "GUID TEXT);";
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
                     if (!tableList.Contains("TrackSync"))
                     {
                         writeLog("  Need to create TrackSync table");
-                        DB.execQuery("CREATE TABLE TrackSync (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, CourseID INTEGER, GUID TEXT, Version INTEGER, Modified TEXT, Deleted INTEGER);");
+                        execQuery("CREATE TABLE TrackSync (ID INTEGER PRIMARY KEY AUTOINCREMENT, PID INTEGER, CourseID INTEGER, GUID TEXT, Version INTEGER, Modified TEXT, Deleted INTEGER);");
                     }
                     if (!tableList.Contains("PortalTracks"))
                     {
@@ -343,7 +343,7 @@ namespace GARVATRO.Database
                         query += "CountryISO2 TEXT, CountryISO3 TEXT, CountryISONr INTEGER, CountryParentTrISONr INTEGER, CountryCapital TEXT, ";
                         query += "CountryShortEN TEXT, CountryShortDE TEXT, HeightUp REAL, HeightDown REAL, HasMap INTEGER, GUID TEXT, Changed TEXT";
                         query += ");";                        
-                        DB.execQuery(query);
+                        execQuery(query);
                     }
 
                     // tableList still holds the names found before this pass. A count of zero
@@ -387,71 +387,71 @@ namespace GARVATRO.Database
                     if (!tableList.Contains("Training_PID"))
                     {
                         writeLog("  Need to create Training_PID index");
-                        DB.execQuery("CREATE INDEX Training_PID ON Training (PID);");
+                        execQuery("CREATE INDEX Training_PID ON Training (PID);");
                     }
                     if (!tableList.Contains("TrainingData_PID"))
                     {
                         writeLog("  Need to create TrainingData_PID index");
-                        DB.execQuery("CREATE INDEX TrainingData_PID ON TrainingData (PID);");
+                        execQuery("CREATE INDEX TrainingData_PID ON TrainingData (PID);");
                     }
                     if (!tableList.Contains("CourseInfo_User"))
                     {
                         writeLog("  Need to create CourseInfo_User index");
-                        DB.execQuery("CREATE INDEX CourseInfo_User ON CourseInfo (User);");
+                        execQuery("CREATE INDEX CourseInfo_User ON CourseInfo (User);");
                     }
                     if (!tableList.Contains("CourseInfo_CourseID"))
                     {
                         writeLog("  Need to create CourseInfo_CourseID index");
-                        DB.execQuery("CREATE INDEX CourseInfo_CourseID ON CourseInfo (CourseID);");
+                        execQuery("CREATE INDEX CourseInfo_CourseID ON CourseInfo (CourseID);");
                     }
                     if (!tableList.Contains("TrainingCoolDown_PID"))
                     {
                         writeLog("  Need to create TrainingCoolDown_PID index");
-                        DB.execQuery("CREATE INDEX TrainingCoolDown_PID ON TrainingCoolDown (PID);");
+                        execQuery("CREATE INDEX TrainingCoolDown_PID ON TrainingCoolDown (PID);");
                     }
                     if (!tableList.Contains("ContinuedTraining_PID"))
                     {
                         writeLog("  Need to create ContinuedTraining_PID index");
-                        DB.execQuery("CREATE INDEX ContinuedTraining_PID ON ContinuedTraining (PID);");
+                        execQuery("CREATE INDEX ContinuedTraining_PID ON ContinuedTraining (PID);");
                     }
                     if (!tableList.Contains("TrainingNotice_PID"))
                     {
                         writeLog("  Need to create TrainingNotice_PID index");
-                        DB.execQuery("CREATE INDEX TrainingNotice_PID ON TrainingNotice (PID);");
+                        execQuery("CREATE INDEX TrainingNotice_PID ON TrainingNotice (PID);");
                     }
                     // TrackLangStrings rows are looked up by TrackID, which matches the TrackID
                     // key of Tracks.
                     if (!tableList.Contains("TrackLangStrings_TrackID"))
                     {
                         writeLog("  Need to create TrackLangStrings_TrackID index");
-                        DB.execQuery("CREATE INDEX TrackLangStrings_TrackID ON TrackLangStrings (TrackID);");
+                        execQuery("CREATE INDEX TrackLangStrings_TrackID ON TrackLangStrings (TrackID);");
                     }
                     if (!tableList.Contains("Tracks_CourseID"))
                     {
                         writeLog("  Need to create Tracks_CourseID index");
-                        DB.execQuery("CREATE INDEX Tracks_CourseID ON Tracks (CourseID);");
+                        execQuery("CREATE INDEX Tracks_CourseID ON Tracks (CourseID);");
                     }
                     // Tracks are indexed by both CourseID and GUID so either can be used to find a
                     // row.
                     if (!tableList.Contains("Tracks_GUID"))
                     {
                         writeLog("  Need to create Tracks_GUID index");
-                        DB.execQuery("CREATE INDEX Tracks_GUID ON Tracks (GUID);");
+                        execQuery("CREATE INDEX Tracks_GUID ON Tracks (GUID);");
                     }
                     if (!tableList.Contains("TrainingStats_PID"))
                     {
                         writeLog("  Need to create TrainingStats_PID index");
-                        DB.execQuery("CREATE INDEX TrainingStats_PID ON TrainingStats (PID);");
+                        execQuery("CREATE INDEX TrainingStats_PID ON TrainingStats (PID);");
                     }
                     if (!tableList.Contains("IPNTestResult_PID"))
                     {
                         writeLog("  Need to create IPNTestResult_PID index");
-                        DB.execQuery("CREATE INDEX IPNTestResult_PID ON IPNTestResult (PID);");
+                        execQuery("CREATE INDEX IPNTestResult_PID ON IPNTestResult (PID);");
                     }
                     if (!tableList.Contains("UserTrainingSettings_PID"))
                     {
                         writeLog("  Need to create UserTrainingSettings_PID index");
-                        DB.execQuery("CREATE INDEX UserTrainingSettings_PID ON UserTrainingSettings (PID);");
+                        execQuery("CREATE INDEX UserTrainingSettings_PID ON UserTrainingSettings (PID);");
                     }
                 }
             }

@@ -1,12 +1,9 @@
 using System;
 using System.Text;
 using System.Data.SQLite;
-using GARVATRO.Common;
+using static GARVATRO.Database.Common;
 using System.Data;
-using System.Windows.Forms;
-using PELLERIX.Common.Route;
 using PELLERIX.Common;
-using PELLERIX.Common.Localization;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
 
@@ -220,12 +217,12 @@ namespace GARVATRO.Database
 
             if (!reader.IsDBNull(39))
             {
-                user.TalvaTixUsername = reader.GetString(39);
+                user.KettFitUsername = reader.GetString(39);
             }
 
             if (!reader.IsDBNull(40))
             {
-                user.TalvaTixPassword = reader.GetString(40);
+                user.KettFitPassword = reader.GetString(40);
             }
 
             if (!reader.IsDBNull(41))
@@ -407,6 +404,14 @@ namespace GARVATRO.Database
         
         private static bool killed = false;
         private static DB instance = null;
+
+        /// <summary>
+        /// Stops the background worker (after the jobs already queued) and closes the connection.
+        /// </summary>
+        private void ReleaseResources()
+        {
+            terminate();
+        }
 
         /// <summary>
         /// Resources are released only on the Dispose() path; with disposing false nothing is done

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using System.Data.SQLite;
-using GARVATRO.Binary;
 
 namespace GARVATRO.Database
 {
@@ -45,6 +44,8 @@ namespace GARVATRO.Database
             DatabaseConfig = new List<ConfigValue>();
             sqlConMutex = new Mutex();
             queue = new ConcurrentQueue<QueueObject>();
+            // Set before the worker starts, so a stop requested before it runs is not undone.
+            canWork = true;
             // The background worker starts as soon as the instance exists, so every DB object,
             // including the temporary one used during repair, runs its own worker until
             // terminated.
@@ -233,7 +234,7 @@ namespace GARVATRO.Database
             FileInfo fi = new FileInfo(dbFilename);
             // The backup name carries a timestamp to the minute. A second repair in the same
             // minute overwrites that backup, because createBackup copies with overwrite enabled.
-            string backupFilename = fi.DirectoryName + "\\" + DateTime.Now.ToString("yyyyMMdd_HHmm") + "_ElnerioUsers.db";
+            string backupFilename = Path.Combine(fi.DirectoryName, DateTime.Now.ToString("yyyyMMdd_HHmm") + "_ElnerioUsers.db");
             createBackup(backupFilename);
             openDB();
 
@@ -242,9 +243,9 @@ namespace GARVATRO.Database
             DB newDB = new DB();
             // Any leftover target file is removed first. That way openDB starts from an empty file
             // and builds the schema in it.
-            if (File.Exists(fi.DirectoryName + "\\NewElnerioUsers.db"))
-                File.Delete(fi.DirectoryName + "\\NewElnerioUsers.db");
-            newDB.DatabaseFilename = fi.DirectoryName + "\\NewElnerioUsers.db";
+            if (File.Exists(Path.Combine(fi.DirectoryName, "NewElnerioUsers.db")))
+                File.Delete(Path.Combine(fi.DirectoryName, "NewElnerioUsers.db"));
+            newDB.DatabaseFilename = Path.Combine(fi.DirectoryName, "NewElnerioUsers.db");
             newDB.openDB();
 
             string[] cols = new string[] { "ID", "PID", "GUID", "SyncVersion", "LastSyncVersion", "Name", "FirstName", "City", "Street", "Birthday", 
@@ -253,8 +254,8 @@ namespace GARVATRO.Database
             "FontStyle", "LimitPower", "LimitPulse", "realisticCalculation", "PowerFactor", "LimitSpeed", "FolderName", "MinLimitPower", 
             "EnableGradeFromPitchCross", "PortalUsername", "PortalPassword", "ShowGoneDistance", "GearSet", "UseAutoGear", "MaxAutoGearPower",
             "StatusBarInTraining", "LimitPowerCross", "realisticCalculationCross", "PowerFactorCross", "MinLimitPowerCross", "UseAutoGearCross", 
-            "MaxAutoGearPowerCross", "MaxPulse", "SpeedUnit", "WeightInputReminder", "SportType", "IdlePulse", "TalvaTixUsername", 
-            "TalvaTixPassword", "ExternalKey", "AliasName", "SyncUser", "HeartRateDevice"};
+            "MaxAutoGearPowerCross", "MaxPulse", "SpeedUnit", "WeightInputReminder", "SportType", "IdlePulse", "KettFitUsername", 
+            "KettFitPassword", "ExternalKey", "AliasName", "SyncUser", "HeartRateDevice"};
             // Tables are copied one after another in a fixed order, each with an explicit column
             // list. The first copy that returns false stops the chain, and no later table is
             // touched.
@@ -267,7 +268,7 @@ namespace GARVATRO.Database
                     "DeviceID", "CourseID", "CourseType", "WithPWC", "StepHeight", "StepWidth", "TargetPulse", "MaxPulse", "ResultMode", 
                     "PWCResult", "UserWeight", "UserAge", "RecoveryAvailable", "RecoveryStartPulse", "RecoveryEndPulse", "RecoveryDifference", 
                     "RecoveryNote", "realisticCalculation", "PowerFactor", "UseGeoCoord", "GearSet", "UseAutoPower",  "RaceDatabaseID", 
-                    "StartPosition", "TargetPosition", "WithIPN", "SoftwareVersion", "UploadedToTalvaTix", "DeviceKI", "DeviceCA", 
+                    "StartPosition", "TargetPosition", "WithIPN", "SoftwareVersion", "UploadedToKettFit", "DeviceKI", "DeviceCA", 
                     "CreatedUTC", "DeviceSN", "DeviceVE" };
                     // Training is copied after User, and TrainingData after Training, so child
                     // rows keep the same parent IDs as in the source file.
@@ -350,10 +351,9 @@ namespace GARVATRO.Database
                                                                                             System.Threading.Thread.Sleep(500);
                                                                                             File.Delete(dbFilename);
                                                                                             fi = new FileInfo(newDB.dbFilename);
-                                                                                            // The rebuilt file is moved to a fixed name in the
-                                                                                            // same directory. Then this instance reopens
-                                                                                            // dbFilename.
-                                                                                            File.Move(newDB.dbFilename, fi.DirectoryName + "\\ElnerioUsers.db");
+                                                                                            // The rebuilt file takes the place of the original,
+                                                                                            // and this instance reopens it there.
+                                                                                            File.Move(newDB.dbFilename, dbFilename);
                                                                                             openDB();                                                                                            
                                                                                             return true;
                                                                                         }

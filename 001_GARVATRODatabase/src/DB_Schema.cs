@@ -471,7 +471,6 @@ namespace GARVATRO.Database
 
 			QueueObject queueObject = null;
 
-			this.canWork = true;
 			this.workerEnded = false;
 
 			while (true)
@@ -610,7 +609,7 @@ namespace GARVATRO.Database
 				if (!reader.IsDBNull(6)) { training.EnergyUse = reader.GetDouble(6); }
 				if (!reader.IsDBNull(7)) { training.DeviceID = reader.GetInt32(7); }
 				if (!reader.IsDBNull(8)) { training.CourseID = reader.GetString(8); }
-				if (!reader.IsDBNull(9)) { training.CourseType = (GARVATRO.Common.CourseType)reader.GetInt32(9); }
+				if (!reader.IsDBNull(9)) { training.CourseType = (Common.CourseType)reader.GetInt32(9); }
 				if (!reader.IsDBNull(10))
 				{
 					bool withPWC = reader.GetInt32(10) == 1;
@@ -620,7 +619,7 @@ namespace GARVATRO.Database
 				if (!reader.IsDBNull(12)) { training.StepWidth = reader.GetInt32(12); }
 				if (!reader.IsDBNull(13)) { training.TargetPulse = reader.GetInt32(13); }
 				if (!reader.IsDBNull(14)) { training.MaxPulse = reader.GetInt32(14); }
-				if (!reader.IsDBNull(15)) { training.ResultMode = (GARVATRO.Common.PWCResultMode)reader.GetInt32(15); }
+				if (!reader.IsDBNull(15)) { training.ResultMode = (Common.PWCResultMode)reader.GetInt32(15); }
 				if (!reader.IsDBNull(16)) { training.PWCResult = reader.GetDouble(16); }
 				if (!reader.IsDBNull(17)) { training.UserWeight = reader.GetDouble(17); }
 				// Age is read as a double and cut to whole years, so 41.9 becomes 41.
@@ -650,7 +649,7 @@ namespace GARVATRO.Database
 					training.UseGeoCoord = useGeoCoord;
 				}
 
-				if (!reader.IsDBNull(27)) { training.GearSet = (GARVATRO.Common.GearSet)reader.GetInt32(27); }
+				if (!reader.IsDBNull(27)) { training.GearSet = (Common.GearSet)reader.GetInt32(27); }
 
 				if (!reader.IsDBNull(28))
 				{

@@ -54,6 +54,8 @@ namespace GARVATRO.Database
             fCustomizable = false;
             fhasRLV = false;
             fType = Common.CourseType.ctUnknown;
+            // newTrack and updateTrack store Start.X and Start.Y, so a new track starts at 0,0.
+            fStart = new DBPoint2D(0, 0);
 
             // The grade and height figures start as NaN so that "not computed" is distinct from a
             // real zero; callers must check with double.IsNaN, since NaN == NaN is false.
@@ -81,6 +83,8 @@ namespace GARVATRO.Database
             fCustomizable = false;
             fhasRLV = false;
             fType = Common.CourseType.ctUnknown;
+            // newTrack and updateTrack store Start.X and Start.Y, so a new track starts at 0,0.
+            fStart = new DBPoint2D(0, 0);
 
             minGrade = double.NaN;
             maxGrade = double.NaN;

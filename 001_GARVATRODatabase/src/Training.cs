@@ -87,6 +87,9 @@ namespace GARVATRO.Database
             // The notice is never shared with the source. A fresh TrainingNotice has no loaded ID,
             // so the first read of Notice loads it again from this database.
             this.fnotice = new TrainingNotice();
+            // The IPN result is bound to the other database and read from it by loadIPN.
+            this.fipn = new IPNTestResult(database);
+            this._raceDatabaseID = training._raceDatabaseID;
         }
 
         /// <summary>
@@ -102,6 +105,8 @@ namespace GARVATRO.Database
             this.em = training.em;
             this.copyFrom(training);
             this.fnotice = new TrainingNotice();
+            this.fipn = training.fipn;
+            this._raceDatabaseID = training._raceDatabaseID;
         }
 
         /// <summary>
@@ -322,6 +327,9 @@ namespace GARVATRO.Database
             // decide whether to look for it.
             if (this.withIPN)
             {
+                // As in toBinary: the result is read from the database, so the export carries
+                // what is stored.
+                this.loadIPN();
                 XmlElement ipnEle = refDocument.CreateElement("IPN");
                 this.IPN.toXml(ipnEle, refDocument);
                 targetElement.AppendChild(ipnEle);
@@ -1498,7 +1506,7 @@ namespace GARVATRO.Database
                 sql.Parameters.AddWithValue("DeviceSN", this.DeviceSN);
                 sql.Parameters.AddWithValue("DeviceVE", this.DeviceVE);
                 sql.Parameters.AddWithValue("GUID", this.GUID);
-                sql.Parameters.AddWithValue("ID", this.ID);
+                sql.Parameters.AddWithValue("id", this.ID);
                 sql.Parameters.AddWithValue("SyncVersion", this.SyncVersion);
                 sql.Parameters.AddWithValue("strokes", this.Strokes);
                 sql.ExecuteNonQuery();

@@ -305,6 +305,8 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Alias", falias );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "HeartRateDevice", heartRateDevice );
 
+				loadTrainingSettings();
+
 				if( trainingSettings != null && trainingSettings.Valid )
 				{
 					System.Xml.XmlElement settingsElement = PELLERIX.Common.Helper.addElement( refDocument, targetElement, "TrainingSettings" );
@@ -315,10 +317,10 @@ namespace GARVATRO.Database
 
 				if( this.zones.Count == 5 )
 				{
-					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Zones" );
+					System.Xml.XmlElement zonesElement = PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Zones" );
 					foreach( UserZone zone in zones )
 					{
-						System.Xml.XmlElement zElement = PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Zone" );
+						System.Xml.XmlElement zElement = PELLERIX.Common.Helper.addElement( refDocument, zonesElement, "Zone" );
 						zone.ToXml( zElement, refDocument );
 					}
 				}
@@ -487,6 +489,7 @@ namespace GARVATRO.Database
 						this.zones.Add( zone );
 					}
 				}
+				this.updateZones();
 
 				for( i = 0; i < trainings.Count; i ++ )
 				{
@@ -581,6 +584,8 @@ namespace GARVATRO.Database
 
 			msg.writeBinMsgIOValue(userData);
 			userData.Dispose();
+
+			this.loadTrainingSettings();
 
 			if( trainingSettings != null && trainingSettings.Valid )
 			{
@@ -845,7 +850,10 @@ namespace GARVATRO.Database
 		{
 			Boolean result;
 
-            String passwd = Common.createMD5(pw + pw + pw);
+            String theString = pw + pw + pw;
+			if( theString == "" )
+				theString = Common.EMPTY_PASSWORD;
+            String passwd = Common.createMD5(theString);
 			result = (fpassword == passwd);
 			return result;
 		}

@@ -90,6 +90,8 @@ namespace GARVATRO.Database
         {
             // An ID of -1 makes Valid false until the record is given a database ID.
             this._id = -1;
+            // No sound file chosen: stored as an empty text, never NULL.
+            this._maxPulseSoundFile = "";
         }
         #endregion
 

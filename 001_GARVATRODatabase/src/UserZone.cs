@@ -43,8 +43,8 @@ namespace GARVATRO.Database
             Helper.addElement(refDocument, targetElement, "Number", this._number.ToString());
             Helper.addElement(refDocument, targetElement, "Name", this._name);
             Helper.addElement(refDocument, targetElement, "Show", this._show.ToString());
-            // The color is written as an unsigned number, but FromXML reads it back as int before
-            // casting.
+            // The color is written as an unsigned number; FromXML reads it back through a 64-bit
+            // value, so a full alpha byte survives.
             Helper.addElement(refDocument, targetElement, "Color", this._color.ToString());
             Helper.addElement(refDocument, targetElement, "Minimum", this._minimum.ToString(ni));
             Helper.addElement(refDocument, targetElement, "Maximum", this._maximum.ToString(ni));
@@ -54,9 +54,9 @@ namespace GARVATRO.Database
             _number = Helper.getElementIntValue(element, "Number");
             _name = Helper.getElementValue(element, "Name");
             _show = Helper.getElementBoolValue(element, "Show");
-            // Reading through int means a color above int.MaxValue, such as one with a full alpha
-            // byte, depends on how getElementIntValue handles values out of range.
-            _color = (uint)Helper.getElementIntValue(element, "Color");
+            // Read through a 64-bit value: a color above int.MaxValue, such as one with a full
+            // alpha byte, does not fit an int.
+            _color = (uint)Helper.getElementInt64Value(element, "Color");
             _minimum = Helper.getElementDoubleValue(element, "Minimum");
             _maximum = Helper.getElementDoubleValue(element, "Maximum");
         }

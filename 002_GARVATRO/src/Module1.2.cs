@@ -112,7 +112,7 @@ internal partial class Module1
 		len = (int)(p - filename);
 		// The name is copied with its explicit length into the string member at offset 40 of the
 		// interface.
-		azt((std.ao*)((byte*)b + 40), filename, (uint)len);
+		std.basic_string_char.basic_string((std.ao*)((byte*)b + 40), filename, (uint)len);
 		return true;
 	}
 
@@ -155,11 +155,11 @@ internal partial class Module1
 
 	internal static unsafe void ccj(InterfaceDemo* b, int Handle)
 	{
-		// cdm runs between byv and byw so the device list is not changed while it is being
+		// cdm runs between lockMutex and unlockMutex so the device list is not changed while it is being
 		// processed.
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		cdm(b, Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -185,12 +185,12 @@ internal partial class Module1
 	{
 		int result;
 
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		// Device count comes from the byte span between the begin and end pointers stored at
 		// offsets 20 and 24, divided by 232. For example, a span of 696 bytes means 3 devices. It
-		// is read between byv and byw so the pointers cannot move mid-read.
+		// is read between lockMutex and unlockMutex so the pointers cannot move mid-read.
 		result = (*(int*)((byte*)b + 24) - *(int*)((byte*)b + 20)) / 232;
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
@@ -244,8 +244,8 @@ internal partial class Module1
 
 	internal static unsafe void cdn(InterfaceDemo* b, int handle, [MarshalAs(UnmanagedType.U1)] bool stopped)
 	{
-		byv((InterfaceBase*)b);
-		// The device is looked up inside the byv/byw bracket, so the list cannot change between
+		lockMutex((InterfaceBase*)b);
+		// The device is looked up inside the lockMutex/unlockMutex bracket, so the list cannot change between
 		// lookup and write.
 		InterfaceDemo.DemoDevice* device;
 
@@ -262,7 +262,7 @@ internal partial class Module1
 				*(int*)((byte*)b + 36) = (int)GetTickCount();
 			}
 		}
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	/// <summary>
@@ -597,253 +597,253 @@ internal partial class Module1
 
 	internal static unsafe double cfy(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		// Each InterfaceErgo wrapper passes the driver handle stored at offset 8 and brackets the
-		// driver call with byv/byw, so calls from several threads reach the driver one at a time.
+		// driver call with lockMutex/unlockMutex, so calls from several threads reach the driver one at a time.
 		double result = bve(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool cgb(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bvh(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void cgc(InterfaceErgo* b)
 	{
-		// This call is made without the byv/byw bracket, unlike the locked wrappers.
+		// This call is made without the lockMutex/unlockMutex bracket, unlike the locked wrappers.
 		bvi(*(int*)((byte*)b + 8));
 	}
 
 	internal static unsafe int cgd(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bvj(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe sbyte* cge(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		sbyte* result = bvk(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgf(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bvm(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe sbyte* cgg(InterfaceErgo* b, int index, TrainerStringInfoType iTSIT_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		sbyte* result = bvp(*(int*)((byte*)b + 8), index, iTSIT_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe sbyte* cgh(InterfaceErgo* b, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		sbyte* result = bvq(*(int*)((byte*)b + 8), GeraeteID, iTSIT_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe double cgi(InterfaceErgo* b, int index, TrainerInfoType iTIT_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		double result = bvr(*(int*)((byte*)b + 8), index, iTIT_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe double cgj(InterfaceErgo* b, int GeraeteID, TrainerInfoType iTIT_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		double result = bvs(*(int*)((byte*)b + 8), GeraeteID, iTIT_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void cgl(InterfaceErgo* b)
 	{
-		// Called without the byv/byw bracket, the same as cgc.
+		// Called without the lockMutex/unlockMutex bracket, the same as cgc.
 		bvu(*(int*)((byte*)b + 8));
 	}
 
 	internal static unsafe int cgn(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bvx(*(int*)((byte*)b + 8), Port, biOnlyComTest);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgo(InterfaceErgo* b, long btAddr, [MarshalAs(UnmanagedType.U1)] bool isSmart)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		// Bluetooth variant: the device address is passed as a 64-bit value, with isSmart
 		// forwarded unchanged.
 		int result = bvw(*(int*)((byte*)b + 8), btAddr, isSmart);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe sbyte* cgp(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		sbyte* result = bvn(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool cgq(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bvo(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void cgr(InterfaceErgo* b, int handle, int key)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bwj(*(int*)((byte*)b + 8), handle, key);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	internal static unsafe void cgs(InterfaceErgo* b, int handle, int key)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bwk(*(int*)((byte*)b + 8), handle, key);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool cgt(InterfaceErgo* b, int handle, int key)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bwl(*(int*)((byte*)b + 8), handle, key);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgu(InterfaceErgo* b, int index)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bvy(*(int*)((byte*)b + 8), index);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgv(InterfaceErgo* b, long btAddr, int GeraeteID, [MarshalAs(UnmanagedType.U1)] bool isSmart)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bvz(*(int*)((byte*)b + 8), btAddr, GeraeteID, isSmart);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgw(InterfaceErgo* b, int Port, int GeraeteID)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bwa(*(int*)((byte*)b + 8), Port, GeraeteID);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void cgx(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bwb(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool cgy(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bwc(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int cgz(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bwd(*(int*)((byte*)b + 8), Port, biOnlyComTest);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void cha(InterfaceErgo* b, int Handle, int Port, int TasterInfos)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bwe(*(int*)((byte*)b + 8), Handle, Port, TasterInfos);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	internal static unsafe void chb(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bwf(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	internal static unsafe void chc(InterfaceErgo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bww(*(int*)((byte*)b + 8), Handle, standby);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool chd(InterfaceErgo* b, int Handle)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bwx(*(int*)((byte*)b + 8), Handle);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int che(InterfaceErgo* b)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bwg(*(int*)((byte*)b + 8));
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe int chf(InterfaceErgo* b, int Index)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bwh(*(int*)((byte*)b + 8), Index);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe void chg(InterfaceErgo* b)
 	{
-		// Called without the byv/byw bracket.
+		// Called without the lockMutex/unlockMutex bracket.
 		bwi(*(int*)((byte*)b + 8));
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool chh(InterfaceErgo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
 	{
-		// The button state goes straight through without the byv/byw bracket; the six flags and
+		// The button state goes straight through without the lockMutex/unlockMutex bracket; the six flags and
 		// source are written through the caller's pointers, which must be valid.
 		return bwn(*(int*)((byte*)b + 8), Handle, Button1, Button2, Button3, Button4, Button5, Button6, source);
 	}
@@ -858,45 +858,45 @@ internal partial class Module1
 
 	internal static unsafe int chj(InterfaceErgo* b, int Handle, GeraeteHandleInfoType iTGH_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		int result = bwo(*(int*)((byte*)b + 8), Handle, iTGH_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool chk(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bwq(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	internal static unsafe double chl(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		double result = bwr(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool chm(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		bool result = bws(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool chn(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert)
 	{
-		byv((InterfaceBase*)b);
+		lockMutex((InterfaceBase*)b);
 		// dWert is forwarded as is; whether it was accepted is known only from the returned bool.
 		bool result = bwt(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr, dWert);
-		byw((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 }

@@ -103,7 +103,7 @@ internal unsafe partial class Module1
 		// capacity 15 and length 0 with a terminating zero.
 		if (16u <= *(uint*)((byte*)s + 20))
 		{
-			delete(*(int*)s);
+			delete((void*)*(int*)s);
 		}
 		*(int*)((byte*)s + 20) = 15;
 		*(int*)((byte*)s + 16) = 0;
@@ -122,13 +122,13 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 72);
 			if (handle != 0u)
 			{
-				bff(handle).close();
+				bff((ap*)handle).close();
 				// The handle field is read again after close() because close() may already have
 				// cleared it.
 				handle = *(uint*)(pivotBytes + 72);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csn(handle);
+					System.IDisposable disposable = csn((ap*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -151,11 +151,11 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 76);
 			if (handle != 0u)
 			{
-				bxg(handle).close();
+				bxg((aq*)handle).close();
 				handle = *(uint*)(pivotBytes + 76);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csq(handle);
+					System.IDisposable disposable = csq((aq*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -195,11 +195,11 @@ internal unsafe partial class Module1
 		byte* bytes = (byte*)pivot;
 		if (bytes[9] != 0)
 		{
-			bff(*(int*)(bytes + 72)).setStandby(on);
+			bff((ap*)*(int*)(bytes + 72)).setStandby(on);
 		}
 		if (bytes[10] != 0)
 		{
-			bxg(*(int*)(bytes + 76)).setStandby(on);
+			bxg((aq*)*(int*)(bytes + 76)).setStandby(on);
 		}
 	}
 

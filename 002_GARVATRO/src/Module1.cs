@@ -145,7 +145,7 @@ internal partial class Module1
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		return azt(self, _Ptr, (uint)length);
+		return std.basic_string_char.basic_string(self, _Ptr, (uint)length);
 	}
 
 	/// <summary>
@@ -165,7 +165,7 @@ internal partial class Module1
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		azt(self, _Ptr, (uint)length);
+		std.basic_string_char.basic_string(self, _Ptr, (uint)length);
 		return self;
 	}
 
@@ -180,7 +180,7 @@ internal partial class Module1
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		return azt(self, _Ptr, (uint)length);
+		return std.basic_string_char.basic_string(self, _Ptr, (uint)length);
 	}
 
 	unsafe internal static an* baq(an* self, char* _Ptr)
@@ -194,7 +194,7 @@ internal partial class Module1
 			} while (*((short*)end) != 0);
 		}
 		uint _Count = (uint)(int)((nint)end - (nint)_Ptr >> 1);
-		return bax(self, _Ptr, _Count);
+		return std.basic_string_wchar.basic_string(self, _Ptr, _Count);
 	}
 
 	/// <summary>
@@ -323,7 +323,7 @@ internal partial class Module1
 			} while (*((short*)end) != 0);
 		}
 		uint length = (uint)(int)((nint)end - (nint)_Ptr >> 1);
-		return bax(self, _Ptr, length);
+		return std.basic_string_wchar.basic_string(self, _Ptr, length);
 	}
 
 	unsafe internal static ao* bbo(ao* self, sbyte _Ch)
@@ -466,8 +466,8 @@ internal partial class Module1
 		*(int*)((byte*)self + 312) = iNewTPport;
 		if (0 < iNewTPport)
 		{
-			cqe(port, iNewTPport);
-			cqy((PivotObject*)(*(int*)((byte*)self + 320)), iTPflags);
+			OpenComPort(port, iNewTPport);
+			SetOptions((PivotObject*)(*(int*)((byte*)self + 320)), iTPflags);
 		}
 		// The shared list is created on first use, as in bfb.
 		if (td == null)
@@ -505,7 +505,7 @@ internal partial class Module1
 
 	unsafe internal static int bcx(Connection* self)
 	{
-		return cqx((PivotObject*)(*(int*)((byte*)self + 320)));
+		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
 
 	/// <summary>
@@ -615,13 +615,13 @@ internal partial class Module1
 		switch (iTDS_InfoNr - 1)
 		{
 		case 0:
-			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert, 0));
+			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)RoundTo(fWert, 0));
 			break;
 		case 1:
-			fWert = csh((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert * 10.0, 0));
+			fWert = csh((PivotObject*)(*(int*)((byte*)self + 316)), (int)RoundTo(fWert * 10.0, 0));
 			break;
 		case 2:
-			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)cpq(fWert * 10.0, 0));
+			fWert = csg((PivotObject*)(*(int*)((byte*)self + 316)), (int)RoundTo(fWert * 10.0, 0));
 			break;
 		case 3:
 			break;
@@ -653,7 +653,7 @@ internal partial class Module1
 		// 1.
 		case 10:
 			byte isOn;
-			if (cpq(fWert, 0) == 1.0)
+			if (RoundTo(fWert, 0) == 1.0)
 			{
 				isOn = 1;
 			}
@@ -664,7 +664,7 @@ internal partial class Module1
 			bdb(self, isOn != 0);
 			break;
 		}
-		*(int*)((byte*)self + iTDS_InfoNr * 4 + 608) = (int)cpq(fWert, 0);
+		*(int*)((byte*)self + iTDS_InfoNr * 4 + 608) = (int)RoundTo(fWert, 0);
 	}
 
 	/// <summary>
@@ -677,15 +677,15 @@ internal partial class Module1
 		// Device type 4 reports in a tenfold finer unit than the other types.
 		if (deviceClass.devType == 4)
 		{
-			*(int*)((byte*)self + 92) = (int)cpq(*(int*)((byte*)self + 628) / 10, 0);
+			*(int*)((byte*)self + 92) = (int)RoundTo(*(int*)((byte*)self + 628) / 10, 0);
 		}
 		else
 		{
-			*(int*)((byte*)self + 92) = (int)cpq(*(int*)((byte*)self + 628) / 100, 0);
+			*(int*)((byte*)self + 92) = (int)RoundTo(*(int*)((byte*)self + 628) / 100, 0);
 		}
-		*(int*)((byte*)self + 100) = (int)cpq(*(int*)((byte*)self + 632) / 1000, 0);
-		*(int*)((byte*)self + 104) = (int)cpq(*(int*)((byte*)self + 636), 0);
-		*(int*)((byte*)self + 152) = (int)cpq(*(int*)((byte*)self + 640), 0);
+		*(int*)((byte*)self + 100) = (int)RoundTo(*(int*)((byte*)self + 632) / 1000, 0);
+		*(int*)((byte*)self + 104) = (int)RoundTo(*(int*)((byte*)self + 636), 0);
+		*(int*)((byte*)self + 152) = (int)RoundTo(*(int*)((byte*)self + 640), 0);
 		GARVATRO.DeviceList.DeviceClass limits = DeviceFactory.DeviceList.classes[*(int*)((byte*)self + 12)];
 		*(int*)((byte*)self + 612) = unchecked((int)limits.minValue);
 		*(int*)((byte*)self + 616) = -127;
@@ -695,7 +695,7 @@ internal partial class Module1
 	unsafe internal static void bdq(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
 		*(bool*)((byte*)self + 4) = on;
-		cqc((PivotObject*)(*(int*)((byte*)self + 316)), on);
+		SetStandby((PivotObject*)(*(int*)((byte*)self + 316)), on);
 	}
 
 	/// <summary>
@@ -777,7 +777,7 @@ internal partial class Module1
 
 	unsafe internal static int bef(Connection* self)
 	{
-		return cqx((PivotObject*)(*(int*)((byte*)self + 320)));
+		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
 
 	unsafe internal static int beg(Connection* self)

@@ -1,4 +1,4 @@
-using Common;
+using static GARVATRO.Device.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -175,7 +175,10 @@ namespace GARVATRO.Device
                                             uuid = BLEUUID.FromShort(10792);
                                             data = service.GetCharacteristic(uuid).GetValue(false);
                                             if (data != null)
-                                                _ve = System.Text.Encoding.UTF8.GetString(data, 0, data.Length).Replace(".", "").Substring(0, 8);
+                                                _ve = System.Text.Encoding.UTF8.GetString(data, 0, data.Length).Replace(".", "");
+                                            // At most 8 digits; a shorter revision is kept whole.
+                                            if (_ve != null && _ve.Length > 8)
+                                                _ve = _ve.Substring(0, 8);
 
                                             // Only the Device Information read sets success. Init
                                             // counts as done only when it succeeds and both the
@@ -371,9 +374,9 @@ namespace GARVATRO.Device
                             else
                             {
                                 retryCount = 0;
-                                // _newPower is read again here, so a PW value that arrived after p
-                                // was copied is stored without being written.
-                                _power = _newPower;
+                                // p is the value written, so a PW value that arrived after p was
+                                // copied differs from _power and is written on the next pass.
+                                _power = p;
                             }
 
                             _lastWrite = DateTime.Now.Ticks;
@@ -530,10 +533,10 @@ namespace GARVATRO.Device
         }
         private void HeartRateNotification(BLEDevice device, BLEGattCharacteristic characteristic, UInt16 attributeHandle, byte[] value)
         {
-            // Bit 0 of the flags byte selects a two-byte pulse, read here as value[1] * 256 +
-            // value[2]. Otherwise the pulse is the single byte value[1].
+            // Bit 0 of the flags byte selects a two-byte little-endian pulse, value[1] +
+            // value[2] * 256. Otherwise the pulse is the single byte value[1].
             if ((value[0] & 1) == 1)
-                _pulse = value[1] * 256 + value[2];
+                _pulse = value[1] + value[2] * 256;
             else
                 _pulse = value[1];
 
@@ -557,15 +560,14 @@ namespace GARVATRO.Device
             inputQueue = new Queue<string>();
             outputQueue = new Queue<string>();
 
-            // The task starts before _portAddress and _buttonStates are set below, so the worker
-            // may run before those fields have their values.
-            worker = Task.Factory.StartNew(workerExec, TaskCreationOptions.LongRunning);
             standby = false;
             initDone = false;
             
             _newPower = 25;
             _portAddress = address;
             _buttonStates = new byte[6];
+            // The task starts once _portAddress and _buttonStates have their values.
+            worker = Task.Factory.StartNew(workerExec, TaskCreationOptions.LongRunning);
         }
 
         /// <summary>

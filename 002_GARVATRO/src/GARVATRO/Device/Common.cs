@@ -98,7 +98,7 @@ namespace GARVATRO.Device
             {
                 // Stays false until initializeDevice has run, and the check is repeated on each
                 // read, so a result can change between reads.
-                return protection != null && Module1._WWSDLL_doitagain(protection);
+                return protection != null && PELLERIX.DLLProtection.DLLProtection.IsValid(protection);
             }
         }
 
@@ -111,24 +111,24 @@ namespace GARVATRO.Device
             if (publicKeyToken != null && publicKeyToken.Length > 0)
                 pk = BitConverter.ToInt64(publicKeyToken, 0);
 
-            PELLERIX.DLLProtection.DLLProtection* pt1 = (PELLERIX.DLLProtection.DLLProtection*)Module1.@new(16u);
+            PELLERIX.DLLProtection.DLLProtection* pt1 = (PELLERIX.DLLProtection.DLLProtection*)PELLERIX.DLLProtection.DLLProtection.@new(16u);
             PELLERIX.DLLProtection.DLLProtection* created;
             try
             {
                 // If construction throws, the raw allocation is freed and the exception is passed
                 // on; a null allocation leaves protection null.
-                created = pt1 != null ? Module1.ConstructDLLProtection(pt1, pk) : null;
+                created = pt1 != null ? PELLERIX.DLLProtection.DLLProtection.Construct(pt1, pk) : null;
             }
             catch
             {
-                Module1.delete(pt1);
+                PELLERIX.DLLProtection.DLLProtection.delete(pt1);
                 throw;
             }
             protection = created;
 
             // Throws when the check fails after construction, but protection has already been
             // replaced by then.
-            if (!Module1._WWSDLL_doitagain(protection))
+            if (!PELLERIX.DLLProtection.DLLProtection.IsValid(protection))
                 throw new Exception("This is not allowed!");
         }
 
@@ -227,7 +227,7 @@ namespace GARVATRO.Device
         {
             // Bluetooth lookups are refused until initializeDevice has built the protection object
             // and its check passes; the check runs again on every call.
-            if (protection == null || !Module1._WWSDLL_doitagain(protection))
+            if (protection == null || !PELLERIX.DLLProtection.DLLProtection.IsValid(protection))
                 throw new Exception("NOT INITIALIZED!");
 
             // The address is written as twelve uppercase hex digits, padded with zeros, so that it
@@ -284,7 +284,7 @@ namespace GARVATRO.Device
 
         unsafe public static List<BTDevice> getBlueToothDevices()
         {
-            if (protection == null || !Module1._WWSDLL_doitagain(protection))
+            if (protection == null || !PELLERIX.DLLProtection.DLLProtection.IsValid(protection))
                 throw new Exception("NOT INITIALIZED!");
 
             BTDevice devx;

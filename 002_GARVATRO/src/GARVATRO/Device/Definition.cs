@@ -15,9 +15,6 @@ namespace GARVATRO.Device
 
     // Callbacks
 
-    public delegate void DeviceDetectionDelegate(DeviceDetectionCodeEnum status);
-    public delegate void DeviceNewDataDelegate();
-    public delegate void DeviceErrorDelegate();
 
     public delegate void CommunicationLogEvent(string port, Int64 btAddr, bool inOut, string msg);
     

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PELLERIX.Common;
 using GARVATRO.DeviceList;
-using GARVATRO.OSCCommunication;
-using PELLERIX.Communication;
-using SQLite;
 
 namespace GARVATRO.Device
 {
@@ -36,10 +33,8 @@ namespace GARVATRO.Device
 
         public static void killInstance()
         {
-            // This reads instance.traceCommunication before the null check below, so calling
-            // killInstance when no factory was ever created throws NullReferenceException instead
-            // of doing nothing.
-            if (DeviceFactory.instance.traceCommunication)
+            // With no factory ever created this does nothing.
+            if (DeviceFactory.instance != null && DeviceFactory.instance.traceCommunication)
             {
                 Module1.dao();
             }
@@ -125,6 +120,27 @@ namespace GARVATRO.Device
         }
 
         /// <summary>
+        /// The serial port numbers a key panel can be searched on: port 0 stands for every serial
+        /// port, any other number for that port if it exists.
+        /// </summary>
+        public int[] panelPorts(int port)
+        {
+            return Common.getSerialPortNumbers().Where(p => port == 0 || p == port).ToArray();
+        }
+
+        /// <summary>
+        /// The device at index (0 to Count - 1), or null outside that range.
+        /// </summary>
+        public DeviceBase getDevice(int index)
+        {
+            if (index >= 0 && index < this.devices.Count)
+            {
+                return new DeviceBase(this.devices[index].getHandle(), this.devices[index].getDeviceID());
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Returns -1 when the native library is not loaded; any other value comes straight from
         /// the native probe.
         /// </summary>
@@ -170,7 +186,7 @@ namespace GARVATRO.Device
                 {
                     if (factoryInternDevice.getType() == DeviceFactory.FactoryInternDevice.SourceType.stGhost)
                     {
-                        return Module1.cmt(this.ghostInt, handle);
+                        return Module1.ghost_getAutoPower(this.ghostInt, handle);
                     }
                     return 0;
                 }
@@ -316,6 +332,25 @@ namespace GARVATRO.Device
             }
         }
 
+        /// <summary>
+        /// Passes a line of a device's communication (port name or Bluetooth address, direction,
+        /// text) to the OnCommunicationLog handlers.
+        /// </summary>
+        public void emitCommunicationLog(string port, long btAddr, bool inOut, string msg)
+        {
+            CommunicationLogEvent communicationLogEvent = this.onCommunicationLog;
+            if (communicationLogEvent != null)
+            {
+                Helper.callDelegate(communicationLogEvent, new object[]
+                {
+                    port,
+                    btAddr,
+                    inOut,
+                    msg
+                });
+            }
+        }
+
         public void emitDeviceOnlineStatus(DeviceOnlineStatusEventArgs args)
         {
             DeviceOnlineStatusEvent deviceOnlineStatusEvent = this.onDeviceOnlineStatus;
@@ -415,7 +450,7 @@ namespace GARVATRO.Device
                 {
                     if (factoryInternDevice.getType() == DeviceFactory.FactoryInternDevice.SourceType.stGhost)
                     {
-                        return Module1.cms(this.ghostInt, handle);
+                        return Module1.ghost_getGear(this.ghostInt, handle);
                     }
                     return factoryInternDevice.gear();
                 }
@@ -441,7 +476,7 @@ namespace GARVATRO.Device
 
         /// <summary>
         /// Replay devices report the same native value for used gear as for gear, because both go
-        /// through Module1.cms.
+        /// through Module1.ghost_getGear.
         /// </summary>
         public unsafe int getUsedGear(int handle)
         {
@@ -451,7 +486,7 @@ namespace GARVATRO.Device
                 {
                     if (factoryInternDevice.getType() == DeviceFactory.FactoryInternDevice.SourceType.stGhost)
                     {
-                        return Module1.cms(this.ghostInt, handle);
+                        return Module1.ghost_getGear(this.ghostInt, handle);
                     }
                     return factoryInternDevice.usedGear();
                 }
@@ -867,7 +902,7 @@ namespace GARVATRO.Device
         protected bool isDemoVersion;
         protected bool isEventVersion;
         protected unsafe InterfaceErgo* dllInt;
-        protected unsafe InterfaceDemo* demoInt;
+        protected unsafe global::InterfaceDemo* demoInt;
         protected unsafe InterfaceGhost* ghostInt;
         protected GARVATRO.DeviceList.DeviceList deviceList;
         protected bool fdllLoaded;

@@ -22,9 +22,8 @@ namespace GARVATRO.Device
         /// <param name="port">Port the device was found on.</param>
         public static void notifi_searchDeviceEnd(int result, int port)
         {
-            // The int is cast to DeviceSearchResult without validation, so a value outside the
-            // enum still reaches listeners as that enum type.
-            DeviceFactory.Instance.emitSearchDeviceEnd((DeviceSearchResult)result, port);
+            // The int result is passed on without validation.
+            DeviceFactory.Instance.emitSearchDeviceEnd(result, port);
         }
 
         /// <summary>
@@ -33,7 +32,7 @@ namespace GARVATRO.Device
         /// </summary>
         public static void notifi_searchBTDeviceEnd(int result, long addr, bool isSmart)
         {
-            DeviceFactory.Instance.emitSearchBTDeviceEnd((DeviceSearchResult)result, addr, isSmart);
+            DeviceFactory.Instance.emitSearchBTDeviceEnd(result, addr, isSmart);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.IO.Ports;
 using GARVATRO.DeviceList;
 
 namespace GARVATRO.Device
@@ -546,21 +547,331 @@ namespace GARVATRO.Device
 			return System.Convert.ToInt32(s);
 		}
 
-		private void callDelegate(System.Delegate d, object[] _params)
+		/// <summary>
+		/// Der Lese-Thread: öffnet die Schnittstelle, führt die Geräte-Erkennung durch, fragt im Steuerungsmodus die Gerätedaten ab und setzt das Gerät auf Wunsch zurück, bis terminate gesetzt ist.
+		/// </summary>
+		private void execute()
 		{
-			if ((d.Target != null) && typeof(System.ComponentModel.ISynchronizeInvoke).IsAssignableFrom(d.Target.GetType()))
+			SerialPort port = null;
+			bool inCM = false;
+			bool first = false;
+			try
 			{
-				((System.ComponentModel.ISynchronizeInvoke)(d.Target)).Invoke(d, _params);
+				port = new SerialPort(portname, 9600, Parity.None, 8, StopBits.One);
+				port.NewLine = "\r\n";
+				port.ReadTimeout = 1000;
+				port.WriteTimeout = 1000;
+				port.Open();
 			}
-			else if ((d.Target != null) && typeof(System.Windows.Threading.DispatcherObject).IsAssignableFrom(d.Target.GetType()))
+			catch (Exception)
 			{
-				((System.Windows.Threading.DispatcherObject)(d.Target)).Dispatcher.Invoke(d, _params);
+				port = null;
+				_error = true;
+				if (DeviceError != null)
+					PELLERIX.Common.Helper.callDelegate(DeviceError, new object[] { this, false });
 			}
-			else
+			while (!terminate)
 			{
-				d.DynamicInvoke(_params);
+				try
+				{
+					if (doReset)
+					{
+						// RS beendet auch den Steuerungsmodus, danach braucht das Gerät die Pause aus dem Katalog
+						resetResult = port != null && request(port, "RS") == "ACK";
+						inCM = false;
+						if (port != null)
+							Thread.Sleep(device.waitAfterRS);
+						doReset = false;
+					}
+					else if (port == null)
+					{
+						Thread.Sleep(10);
+					}
+					else if (trainingMode)
+					{
+						if (!inCM)
+						{
+							if (device.baudrate > 0)
+								port.BaudRate = device.baudrate;
+							if (request(port, "CM") == null)
+								throw new TimeoutException();
+							inCM = true;
+							first = true;
+						}
+						bool ok = true;
+						StatusST st = statusST;
+						StatusES1 es1 = statusES1;
+						StatusES2 es2 = statusES2;
+						StatusES4 es4 = statusES4;
+						ok &= parseST(request(port, "ST"), ref st);
+						if (device.FeaturesCS.SupportsES1AndES2)
+						{
+							ok &= parseES1(request(port, "ES1"), ref es1);
+							ok &= parseES2(request(port, "ES2"), ref es2);
+							if (deviceClass.IsTreadmill || deviceClass.IsCrossErgometerWithInclination)
+								ok &= parseES4(request(port, "ES4"), ref es4);
+						}
+						if (first || st != statusST || es1 != statusES1 || es2 != statusES2 || es4 != statusES4)
+						{
+							first = false;
+							statusST = st;
+							statusES1 = es1;
+							statusES2 = es2;
+							statusES4 = es4;
+							newData = true;
+							if (DeviceNewData != null)
+								PELLERIX.Common.Helper.callDelegate(DeviceNewData, new object[] { this });
+						}
+						if (!ok)
+						{
+							// das Gerät antwortet, aber nicht verwertbar
+							_error = true;
+							if (DeviceError != null)
+								PELLERIX.Common.Helper.callDelegate(DeviceError, new object[] { this, false });
+						}
+						Thread.Sleep(200);
+					}
+					else if (inCM)
+					{
+						// Steuerungsmodus verlassen
+						inCM = false;
+						if (device.FeaturesCS.NeedsReset)
+						{
+							request(port, "RS");
+							Thread.Sleep(device.waitAfterRS);
+						}
+					}
+					else if (detectionMode)
+					{
+						detect(port);
+						detectionMode = false;
+						if (DeviceDetection != null)
+							PELLERIX.Common.Helper.callDelegate(DeviceDetection, new object[] { this, possibleDevices.Count > 0 });
+					}
+					else
+					{
+						Thread.Sleep(10);
+					}
+				}
+				catch (Exception e) when (e is TimeoutException || e is System.IO.IOException || e is InvalidOperationException || e is UnauthorizedAccessException)
+				{
+					// keine Antwort mehr oder Schnittstelle weg: Verbindung verloren
+					_error = true;
+					trainingMode = false;
+					detectionMode = false;
+					inCM = false;
+					try { port.Close(); } catch (Exception) { }
+					port = null;
+					if (DeviceError != null)
+						PELLERIX.Common.Helper.callDelegate(DeviceError, new object[] { this, true });
+				}
+			}
+			if (port != null)
+				port.Close();
+		}
+
+		/// <summary>
+		/// Geräte-Erkennung: ID, KI (nur V2), CA, VE und SN abfragen und im Gerätekatalog suchen.
+		/// </summary>
+		private void detect(SerialPort port)
+		{
+			possibleDevices = new List<GARVATRO.DeviceList.Device>();
+			_idVal = answerOrEmpty(request(port, "ID"));
+			if (_idVal == "")
+				return;
+			string kiID = "";
+			string name = "";
+			_kiVal = "";
+			if (detectV2)
+			{
+				_kiVal = answerOrEmpty(request(port, "KI"));
+				string[] ki = _kiVal.Split('\t');
+				kiID = ki[0].Trim();
+				name = ki.Length > 1 ? ki[1].Trim() : "";
+				// ohne KI-Antwort ist es ein V1 Gerät
+				detectV2 = kiID != "";
+			}
+			_caVal = answerOrEmpty(request(port, "CA"));
+			_veVal = answerOrEmpty(request(port, "VE"));
+			_snVal = answerOrEmpty(request(port, "SN"));
+			GARVATRO.DeviceList.DeviceList list = DeviceFactory.DeviceList;
+			if (list != null)
+				possibleDevices = list.searchDevice(_idVal, kiID, name, StringToInt(leadingDigits(_caVal)), StringToInt(leadingDigits(_veVal)));
+		}
+
+		/// <summary>
+		/// Sendet ein Kommando und liefert die Antwortzeile ohne CR/LF, null wenn das Gerät nicht antwortet.
+		/// </summary>
+		private string request(SerialPort port, string cmd)
+		{
+			port.DiscardInBuffer();
+			port.Write(cmd + "\r\n");
+			try
+			{
+				return port.ReadLine().Trim('\r', '\n');
+			}
+			catch (TimeoutException)
+			{
+				return null;
 			}
 		}
+
+		private static string answerOrEmpty(string answer)
+		{
+			if (answer == null || answer == "ERROR")
+				return "";
+			return answer.Trim();
+		}
+
+		private static string leadingDigits(string s)
+		{
+			int n = 0;
+			while (n < s.Length && char.IsDigit(s[n]))
+				n++;
+			return s.Substring(0, n);
+		}
+
+		/// <summary>
+		/// Zeit im Format mm:ss (oder Sekunden) in Sekunden.
+		/// </summary>
+		private Int32 TimeToInt(string s)
+		{
+			string[] t = s.Trim().Split(':');
+			if (t.Length > 1)
+				return StringToInt(t[0]) * 60 + StringToInt(t[1]);
+			return StringToInt(t[0]);
+		}
+
+		private string[] fields(string answer, int count)
+		{
+			if (answer == null)
+				throw new TimeoutException();
+			string[] f = answer.Split('\t');
+			if (f.Length < count)
+				return null;
+			for (int i = 0; i < f.Length; i++)
+				f[i] = f[i].Trim();
+			return f;
+		}
+
+		/// <summary>
+		/// ST: Puls, RPM, Geschwindigkeit in 0,1 km/h, Strecke in 0,1 km, Leistung, Energie in kJ, mm:ss, aktuelle Leistung.
+		/// </summary>
+		private bool parseST(string answer, ref StatusST st)
+		{
+			string[] f = fields(answer, 8);
+			if (f == null)
+				return false;
+			try
+			{
+				StatusST s = new StatusST();
+				s.Pulse = StringToInt(f[0]);
+				s.RPM = StringToInt(f[1]);
+				s.CurrentSpeed = StringToInt(f[2]) / 10.0;
+				s.Distance = StringToInt(f[3]) / 10.0;
+				s.Power = StringToInt(f[4]);
+				s.Energy = StringToInt(f[5]);
+				s.Time = TimeToInt(f[6]);
+				s.CurrentPower = StringToInt(f[7]);
+				st = s;
+				return true;
+			}
+			catch (Exception e) when (e is FormatException || e is OverflowException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// ES1: Trainingsmodus, Nachbelastung, Warmup/Cooldown, PWM und, wenn das Gerät die erweiterten Daten liefert, die Felder von ST.
+		/// </summary>
+		private bool parseES1(string answer, ref StatusES1 es1)
+		{
+			string[] f = fields(answer, 4);
+			if (f == null)
+				return false;
+			try
+			{
+				StatusES1 s = new StatusES1();
+				s.TrainingMode = StringToInt(f[0]);
+				s.Recovery = StringToInt(f[1]) != 0;
+				s.WarmUpCoolDown = StringToInt(f[2]);
+				s.PWM = StringToInt(f[3]);
+				s.ExtendedData = f.Length >= 12;
+				if (s.ExtendedData)
+				{
+					s.Pulse = StringToInt(f[4]);
+					s.RPM = StringToInt(f[5]);
+					s.Speed = StringToInt(f[6]) / 10.0;
+					s.Distance = StringToInt(f[7]) / 10.0;
+					s.TargetPower = StringToInt(f[8]);
+					s.Energy = StringToInt(f[9]);
+					s.Time = TimeToInt(f[10]);
+					s.CurrentPower = StringToInt(f[11]);
+				}
+				es1 = s;
+				return true;
+			}
+			catch (Exception e) when (e is FormatException || e is OverflowException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// ES2: Nachbelastung aktiv, Zeit, Puls, Startpuls, Endpuls, Fitnessnote.
+		/// </summary>
+		private bool parseES2(string answer, ref StatusES2 es2)
+		{
+			string[] f = fields(answer, 6);
+			if (f == null)
+				return false;
+			try
+			{
+				StatusES2 s = new StatusES2();
+				s.RecoveryActive = StringToInt(f[0]) != 0;
+				s.Time = TimeToInt(f[1]);
+				s.Pulse = StringToInt(f[2]);
+				s.StartPulse = StringToInt(f[3]);
+				s.EndPulse = StringToInt(f[4]);
+				s.FitnessNote = System.Convert.ToDouble(f[5], System.Globalization.CultureInfo.InvariantCulture);
+				es2 = s;
+				return true;
+			}
+			catch (Exception e) when (e is FormatException || e is OverflowException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// ES4: ADC1, ADC2, aktueller und Soll-ADC, aktuelle und Soll-Neigung, Neigungseinstellung aktiv, Fehlercode.
+		/// </summary>
+		private bool parseES4(string answer, ref StatusES4 es4)
+		{
+			string[] f = fields(answer, 8);
+			if (f == null)
+				return false;
+			try
+			{
+				StatusES4 s = new StatusES4();
+				s.ADC1 = StringToInt(f[0]);
+				s.ADC2 = StringToInt(f[1]);
+				s.CurrentADC = StringToInt(f[2]);
+				s.TargetADC = StringToInt(f[3]);
+				s.CurrentInclination = StringToInt(f[4]);
+				s.TargetInclination = StringToInt(f[5]);
+				s.InclinationActive = StringToInt(f[6]) != 0;
+				s.ErrorCode = StringToInt(f[7]);
+				es4 = s;
+				return true;
+			}
+			catch (Exception e) when (e is FormatException || e is OverflowException)
+			{
+				return false;
+			}
+		}
+
 		/// <summary>
 		/// Liefert wahlwers, ob ein gültiges Gerät identifiziert wurde.
 		/// </summary>

@@ -11,8 +11,8 @@ namespace GARVATRO.Device
 
         public int GetCount()
         {
-            // Math.Min with 0 gives at most 0: a read count of 5 yields 0, and -3 yields -3.
-            return Math.Min(0, ReadCount());
+            // A negative read count gives 0.
+            return Math.Max(0, ReadCount());
         }
 
         public void SetBusy()

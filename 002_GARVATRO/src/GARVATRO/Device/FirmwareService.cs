@@ -272,16 +272,17 @@ namespace GARVATRO.Device
 				string jsonResponse = System.Text.Encoding.UTF8.GetString(dataStream.GetBuffer(), 0, (int)dataStream.Length);
 				firmware = JsonConvert.DeserializeObject<FirmwareInfo>(jsonResponse);
 				dataStream.Close();
-				if (firmwareReady != null)
-				{
-					object[] _params = new object[2];
-					_params[0] = this;
-					_params[1] = null;
-					Helper.callDelegate(firmwareReady, _params);
-				}
 			}
 			catch (Exception)
 			{
+			}
+			// Raised also when the server cannot be reached; Firmware is null then.
+			if (firmwareReady != null)
+			{
+				object[] _params = new object[2];
+				_params[0] = this;
+				_params[1] = null;
+				Helper.callDelegate(firmwareReady, _params);
 			}
 		}
 		void blobWorkerExec()

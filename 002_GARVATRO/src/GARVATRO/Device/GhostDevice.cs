@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using GARVATRO.Database;
 using GARVATRO.Device;
-using GARVATRO.Device.Common;
+using static GARVATRO.Device.Common;
 using GhostDevice = GARVATRO.Device.InterfaceGhost.GhostDevice;
 
 namespace GARVATRO.Device
 {
-	internal partial struct InterfaceGhost
+	public partial struct InterfaceGhost
 	{
 		/// <summary>
 		/// The explicit offsets fix the memory layout. Doubles sit on 8-byte boundaries, and the
@@ -410,7 +410,7 @@ internal unsafe partial class Module1
 		while (*end != 0) {
 			end++;
 		}
-		assignString(&interfaceHandle->m_ProtocolFile, filename, (uint)(end - filename));
+		std.basic_string_char.basic_string(&interfaceHandle->m_ProtocolFile, filename, (uint)(end - filename));
 		return true;
 	}
 
@@ -763,24 +763,24 @@ internal unsafe partial class Module1
 	/// must be released once with freeTrainingRoot, which also resets the stored value to 0.
 	/// </summary>
 	internal static TrainingRoot* initTrainingRoot(TrainingRoot* root) {
-		root->Handle = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt32();
+		root->Handle = gcrootIndex(GCHandle.Alloc(null));
 		return root;
 	}
 
 	internal static void freeTrainingRoot(TrainingRoot* root) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		h.Free();
 		root->Handle = 0;
 	}
 
 	internal static TrainingRoot* assignTraining(TrainingRoot* root, Training t) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		h.Target = t;
 		return root;
 	}
 
 	internal static Training getTrainingTarget(TrainingRoot* root) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		return (Training)h.Target;
 	}
 
@@ -789,24 +789,24 @@ internal unsafe partial class Module1
 	/// released once with freePointsRoot.
 	/// </summary>
 	internal static TrainingPointsRoot* initPointsRoot(TrainingPointsRoot* root) {
-		root->Handle = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt32();
+		root->Handle = gcrootIndex(GCHandle.Alloc(null));
 		return root;
 	}
 
 	internal static void freePointsRoot(TrainingPointsRoot* root) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		h.Free();
 		root->Handle = 0;
 	}
 
 	internal static TrainingPointsRoot* assignPoints(TrainingPointsRoot* root, List<TrainingData> t) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		h.Target = t;
 		return root;
 	}
 
 	internal static List<TrainingData> getPointsTarget(TrainingPointsRoot* root) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		return (List<TrainingData>)h.Target;
 	}
 
@@ -815,7 +815,7 @@ internal unsafe partial class Module1
 	/// is null, and callers that add to it or count it will throw.
 	/// </summary>
 	internal static List<TrainingData> accessPoints(TrainingPointsRoot* root) {
-		GCHandle h = GCHandle.FromIntPtr(new IntPtr(root->Handle));
+		GCHandle h = gcrootHandle(root->Handle);
 		return (List<TrainingData>)h.Target;
 	}
 }

@@ -235,7 +235,7 @@ namespace GARVATRO.Device
 					int hrVal;
 					bool hr16bit = (value[0] & 0x01) == 0x01;
 					if (hr16bit)
-						hrVal = value[1] * 256 + value[2];
+						hrVal = value[1] + value[2] * 256;
 					else
 						hrVal = value[1];
 					this.HeartRate = hrVal;

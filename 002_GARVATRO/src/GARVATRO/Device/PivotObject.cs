@@ -14,6 +14,12 @@ namespace GARVATRO.Device
         /// </summary>
         private byte[] data = new byte[6];
         private bool changed;
+        /// <summary>
+        /// The console whose keys this object drives, and whether it is connected; the key calls
+        /// below act only when both are set.
+        /// </summary>
+        public bool isConnected;
+        public ZalvevexDevice2 keyController;
 
         public int Value
         {

@@ -1,5 +1,5 @@
 using System;
-using GARVATRO.Device.Common;
+using static GARVATRO.Device.Common;
 using System.Runtime.InteropServices;
 
 namespace GARVATRO.DeviceList

@@ -51,7 +51,8 @@ namespace GARVATRO.DeviceList
                 mStream.Position = 0;
 
                 // Code page 1252 is used so umlauts in names and directory names decode as single
-                // bytes.
+                // bytes. On .NET the code page comes from the code-pages provider.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 StreamReader sr = new StreamReader(mStream, Encoding.GetEncoding(1252));
 
                 //GeraeteINI read one line
@@ -246,64 +247,64 @@ namespace GARVATRO.DeviceList
                                     // AlternativeSelectionNeeded and SupportsES1AndES2. Flags are
                                     // only ever set here, never cleared.
                                     if (device.Info.Contains("0"))
-                                        device.Features.LeadingZero = true;
+                                        device.features.LeadingZero = true;
 
                                     if (device.Info.Contains("2"))
-                                        device.Features.SecondPortNeeded = true;
+                                        device.features.SecondPortNeeded = true;
 
                                     if (device.Info.Contains(";"))
-                                        device.Features.SupportsSemicolon = true;
+                                        device.features.SupportsSemicolon = true;
 
                                     if (device.Info.Contains("A"))
-                                        device.Features.AlternativeSelectionNeeded = true;
+                                        device.features.AlternativeSelectionNeeded = true;
 
                                     if (device.Info.Contains("E"))
-                                        device.Features.SupportsES1AndES2 = true;
+                                        device.features.SupportsES1AndES2 = true;
 
                                     if (device.Info.Contains("F"))
-                                        device.Features.SupportsSI4711 = true;
+                                        device.features.SupportsSI4711 = true;
 
                                     if (device.Info.Contains("G"))
-                                        device.Features.DeviceUserNeeded = true;
+                                        device.features.DeviceUserNeeded = true;
 
                                     if (device.Info.Contains("K"))
-                                        device.Features.KillPeaks = true;
+                                        device.features.KillPeaks = true;
 
                                     if (device.Info.Contains("L"))
-                                        device.Features.LoadCurrentValuesPossible = true;
+                                        device.features.LoadCurrentValuesPossible = true;
 
                                     if (device.Info.Contains("M"))
-                                        device.Features.AnimationSupported = true;
+                                        device.features.AnimationSupported = true;
 
                                     if (device.Info.Contains("P"))
-                                        device.Features.NoZeroOnNoPulse = true;
+                                        device.features.NoZeroOnNoPulse = true;
 
                                     if (device.Info.Contains("R"))
-                                        device.Features.RecoveryPulseCorrect = true;
+                                        device.features.RecoveryPulseCorrect = true;
 
                                     if (device.Info.Contains("S"))
-                                        device.Features.NeedsReset = true;
+                                        device.features.NeedsReset = true;
 
                                     if (device.Info.Contains("T"))
-                                        device.Features.DeviceControlPossible = true;
+                                        device.features.DeviceControlPossible = true;
 
                                     if (device.Info.Contains("U"))
-                                        device.Features.DeviceCoursesBinaryFormat = true;
+                                        device.features.DeviceCoursesBinaryFormat = true;
 
                                     if (device.Info.Contains("X"))
-                                        device.Features.DeviceCoursesXMLFormat = true;
+                                        device.features.DeviceCoursesXMLFormat = true;
 
                                     if (device.Info.Contains("B"))
-                                        device.Features.FixBaudrate = true;
+                                        device.features.FixBaudrate = true;
 
                                     if (device.Info.Contains("C"))
-                                        device.Features.LockButtons = true;
+                                        device.features.LockButtons = true;
 
                                     if (device.Info.Contains("W"))
-                                        device.Features.FirmwareUpdate = true;
+                                        device.features.FirmwareUpdate = true;
 
                                     if (device.Info.Contains("V"))
-                                        device.Features.SpeedOverride = true;
+                                        device.features.SpeedOverride = true;
 
                                     devices.Add(device);
                                 }

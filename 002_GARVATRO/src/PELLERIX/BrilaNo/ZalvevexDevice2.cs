@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
-using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
@@ -773,7 +772,7 @@ namespace PELLERIX.BrilaNo
         {
             // Common must be initialized before any device is created; otherwise the constructor
             // throws.
-            if (!Common.Initialized)
+            if (!GARVATRO.Device.Common.Initialized)
             {
                 throw new Exception("NOT INITIALIZED!");
             }
@@ -851,6 +850,7 @@ namespace PELLERIX.BrilaNo
             this._displayPower = 0;
 
             this.working = false;
+            this.canWork = true;
             this.standby = false;
             this.nextConnectionIndex = 0;
 
@@ -1081,7 +1081,7 @@ namespace PELLERIX.BrilaNo
                 }
                 else if (what4 == "TIKP")
                 {
-                    line = Common.toHex(this._touchState, 2, false) + "\r\n";
+                    line = GARVATRO.Device.Common.toHex(this._touchState, 2, false) + "\r\n";
                 }
                 else
                 {

@@ -1,6 +1,6 @@
 using System;
 using PELLERIX.BrilaNo;
-using GARVATRO.Device.Common;
+using static GARVATRO.Device.Common;
 
 namespace GARVATRO.Device.InterfaceDemo
 {

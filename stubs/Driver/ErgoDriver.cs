@@ -1,0 +1,193 @@
+// STAND-IN for the maker's ergometer driver DLL (its entry points bve…bwx and nativeErgo*, which
+// Module1 calls with the library handle m_LibHandle). No ergometer is reachable through it here:
+// it binds no device, so a search or a Bluetooth probe finds none and ends through the factory's
+// notifi_* callbacks as the driver's does; keys held and cockpit standby are kept per device handle.
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+using GARVATRO.Device;
+
+internal unsafe partial class Module1
+{
+	private class ErgoDriver
+	{
+		internal volatile bool abortCheck;
+		internal readonly HashSet<long> keys = new HashSet<long>();
+		internal readonly HashSet<int> standby = new HashSet<int>();
+	}
+
+	private static readonly List<ErgoDriver> ergoDrivers = new List<ErgoDriver>();
+
+	/// <summary>
+	/// Loads the driver: its library handle (from 1 on), 0 when it does not load.
+	/// </summary>
+	internal static int LoadErgoDriver()
+	{
+		lock (ergoDrivers)
+		{
+			ergoDrivers.Add(new ErgoDriver());
+			return ergoDrivers.Count;
+		}
+	}
+
+	private static ErgoDriver ergoDriver(int libHandle)
+	{
+		lock (ergoDrivers)
+		{
+			return ergoDrivers[libHandle - 1];
+		}
+	}
+
+	private static long keyOf(int handle, int key)
+	{
+		return ((long)handle << 32) | (uint)key;
+	}
+
+	/// <summary>
+	/// The driver version.
+	/// </summary>
+	internal static double bve(int lib) { return 1.0; }
+
+	internal static bool bvh(int lib) { return false; }
+
+	/// <summary>
+	/// Exit: an unfinished probe stops.
+	/// </summary>
+	internal static void bvi(int lib) { ergoDriver(lib).abortCheck = true; }
+
+	internal static int bvj(int lib) { return 0; }
+
+	internal static sbyte* bvk(int lib) { return null; }
+
+	internal static int bvm(int lib) { return 0; }
+
+	internal static sbyte* bvn(int lib, int Handle) { return null; }
+
+	internal static bool bvo(int lib, int Handle) { return false; }
+
+	internal static sbyte* bvp(int lib, int index, TrainerStringInfoType iTSIT_InfoNr) { return null; }
+
+	internal static sbyte* bvq(int lib, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr) { return null; }
+
+	internal static double bvr(int lib, int index, TrainerInfoType iTIT_InfoNr) { return 0.0; }
+
+	internal static double bvs(int lib, int GeraeteID, TrainerInfoType iTIT_InfoNr) { return 0.0; }
+
+	/// <summary>
+	/// Aborts a running Bluetooth probe.
+	/// </summary>
+	internal static void bvu(int lib) { ergoDriver(lib).abortCheck = true; }
+
+	/// <summary>
+	/// Starts the Bluetooth probe of btAddr and returns 0: progress goes to notifi_searchDeviceProgress,
+	/// the end (device ID found, 0: none) to notifi_searchBTDeviceEnd; bvu stops it early.
+	/// </summary>
+	internal static int bvw(int lib, long btAddr, bool isSmart)
+	{
+		ErgoDriver driver = ergoDriver(lib);
+		driver.abortCheck = false;
+		new Thread(() =>
+		{
+			for (int progress = 0; progress <= 100 && !driver.abortCheck; progress += 50)
+			{
+				DeviceFactory.notifi_searchDeviceProgress(progress);
+			}
+			DeviceFactory.notifi_searchBTDeviceEnd(0, btAddr, isSmart);
+		}) { IsBackground = true }.Start();
+		return 0;
+	}
+
+	/// <summary>
+	/// Searches a port for devices: the count found.
+	/// </summary>
+	internal static int bvx(int lib, int Port, bool biOnlyComTest) { return 0; }
+
+	internal static int bvy(int lib, int index) { return 0; }
+
+	internal static int bvz(int lib, long btAddr, int GeraeteID, bool isSmart) { return 0; }
+
+	internal static int bwa(int lib, int Port, int GeraeteID) { return 0; }
+
+	internal static void bwb(int lib, int Handle) { }
+
+	internal static bool bwc(int lib, int Handle) { return false; }
+
+	internal static int bwd(int lib, int Port, bool biOnlyComTest) { return 0; }
+
+	internal static void bwe(int lib, int Handle, int Port, int TasterInfos) { }
+
+	internal static void bwf(int lib, int Handle) { }
+
+	internal static int bwg(int lib) { return 0; }
+
+	internal static int bwh(int lib, int Index) { return 0; }
+
+	internal static void bwi(int lib) { }
+
+	internal static void bwj(int lib, int handle, int key)
+	{
+		lock (ergoDriver(lib).keys) { ergoDriver(lib).keys.Add(keyOf(handle, key)); }
+	}
+
+	internal static void bwk(int lib, int handle, int key)
+	{
+		lock (ergoDriver(lib).keys) { ergoDriver(lib).keys.Remove(keyOf(handle, key)); }
+	}
+
+	internal static bool bwl(int lib, int handle, int key)
+	{
+		lock (ergoDriver(lib).keys) { return ergoDriver(lib).keys.Contains(keyOf(handle, key)); }
+	}
+
+	internal static bool bwm(int lib, int Handle, int* keys, int* wheel, int* panels, ref bool isNew)
+	{
+		isNew = false;
+		return false;
+	}
+
+	internal static bool bwn(int lib, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	{
+		return false;
+	}
+
+	internal static int bwo(int lib, int Handle, GeraeteHandleInfoType iTGH_InfoNr) { return 0; }
+
+	internal static bool bwq(int lib, int Handle, TrainingsDataType iTDG_InfoNr) { return false; }
+
+	internal static double bwr(int lib, int Handle, TrainingsDataType iTDG_InfoNr) { return 0.0; }
+
+	internal static bool bws(int lib, int Handle, TrainingsSetDataType iTGS_InfoNr) { return false; }
+
+	internal static bool bwt(int lib, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert) { return false; }
+
+	internal static void bww(int lib, int Handle, bool standby)
+	{
+		lock (ergoDriver(lib).standby)
+		{
+			if (standby) ergoDriver(lib).standby.Add(Handle); else ergoDriver(lib).standby.Remove(Handle);
+		}
+	}
+
+	internal static bool bwx(int lib, int Handle)
+	{
+		lock (ergoDriver(lib).standby) { return ergoDriver(lib).standby.Contains(Handle); }
+	}
+
+	internal static bool nativeErgoLogin(int lib, int Handle, int iUser, int iOptionen) { return false; }
+
+	internal static bool nativeErgoLogout(int lib, int Handle) { return false; }
+
+	internal static TypeKursDaten nativeErgoGetWerte3(int lib, int Handle) { return TypeKursDaten.TKD_NONE; }
+
+	internal static int nativeErgoGetWattUndPulsLength(int lib, int Handle) { return 0; }
+
+	internal static int nativeErgoGetWattUndPulsMulti(int lib, int Handle, byte* Buffer, int maxDataLen) { return 0; }
+
+	internal static int nativeErgoUpdateWattUndPuls(int lib, int Handle, byte* Buffer, int DataLen) { return 0; }
+
+	internal static int nativeErgoGetWattUndPulsMultiDatei(int lib, int Handle, sbyte* psDatei, sbyte* Buffer, int maxDataLen) { return 0; }
+
+	internal static int nativeErgoGetWattUndPulsMultiDateiNachricht(int lib, int Handle, sbyte* psDatei, sbyte* Buffer, int DataLen) { return 0; }
+
+	internal static int nativeErgoSendKVData(int lib, int Handle, int iFunktion, int iParam) { return 0; }
+}
