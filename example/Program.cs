@@ -1,12 +1,16 @@
 using System;
+using System.IO;
 using System.Text;
+using System.Xml;
 using PELLERIX.Binary;
+using GARVATRO.Database;
 
 namespace Example
 {
     /// <summary>
     /// A short example of the libraries as their host uses them: the host's licence step first,
-    /// then the libraries. Arguments: words for a binary message.
+    /// then the libraries. Arguments: a database file, an XML file to export a user to, and
+    /// optionally a device-list zip; all arguments also make up a binary message.
     /// </summary>
     public static unsafe class Program
     {
@@ -16,6 +20,8 @@ namespace Example
             {
                 if (!PELLERIX.Binary.Common.Initialized)
                     PELLERIX.Binary.Common.Initialize();
+                if (!GARVATRO.Device.Common.Initialized)
+                    GARVATRO.Device.Common.initializeDevice();
             }
             catch (Exception e)
             {
@@ -27,7 +33,15 @@ namespace Example
 
         public static int Run(string[] args)
         {
-            // A V2 message from the command line: its type, each argument as a string, then read back.
+            Message(args);
+            if (args.Length >= 2)
+                Database(args[0], args[1]);
+            return 0;
+        }
+
+        // A V2 message from the command line: each argument as a string, then read back.
+        private static void Message(string[] args)
+        {
             BinMsgIOV2 msg = new BinMsgIOV2();
             msg.initWriter();
             msg.writeMessageType(1);
@@ -41,14 +55,35 @@ namespace Example
                 hex.Append(buf[i].ToString("x2"));
             Console.WriteLine("message: " + hex);
 
+            // A reader takes the message as it arrives from a stream: the magic, then the message.
             BinMsgIOV2 read = new BinMsgIOV2();
-            read.setBuffer(buf, len);
+            read.initReader();
+            read.addReaderBuf(buf, len);
+            read.reset();
             int count = read.getIntValue();
             Console.Write("read back (type " + read.getMessageType() + "):");
             for (int i = 0; i < count; i++)
                 Console.Write(" " + read.getStringValue());
             Console.WriteLine();
-            return 0;
+        }
+
+        // Opens (or creates) the database, adds a user and exports it to the XML file.
+        private static void Database(string dbFile, string xmlFile)
+        {
+            DB db = DB.Instance;
+            db.DatabaseFilename = Path.GetFullPath(dbFile);
+            db.openDB();
+            Console.WriteLine("database " + db.DatabaseFilename + ": version " + db.version() + (db.isDBNew() ? ", new" : ", existing"));
+            User user = new User(db);
+            user.FirstName = "Erika";
+            user.create("Muster", db.getRoot());
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = doc.CreateElement("User");
+            doc.AppendChild(root);
+            user.toXml(root, doc);
+            doc.Save(xmlFile);
+            Console.WriteLine("user " + user.ID + " written to " + xmlFile);
+            DB.killInstance();
         }
     }
 }

@@ -39,6 +39,8 @@ namespace PELLERIX.BrilaNo
 
         /// <summary>Seconds getPacket waits for a frame; the receiver's TIME once it is known.</summary>
         private int packetTimeout = 5;
+        /// <summary>Set when a frame was read: the console's end-of-line after it is no text.</summary>
+        private bool frameEnded;
         private string lastData;
 
         private void workerExec()
@@ -540,8 +542,9 @@ namespace PELLERIX.BrilaNo
                 }
                 if (n == 0)
                 {
-                    if (emitBytes && onByteRead != null)
+                    if (emitBytes && onByteRead != null && !(frameEnded && (c == '\r' || c == '\n')))
                         onByteRead(c);
+                    frameEnded = false;
                     continue;
                 }
                 frame[n++] = c;
@@ -553,6 +556,7 @@ namespace PELLERIX.BrilaNo
                 }
                 else if (n == len + 2)
                 {
+                    frameEnded = true;
                     return (frame);
                 }
             }
