@@ -403,11 +403,14 @@ namespace GARVATRO.Device
                 throw new Exception("NOT INITIALIZED!");
             }
             DeviceFactory.instance = this;
-            this.fdllLoaded = false;
-            this.dllInt = null;
-            this.demoInt = null;
-            this.ghostInt = null;
-            this.triggerThread = null;
+            // The interfaces share one trigger thread; the driver is loaded when its interface
+            // comes up, and the device catalogue is DeviceList.ZIP beside the program.
+            this.triggerThread = new TriggerThread(10);
+            this.dllInt = Module1.initErgoInterface(this.triggerThread);
+            this.fdllLoaded = this.dllInt != null;
+            this.demoInt = Module1.initDemoInterface(this.triggerThread);
+            this.ghostInt = Module1.initGhostInterface(this.triggerThread);
+            this.deviceList = new GARVATRO.DeviceList.DeviceList(System.IO.Path.Combine(AppContext.BaseDirectory, "DeviceList.ZIP"));
             this.devices = new List<FactoryInternDevice>();
         }
 
@@ -425,8 +428,8 @@ namespace GARVATRO.Device
             {
                 disposableThread.Dispose();
             }
-            // dllInt is only non-null once it has been set outside the constructor, so a factory
-            // that never loaded the library releases nothing natively.
+            // dllInt is null when the driver did not load, so such a factory releases nothing
+            // natively.
             if (this.dllInt != null)
             {
                 Module1.cgc(this.dllInt);
