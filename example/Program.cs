@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using PELLERIX.Binary;
 using GARVATRO.Database;
+using GARVATRO.Device;
 
 namespace Example
 {
@@ -36,6 +37,7 @@ namespace Example
             Message(args);
             if (args.Length >= 2)
                 Database(args[0], args[1]);
+            Devices(args.Length >= 3 ? args[2] : null);
             return 0;
         }
 
@@ -84,6 +86,23 @@ namespace Example
             doc.Save(xmlFile);
             Console.WriteLine("user " + user.ID + " written to " + xmlFile);
             DB.killInstance();
+        }
+
+        // Adds a demo device to the factory and prints what it reports; loads a device list if named.
+        private static void Devices(string deviceListZip)
+        {
+            DeviceFactory factory = DeviceFactory.Instance;
+            DeviceBase demo = factory.AddDemoDevice(101);
+            Console.WriteLine("driver loaded: " + factory.isDLLLoaded() + ", devices: " + factory.getDeviceCount());
+            Console.WriteLine("demo device " + demo.DeviceID + ": handle " + demo.Handle + ", demo " + factory.getIsDemoByIndex(0) + ", gear " + factory.getGear(demo.Handle));
+            if (deviceListZip != null)
+            {
+                GARVATRO.DeviceList.DeviceList list = new GARVATRO.DeviceList.DeviceList(deviceListZip);
+                Console.WriteLine("device list loaded: " + list.ListLoaded + ", version " + list.Version + ", " + list.Devices.Count + " devices");
+                foreach (GARVATRO.DeviceList.Device device in list.Devices)
+                    Console.WriteLine("  " + device.DeviceID + " " + device.DeviceName + " (" + list.getClassDescription(device.DeviceID) + ")");
+            }
+            DeviceFactory.killInstance();
         }
     }
 }
