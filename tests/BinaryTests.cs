@@ -284,6 +284,38 @@ namespace Tests
 		}
 
 		[Fact]
+		public void V4_ValuesLongerThanTheBuffer_GrowItAndReadBack()
+		{
+			// each value is longer than the buffer at the time it is written
+			string text = new string('x', 1500);
+			byte[] blob = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray(), big = blob.Concat(blob).ToArray();
+			var inner = new BinMsgIOV4();
+			inner.initWriter();
+			inner.writeMessageType(9);
+			fixed (byte* b = big)
+				inner.writeBlobValue(b, big.Length);
+			var m = new BinMsgIOV4();
+			m.initWriter();
+			m.writeMessageType(4);
+			m.writeStringValue(text);
+			fixed (byte* b = blob)
+				m.writeBlobValue(b, blob.Length);
+			m.writeBinMsgIOValue(inner);
+
+			var r = new BinMsgIOV4();
+			r.setBuffer(m.getBuffer(false), true);
+			r.reset();
+			Assert.Equal(4, r.getMessageType());
+			Assert.Equal(text, r.getStringValue());
+			Assert.Equal(blob, Take(r.getBlobValue(), blob.Length));
+			BinMsgIOV4 nested = r.getBinMsgIOValue();
+			nested.reset();
+			Assert.Equal(9, nested.getMessageType());
+			Assert.Equal(big, Take(nested.getBlobValue(), big.Length));
+			Assert.True(r.eof());
+		}
+
+		[Fact]
 		public void EBinMsgIO_WritesShortFloatByteAscii_GrowsAndCopies()
 		{
 			var m = new EBinMsgIO();

@@ -460,7 +460,7 @@ namespace PELLERIX.Binary
 
         public unsafe void writeBlobValue(byte* val, int len, [MarshalAs(UnmanagedType.U1)] bool withLength)
         {
-            while (currentPosition >= bufferLen - 2 - len)
+            while (currentPosition >= bufferLen - 4 - len)
                 increaseBufferSize();
             if (withLength)
                 writeIntValue(len);

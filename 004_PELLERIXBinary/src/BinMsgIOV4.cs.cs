@@ -656,7 +656,7 @@ namespace PELLERIX.Binary
         {
             int len = val == null ? 0 : val.Length * 2;
             int num = -4 - len;
-            while (this.currentPosition >= this.bufferLen + (UInt32)num)
+            while (this.currentPosition >= (long)this.bufferLen + num)
             {
                 this.increaseBufferSize();
             }
@@ -696,12 +696,12 @@ namespace PELLERIX.Binary
                 [MarshalAs(UnmanagedType.U1)] bool withLength)
         {
             int num = -4 - len;
-            if (this.currentPosition >= this.bufferLen + (UInt32)num)
+            if (this.currentPosition >= (long)this.bufferLen + num)
             {
                 do
                 {
                     this.increaseBufferSize();
-                } while (this.currentPosition >= this.bufferLen + (UInt32)num);
+                } while (this.currentPosition >= (long)this.bufferLen + num);
             }
             if (withLength)
             {
@@ -732,7 +732,7 @@ namespace PELLERIX.Binary
             uint length;
             byte *copy;
             uint size;
-            uint margin;
+            long margin;
             uint currentPosition = val.currentPosition;
             *((int *) (val.buffer + 2)) = (Int32)currentPosition;
             val.messageLen = currentPosition;
@@ -740,7 +740,7 @@ namespace PELLERIX.Binary
             size = val.messageLen;
             NativeMemory.Copy((void*) copy, size, (void*) val.buffer, size);
             length = val.messageLen;
-            margin = 4294967292 - length;
+            margin = -4L - length;
             if (this.currentPosition >= this.bufferLen + margin)
             {
                 do
