@@ -131,14 +131,17 @@ namespace Tests
 				"User.SyncVersion", "User.LastSyncVersion", "User.SyncUser", "User.HeartRateDevice", "Training.UploadedToKettFit",
 				"Training.DeviceKI", "Training.DeviceCA", "Training.CreatedUTC", "Training.DeviceSN", "Training.DeviceVE", "Training.GUID",
 				"Training.SyncVersion", "Training.Strokes", "TrainingData.InShadow", "TrainingData.BrakeLevel",
-				"UserTrainingSettings.RecoveryAfterTraining", "UserTrainingSettings.StartBrakeLevel" };
+				"UserTrainingSettings.RecoveryAfterTraining", "UserTrainingSettings.StartBrakeLevel", "Tracks.GUID" };
+			TestDb.Scalar(file, "DROP INDEX Tracks_GUID");
 			foreach (string tc in later)
 				TestDb.Scalar(file, "ALTER TABLE " + tc.Replace(".", " DROP COLUMN "));
 			TestDb.Scalar(file, "UPDATE Configuration SET Value = 2.15 WHERE Name = 'VERSION'");
 			TestDb.Scalar(file, "INSERT INTO User (PID, Name, FirstName) VALUES (-1, 'Old', 'Otto')");
+			TestDb.Scalar(file, "INSERT INTO Tracks (CourseID, Name) VALUES (7, 'Old track')");	// an old index entry, no language strings
 
 			DB db = TestDb.On(file);
 			Assert.Equal(2.41, db.version());
+			Assert.Equal(0L, TestDb.Scalar(file, "SELECT COUNT(*) FROM Tracks"));	// the old track index is emptied, to be rebuilt with GUIDs
 			foreach (string tc in later)
 				Assert.Contains(tc.Split('.')[1], TestDb.Columns(file, tc.Split('.')[0]));
 

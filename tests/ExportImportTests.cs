@@ -194,7 +194,11 @@ namespace Tests
 			User u = MakeUser(db, "Muster");
 			// exported as the host picks it from the list: settings and zones not loaded yet
 			byte[] user = Bytes(Assert.Single(db.getAllUsers()).toBinary());
-			byte[] training = Bytes(u.Trainings[0].toBinary());
+			Training source = u.Trainings[0];
+			source.Notice = "first";
+			byte[] training = Bytes(source.toBinary());
+			source.Notice = "changed";
+			byte[] changed = Bytes(source.toBinary());
 
 			db = TestDb.On(TestDb.NewFile("bindst"));
 			User imp = new User(db);
@@ -213,11 +217,13 @@ namespace Tests
 			// a message of the other kind is refused
 			Assert.False(new User(db).fromBinary(Msg(training)));
 			Assert.False(new Training(db).fromBinary(Msg(user)));
-			// importing the same training again updates it in place: still one training, one set of points
+			// importing the changed training again updates it in place: still one training, one set of points, one note
 			Training stored = db.getTrainingByGUID(got.Trainings[0].GUID);
-			stored.fromBinary(Msg(training));
+			stored.fromBinary(Msg(changed));
 			Assert.True(stored.importTraining(got));
 			Assert.Equal(3, Assert.Single(got.Trainings).getPoints().Count);
+			Assert.Equal(1L, TestDb.Scalar(db.DatabaseFilename, "SELECT COUNT(*) FROM TrainingNotice"));
+			Assert.Equal("changed", db.getTrainingByGUID(stored.GUID).Notice);
 		}
 	}
 }

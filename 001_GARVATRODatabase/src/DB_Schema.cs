@@ -317,13 +317,10 @@ namespace GARVATRO.Database
 				}
 				if (curver <= 2.38)
 				{
-					// Tracks is cleared only when clearing TrackLangStrings succeeded, which keeps
-					// Tracks rows from staying behind once their strings are gone. The GUID column
-					// is then added whether or not either delete ran.
-					if (this.execQuery("DELETE FROM TrackLangStrings;"))
-					{
-						this.execQuery("DELETE FROM Tracks;");
-					}
+					// The old track index is emptied (execQuery is false when no row changed, so both
+					// deletes run) and rebuilt with GUIDs once the GUID column is added.
+					this.execQuery("DELETE FROM TrackLangStrings;");
+					this.execQuery("DELETE FROM Tracks;");
 
 					this.execQuery("ALTER TABLE Tracks ADD COLUMN GUID TEXT");
 					this.execQuery("UPDATE Configuration SET Value = 2.39 WHERE Name = 'VERSION'");

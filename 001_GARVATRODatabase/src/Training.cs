@@ -888,6 +888,11 @@ namespace GARVATRO.Database
                 this.em.setContinuedTrainings(this.fid, this.continueData);
                 this.em.setCoolDown(this.fid, this.coolDownData);
                 this.em.updateTraining(this);
+                // A training loaded by GUID has no note loaded: the stored row is looked up first,
+                // so that the imported text replaces it instead of adding a second row.
+                string note = this.fnotice.Note;
+                this.em.loadNotice(this);
+                this.fnotice.Note = note;
                 this.em.updateNotice(this);
                 // Indexing runs after all child data and the row itself have been written.
                 this.em.indexTraining(this.fid);
