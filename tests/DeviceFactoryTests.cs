@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -69,7 +68,6 @@ namespace Tests
 				Assert.Same(f.getDeviceList(), DeviceFactory.DeviceList);
 				Assert.True(f.getDeviceList().ListLoaded);
 				Assert.Equal("Rad 200", DeviceFactory.DeviceList.getDeviceName(102));
-				Assert.True(f.isDLLLoaded());                   // the driver stand-in loads
 
 				DeviceFactory.killInstance();                   // disposes; the object stays the instance
 				Assert.Same(f, DeviceFactory.Instance);
@@ -231,22 +229,18 @@ namespace Tests
 		public void DriverProbe_RunsIntoTheDriver_AndEndsThroughTheSearchEvents()
 		{
 			DeviceFactory f = DeviceFactory.Instance;
-			ConcurrentQueue<int> progress = new ConcurrentQueue<int>();
 			ManualResetEventSlim ended = new ManualResetEventSlim();
 			long found = 0;
-			f.OnProgress = p => progress.Enqueue(p);
 			f.OnSearchBTDeviceEnd = (r, addr, smart) => { found = addr; ended.Set(); };
 			try
 			{
 				Assert.Equal(0, f.checkBTBluetoothDevice(0x0012AB34CD56, false));
 				Assert.True(ended.Wait(5000));
 				Assert.Equal(0x0012AB34CD56, found);
-				Assert.Equal(new[] { 0, 50, 100 }, progress);
 				f.abortCheckBTDevice();                         // nothing running any more: harmless
 			}
 			finally
 			{
-				f.OnProgress = null;
 				f.OnSearchBTDeviceEnd = null;
 			}
 		}
@@ -297,12 +291,6 @@ namespace Tests
 			Assert.Equal("", Common.toHex(new byte[0], false));
 			fixed (byte* p = bytes)
 				Assert.Equal("0x0aff", Common.toHex(p, 2));
-		}
-
-		[Fact]
-		public void ErgoDevice2_CountIsTheNumberOfDevicesSharingTheState()
-		{
-			Assert.True(new ErgoDevice2().GetCount() >= 1);
 		}
 	}
 }

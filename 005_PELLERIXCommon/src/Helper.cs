@@ -82,35 +82,25 @@ namespace PELLERIX.Common
             return getElementIntValue(parent, name, 0);
         }
 
-        public static long getElementInt64Value(XmlElement parent, string name, long defaultValue)
+        public static long getElementInt64Value(XmlElement parent, string name)
         {
             long value;
             XmlElement element = getElement(parent, name);
             if (element != null && long.TryParse(element.InnerText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
                 return value;
-            return defaultValue;
+            return 0;
         }
 
-        public static long getElementInt64Value(XmlElement parent, string name)
-        {
-            return getElementInt64Value(parent, name, 0);
-        }
-
-        public static double getElementDoubleValue(XmlElement parent, string name, double defaultValue)
+        public static double getElementDoubleValue(XmlElement parent, string name)
         {
             double value;
             XmlElement element = getElement(parent, name);
             if (element != null && double.TryParse(element.InnerText.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 return value;
-            return defaultValue;
+            return 0.0;
         }
 
-        public static double getElementDoubleValue(XmlElement parent, string name)
-        {
-            return getElementDoubleValue(parent, name, 0.0);
-        }
-
-        /// <summary>"True"/"False" (any case; also 1/0) of the child element name, or defaultValue.</summary>
+        /// <summary>"True"/"False" (any case) of the child element name, or defaultValue.</summary>
         public static bool getElementBoolValue(XmlElement parent, string name, bool defaultValue)
         {
             XmlElement element = getElement(parent, name);
@@ -120,10 +110,6 @@ namespace PELLERIX.Common
             bool value;
             if (bool.TryParse(text, out value))
                 return value;
-            if (text == "1")
-                return true;
-            if (text == "0")
-                return false;
             return defaultValue;
         }
 

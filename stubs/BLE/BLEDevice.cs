@@ -81,8 +81,6 @@ namespace PELLERIX.BLE
 				services.Add(new BLEGattService(this, info.service));
 		}
 
-		public BLEDeviceInfo DeviceInfo { get { return info; } }
-
 		public bool Connected { get { return !disposed && info.service.Peripheral.Present; } }
 
 		public List<BLEGattService> Services { get { return services; } }

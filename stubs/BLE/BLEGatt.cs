@@ -86,8 +86,6 @@ namespace PELLERIX.BLE
 			this.service = service;
 		}
 
-		public BLEUUID ServiceUuid { get { return service.Uuid; } }
-
 		/// <summary>The characteristic of this service, or null when the device has none of that UUID.</summary>
 		public BLEGattCharacteristic GetCharacteristic(BLEUUID uuid)
 		{

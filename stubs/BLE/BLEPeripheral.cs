@@ -94,8 +94,6 @@ namespace PELLERIX.BLE
 			public ushort Handle { get; private set; }
 			/// <summary>The device answers writes with an error.</summary>
 			public bool RefuseWrites { get; set; }
-			/// <summary>Raised with what the host wrote.</summary>
-			public event Action<byte[]> Written;
 
 			internal Attribute(Service service, BLEUUID uuid, byte[] value)
 			{
@@ -127,8 +125,6 @@ namespace PELLERIX.BLE
 				if (RefuseWrites || !Service.Peripheral.Present)
 					return false;
 				Value = data;
-				if (Written != null)
-					Written(Value);
 				return true;
 			}
 		}

@@ -11,7 +11,6 @@ internal unsafe partial class Module1
 {
 	private class ErgoDriver
 	{
-		internal volatile bool abortCheck;
 		internal readonly HashSet<long> keys = new HashSet<long>();
 		internal readonly HashSet<int> standby = new HashSet<int>();
 	}
@@ -50,10 +49,7 @@ internal unsafe partial class Module1
 
 	internal static bool bvh(int lib) { return false; }
 
-	/// <summary>
-	/// Exit: an unfinished probe stops.
-	/// </summary>
-	internal static void bvi(int lib) { ergoDriver(lib).abortCheck = true; }
+	internal static void bvi(int lib) { }
 
 	internal static int bvj(int lib) { return 0; }
 
@@ -73,27 +69,15 @@ internal unsafe partial class Module1
 
 	internal static double bvs(int lib, int GeraeteID, TrainerInfoType iTIT_InfoNr) { return 0.0; }
 
-	/// <summary>
-	/// Aborts a running Bluetooth probe.
-	/// </summary>
-	internal static void bvu(int lib) { ergoDriver(lib).abortCheck = true; }
+	internal static void bvu(int lib) { }
 
 	/// <summary>
-	/// Starts the Bluetooth probe of btAddr and returns 0: progress goes to notifi_searchDeviceProgress,
-	/// the end (device ID found, 0: none) to notifi_searchBTDeviceEnd; bvu stops it early.
+	/// Starts the Bluetooth probe of btAddr and returns 0: its end (device ID found, 0: none) goes to
+	/// notifi_searchBTDeviceEnd.
 	/// </summary>
 	internal static int bvw(int lib, long btAddr, bool isSmart)
 	{
-		ErgoDriver driver = ergoDriver(lib);
-		driver.abortCheck = false;
-		new Thread(() =>
-		{
-			for (int progress = 0; progress <= 100 && !driver.abortCheck; progress += 50)
-			{
-				DeviceFactory.notifi_searchDeviceProgress(progress);
-			}
-			DeviceFactory.notifi_searchBTDeviceEnd(0, btAddr, isSmart);
-		}) { IsBackground = true }.Start();
+		new Thread(() => DeviceFactory.notifi_searchBTDeviceEnd(0, btAddr, isSmart)) { IsBackground = true }.Start();
 		return 0;
 	}
 

@@ -27,16 +27,6 @@ namespace InTheHand.Net
 		{
 			return address.ToString("X12");
 		}
-
-		public override bool Equals(object obj)
-		{
-			return obj is BluetoothAddress other && other.address == address;
-		}
-
-		public override int GetHashCode()
-		{
-			return address.GetHashCode();
-		}
 	}
 
 	/// <summary>The devices named by BT_DEVICES, read afresh on every call.</summary>
@@ -60,7 +50,7 @@ namespace InTheHand.Net
 				int eq = item.IndexOf('='), at = item.LastIndexOf('@');
 				if (eq < 1 || at < eq)
 					continue;
-				if (!long.TryParse(item.Substring(0, eq).Replace(":", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long addr))
+				if (!long.TryParse(item.Substring(0, eq), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long addr))
 					continue;
 				if (!int.TryParse(item.Substring(at + 1), out int port))
 					continue;

@@ -1,19 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace WMLib
-{
-    /// <summary>
-    /// The serial port object of the console's firmware update, kept in unmanaged memory as the
-    /// native code did. It holds a GCHandle of the System.IO.Ports.SerialPort that does the work.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct SerialPort
-    {
-        public IntPtr port;
-    }
-}
-
 namespace PELLERIX.BrilaNo
 {
     /// <summary>
