@@ -15,7 +15,8 @@ namespace Tests
 	/// <summary>
 	/// The console's boot loader on the far end of a pseudo-terminal pair (socat): it takes a file
 	/// by Kermit, acknowledging every packet, printing a '.' for each data packet, and can abort
-	/// the transfer with an error packet instead of acknowledging data packet n.
+	/// the transfer with an error packet instead of acknowledging data packet n. Wire holds every
+	/// byte it read.
 	/// </summary>
 	internal sealed class BootLoader : IDisposable
 	{
@@ -25,6 +26,9 @@ namespace Tests
 		public readonly MemoryStream Image = new MemoryStream();
 		public string FileName;
 		public int AbortAt = -1;
+		// Send-Init answer: MAXL 94, TIME 2, no padding, EOL CR, QCTL '#'.
+		public string InitAnswer = "~\" @-#";
+		public readonly MemoryStream Wire = new MemoryStream();
 		public Task Done;
 
 		public BootLoader()
@@ -38,15 +42,16 @@ namespace Tests
 
 		private void Receive(FileStream port)
 		{
+			int ReadByte() { int b = port.ReadByte(); if (b >= 0) Wire.WriteByte((byte)b); return b; }
 			for (int data = 0; ;)
 			{
-				int mark = port.ReadByte();
+				int mark = ReadByte();
 				if (mark < 0)
 					return;
 				if (mark != 1)
 					continue;
-				int len = port.ReadByte() - 32, sum = len + 32;
-				byte[] f = Enumerable.Range(0, len).Select(i => (byte)port.ReadByte()).ToArray();
+				int len = ReadByte() - 32, sum = len + 32;
+				byte[] f = Enumerable.Range(0, len).Select(i => (byte)ReadByte()).ToArray();
 				for (int i = 0; i < len - 1; i++)
 					sum += f[i];
 				int seq = f[0] - 32;
@@ -70,8 +75,7 @@ namespace Tests
 				}
 				if (f[1] == 'F')
 					FileName = Encoding.ASCII.GetString(payload.ToArray());
-				// Send-Init answer: MAXL 94, TIME 2, no padding, EOL CR, QCTL '#'.
-				Send(port, seq, 'Y', f[1] == 'S' ? "~\" @-#" : "");
+				Send(port, seq, 'Y', f[1] == 'S' ? InitAnswer : "");
 				if (f[1] == 'B')
 					return;
 			}
@@ -190,6 +194,58 @@ namespace Tests
 			Assert.True(dev.updateFirmware(Firmware(), loader.ComPort + "-missing"));
 			Assert.True(done.TryTake(out result, 5000));
 			Assert.NotEqual(1, result);
+		}
+
+		[Fact]
+		public void SendInitGoesLiterallyBothWays()
+		{
+			using var console = new TestConsole();
+			// MAXL 94, TIME 3 (the prefix character '#'), no padding, EOL CR, QCTL '#'
+			using var loader = new BootLoader { InitAnswer = "~# @-#" };
+			using var dev = console.Connect(updateMode: true);
+			var (done, _, _) = Watch(dev);
+
+			Assert.True(dev.updateFirmware(Firmware(), loader.ComPort));
+			Assert.True(done.TryTake(out int result, 10000));
+			Assert.Equal(1, result);
+			Assert.True(SpinWait.SpinUntil(() => loader.Done.IsCompleted, 3000));
+			// Send-Init: MAXL 94, TIME 5, NPAD 0, PADC NUL, EOL CR, QCTL '#', QBIN 'N', CHKT '1', REPT
+			// ' '; then the file header as the receiver asked: no padding, ending in CR.
+			Assert.Matches("^\u0001, S~% @-#N1 .\r\u0001.!F[^\r]*\r", Encoding.Latin1.GetString(loader.Wire.ToArray()));
+		}
+
+		/// <summary>The window's thread: what is posted to it runs when the test pumps it.</summary>
+		private sealed class Pump : SynchronizationContext
+		{
+			public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+			public override void Post(SendOrPostCallback d, object state) => Queue.Add(() => d(state));
+		}
+
+		[Fact]
+		public void AFailedUpdateArrivesOnTheCreatingThreadWhoseHandlerDisposesTheDevice()
+		{
+			using var console = new TestConsole();
+			SynchronizationContext old = SynchronizationContext.Current;
+			SynchronizationContext.SetSynchronizationContext(new Pump());
+			try
+			{
+				var pump = (Pump)SynchronizationContext.Current;
+				var dev = console.Connect(updateMode: true);
+				int result = 0, thread = 0;
+				bool disposed = false;
+				dev.OnUpdateDone += r => { result = r; thread = Environment.CurrentManagedThreadId; dev.Dispose(); disposed = true; };
+
+				Assert.True(dev.updateFirmware(Firmware(), "/nonexistent/console-port"));
+				while (!disposed && pump.Queue.TryTake(out Action work, 10000))
+					work();
+				Assert.True(disposed);
+				Assert.Equal(ZalvevexDevice2.UpdateNoPort, result);
+				Assert.Equal(Environment.CurrentManagedThreadId, thread);
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(old);
+			}
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace PELLERIX.FirmwareUpdate
 
         private void TitleControl_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // DragMove must be called while the left button is pressed; the title Border only
+            // DragMove must be called while the left button is pressed; the title control only
             // raises this on left-button down.
             DragMove();
 

@@ -8,7 +8,8 @@ namespace PELLERIX.BrilaNo
     /// firmware image. A packet is MARK (SOH), LEN, SEQ, TYPE, DATA, CHECK and the end-of-line
     /// character; LEN, SEQ and the numbers in the Send-Init data are sent as tochar(n) = n + 32,
     /// LEN counts the characters from SEQ through CHECK, SEQ runs modulo 64 and CHECK is the
-    /// one-character checksum (type 1). Control characters in DATA are sent as the control prefix
+    /// one-character checksum (type 1). The Send-Init data and that of its answer go literally; in
+    /// other packets control characters in DATA are sent as the control prefix
     /// (QCTL, '#') followed by the character XOR 64, the prefix itself as "##"; bytes with the
     /// eighth bit set go out unprefixed (8-bit channel, no 8th-bit prefixing, no repeat counts,
     /// normal packets only). An instance holds the parameters agreed in the Send-Init exchange.

@@ -23,8 +23,12 @@ namespace PELLERIX.BrilaNo
             this.seq = seq & 63;
             this.type = type;
             List<byte> field = new List<byte>();
-            // LEN counts SEQ, TYPE, DATA and CHECK, and may not exceed the receiver's MAXL.
-            next = encode(src, pos, end, field, maxl - 3);
+            // LEN counts SEQ, TYPE, DATA and CHECK, and may not exceed the receiver's MAXL. The
+            // Send-Init fields go literally, unprefixed.
+            if (type == 'S')
+                field.AddRange(src[pos..(next = end)]);
+            else
+                next = encode(src, pos, end, field, maxl - 3);
             payload = new byte[next - pos];
             Array.Copy(src, pos, payload, 0, next - pos);
 

@@ -153,6 +153,18 @@ namespace PELLERIX.BrilaNo
             working = false;
         }
 
+        /// <summary>
+        /// Raises an event through the synchronization context of the thread that created the
+        /// device when it has one, posted, so that the worker never waits for that thread; else here.
+        /// </summary>
+        private void raise(Delegate handler, params object[] args)
+        {
+            if (context != null)
+                context.Post(delegate { handler.DynamicInvoke(args); }, null);
+            else
+                handler.DynamicInvoke(args);
+        }
+
         /// <summary>Sleeps up to ms, ending early when the worker is asked to stop.</summary>
         private void pause(int ms)
         {
@@ -233,7 +245,7 @@ namespace PELLERIX.BrilaNo
             initDone = true;
             DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, "Init console done");
             if (initDoneEvent != null)
-                initDoneEvent(this, EventArgs.Empty);
+                raise(initDoneEvent, this, EventArgs.Empty);
         }
 
         private static string value(string reply)
@@ -270,7 +282,7 @@ namespace PELLERIX.BrilaNo
                 authenticated = true;
                 DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, "authenticated");
                 if (authenticationEvent != null)
-                    authenticationEvent(this, EventArgs.Empty);
+                    raise(authenticationEvent, this, EventArgs.Empty);
             }
         }
 
@@ -543,7 +555,7 @@ namespace PELLERIX.BrilaNo
                 if (n == 0)
                 {
                     if (emitBytes && onByteRead != null && !(frameEnded && (c == '\r' || c == '\n')))
-                        onByteRead(c);
+                        raise(onByteRead, c);
                     frameEnded = false;
                     continue;
                 }
@@ -618,7 +630,7 @@ namespace PELLERIX.BrilaNo
                 inkonsistentState = false;
             DeviceFactory.Instance.emitCommunicationLog(updateComPort, _portAddress, true, "firmware update result " + result.ToString());
             if (updateDoneEvent != null)
-                updateDoneEvent(result);
+                raise(updateDoneEvent, result);
         }
 
         private unsafe int transfer()
@@ -658,7 +670,7 @@ namespace PELLERIX.BrilaNo
             }
             progress = 0;
             if (progressEvent != null)
-                progressEvent(progress);
+                raise(progressEvent, progress);
 
             Kermit kermit = new Kermit();
             packetTimeout = kermit.Timeout;
@@ -667,7 +679,8 @@ namespace PELLERIX.BrilaNo
             int result = sendPacket(kermit, new Packet(kermit, seq, 'S', kermit.sendInit()), out answer);
             if (result == UpdateSucceeded)
             {
-                kermit.accept(answer.Payload);
+                // The fields of the answer to Send-Init are literal: its DATA field, undecoded.
+                kermit.accept(answer.Data[4..^1]);
                 packetTimeout = Math.Max(1, kermit.Timeout);
                 seq++;
                 result = sendPacket(kermit, new Packet(kermit, seq, 'F', Encoding.ASCII.GetBytes(name)), out answer);
@@ -686,7 +699,7 @@ namespace PELLERIX.BrilaNo
                     {
                         progress = p;
                         if (progressEvent != null)
-                            progressEvent(progress);
+                            raise(progressEvent, progress);
                     }
                 }
             }

@@ -131,6 +131,8 @@ namespace PELLERIX.BrilaNo
         private bool initDone = false;
 
         private Task worker = null;
+        /// <summary>The synchronization context of the thread that created the device, or null.</summary>
+        private System.Threading.SynchronizationContext context;
         private bool working;
         private bool canWork;
 
@@ -853,6 +855,7 @@ namespace PELLERIX.BrilaNo
             this.canWork = true;
             this.standby = false;
             this.nextConnectionIndex = 0;
+            this.context = System.Threading.SynchronizationContext.Current;
 
             // Started last, after every field is set, because the worker loop runs concurrently
             // from this point on.
