@@ -182,6 +182,33 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ReplayDevice_MovesOnWhileStarted_HoldsWhileStopped_EndsAfterItsLastPoint()
+		{
+			DB db = TestDb.Shared();
+			User user = new User(db);
+			user.create("Ghost", db.getRoot());
+			Training ride = new Training(db);
+			ride.create("Seconds", user);
+			for (int s = 0; s < 3; s++)                         // a point a second: gear 3 to 5
+				ride.addPoint(new TrainingData(db) { PointInTime = s, Distance = s, Gear = 3 + s, AutoPower = 120 + s });
+			TestDb.WaitQueue(db);
+
+			DeviceFactory f = DeviceFactory.Instance;
+			int g = f.AddGhostDevice(101, ride).Handle;
+			f.setTrainingStarted(g, true);
+			Assert.True(SpinWait.SpinUntil(() => f.getGear(g) > 3, 10000));
+			f.setTrainingStarted(g, false);
+			int[] held = { f.getGear(g), f.getGhostAutoPower(g), (int)f.getHeightDistance(g) };
+			Assert.Equal(new[] { held[0], 120 + held[0] - 3, held[0] - 3 }, held);   // all from one point
+			Thread.Sleep(1500);                                 // longer than a point
+			Assert.Equal(held, new[] { f.getGear(g), f.getGhostAutoPower(g), (int)f.getHeightDistance(g) });
+
+			f.setTrainingStarted(g, true);
+			Assert.True(SpinWait.SpinUntil(() => f.getAtEnd(g), 10000));
+			Assert.Equal(new[] { 5, 122, 2 }, new[] { f.getGear(g), f.getGhostAutoPower(g), (int)f.getHeightDistance(g) });
+		}
+
+		[Fact]
 		public void Events_ReachTheirHandlers()
 		{
 			DeviceFactory f = DeviceFactory.Instance;

@@ -91,6 +91,12 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ClassDescription_OfAnUnknownDevice_IsTheDefaultOne()
+		{
+			Assert.Equal("Unbekannt", Load().getClassDescription(999));
+		}
+
+		[Fact]
 		public void SearchDevice_NameInVeRangeWins_OtherNamesCollect_CaZeroIsWildcard()
 		{
 			DeviceList list = Load();

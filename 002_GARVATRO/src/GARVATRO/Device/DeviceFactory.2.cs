@@ -410,6 +410,7 @@ namespace GARVATRO.Device
             this.fdllLoaded = this.dllInt != null;
             this.demoInt = Module1.initDemoInterface(this.triggerThread);
             this.ghostInt = Module1.initGhostInterface(this.triggerThread);
+            this.triggerThread.tick = () => Module1.ghost_tick(this.ghostInt);
             this.deviceList = new GARVATRO.DeviceList.DeviceList(System.IO.Path.Combine(AppContext.BaseDirectory, "DeviceList.ZIP"));
             this.devices = new List<FactoryInternDevice>();
         }
@@ -521,13 +522,20 @@ namespace GARVATRO.Device
             return false;
         }
 
-        public void setTrainingStarted(int handle, bool started)
+        /// <summary>
+        /// Starting or stopping a replay device also runs or stops its replay.
+        /// </summary>
+        public unsafe void setTrainingStarted(int handle, bool started)
         {
             foreach (FactoryInternDevice factoryInternDevice in this.devices)
             {
                 if (factoryInternDevice.getHandle() == handle)
                 {
                     factoryInternDevice.setTrainingStarted(started);
+                    if (factoryInternDevice.getType() == DeviceFactory.FactoryInternDevice.SourceType.stGhost)
+                    {
+                        Module1.ghost_stopTest(this.ghostInt, handle, !started);
+                    }
                     return;
                 }
             }

@@ -58,6 +58,10 @@ namespace GARVATRO.Device
 			[FieldOffset(240)] public TrainingRoot training;
 			[FieldOffset(244)] public TrainingPointsRoot trainingProfile;
 			[FieldOffset(248)] public int trainingProgress;
+			/// <summary>
+			/// The milliseconds the replay has run, not counting its stops (ghost_tick).
+			/// </summary>
+			[FieldOffset(252)] public int elapsed;
 		}
 	}
 
@@ -540,6 +544,24 @@ internal unsafe partial class Module1
 				interfaceHandle->time = (int)GetTickCount();
 			}
 		}
+		unlockMutex((InterfaceBase*)interfaceHandle);
+	}
+
+	/// <summary>
+	/// The replay clock, run by the trigger thread: each device that is not stopped runs on by the
+	/// milliseconds since the interface time and is positioned at its whole seconds run (the unit of
+	/// PointInTime). The interface time then moves on, so a stopped device holds where it is.
+	/// </summary>
+	internal static void ghost_tick(InterfaceGhost* interfaceHandle) {
+		lockMutex((InterfaceBase*)interfaceHandle);
+		int now = (int)GetTickCount();
+		for (GhostDevice* dev = interfaceHandle->m_DevicesFirst; dev < interfaceHandle->m_DevicesLast; dev++) {
+			if (!dev->stopped) {
+				dev->elapsed += now - interfaceHandle->time;
+				ghost_start(interfaceHandle, dev->handle, dev->elapsed / 1000, -1);
+			}
+		}
+		interfaceHandle->time = now;
 		unlockMutex((InterfaceBase*)interfaceHandle);
 	}
 

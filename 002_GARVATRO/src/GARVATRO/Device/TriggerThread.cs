@@ -18,6 +18,11 @@ namespace GARVATRO.Device
         private readonly int interval;
         private volatile bool stopped;
 
+        /// <summary>
+        /// Runs on the thread after each trigger: the factory's replay clock (Module1.ghost_tick).
+        /// </summary>
+        internal Action tick;
+
         public TriggerThread(int interval)
         {
             this.interval = interval;
@@ -31,6 +36,7 @@ namespace GARVATRO.Device
             {
                 Thread.Sleep(this.interval);
                 this.trigger.Set();
+                this.tick?.Invoke();
             }
         }
 

@@ -137,6 +137,7 @@ namespace GARVATRO.DeviceList
         {
             get
             {
+                if (this.name == null) return "Unbekannt";
                 if (this.name.StartsWith("DEMO"))
                 {
                     return "DEMO";
