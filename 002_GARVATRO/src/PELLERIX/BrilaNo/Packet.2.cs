@@ -26,9 +26,14 @@ namespace PELLERIX.BrilaNo
             // LEN counts SEQ, TYPE, DATA and CHECK, and may not exceed the receiver's MAXL. The
             // Send-Init fields go literally, unprefixed.
             if (type == 'S')
-                field.AddRange(src[pos..(next = end)]);
+            {
+                field.AddRange(src[pos..end]);
+                next = end;
+            }
             else
+            {
                 next = encode(src, pos, end, field, maxl - 3);
+            }
             payload = new byte[next - pos];
             Array.Copy(src, pos, payload, 0, next - pos);
 
