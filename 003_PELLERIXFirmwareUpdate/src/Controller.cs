@@ -67,6 +67,13 @@ namespace PELLERIX.FirmwareUpdate
                     DataModel.Instance.CanClose = false;
                     DataModel.Instance.CurrentView = DataModel.Instance.ProgressControl;
                 }
+                else
+                {
+                    // A refused start raises no event: release the handlers so a new start does not add them twice.
+                    device.ProgressEvent -= new UpdateProgressEvent(dev_ProgressEvent);
+                    device.OnUpdateDone -= new UpdateDoneEvent(dev_OnUpdateDone);
+                    device.OnByteRead -= new ByteReadEvent(dev_OnByteRead);
+                }
             }
         }
 

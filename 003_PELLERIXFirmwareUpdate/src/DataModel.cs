@@ -297,9 +297,16 @@ namespace PELLERIX.FirmwareUpdate
 
         void discoverDevicesCallback(IAsyncResult result)
         {
+            // The list and the selection are the UI's: the callback's pool thread hands over to it.
+            if (!Application.Current.Dispatcher.CheckAccess())
+            {
+                Application.Current.Dispatcher.Invoke(new AsyncCallback(discoverDevicesCallback), result);
+                return;
+            }
             BluetoothClient client = result.AsyncState as BluetoothClient;
             // Selecting the first device also fills the port list and selects its first port.
             _blueToothDevices.AddRange(client.EndDiscoverDevices(result));
+            client.Close();
             OnPropertyChanged("BlueToothDevices");
             ScanningDevices = false;
             // Lets queued window messages run so the refreshed list is processed before a device
