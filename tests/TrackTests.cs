@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using GARVATRO.Database;
 using Xunit;
 
@@ -136,7 +137,18 @@ namespace Tests
 
 			db.deletePortalTrackAsync(got);
 			TestDb.WaitQueue(db);
-			Assert.Equal("Alpha", Assert.Single(db.getPortalTracks()).Title);
+			PortalTrack alpha = Assert.Single(db.getPortalTracks());
+			Assert.Equal("Alpha", alpha.Title);
+
+			// a direct delete waits while a batch holds the connection, so that batch's rollback does not undo it
+			db.ConnectionMutex.WaitOne();
+			System.Data.SQLite.SQLiteTransaction batch = db.Connection.BeginTransaction();
+			Task delete = Task.Run(() => alpha.deleteObject());
+			delete.Wait(500);
+			batch.Rollback();
+			db.ConnectionMutex.ReleaseMutex();
+			delete.Wait();
+			Assert.Empty(db.getPortalTracks());
 		}
 	}
 }

@@ -125,24 +125,32 @@ namespace GARVATRO.Database
         }
 
         /// <summary>
-        /// Unlike update and insert, this does not take the connection mutex.
+        /// Like update and insert, this takes the connection mutex.
         /// </summary>
         public override void deleteObject()
         {
-
-            System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
-
-            if (Transaction != null)
+            try
             {
-                cmd.Transaction = Transaction;
-            }
+                em.ConnectionMutex.WaitOne();
 
-            cmd.CommandText = "DELETE FROM PortalTracks WHERE CourseID = @id";
-            ulong id = _id;
-            cmd.Parameters.AddWithValue("id", id);
-            cmd.ExecuteNonQuery();
-            // Resetting the ID to 0 makes Valid false after deletion.
-            _id = 0;
+                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+
+                if (Transaction != null)
+                {
+                    cmd.Transaction = Transaction;
+                }
+
+                cmd.CommandText = "DELETE FROM PortalTracks WHERE CourseID = @id";
+                ulong id = _id;
+                cmd.Parameters.AddWithValue("id", id);
+                cmd.ExecuteNonQuery();
+                // Resetting the ID to 0 makes Valid false after deletion.
+                _id = 0;
+            }
+            finally
+            {
+                em.ConnectionMutex.ReleaseMutex();
+            }
         }
 
 		public override void insert()
