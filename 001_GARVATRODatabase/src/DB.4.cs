@@ -33,7 +33,7 @@ namespace GARVATRO.Database
                         // Mutex, the release has to happen on the same thread that acquired it.
                         sqlConMutex.WaitOne();
 
-                        SQLiteCommand cmd = sqlCon.CreateCommand();
+                        using SQLiteCommand cmd = sqlCon.CreateCommand();
                         cmd.CommandText = "INSERT INTO Training (PID, Created, Distance, Duration, EnergyUse, Name, DeviceID, CourseID, ";
                         cmd.CommandText += "CourseType, WithPWC, StepHeight, StepWidth, TargetPulse, MaxPulse, ResultMode, PWCResult, UserWeight, ";
                         cmd.CommandText += "UserAge, RecoveryAvailable, RecoveryStartPulse, RecoveryEndPulse, RecoveryDifference, RecoveryNote, ";
@@ -114,7 +114,7 @@ namespace GARVATRO.Database
                             // relies on the new row holding the highest ID in the table.
                             cmd.CommandText = "SELECT MAX(ID) FROM Training";
                             cmd.Parameters.Clear();
-                            SQLiteDataReader r = cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow);
+                            using SQLiteDataReader r = cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow);
                             if (r.Read())
                             {
                                 training.ID = r.GetInt32(0);

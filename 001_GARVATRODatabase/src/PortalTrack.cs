@@ -25,7 +25,7 @@ namespace GARVATRO.Database
                 // block releases it even when the command throws.
                 em.ConnectionMutex.WaitOne();
 
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
 
                 // Joins the caller's transaction when one is set, so the change commits or rolls
                 // back with it.
@@ -133,7 +133,7 @@ namespace GARVATRO.Database
             {
                 em.ConnectionMutex.WaitOne();
 
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
 
                 if (Transaction != null)
                 {
@@ -159,7 +159,7 @@ namespace GARVATRO.Database
             {
                 em.ConnectionMutex.WaitOne();
 
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
 
                 if (Transaction != null)
                 {

@@ -97,7 +97,7 @@ namespace GARVATRO.Database
                 // WaitOne sits inside the try, so if it throws, ReleaseMutex in finally is called
                 // on a mutex this thread does not own and raises its own exception.
                 em.ConnectionMutex.WaitOne();
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
                 // Without a transaction the command runs in autocommit mode, committing on its
                 // own.
                 if (Transaction !=  null)

@@ -117,7 +117,7 @@ namespace GARVATRO.Database {
             SQLiteDataReader reader = null;
             try {
                 em.ConnectionMutex.WaitOne();
-                SQLiteCommand cmd = em.Connection.CreateCommand();
+                using SQLiteCommand cmd = em.Connection.CreateCommand();
                 // All three statements share the queue's transaction when one is set, so delete
                 // and insert commit together.
                 if (Transaction != null) cmd.Transaction = Transaction;

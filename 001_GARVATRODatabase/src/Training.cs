@@ -1451,7 +1451,7 @@ namespace GARVATRO.Database
             try
             {
                 this.em.ConnectionMutex.WaitOne();
-                SQLiteCommand sql = this.em.Connection.CreateCommand();
+                using SQLiteCommand sql = this.em.Connection.CreateCommand();
                 // Joins the caller's transaction when there is one, so this update commits or
                 // rolls back with it.
                 if (this.Transaction != null)

@@ -179,7 +179,7 @@ namespace GARVATRO.Database
             em.ConnectionMutex.WaitOne();
             try
             {
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
                 // Joins the caller's open transaction, so the change is committed or rolled back
                 // together with it.
                 if (Transaction != null)
@@ -268,20 +268,28 @@ namespace GARVATRO.Database
 
         /// <summary>
         /// Removes the row with ID fid, then sets fid to -1 so a later update or delete matches no
-        /// row. This method does not take ConnectionMutex itself.
+        /// row. Like update and insert, it holds ConnectionMutex for the command.
         /// </summary>
         public override void deleteObject()
         {
-            System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
-            if (Transaction != null)
-                cmd.Transaction = Transaction;
+            em.ConnectionMutex.WaitOne();
+            try
+            {
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                if (Transaction != null)
+                    cmd.Transaction = Transaction;
 
-            cmd.CommandText = "DELETE FROM TrainingData WHERE ID = @id";
-            long id = fid;
-            cmd.Parameters.AddWithValue("id", id);
+                cmd.CommandText = "DELETE FROM TrainingData WHERE ID = @id";
+                long id = fid;
+                cmd.Parameters.AddWithValue("id", id);
 
-            cmd.ExecuteNonQuery();
-            fid = -1;
+                cmd.ExecuteNonQuery();
+                fid = -1;
+            }
+            finally
+            {
+                em.ConnectionMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
@@ -293,7 +301,7 @@ namespace GARVATRO.Database
             em.ConnectionMutex.WaitOne();
             try
             {
-                System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
+                using System.Data.SQLite.SQLiteCommand cmd = em.Connection.CreateCommand();
                 if (Transaction != null)
                     cmd.Transaction = Transaction;
 

@@ -1870,12 +1870,12 @@ namespace GARVATRO.Database
 				try
 				{
 					_db.ConnectionMutex.WaitOne();
-					System.Data.SQLite.SQLiteCommand cmd = _db.Connection.CreateCommand();
+					using System.Data.SQLite.SQLiteCommand cmd = _db.Connection.CreateCommand();
 					cmd.CommandText = "SELECT COUNT(*) FROM Training WHERE PID = @uid AND CourseID = @cid";
 					cmd.Parameters.AddWithValue( "uid", this.fid );
 					cmd.Parameters.AddWithValue( "cid", courseID );
 
-					System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
+					using System.Data.SQLite.SQLiteDataReader reader = cmd.ExecuteReader();
 					if( reader.Read() )
 					{
 						result = (int)Convert.ToUInt32(reader.GetDecimal( 0 ));
