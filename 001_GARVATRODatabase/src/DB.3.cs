@@ -399,9 +399,8 @@ namespace GARVATRO.Database {
                     DateTime dt1 = DateTime.Now;
                     cmd.Parameters.AddWithValue("Time", dt1.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.Parameters.AddWithValue("Weight", weight);
-                    // Time and TimeUTC each come from their own DateTime.Now reading, taken one
-                    // after the other.
-                    dt1 = DateTime.Now;
+                    // Time and TimeUTC come from the same DateTime.Now reading, so both name the
+                    // same instant.
                     DateTime dt2 = dt1.ToUniversalTime();
                     cmd.Parameters.AddWithValue("TimeUTC", dt2.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.ExecuteNonQuery();
@@ -475,7 +474,7 @@ namespace GARVATRO.Database {
         public void getUser(string guid, User user)
         {
             SQLiteCommand cmd;
-            SQLiteDataReader reader;
+            SQLiteDataReader reader = null;
 
             if (sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open)
             {
@@ -515,6 +514,8 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    if (reader != null && !reader.IsClosed)
+                        reader.Close();
                     sqlConMutex.ReleaseMutex();
                 }
             }
@@ -522,7 +523,7 @@ namespace GARVATRO.Database {
 
         public void getUser(int id, User user) {
 			SQLiteCommand cmd;
-			SQLiteDataReader reader;
+			SQLiteDataReader reader = null;
 			
 			if (sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open) {
 
@@ -554,6 +555,8 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    if (reader != null && !reader.IsClosed)
+                        reader.Close();
                     sqlConMutex.ReleaseMutex();
                 }
 			}
@@ -780,22 +783,20 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    // The reader is still open here only if an exception skipped the Close above;
+                    // it is closed while the mutex is still held.
+                    if (reader != null && !reader.IsClosed)
+                    {
+                        reader.Close();
+                    }
                     sqlConMutex.ReleaseMutex();
-                }
-
-                // The reader is still open here only if an exception skipped the Close above.
-                // Closing it outside the mutex keeps the release in finally the first thing done
-                // after the try.
-                if (reader != null && !reader.IsClosed)
-                {
-                    reader.Close();
                 }
             }
 
         }
 		
 		public void getTrack(long id, Track track) {
-			SQLiteDataReader reader;
+			SQLiteDataReader reader = null;
 			SQLiteCommand cmd;
 			
 			if (sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open) {
@@ -823,6 +824,8 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    if (reader != null && !reader.IsClosed)
+                        reader.Close();
                     sqlConMutex.ReleaseMutex();
                 }
 			}
@@ -831,7 +834,7 @@ namespace GARVATRO.Database {
 
         public void getTrackByCourseID(long id, Track track)
         {
-            SQLiteDataReader reader;
+            SQLiteDataReader reader = null;
             SQLiteCommand cmd;
 
             if (sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open)
@@ -860,6 +863,8 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    if (reader != null && !reader.IsClosed)
+                        reader.Close();
                     sqlConMutex.ReleaseMutex();
                 }
             }
@@ -868,7 +873,7 @@ namespace GARVATRO.Database {
 
         public void getTrackByGUID(string guid, Track track)
         {
-            SQLiteDataReader reader;
+            SQLiteDataReader reader = null;
             SQLiteCommand cmd;
 
             if (sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open)
@@ -895,6 +900,8 @@ namespace GARVATRO.Database {
                 }
                 finally
                 {
+                    if (reader != null && !reader.IsClosed)
+                        reader.Close();
                     sqlConMutex.ReleaseMutex();
                 }
 

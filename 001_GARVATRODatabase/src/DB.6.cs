@@ -228,6 +228,7 @@ namespace GARVATRO.Database
         {
             if ( sqlCon != null && sqlCon.State == System.Data.ConnectionState.Open )
             {
+                SQLiteDataReader reader = null;
                 try
                 {
                     // The list is emptied before the connection is locked. If the query fails, the
@@ -239,7 +240,7 @@ namespace GARVATRO.Database
                     command.CommandText = "SELECT ID, PID, Number,Name, Show, Color, Minimum, Maximum FROM UserZones WHERE PID = @pid ORDER BY Number";
                     command.Parameters.AddWithValue( "pid", user.ID );
 
-                    SQLiteDataReader reader = command.ExecuteReader( );
+                    reader = command.ExecuteReader( );
                     while ( reader.Read( ) )
                     {
                         UserZone userZone = new UserZone( );
@@ -262,6 +263,8 @@ namespace GARVATRO.Database
                 }
                 finally
                 {
+                    if ( reader != null && !reader.IsClosed )
+                        reader.Close( );
                     sqlConMutex.ReleaseMutex( );
                 }
             }
@@ -436,10 +439,10 @@ namespace GARVATRO.Database
                 catch ( Exception ) { }
                 finally
                 {
+                    if ( reader != null && !reader.IsClosed )
+                        reader.Close( );
                     sqlConMutex.ReleaseMutex( );
                 }
-                if ( reader != null && !reader.IsClosed )
-                    reader.Close( );
 
             }
             return users;
