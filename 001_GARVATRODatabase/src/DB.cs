@@ -165,13 +165,18 @@ namespace GARVATRO.Database
                 if (!updating && needUpdate())
                 {
                     updating = true;
-                    createSchemaIfEmpty();
-                    updateDatabase();
-                    updateUserGUID();
-                    updateTrainingGUID();
-                    // If any upgrade step throws, updating stays true, and later opens will skip
-                    // the upgrade.
-                    updating = false;
+                    try
+                    {
+                        createSchemaIfEmpty();
+                        updateDatabase();
+                        updateUserGUID();
+                        updateTrainingGUID();
+                    }
+                    finally
+                    {
+                        // Cleared even when a step throws, so a later open tries the upgrade again.
+                        updating = false;
+                    }
                 }
             }
         }

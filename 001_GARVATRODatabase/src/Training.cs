@@ -1584,7 +1584,8 @@ namespace GARVATRO.Database
             // stats without locking.
             if (this.em.isOpen())
             {
-                SQLiteDataReader sr;
+                SQLiteDataReader sr = null;
+                bool readFailed = false;
                 try
                 {
                     this.em.ConnectionMutex.WaitOne();
@@ -1648,18 +1649,21 @@ namespace GARVATRO.Database
                         }
                         catch (Exception)
                         {
+                            readFailed = true;
                         }
                     }
-                    // The reader is closed only on the success path. An exception before this line
-                    // leaves it to the finalizer, though the mutex is still released.
                     sr.Close();
                 }
                 finally
                 {
+                    // Closes a reader left open by an exception before the mutex is released.
+                    if (sr != null && !sr.IsClosed) sr.Close();
                     this.em.ConnectionMutex.ReleaseMutex();
                 }
                 this.stats = stat;
-                this.statsLoaded = true;
+                // Statistics with a failed read are not kept as loaded, so the next access reads
+                // them again.
+                this.statsLoaded = !readFailed;
             }
             return stat;
         }

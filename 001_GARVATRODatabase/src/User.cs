@@ -491,6 +491,7 @@ namespace GARVATRO.Database
 				}
 				this.updateZones();
 
+				bool allTrainings = true;
 				for( i = 0; i < trainings.Count; i ++ )
 				{
 					try
@@ -520,10 +521,12 @@ namespace GARVATRO.Database
 					}
 					catch( Exception /*e*/ )
 					{
+						// The user is kept; a training that fails is reported by the result.
+						allTrainings = false;
 					}
 				}
 
-				return true;
+				return allTrainings;
 			}
 			return false;
 		}
