@@ -53,7 +53,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Lifecycle_OneInstance_StartLoadsTheCatalogueBesideTheProgram_KillInstanceWithoutFactory()
+		public unsafe void Lifecycle_OneInstance_StartLoadsTheCatalogueBesideTheProgram_KillInstanceForgetsIt()
 		{
 			HostFactory.Forget();
 			DeviceFactory.killInstance();                       // no factory yet: nothing happens
@@ -69,9 +69,12 @@ namespace Tests
 				Assert.True(f.getDeviceList().ListLoaded);
 				Assert.Equal("Rad 200", DeviceFactory.DeviceList.getDeviceName(102));
 
-				DeviceFactory.killInstance();                   // disposes; the object stays the instance
-				Assert.Same(f, DeviceFactory.Instance);
-				Assert.NotNull(f.AddDemoDevice(101));           // the interfaces still answer
+				DeviceFactory.killInstance();                   // disposes and forgets the instance
+				Assert.Null(DeviceFactory.DeviceList);
+				Assert.True(f.getInterfaceErgo() == null);      // released once: a second Dispose releases nothing
+				f.Dispose();
+				DeviceFactory.killInstance();
+				Assert.NotSame(f, DeviceFactory.Instance);
 			}
 			finally
 			{

@@ -39,10 +39,11 @@ namespace GARVATRO.Device
                 Module1.dao();
             }
 
-            // Dispose releases the trigger thread and native interface, but the static instance is
-            // not cleared here, so Instance keeps returning the disposed object afterwards.
+            // Dispose releases the trigger thread and native interface; the static instance is
+            // cleared, so the next Instance starts a new factory.
             if (DeviceFactory.instance != null)
                 DeviceFactory.instance.Dispose();
+            DeviceFactory.instance = null;
         }
 
         public static bool ActivateBTSmartDevices
@@ -429,11 +430,12 @@ namespace GARVATRO.Device
             {
                 disposableThread.Dispose();
             }
-            // dllInt is null when the driver did not load, so such a factory releases nothing
-            // natively.
+            // dllInt is null when the driver did not load or was released already, so such a
+            // factory releases nothing natively.
             if (this.dllInt != null)
             {
                 Module1.cgc(this.dllInt);
+                this.dllInt = null;
             }
         }
 
