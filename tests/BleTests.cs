@@ -18,7 +18,7 @@ namespace Tests
 	{
 		const long BikeAddress = 0xC3F5A7B8E9D0;
 		readonly List<BLEPeripheral> played = new List<BLEPeripheral>();
-		BLEPeripheral.Service bikeService, bikeHr;
+		BLEPeripheral.Service bikeService, bikeHr, bikeInfo;
 
 		public void Dispose()
 		{
@@ -47,7 +47,7 @@ namespace Tests
 			return p;
 		}
 
-		static void AddInfo(BLEPeripheral p, string model, string serial, string hw, string fw, string sw)
+		static BLEPeripheral.Service AddInfo(BLEPeripheral p, string model, string serial, string hw, string fw, string sw)
 		{
 			BLEPeripheral.Service dis = p.AddService(U(BLE_17.UUIDs.DeviceInformation));
 			dis.Add(U(BLE_17.UUIDs.ManufacturerNameString), T("Acme"));
@@ -56,6 +56,7 @@ namespace Tests
 			dis.Add(U(BLE_17.UUIDs.HardwareRevisionString), T(hw));
 			dis.Add(U(BLE_17.UUIDs.FirmwareRevisionString), T(fw));
 			dis.Add(U(BLE_17.UUIDs.SoftwareRevisionString), T(sw));
+			return dis;
 		}
 
 		static BLEPeripheral.Service AddHeartRate(BLEPeripheral p)
@@ -70,7 +71,7 @@ namespace Tests
 		BLEPeripheral Bike(string softwareRevision = "1.02.0034.5")
 		{
 			BLEPeripheral bike = Play(BikeAddress, "SmartBike");
-			AddInfo(bike, "0471", "SN123456", "RZ", "F1", softwareRevision);
+			bikeInfo = AddInfo(bike, "0471", "SN123456", "RZ", "F1", softwareRevision);
 			bikeService = bike.AddService(K.ServiceUuid);
 			bikeService.Add(K.DeviceNameUuid, T("SmartBike 1"));
 			bikeService.Add(K.DeviceTypeUuid, T("E7"));
@@ -201,6 +202,34 @@ namespace Tests
 				Thread.Sleep(300);
 				Assert.False(bike.InitDone);
 				Assert.Empty(Ask(bike, "ID"));
+			}
+		}
+
+		[Fact]
+		public void SmartBike_AfterALostConnection_OnlyTheRiddenTimeCounts_AndAFailedReadIsTriedAgain()
+		{
+			Bike().Register();
+			BLEPeripheral.Attribute model = bikeInfo[U(BLE_17.UUIDs.ModelNumberString)];
+			model.Value = null;                                         // the first read of init answers nothing
+			using (BTSmartDevice bike = new BTSmartDevice(BikeAddress))
+			{
+				Thread.Sleep(300);
+				model.Value = T("0471");
+				WaitUntil(() => bike.InitDone);
+				Assert.Equal("0471\r\n", Ask(bike, "CA"));
+
+				Ask(bike, "CM");
+				bike.KJFactor = 1000.0;                                 // energy / 1000: 100 a second at 100 W
+				bikeService[K.CurrentPowerUuid].Notify(S(100));
+				bikeService[K.RPMUuid].Notify(S(600));
+				Thread.Sleep(200);
+				bikeService[K.PowerUuid].RefuseWrites = true;           // the bike drops out: power writes fail
+				int before = int.Parse(Fields(bike, "PW150")[5]);
+				WaitUntil(() => !bike.InitDone);
+				bikeService[K.PowerUuid].RefuseWrites = false;          // back after about two seconds
+				WaitUntil(() => bike.InitDone);
+				Thread.Sleep(100);
+				Assert.InRange(int.Parse(Fields(bike, "ST")[5]) - before, 0, 150);    // less than the two seconds away
 			}
 		}
 

@@ -109,19 +109,19 @@ namespace GARVATRO.Device
         /// <summary>
         /// Runs on the long-running task for the life of the object. Each pass connects the bike
         /// and heart-rate services if either is missing, writes any pending target power, and
-        /// integrates speed, distance, time and energy. The loop ends when canWork is cleared or an
-        /// exception escapes, and working is then set false so dcs can stop waiting.
+        /// integrates speed, distance, time and energy. An exception closes both devices, so the next
+        /// pass runs init again. The loop ends when canWork is cleared, and working is then set
+        /// false so dcs can stop waiting.
         /// </summary>
         private void workerExec()
         {
             working = true;
-            canWork = true;
 
             int retryCount = 0;
 
-            try
+            while (canWork)
             {
-                while (canWork)
+                try
                 {
                     // ##################### init: ####################
                     if (_kettlerDevice == null || _hrDevice == null)
@@ -332,10 +332,12 @@ namespace GARVATRO.Device
                         if (_hrDevice != null && _kettlerDevice != null && success)
                         {
                             DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, "Init BLE Device done");
-                            // Both timestamps start now. Otherwise the 10 s silence check could
-                            // trip at once and close the fresh connection.
+                            // The timestamps start now. Otherwise the 10 s silence check could
+                            // trip at once and close the fresh connection, and the time without a
+                            // connection would be integrated on the first pass.
                             _lastWrite = DateTime.Now.Ticks;
                             _lastRead = DateTime.Now.Ticks;
+                            lastCalculation = DateTime.Now.Ticks;
                             initDone = true;
                         }
                         else
@@ -455,11 +457,16 @@ namespace GARVATRO.Device
                     // picked up within about 10 ms.
                     Thread.Sleep(10);
                 }
-            }
-            catch (Exception ex)
-            {
-                Trace.WriteLine("BTSmartDevice::workerExec -> " + ex.Message);
-                Trace.WriteLine(ex.StackTrace);
+                catch (Exception ex)
+                {
+                    Trace.WriteLine("BTSmartDevice::workerExec -> " + ex.Message);
+                    Trace.WriteLine(ex.StackTrace);
+
+                    // As on a lost connection: close both devices, and init starts again.
+                    close();
+
+                    Thread.Sleep(2000);
+                }
             }
 
             working = false;
@@ -566,6 +573,8 @@ namespace GARVATRO.Device
             _newPower = 25;
             _portAddress = address;
             _buttonStates = new byte[6];
+            // Set before the task starts, so a Dispose that comes first stops it.
+            canWork = true;
             // The task starts once _portAddress and _buttonStates have their values.
             worker = Task.Factory.StartNew(workerExec, TaskCreationOptions.LongRunning);
         }
