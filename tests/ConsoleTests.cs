@@ -262,6 +262,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void APortOpenedWithoutWaitingWrites()
+		{
+			using var console = new TestConsole();
+			Type type = typeof(ZalvevexDevice2).Assembly.GetType("PELLERIX.BrilaNo.BTPort");
+			using var port = (IDisposable)Activator.CreateInstance(type, new InTheHand.Net.BluetoothAddress(TestConsole.Address));
+			type.GetMethod("open").Invoke(port, null);
+			Assert.True((bool)type.GetMethod("writeLine").Invoke(port, new object[] { "ID" }));
+			Assert.True(console.Expect("ID"));
+		}
+
+		[Fact]
 		public void DisposeClosesTheLinkAndAnUnreachableConsoleIsReported()
 		{
 			using (var console = new TestConsole())

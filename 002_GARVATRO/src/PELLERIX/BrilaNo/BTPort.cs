@@ -16,7 +16,7 @@ namespace PELLERIX.BrilaNo
         private BluetoothClient client;
         private BluetoothDeviceInfo device;
         private NetworkStream stream;
-        private bool pending;
+        private volatile bool pending;
         private string lastExceptionMessage;
 
         public BTPort(BluetoothAddress btAddr)
@@ -179,7 +179,10 @@ namespace PELLERIX.BrilaNo
         public void open()
         {
             if (client != null)
+            {
                 client.Connect(deviceAddress, BluetoothService.SerialPort);
+                stream = client.GetStream();
+            }
         }
 
         public void beginOpen()
