@@ -237,15 +237,15 @@ namespace GARVATRO.Device
             List<string> btPorts = new List<string>();
             try
             {
-                RegistryKey r = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                object io = r.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
+                using RegistryKey r = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                using RegistryKey io = r.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
                 if (io != null)
                 {
                     string[] subName = ((RegistryKey)io).GetSubKeyNames();
                     for (int i1 = 0; i1 < subName.Length; i1++)
                     {
                         string skName = subName[i1];
-                        RegistryKey sk = ((RegistryKey)io).OpenSubKey(skName);
+                        using RegistryKey sk = ((RegistryKey)io).OpenSubKey(skName);
                         if (sk != null)
                         {
                             string[] subName2 = sk.GetSubKeyNames();
@@ -257,10 +257,10 @@ namespace GARVATRO.Device
                                 // collected.
                                 if (subName3.Contains(addrg))
                                 {
-                                    RegistryKey rk3 = sk.OpenSubKey(subName3);
+                                    using RegistryKey rk3 = sk.OpenSubKey(subName3);
                                     if (rk3 != null)
                                     {
-                                        RegistryKey rk4 = rk3.OpenSubKey("Device Parameters");
+                                        using RegistryKey rk4 = rk3.OpenSubKey("Device Parameters");
                                         if (rk4 != null)
                                         {
                                             try
@@ -310,6 +310,11 @@ namespace GARVATRO.Device
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (btClient != null)
+                    btClient.Dispose();
             }
 
             // BLE devices are appended only when DeviceFactory enables them; they come from
@@ -364,7 +369,9 @@ namespace GARVATRO.Device
         public static string Identifier(string wmiClass, string wmiProperty)
         {
             string result = "";
-            foreach (ManagementObject mo in new ManagementClass(wmiClass).GetInstances())
+            using ManagementClass managementClass = new ManagementClass(wmiClass);
+            using ManagementObjectCollection instances = managementClass.GetInstances();
+            foreach (ManagementObject mo in instances)
             {
                 if (result == "")
                 {
@@ -374,6 +381,7 @@ namespace GARVATRO.Device
                         break;
                     }
                     catch (Exception) { }
+                    finally { mo.Dispose(); }
                 }
             }
             return result;

@@ -81,7 +81,7 @@ namespace GARVATRO.Device
 		/// </summary>
 		public override int GetHashCode()
 		{
-			int hash = PWM ^ WarmUpCoolDown ^ TrainingMode; 
+			int hash = WarmUpCoolDown ^ TrainingMode; 
 			return hash;
 		}
 
@@ -908,12 +908,7 @@ namespace GARVATRO.Device
 		{
 			get
 			{
-				if (newData)
-				{
-					newData = false;
-					return true;
-				}
-				return false;
+				return Interlocked.Exchange(ref newData, false);
 			}
 		}
 		/// <summary>

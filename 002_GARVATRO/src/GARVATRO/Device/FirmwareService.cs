@@ -259,7 +259,7 @@ namespace GARVATRO.Device
 				{
 					httpResponse = (HttpWebResponse)webEx.Response;
 				}
-				Stream stream = httpResponse.GetResponseStream();
+				using Stream stream = httpResponse.GetResponseStream();
 				MemoryStream dataStream = new MemoryStream();
 				int read = 0;
 				byte[] buf = new byte[4096];
@@ -293,7 +293,7 @@ namespace GARVATRO.Device
 				httpReq.Method = "GET";
 				HttpWebResponse httpResponse = null;
 				httpResponse = (HttpWebResponse)httpReq.GetResponse();
-				Stream stream = httpResponse.GetResponseStream();
+				using Stream stream = httpResponse.GetResponseStream();
 				MemoryStream dataStream = new MemoryStream();
 				int read = 0;
 				byte[] buf = new byte[4096];

@@ -202,7 +202,7 @@ namespace GARVATRO.DeviceList
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                if ((devType == 5) || (name.Substring(0, 2).ToLower() == "cr")) return true;
+                if ((devType == 5) || ((name != null) && (name.Length >= 2) && (name.Substring(0, 2).ToLower() == "cr"))) return true;
                 else return false;
             }
         }

@@ -40,7 +40,7 @@ namespace GARVATRO.DeviceList
 
             try
             {
-                ZipFile zip = ZipFile.Read(filename);
+                using ZipFile zip = ZipFile.Read(filename);
                 zip.Password = "ZIP_PASSWORD_PLACEHOLDER";
 
                 ZipEntry zipEntry = zip["GERAETE.INI"];
