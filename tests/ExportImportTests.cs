@@ -143,6 +143,11 @@ namespace Tests
 			// anonymized: the portal name stands for name and alias, the first name is empty
 			XmlElement anon = Export((e, d) => u.toXml(e, d, null, true, true), "User");
 			Assert.Equal(("portal", "", "portal"), (anon["Name"].InnerText, anon["FirstName"].InnerText, anon["Alias"].InnerText));
+			// anonymized, not minimized: no address, password hash or service passwords
+			u.PortalPassword = "pp"; u.KettFitPassword = "kp";
+			XmlElement anonFull = Export((e, d) => u.toXml(e, d, null, false, true), "User");
+			Assert.NotNull(anonFull["Height"]);
+			Assert.All(new[] { "City", "Street", "Password", "PortalPassword", "KettFitPassword" }, n => Assert.Null(anonFull[n]));
 
 			db = TestDb.On(TestDb.NewFile("xmlmin"));
 			User imp = new User(db);

@@ -244,11 +244,11 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Name", this.portalUsername );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "FirstName", "" );
 			}
-			if( !minimizeData || fcity != "" )
+			if( !anonymize && ( !minimizeData || fcity != "" ) )
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "City", fcity );
 			}
-			if( !minimizeData || fstreet != "" )
+			if( !anonymize && ( !minimizeData || fstreet != "" ) )
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Street", fstreet );
 			}
@@ -274,7 +274,8 @@ namespace GARVATRO.Database
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Height", fheight.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MemorySlot", ((int)fmemorySlot).ToString(nf) );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Password", fpassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Password", fpassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "RouteUnit", ((int)frouteUnit).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "SpeedUnit", ((int)fspeedUnit).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Weight",	fweight.ToString(nf) );
@@ -286,7 +287,8 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MinLimitPower", fminLimitPower.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "EnableGradeFromPitchCross", fenableGradeFromPitchCross.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalUsername",	portalUsername );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalPassword",	portalPassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalPassword",	portalPassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "GearSet",	((int)fgearSet).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "UseAutoGear",	UseAutoGear.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MaxAutoGearPower",	MaxPowerAutoGear.ToString(nf) );
@@ -300,7 +302,8 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "SportType", ((int)fSportType).ToString() );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "IdlePulse", fidlePulse.ToString() );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitUsername", kettfitUsername );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitPassword", kettfitPassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitPassword", kettfitPassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "ExternalKey", externalKey );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Alias", falias );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "HeartRateDevice", heartRateDevice );
