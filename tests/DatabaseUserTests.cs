@@ -419,6 +419,22 @@ namespace Tests
 			db.getInfo(info.ID, byId);
 			Assert.True(byId.Finished);
 			Assert.Equal(99, byId.LastPoint);
+			// a stored LastUse that is empty or no date: the rest of the row is still read
+			foreach (string lastUse in new[] { "", "x" })
+			{
+				TestDb.Scalar(db.DatabaseFilename, "UPDATE CourseInfo SET LastUse = '" + lastUse + "', LastUseUTC = '" + lastUse + "' WHERE ID = " + info.ID);
+				CourseInfo odd = new CourseInfo(db);
+				db.getInfo(info.ID, odd);
+				Assert.Equal((info.ID, 99), (odd.ID, odd.LastPoint));
+			}
+			// a write that fails (the file locked by another connection) is not taken for saved
+			using (var other = new System.Data.SQLite.SQLiteConnection("Data Source=" + db.DatabaseFilename))
+			{
+				other.Open();
+				using (var cmd = other.CreateCommand()) { cmd.CommandText = "BEGIN EXCLUSIVE"; cmd.ExecuteNonQuery(); }
+				byId.LastPoint = 5;
+				Assert.ThrowsAny<Exception>(() => byId.update());
+			}
 
 			db.deleteInfo(info.ID);
 			CourseInfo gone = new CourseInfo(db);

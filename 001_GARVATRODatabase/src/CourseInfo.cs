@@ -74,13 +74,13 @@ namespace GARVATRO.Database {
         }
         public override void insert() { _db.newInfo(this); }
         /// <summary>
-        /// Writes every column back under the connection mutex. Any database error is swallowed, so
-        /// a failed update leaves the row unchanged without notice.
+        /// Writes every column back under the connection mutex. A database error reaches the caller
+        /// (in the queue it rolls back the batch), and the command is disposed either way.
         /// </summary>
         public override void update() {
             try {
                 _db.ConnectionMutex.WaitOne();
-                SQLiteCommand cmd = _db.Connection.CreateCommand();
+                using SQLiteCommand cmd = _db.Connection.CreateCommand();
                 // Joins the queue's transaction when one is set, so this write commits or rolls
                 // back with the rest of the batch.
                 if (Transaction != null) cmd.Transaction = Transaction;
@@ -106,7 +106,6 @@ namespace GARVATRO.Database {
                 cmd.Parameters.AddWithValue("id", iint);
                 cmd.ExecuteNonQuery();
             }
-            catch {}
             finally {
                 // Released in finally so that a failed command cannot leave other database users
                 // blocked on the mutex.

@@ -636,9 +636,10 @@ namespace GARVATRO.Database {
                         if (!reader.IsDBNull(2))
                             info.CourseID = reader.GetString(2);
 
-                        if (!reader.IsDBNull(3))
+                        // An empty or unreadable LastUse is skipped, so LastUse keeps its earlier value
+                        // and the rest of the row is still read.
+                        if (!reader.IsDBNull(3) && DateTime.TryParse(reader.GetString(3), out DateTime dt1))
                         {
-                            DateTime dt1 = Convert.ToDateTime(reader.GetString(3));
                             info.setLastUseRaw(dt1);
                         }
 
@@ -657,9 +658,8 @@ namespace GARVATRO.Database {
                         if (!reader.IsDBNull(7))
                             info.LastTrainingID = reader.GetInt32(7);
 
-                        if (!reader.IsDBNull(8))
+                        if (!reader.IsDBNull(8) && DateTime.TryParse(reader.GetString(8), out DateTime dtutc))
                         {
-                            DateTime dtutc = Convert.ToDateTime(reader.GetString(8));
                             info.setLastUseUTCRaw(dtutc);
                         }
                         else
