@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using GARVATRO.Database;
@@ -57,11 +58,12 @@ namespace Tests
 			Assert.Equal(new[] { "Z0", "Z1", "Z2", "Z3", "Z4" }, got.Zones.Select(z => z.Name));
 			Assert.Equal(new[] { 59.5, 69.5, 79.5, 89.5, 99.5 }, got.Zones.Select(z => z.Maximum));
 			if (withWeights)
-				Assert.Equal(new[] { 65.5, 64.0 }, got.UserWeights.OrderBy(w => w.TimeUTC).Select(w => w.Weight));
+				Assert.Equal(new[] { (65.5, 2024), (64.0, 2024) }, got.UserWeights.OrderBy(w => w.TimeUTC).Select(w => (w.Weight, w.TimeUTC.Year)));
 
 			Training t = Assert.Single(got.Trainings);
 			t.loadIPN();
 			Assert.Equal(("Ride", 7.5, 1800, 420.0, 12, "SN1", true), (t.Name, t.Distance, t.Duration, t.EnergyUse, t.Strokes, t.DeviceSN, t.WithIPN));
+			Assert.InRange(t.CreatedUTC, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1));
 			Assert.Equal((140, 22000, 180, 9), (t.IPN.PulseResult, t.IPN.BFResult, t.IPN.PowerResult, t.IPN.RandomSeed));
 			List<TrainingData> points = t.getPoints();
 			Assert.Equal(new[] { 0, 10, 20 }, points.Select(p => p.PointInTime));
@@ -83,6 +85,14 @@ namespace Tests
 			System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)p);
 			m.Dispose();
 			return b;
+		}
+
+		/// <summary>Until disposed, this thread and the database worker run as on a machine with the given culture (th-TH: Buddhist calendar).</summary>
+		sealed class Machine : IDisposable
+		{
+			readonly CultureInfo was = CultureInfo.CurrentCulture, wasDefault = CultureInfo.DefaultThreadCurrentCulture;
+			public Machine(string culture) { CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(culture); }
+			public void Dispose() { CultureInfo.CurrentCulture = was; CultureInfo.DefaultThreadCurrentCulture = wasDefault; }
 		}
 
 		static BinMsgIOV2 Msg(byte[] b)
@@ -108,8 +118,14 @@ namespace Tests
 		public void UserXmlRoundTripIntoAnotherDatabase()
 		{
 			DB db = TestDb.On(TestDb.NewFile("xmlsrc"));
-			User u = MakeUser(db, "Muster");
-			XmlElement xml = Export(u.toXml, "User");
+			User u;
+			XmlElement xml;
+			// stored and exported on a machine with another calendar, imported here
+			using (new Machine("th-TH"))
+			{
+				u = MakeUser(db, "Muster");
+				xml = Export(u.toXml, "User");
+			}
 			// the zones sit inside <Zones>
 			Assert.Equal(5, xml["Zones"].GetElementsByTagName("Zone").Count);
 
@@ -196,14 +212,20 @@ namespace Tests
 		public void BinaryRoundTripIntoAnotherDatabase()
 		{
 			DB db = TestDb.On(TestDb.NewFile("binsrc"));
-			User u = MakeUser(db, "Muster");
-			// exported as the host picks it from the list: settings and zones not loaded yet
-			byte[] user = Bytes(Assert.Single(db.getAllUsers()).toBinary());
-			Training source = u.Trainings[0];
-			source.Notice = "first";
-			byte[] training = Bytes(source.toBinary());
-			source.Notice = "changed";
-			byte[] changed = Bytes(source.toBinary());
+			User u;
+			byte[] user, training, changed;
+			// stored and exported on a machine with another calendar, imported here
+			using (new Machine("th-TH"))
+			{
+				u = MakeUser(db, "Muster");
+				// exported as the host picks it from the list: settings and zones not loaded yet
+				user = Bytes(Assert.Single(db.getAllUsers()).toBinary());
+				Training source = u.Trainings[0];
+				source.Notice = "first";
+				training = Bytes(source.toBinary());
+				source.Notice = "changed";
+				changed = Bytes(source.toBinary());
+			}
 
 			db = TestDb.On(TestDb.NewFile("bindst"));
 			User imp = new User(db);

@@ -43,8 +43,8 @@ namespace GARVATRO.Database
 
             // Both times are written to whole seconds without a zone marker, so fractions of a
             // second are lost on a round trip.
-            Helper.addElement(refDocument, targetElement, "Created", this.fcreated.ToString("yyyy-MM-dd HH:mm:ss"));
-            Helper.addElement(refDocument, targetElement, "CreatedUTC", fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss"));
+            Helper.addElement(refDocument, targetElement, "Created", this.fcreated.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+            Helper.addElement(refDocument, targetElement, "CreatedUTC", fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             Helper.addElement(refDocument, targetElement, "StartIndex", this.fstartIndex.ToString(ni));
             Helper.addElement(refDocument, targetElement, "StartDistance", this.fdistance.ToString(ni));
         }
@@ -55,14 +55,14 @@ namespace GARVATRO.Database
         public void fromXML(XmlElement element)
         {
             string strUTC; 
-            fcreated = Convert.ToDateTime(Helper.getElementValue(element, "Created"));
+            fcreated = Convert.ToDateTime(Helper.getElementValue(element, "Created"), CultureInfo.InvariantCulture);
 
             // Older XML without a CreatedUTC element gets its UTC time rebuilt from the local time
             // in the else branch.
             strUTC = Helper.getElementValue(element, "CreatedUTC");
             if (strUTC != "")
             {
-                fcreatedUTC = Convert.ToDateTime(strUTC);
+                fcreatedUTC = Convert.ToDateTime(strUTC, CultureInfo.InvariantCulture);
             }
             else
             {
@@ -89,7 +89,7 @@ namespace GARVATRO.Database
             msg.writeShortValue(Common.BinaryExportVersion);
             // Only the UTC time is sent; the receiver rebuilds the local time through the
             // CreatedUTC setter.
-            msg.writeStringValue(fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss"));                               // Created
+            msg.writeStringValue(fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));                               // Created
             msg.writeIntValue(fstartIndex);                                                                  // StartIndex
             // The distance is narrowed to float, so the value read back can differ slightly from
             // the double that was stored.
@@ -116,7 +116,7 @@ namespace GARVATRO.Database
                 {
                     // The property setter is used on purpose so the local time is recomputed from
                     // the received UTC time.
-                    CreatedUTC = Convert.ToDateTime(msg.getStringValue());
+                    CreatedUTC = Convert.ToDateTime(msg.getStringValue(), CultureInfo.InvariantCulture);
                     fstartIndex = msg.getIntValue();                                                        // StartIndex
                     fdistance = msg.getFloatValue();                                                        // StartDistance
 

@@ -222,8 +222,8 @@ namespace GARVATRO.Database
             PELLERIX.Common.Helper.addElement(refDocument, targetElement, "GUID", fguid);
             // The date is written without a zone marker. The reader relies on Created and
             // CreatedUTC being separate elements to tell local time from UTC.
-            PELLERIX.Common.Helper.addElement(refDocument, targetElement, "Created", fcreated.ToString("yyyy-MM-dd HH:mm:ss"));
-            PELLERIX.Common.Helper.addElement(refDocument, targetElement, "CreatedUTC", fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss"));
+            PELLERIX.Common.Helper.addElement(refDocument, targetElement, "Created", fcreated.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+            PELLERIX.Common.Helper.addElement(refDocument, targetElement, "CreatedUTC", fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             PELLERIX.Common.Helper.addElement(refDocument, targetElement, "Distance", (fdistance).ToString(provider));
             PELLERIX.Common.Helper.addElement(refDocument, targetElement, "Duration", (fduration).ToString(provider));
             PELLERIX.Common.Helper.addElement(refDocument, targetElement, "EnergyUse", (fenergyuse).ToString(provider));
@@ -352,13 +352,13 @@ namespace GARVATRO.Database
         public void fromXML(XmlElement element)
         {
             this.fguid = PELLERIX.Common.Helper.getElementValue(element, "GUID");
-            this.fcreated = Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(element, "Created"));
+            this.fcreated = Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(element, "Created"), CultureInfo.InvariantCulture);
             string createdUTCString = PELLERIX.Common.Helper.getElementValue(element, "CreatedUTC");
             // Older files may lack CreatedUTC. In that case it is derived from the local Created
             // value using this machine's time zone.
             if (createdUTCString != "")
             {
-                this.fcreatedUTC = Convert.ToDateTime(createdUTCString);
+                this.fcreatedUTC = Convert.ToDateTime(createdUTCString, CultureInfo.InvariantCulture);
             }
             else
             {
@@ -495,7 +495,7 @@ namespace GARVATRO.Database
             trainingMessage.writeMessageType((short)6);
             trainingMessage.writeShortValue((short)Common.BinaryExportVersion);
             trainingMessage.writeStringValue(this.fguid);
-            trainingMessage.writeStringValue(this.fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss"));
+            trainingMessage.writeStringValue(this.fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             trainingMessage.writeStringValue(this.fname);
             trainingMessage.writeIntValue(this.fdeviceid);
             trainingMessage.writeStringValue(this.fdeviceKI);
@@ -707,7 +707,7 @@ namespace GARVATRO.Database
                     this.fguid = trainingMsg.getStringValue();
                     // Setting CreatedUTC also derives the local Created value, so the assignment
                     // on the next line repeats that conversion.
-                    this.CreatedUTC = Convert.ToDateTime(trainingMsg.getStringValue());
+                    this.CreatedUTC = Convert.ToDateTime(trainingMsg.getStringValue(), CultureInfo.InvariantCulture);
                     this.Created = this.fcreatedUTC.ToLocalTime();
                     this.fname = trainingMsg.getStringValue();
                     this.fdeviceid = trainingMsg.getIntValue();

@@ -254,11 +254,11 @@ namespace GARVATRO.Database
 			}
 			if( !anonymize )
 			{
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday",	fbirthday.ToString("yyyy-MM-dd") );
+				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday",	fbirthday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			}
 			else
 			{
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday", DateTime.Now.ToString("yyyy-MM-dd") );
+				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday", DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			}
 			if( !minimizeData )
 			{
@@ -381,7 +381,7 @@ namespace GARVATRO.Database
 
 			try
 			{
-				DateTime userBirthday = System.Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(userElement, "Birthday"));
+				DateTime userBirthday = System.Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(userElement, "Birthday"), CultureInfo.InvariantCulture);
 				this.fbirthday = userBirthday;
 			}
 			catch (Exception /*e*/)
@@ -552,7 +552,7 @@ namespace GARVATRO.Database
 			userData.writeStringValue( this.ffirstname );
 			userData.writeStringValue( this.fcity );
 			userData.writeStringValue( this.fstreet );
-			userData.writeStringValue( this.fbirthday.ToString("yyyy-MM-dd") );
+			userData.writeStringValue( this.fbirthday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			userData.writeIntValue( (int)this.fenergyUnit );
 			userData.writeIntValue( (int)this.fgender );
 			userData.writeStringValue( this.portalUsername );
@@ -664,7 +664,7 @@ namespace GARVATRO.Database
 							String userBirthdayStr = userData.getStringValue();
 							try
 							{
-								DateTime userBirthday = System.Convert.ToDateTime(userBirthdayStr);
+								DateTime userBirthday = System.Convert.ToDateTime(userBirthdayStr, CultureInfo.InvariantCulture);
 								this.Birthday = userBirthday;
 							}
 							catch( System.Exception /*e*/ )

@@ -1,5 +1,6 @@
 using System;
 using System.Data.SQLite;
+using System.Globalization;
 using PELLERIX.Common;
 using PELLERIX.Binary;
 
@@ -109,7 +110,7 @@ namespace GARVATRO.Database
             msg.writeShortValue(Common.BinaryExportVersion);
             // The time is sent as UTC text to whole seconds, and the weight below is narrowed to
             // float.
-            msg.writeStringValue(fdtUTC.ToString("yyyy-MM-dd HH:mm:ss"));                                    // Time
+            msg.writeStringValue(fdtUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));                                    // Time
             msg.writeFloatValue((float)fweight);                                                             // Weight
             return msg;
         }
@@ -125,7 +126,7 @@ namespace GARVATRO.Database
                 {
                     // Using the TimeUTC setter keeps the local time consistent with the received
                     // value.
-                    TimeUTC = Convert.ToDateTime(msg.getStringValue());                                     // Time
+                    TimeUTC = Convert.ToDateTime(msg.getStringValue(), CultureInfo.InvariantCulture);                                     // Time
                     fweight = msg.getFloatValue();                                                          // Weight
 
                     return true;
