@@ -86,9 +86,6 @@ namespace GARVATRO.Database
                         cmd.ExecuteNonQuery();
                     }
                 }
-                catch (Exception)
-                {
-                }
                 finally
                 {
                     sqlConMutex.ReleaseMutex();

@@ -346,7 +346,7 @@ namespace GARVATRO.Database
                                                                                             // Both connections are closed and a 500 ms pause
                                                                                             // follows, so neither file is held open when the
                                                                                             // original is deleted and the new one is renamed.
-                                                                                            newDB.closeDB();
+                                                                                            newDB.Dispose();
                                                                                             closeDB();
                                                                                             System.Threading.Thread.Sleep(500);
                                                                                             File.Delete(dbFilename);
@@ -378,7 +378,7 @@ namespace GARVATRO.Database
             }
             // On failure, the original file stays in place, but this instance is left closed. The
             // caller has to call openDB again before using it.
-            newDB.closeDB();
+            newDB.Dispose();
             closeDB();
             return false;   
         }

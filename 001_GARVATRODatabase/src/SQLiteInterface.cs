@@ -110,8 +110,8 @@ namespace GARVATRO.Database {
         /// <summary>
         /// Deletes the old summary first and then inserts a fresh one, so running it again leaves a
         /// single current row. If the training row does not exist, the old summary is still removed
-        /// and nothing is inserted. Errors are swallowed, and a failure after the delete can leave
-        /// the training with no summary.
+        /// and nothing is inserted. An error reaches the queue, which rolls back the batch, so a
+        /// failure after the delete does not leave the training without its summary.
         /// </summary>
         public override void execute() {
             SQLiteDataReader reader = null;
@@ -271,8 +271,6 @@ namespace GARVATRO.Database {
                     cmd.Parameters.AddWithValue("AutoPower_Max", AutoPower_Min.Maximum);
                     cmd.ExecuteNonQuery();
                 }
-            }
-            catch (Exception) {
             }
             finally {
                 // Closes a reader left open by an exception so the connection can be used again
