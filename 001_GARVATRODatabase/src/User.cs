@@ -244,21 +244,21 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Name", this.portalUsername );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "FirstName", "" );
 			}
-			if( !minimizeData || fcity != "" )
+			if( !anonymize && ( !minimizeData || fcity != "" ) )
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "City", fcity );
 			}
-			if( !minimizeData || fstreet != "" )
+			if( !anonymize && ( !minimizeData || fstreet != "" ) )
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Street", fstreet );
 			}
 			if( !anonymize )
 			{
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday",	fbirthday.ToString("yyyy-MM-dd") );
+				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday",	fbirthday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			}
 			else
 			{
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday", DateTime.Now.ToString("yyyy-MM-dd") );
+				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Birthday", DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			}
 			if( !minimizeData )
 			{
@@ -274,7 +274,8 @@ namespace GARVATRO.Database
 			{
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Height", fheight.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MemorySlot", ((int)fmemorySlot).ToString(nf) );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Password", fpassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Password", fpassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "RouteUnit", ((int)frouteUnit).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "SpeedUnit", ((int)fspeedUnit).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Weight",	fweight.ToString(nf) );
@@ -286,7 +287,8 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MinLimitPower", fminLimitPower.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "EnableGradeFromPitchCross", fenableGradeFromPitchCross.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalUsername",	portalUsername );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalPassword",	portalPassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "PortalPassword",	portalPassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "GearSet",	((int)fgearSet).ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "UseAutoGear",	UseAutoGear.ToString(nf) );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "MaxAutoGearPower",	MaxPowerAutoGear.ToString(nf) );
@@ -300,7 +302,8 @@ namespace GARVATRO.Database
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "SportType", ((int)fSportType).ToString() );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "IdlePulse", fidlePulse.ToString() );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitUsername", kettfitUsername );
-				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitPassword", kettfitPassword );
+				if( !anonymize )
+					PELLERIX.Common.Helper.addElement( refDocument, targetElement, "KettFitPassword", kettfitPassword );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "ExternalKey", externalKey );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "Alias", falias );
 				PELLERIX.Common.Helper.addElement( refDocument, targetElement, "HeartRateDevice", heartRateDevice );
@@ -378,7 +381,7 @@ namespace GARVATRO.Database
 
 			try
 			{
-				DateTime userBirthday = System.Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(userElement, "Birthday"));
+				DateTime userBirthday = System.Convert.ToDateTime(PELLERIX.Common.Helper.getElementValue(userElement, "Birthday"), CultureInfo.InvariantCulture);
 				this.fbirthday = userBirthday;
 			}
 			catch (Exception /*e*/)
@@ -552,7 +555,7 @@ namespace GARVATRO.Database
 			userData.writeStringValue( this.ffirstname );
 			userData.writeStringValue( this.fcity );
 			userData.writeStringValue( this.fstreet );
-			userData.writeStringValue( this.fbirthday.ToString("yyyy-MM-dd") );
+			userData.writeStringValue( this.fbirthday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) );
 			userData.writeIntValue( (int)this.fenergyUnit );
 			userData.writeIntValue( (int)this.fgender );
 			userData.writeStringValue( this.portalUsername );
@@ -664,7 +667,7 @@ namespace GARVATRO.Database
 							String userBirthdayStr = userData.getStringValue();
 							try
 							{
-								DateTime userBirthday = System.Convert.ToDateTime(userBirthdayStr);
+								DateTime userBirthday = System.Convert.ToDateTime(userBirthdayStr, CultureInfo.InvariantCulture);
 								this.Birthday = userBirthday;
 							}
 							catch( System.Exception /*e*/ )
