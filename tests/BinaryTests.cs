@@ -340,6 +340,68 @@ namespace Tests
 			}
 		}
 
+		private static byte[] Header(short type, params object[] values) => Magic.Concat(BitConverter.GetBytes(type))
+			.Concat(values.SelectMany(v => v is short s ? BitConverter.GetBytes(s) : BitConverter.GetBytes((int)v))).ToArray();
+
+		[Fact]
+		public void Readers_LengthFieldShorterThanTheHeaderOrOverflowing_IsNotTaken_TheNextMessageIs()
+		{
+			var v1 = new BinMsgIO();
+			v1.initWriter();
+			v1.writeMessageType(8);
+			byte* p;
+			int n = v1.getBuffer(&p, true);
+			byte[] goodV1 = Take(p, n), goodV2 = V2Bytes(V2Message(8, "ok"), true), goodV4 = V4Message(null).getBuffer(true);
+			v1 = new BinMsgIO();
+			Assert.Equal(12, v1.addReaderBuf(Header(1, (short)3)));
+			Assert.Equal(0, v1.addReaderBuf(goodV1));
+
+			var v2 = new BinMsgIOV2();
+			Assert.Equal(14, v2.addReaderBuf(Header(1, 3)));
+			Assert.Equal(0, v2.addReaderBuf(goodV2));
+			var v3 = new BinMsgIOV3();
+			Assert.Equal(14, v3.addReaderBuf(Header(1, 3)));
+			Assert.Equal(0, v3.addReaderBuf(goodV2));
+			var v3Data = new BinMsgIOV3 { MessageLenghtOnlyFromData = true };
+			Assert.Equal(14, v3Data.addReaderBuf(Header(1, int.MaxValue)));
+			var v4 = new BinMsgIOV4();
+			v4.addReaderBuf(Header(1, 3));
+			Assert.Equal(0, v4.addReaderBuf(goodV4));
+			var v4Data = new BinMsgIOV4 { MessageLenghtOnlyFromData = true };
+			v4Data.addReaderBuf(Header(1, -1));
+			Assert.Equal(0, v4Data.addReaderBuf(Header(2, 0)));
+			v1.reset();
+			v2.reset();
+			v3.reset();
+			v4.reset();
+			Assert.Equal(new short[] { 8, 8, 8, 4, 2 },
+				new[] { v1.getMessageType(), v2.getMessageType(), v3.getMessageType(), v4.getMessageType(), v4Data.getMessageType() });
+		}
+
+		[Fact]
+		public void Readers_NegativeStringLength_ReadsEmpty_AndGoOn()
+		{
+			var v1 = new BinMsgIO();
+			fixed (byte* b = Header(1, (short)8, (short)-2, (short)77)[8..])
+				v1.setBuffer(b, 8);
+			v1.reset();
+			Assert.Equal("", v1.getStringValue());
+			Assert.Equal(77, v1.getShortValue());
+
+			var v4 = new BinMsgIOV4();
+			v4.setBuffer(Header(1, 14, -4, 77)[8..]);
+			v4.reset();
+			Assert.Equal("", v4.getStringValue());
+			Assert.Equal(77, v4.getIntValue());
+
+			var e = new EBinMsgIO();
+			e.initWriter();
+			e.writeMessageType(1);
+			e.writeShortValue(-2);
+			e.reset();
+			Assert.Equal("", e.getStringValue());
+		}
+
 		[Fact]
 		public void Licence_InitializeRefuses_AndMessagesCannotBeMade()
 		{

@@ -96,7 +96,7 @@ namespace PELLERIX.Binary
 						short* pSlen = (short*)(pBuf + magicPos + 2);
 						short sLen = *pSlen;
 						messageLen = sLen;
-						if (sLen <= 0)
+						if (sLen < 4)
 							returnValue = bufLen;
 						else
 						{
@@ -177,7 +177,7 @@ namespace PELLERIX.Binary
 				short* pSlen = (short*)(inBuf + magicPos + 2);
 				short sLen = *pSlen;
 				messageLen = sLen;
-				if (sLen <= 0)
+				if (sLen < 4)
 					return len;
 
 				byte* p = (byte*)Marshal.AllocHGlobal(new IntPtr(sLen)).ToPointer();
@@ -313,7 +313,7 @@ namespace PELLERIX.Binary
 				short sLen = *(short*)(buffer + ctp);
 				currentPosition = clen;
 
-				if (sLen + clen <= messageLen2)
+				if (sLen >= 0 && sLen + clen <= messageLen2)
 				{
 					string returnValue = "";
 					try

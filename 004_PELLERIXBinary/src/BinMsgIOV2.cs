@@ -110,7 +110,7 @@ namespace PELLERIX.Binary
                     return len;
                 }
                 messageLen = *(int*)(inBuf + start + 2);
-                if (messageLen <= 0)
+                if (messageLen < 6)
                 {
                     return len;
                 }

@@ -102,7 +102,7 @@ namespace PELLERIX.Binary
 
                 int msgLen = *(int*)(inBuf + i + 2);
                 messageLen = msgLen;
-                if ((messageLenOnlyFromData && msgLen < 0) || (!messageLenOnlyFromData && msgLen <= 0))
+                if ((messageLenOnlyFromData && (msgLen < 0 || msgLen > int.MaxValue - 6)) || (!messageLenOnlyFromData && msgLen < 6))
                     return len;
                 if (messageLenOnlyFromData)
                     messageLen = msgLen + 6;

@@ -158,7 +158,7 @@ namespace PELLERIX.Binary
                         this.messageLen = length;
                         bool fromData = this.messageLenOnlyFromData;
 
-                        if (!fromData && length == 0)
+                        if ((!fromData && (int) length < 6) || (fromData && length > int.MaxValue - 6))
                         {
                             rest = available;
                         }
@@ -259,7 +259,7 @@ namespace PELLERIX.Binary
                 UInt32 length = (UInt32) (*(int *) (inBuf + start + 2));
                 this.messageLen = length;
                 bool fromData = this.messageLenOnlyFromData;
-                if (!fromData && length == 0)
+                if ((!fromData && (int) length < 6) || (fromData && length > int.MaxValue - 6))
                 {
                     return available;
                 }
@@ -434,7 +434,7 @@ namespace PELLERIX.Binary
                     {
                         return null;
                     }
-                    if ((uint)((int)next + length) <= total)
+                    if (length >= 0 && (uint)((int)next + length) <= total)
                     {
                         string result2 = "";
                         try

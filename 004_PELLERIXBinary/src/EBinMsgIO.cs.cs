@@ -103,6 +103,8 @@ namespace PELLERIX.Binary
             int currentPosition = this.currentPosition;
             short length = *((short*) (this.buffer + currentPosition));
             this.currentPosition = currentPosition + 2;
+            if (length < 0 || this.currentPosition + length > this.bufferLen)
+                return "";
             string result = new string((sbyte*) (this.buffer + this.currentPosition), 0, (int)length, Encoding.ASCII);
             this.currentPosition = length + this.currentPosition;
             return result;
