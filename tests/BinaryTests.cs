@@ -403,6 +403,38 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Int16Lengths_MessagesPast16KiBGrow_ValuesPast32KiBThrow()
+		{
+			byte[] blob = new byte[20000];
+			blob[^1] = 7;
+			var v1 = new BinMsgIO();
+			v1.initWriter();
+			fixed (byte* b = blob)
+				v1.writeBlobValue(b, blob.Length);
+			byte* p;
+			int n = v1.getBuffer(&p, false);
+			var r = new BinMsgIO();
+			fixed (byte* b = Take(p, n))
+				r.setBuffer(b, n);
+			r.reset();
+			Assert.Equal(blob, Take(r.getBlobValue(), blob.Length));
+
+			var e = new EBinMsgIO();
+			e.initWriter();
+			e.writeStringValue(new string('e', 20000));
+			e.reset();
+			Assert.Equal(new string('e', 20000), e.getStringValue());
+
+			var v2 = new BinMsgIOV2();
+			v2.initWriter();
+			IntPtr big = Marshal.AllocHGlobal(40000);
+			Assert.Throws<OverflowException>(() => v1.writeBlobValue((byte*)big, 40000));
+			Assert.Throws<OverflowException>(() => v2.writeBlobValue((byte*)big, 40000));
+			Marshal.FreeHGlobal(big);
+			Assert.Throws<OverflowException>(() => v2.writeStringValue(new string('x', 20000)));
+		}
+
+		[Fact]
 		public void Licence_InitializeRefuses_AndMessagesCannotBeMade()
 		{
 			try

@@ -532,7 +532,7 @@ namespace PELLERIX.Binary
 				}
 				while (this.currentPosition >= this.bufferLen - len - 2);
 			}
-			writeShortValue((short)len);
+			writeShortValue(checked((short)len));
 			copyMemory(buffer + this.currentPosition, len, val, len);
 			this.currentPosition += len;
 
@@ -553,7 +553,7 @@ namespace PELLERIX.Binary
 
 		public unsafe int getBuffer(byte** buffer, bool withMagic)
 		{
-			short lenOfContent = (short)this.currentPosition;
+			short lenOfContent = checked((short)this.currentPosition);
 			messageLen = lenOfContent;
 			*(short*)(this.buffer + 2) = lenOfContent;
 			if (withMagic)
@@ -599,11 +599,11 @@ namespace PELLERIX.Binary
 			this.buffer = null;
 			if (io.buffer != null)
 			{
-				short num = io.bufferLen;
+				int num = io.bufferLen;
 				bufferLen = num;
 				byte* pv = (byte*)Marshal.AllocHGlobal(new IntPtr(num)).ToPointer();
 				this.buffer = pv;
-				short num2 = bufferLen;
+				int num2 = bufferLen;
 				copyMemory(pv, num2, io.buffer, num2);
 			}
 			this.traceString = io.traceString;
@@ -611,9 +611,9 @@ namespace PELLERIX.Binary
 
 		private unsafe void increaseBufferSize()
 		{
-			short num = this.bufferLen;
-			short num2 = num;
-			this.bufferLen = (short)((int)num << 1);
+			int num = this.bufferLen;
+			int num2 = num;
+			this.bufferLen = num << 1;
 			byte* ptr = this.buffer;
 			byte* pv = (byte*)Marshal.AllocHGlobal(new IntPtr(this.bufferLen)).ToPointer();
 			this.buffer = pv;
@@ -630,7 +630,7 @@ namespace PELLERIX.Binary
 		private unsafe byte* buffer;
 		private int currentPosition;
 		private string traceString;
-		private short bufferLen;
+		private int bufferLen;
 		private short messageLen;
 
 		#region IDisposable Members

@@ -384,7 +384,7 @@ namespace PELLERIX.Binary
             {
                 increaseBufferSize();
             }
-            writeShortValue((short)len);
+            writeShortValue(checked((short)len));
             if (len > 0)
             {
                 fixed (char* text = val)
@@ -421,7 +421,7 @@ namespace PELLERIX.Binary
             {
                 increaseBufferSize();
             }
-            writeShortValue((short)len);
+            writeShortValue(checked((short)len));
             copyMemory(buffer + currentPosition, len, val, len);
             currentPosition += len;
         }

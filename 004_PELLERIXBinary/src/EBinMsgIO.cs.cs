@@ -8,7 +8,7 @@ namespace PELLERIX.Binary
     {
         private unsafe byte *buffer;
         private int currentPosition;
-        private Int16 bufferLen;
+        private int bufferLen;
         private Int16 messageLen;
 
         public unsafe EBinMsgIO(EBinMsgIO msg)
@@ -167,7 +167,7 @@ namespace PELLERIX.Binary
                 }
                 while (this.currentPosition >= ((int)this.bufferLen - (bytes.Length + 2)));
             }
-            this.writeShortValue((short)bytes.Length);
+            this.writeShortValue(checked((short)bytes.Length));
             for (int i = 0; i < bytes.Length; i++)
             {
                 *(this.buffer + currentPosition + i) = bytes[i];
@@ -200,8 +200,8 @@ namespace PELLERIX.Binary
 
         private unsafe void increaseBufferSize()
         {
-            Int16 oldLength = this.bufferLen;
-            this.bufferLen = (Int16) (oldLength * 2);
+            int oldLength = this.bufferLen;
+            this.bufferLen = oldLength * 2;
             byte* old = this.buffer;
             this.buffer = (byte*) NativeMemory.Allocate((UInt32) this.bufferLen);
             NativeMemory.Copy((void*) this.buffer, (UInt32) this.bufferLen, (void*) old, (UInt32) oldLength);
