@@ -110,7 +110,7 @@ namespace PELLERIX.Binary
                     return len;
                 }
                 messageLen = *(int*)(inBuf + start + 2);
-                if (messageLen <= 0)
+                if (messageLen < 6)
                 {
                     return len;
                 }
@@ -384,7 +384,7 @@ namespace PELLERIX.Binary
             {
                 increaseBufferSize();
             }
-            writeShortValue((short)len);
+            writeShortValue(checked((short)len));
             if (len > 0)
             {
                 fixed (char* text = val)
@@ -421,7 +421,7 @@ namespace PELLERIX.Binary
             {
                 increaseBufferSize();
             }
-            writeShortValue((short)len);
+            writeShortValue(checked((short)len));
             copyMemory(buffer + currentPosition, len, val, len);
             currentPosition += len;
         }
