@@ -38,7 +38,7 @@ namespace Tests
 		public static string NewFile(string name) => Path.Combine(Dir, name + "-" + Guid.NewGuid().ToString("N") + ".db");
 
 		/// <summary>Runs a statement or a scalar query on the file beside the library's connection.</summary>
-		public static object Scalar(string file, string sql)
+		public static object Scalar(string file, string sql, params object[] values)
 		{
 			using (var con = new SQLiteConnection("Data Source=" + file))
 			{
@@ -46,6 +46,8 @@ namespace Tests
 				using (var cmd = con.CreateCommand())
 				{
 					cmd.CommandText = sql;
+					for (int i = 0; i < values.Length; i++)
+						cmd.Parameters.AddWithValue("p" + i, values[i]);
 					return cmd.ExecuteScalar();
 				}
 			}

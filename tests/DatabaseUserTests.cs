@@ -422,7 +422,7 @@ namespace Tests
 			// a stored LastUse that is empty or no date: the rest of the row is still read
 			foreach (string lastUse in new[] { "", "x" })
 			{
-				TestDb.Scalar(db.DatabaseFilename, "UPDATE CourseInfo SET LastUse = '" + lastUse + "', LastUseUTC = '" + lastUse + "' WHERE ID = " + info.ID);
+				TestDb.Scalar(db.DatabaseFilename, "UPDATE CourseInfo SET LastUse = @p0, LastUseUTC = @p0 WHERE ID = @p1", lastUse, info.ID);
 				CourseInfo odd = new CourseInfo(db);
 				db.getInfo(info.ID, odd);
 				Assert.Equal((info.ID, 99), (odd.ID, odd.LastPoint));
