@@ -93,8 +93,7 @@ namespace PELLERIX.Binary
 						returnValue = bufLen;
 					else
 					{
-						short* pSlen = (short*)(pBuf + magicPos + 2);
-						short sLen = *pSlen;
+						short sLen = *(short*)(pBuf + magicPos + 2);
 						messageLen = sLen;
 						if (sLen < 4)
 							returnValue = bufLen;
@@ -174,8 +173,7 @@ namespace PELLERIX.Binary
 				if ((uint)lenAfterMagic < 4u)
 					return len;
 
-				short* pSlen = (short*)(inBuf + magicPos + 2);
-				short sLen = *pSlen;
+				short sLen = *(short*)(inBuf + magicPos + 2);
 				messageLen = sLen;
 				if (sLen < 4)
 					return len;
@@ -599,25 +597,22 @@ namespace PELLERIX.Binary
 			this.buffer = null;
 			if (io.buffer != null)
 			{
-				int num = io.bufferLen;
-				bufferLen = num;
-				byte* pv = (byte*)Marshal.AllocHGlobal(new IntPtr(num)).ToPointer();
+				bufferLen = io.bufferLen;
+				byte* pv = (byte*)Marshal.AllocHGlobal(new IntPtr(bufferLen)).ToPointer();
 				this.buffer = pv;
-				int num2 = bufferLen;
-				copyMemory(pv, num2, io.buffer, num2);
+				copyMemory(pv, bufferLen, io.buffer, bufferLen);
 			}
 			this.traceString = io.traceString;
 		}
 
 		private unsafe void increaseBufferSize()
 		{
-			int num = this.bufferLen;
-			int num2 = num;
-			this.bufferLen = num << 1;
+			int oldLen = this.bufferLen;
+			this.bufferLen = oldLen << 1;
 			byte* ptr = this.buffer;
 			byte* pv = (byte*)Marshal.AllocHGlobal(new IntPtr(this.bufferLen)).ToPointer();
 			this.buffer = pv;
-			copyMemory(pv, this.bufferLen, ptr, num2);
+			copyMemory(pv, this.bufferLen, ptr, oldLen);
 			if (null != ptr)
 				Marshal.FreeHGlobal(new IntPtr(ptr));
 		}

@@ -26,7 +26,7 @@ namespace PELLERIX.Binary
 
         public unsafe BinMsgIOV3(BinMsgIOV3 msg)
         {
-            buffer = (byte*)0;
+            buffer = null;
             currentPosition = 0;
             bufferLen = 0;
             messageLen = 0;
@@ -37,7 +37,7 @@ namespace PELLERIX.Binary
         {
             messageLenOnlyFromData = false;
             magic = BitConverter.GetBytes(-1296755217705992193L);
-            buffer = (byte*)0;
+            buffer = null;
             currentPosition = 0;
             bufferLen = 0;
             messageLen = 0;
@@ -51,7 +51,7 @@ namespace PELLERIX.Binary
             byte* ptr = buffer;
             if (ptr != null)
                 delete(ptr);
-            buffer = (byte*)0;
+            buffer = null;
             messageLen = 0;
             bufferLen = 0;
             currentPosition = 0;
@@ -125,20 +125,20 @@ namespace PELLERIX.Binary
             }
 
             int pos = currentPosition;
-            int lens = messageLen;
+            int total = messageLen;
 
-            if (pos < lens)
+            if (pos < total)
             {
-                if (pos + len > lens)
+                if (pos + len > total)
                 {
-                    int rest = lens - pos;
+                    int rest = total - pos;
 
                     memcpy_s(buffer + pos, (uint)rest, inBuf, (uint)rest);
                     currentPosition = messageLen;
                     return len - rest;
                 }
 
-                memcpy_s(buffer + pos, (uint)(lens - pos), inBuf, (uint)len);
+                memcpy_s(buffer + pos, (uint)(total - pos), inBuf, (uint)len);
                 int newPos = len + currentPosition;
                 currentPosition = newPos;
                 return newPos - messageLen;
@@ -316,13 +316,13 @@ namespace PELLERIX.Binary
         public unsafe byte* getBlobValue([MarshalAs(UnmanagedType.U1)] bool withLength) {
             if (withLength) {
                 if (currentPosition + 4 <= messageLen) {
-                    int k = getIntValue();
-                    if (k < 0 || k > messageLen - currentPosition)
+                    int length = getIntValue();
+                    if (length < 0 || length > messageLen - currentPosition)
                         return null;
-                    byte* temp = (byte*)new_((uint)k);
+                    byte* temp = (byte*)new_((uint)length);
 
-                    memcpy_s(temp, (uint)k, buffer + currentPosition, (uint)k);
-                    currentPosition += k;
+                    memcpy_s(temp, (uint)length, buffer + currentPosition, (uint)length);
+                    currentPosition += length;
                     return temp;
                 }
                 return null;
@@ -343,9 +343,9 @@ namespace PELLERIX.Binary
             int cp = pos + 8;
 
             if (cp <= messageLen) {
-                long r = *(long*)(buffer + pos);
+                long result = *(long*)(buffer + pos);
                 currentPosition = cp;
-                return r;
+                return result;
             }
 
             return 0;
@@ -358,9 +358,8 @@ namespace PELLERIX.Binary
             int cp = pos + 4;
 
             if (cp <= this.messageLen) {
-                int r = *(int*)(this.buffer + pos);
+                len = *(int*)(this.buffer + pos);
                 this.currentPosition = cp;
-                len = r;
             } else
                 len = 0;
             pos = this.currentPosition;
@@ -508,7 +507,7 @@ namespace PELLERIX.Binary
             bufferLen = 0;
             currentPosition = io.currentPosition;
             messageLen = io.messageLen;
-            buffer = (byte*)0;
+            buffer = null;
             messageLenOnlyFromData = io.messageLenOnlyFromData;
             magic = new byte[io.magic.Length];
 
@@ -546,7 +545,7 @@ namespace PELLERIX.Binary
             if (ptr != null)
                 delete(ptr);
 
-            buffer = (byte*)0;
+            buffer = null;
         }
 
         private static unsafe void* new_(uint size)
@@ -582,7 +581,7 @@ namespace PELLERIX.Binary
                 byte* ptr = buffer;
                 if (ptr != null)
                     delete(ptr);
-                buffer = (byte*)0;
+                buffer = null;
             } else {
                 releaseBuffer();
             }

@@ -28,11 +28,11 @@ namespace PELLERIX.Binary
         {
             this.messageLenOnlyFromData = false;
             this.magic = BitConverter.GetBytes(-1296755217705992193L);
-            this.buffer = (byte *) null;
+            this.buffer = null;
             this.currentPosition = 0;
             this.bufferLen = 0;
             this.messageLen = 0;
-            this.cryptor = (ICryptor) null;
+            this.cryptor = null;
 
         }
 
@@ -109,7 +109,7 @@ namespace PELLERIX.Binary
         public unsafe Int32 addReaderBuf(byte[] buf)
         {
             byte *data = (byte *) NativeMemory.Allocate((UInt32) buf.Length);
-            for (int i = 0; i < buf.Length; i = i + 1)
+            for (int i = 0; i < buf.Length; i++)
                 data[i] = buf[i];
             int len = buf.Length;
             int rest;
@@ -131,12 +131,12 @@ namespace PELLERIX.Binary
                         while (!found)
                         {
                             found = true;
-                            for (int i = 0; i < magicLength; i = i + 1)
+                            for (int i = 0; i < magicLength; i++)
                             {
                                 if (magicBytes[i] != data[i + offset])
                                 {
                                     found = false;
-                                    offset = offset + 1;
+                                    offset++;
                                     break;
                                 }
                             }
@@ -236,12 +236,12 @@ namespace PELLERIX.Binary
                     while (!found)
                     {
                         found = true;
-                        for (int i = 0; i < magicLength; i = i + 1)
+                        for (int i = 0; i < magicLength; i++)
                         {
                             if (magicBytes[i] != inBuf[i + offset])
                             {
                                 found = false;
-                                offset = offset + 1;
+                                offset++;
                                 break;
                             }
                         }
@@ -311,7 +311,7 @@ namespace PELLERIX.Binary
             if ((length = buf.Length) >= start + len && start < length && start >= 0)
             {
                 byte[] part = new byte[len];
-                for (i = 0; i < len; i = i + 1)
+                for (i = 0; i < len; i++)
                     part[i] = buf[i + start];
                 return this.addReaderBuf(part);
             }
@@ -329,7 +329,7 @@ namespace PELLERIX.Binary
                 byte[] decrypted = this.cryptor.decrypt(encrypted, 0, encrypted.Length);
                 if (decrypted.Length != encrypted.Length)
                     this.messageLen = (UInt32) (decrypted.Length - encrypted.Length) + this.messageLen;
-                for (int i = 0; i < decrypted.Length; i = i + 1)
+                for (int i = 0; i < decrypted.Length; i++)
                     *(this.buffer + i + 6) = decrypted[i];
             }
         }
@@ -340,16 +340,7 @@ namespace PELLERIX.Binary
 
         [return: MarshalAs(UnmanagedType.U1)] public bool eof()
         {
-            int a;
-            if (this.currentPosition < this.messageLen)
-            {
-                a = 0;
-            }
-            else
-            {
-                a = 1;
-            }
-            return a != 0;
+            return this.currentPosition >= this.messageLen;
         }
 
         public unsafe short getMessageType()
@@ -566,15 +557,14 @@ namespace PELLERIX.Binary
             uint total;
             
             int length;
-            BinMsgIOV4 binMsgIOV = new BinMsgIOV4();
+            BinMsgIOV4 message = new BinMsgIOV4();
             
             uint position;
             uint currentPosition = this.currentPosition;
             if ((position = currentPosition + 4) <= (total = this.messageLen))
             {
-                int value = *((int*) (this.buffer + (Int32)currentPosition));
+                length = *((int*) (this.buffer + (Int32)currentPosition));
                 this.currentPosition = position;
-                length = value;
             }
             else
             {
@@ -582,11 +572,11 @@ namespace PELLERIX.Binary
             }
             if (length >= 0 && (uint)((int)(position = this.currentPosition) + length) <= total)
             {
-                binMsgIOV.setBuffer(this.buffer + (int)position, length);
+                message.setBuffer(this.buffer + (int)position, length);
                 this.currentPosition = this.currentPosition + (UInt32)length;
-                return binMsgIOV;
+                return message;
             }
-            return binMsgIOV;
+            return message;
         }
 
         public unsafe void initWriter()
@@ -655,8 +645,7 @@ namespace PELLERIX.Binary
                 [MarshalAs(UnmanagedType.U1)] bool withLength)
         {
             int len = val == null ? 0 : val.Length * 2;
-            int num = -4 - len;
-            while (this.currentPosition >= (long)this.bufferLen + num)
+            while (this.currentPosition >= (long)this.bufferLen - 4 - len)
             {
                 this.increaseBufferSize();
             }
@@ -695,13 +684,12 @@ namespace PELLERIX.Binary
         public unsafe void writeBlobValue(byte* val, int len,
                 [MarshalAs(UnmanagedType.U1)] bool withLength)
         {
-            int num = -4 - len;
-            if (this.currentPosition >= (long)this.bufferLen + num)
+            if (this.currentPosition >= (long)this.bufferLen - 4 - len)
             {
                 do
                 {
                     this.increaseBufferSize();
-                } while (this.currentPosition >= (long)this.bufferLen + num);
+                } while (this.currentPosition >= (long)this.bufferLen - 4 - len);
             }
             if (withLength)
             {
@@ -779,7 +767,7 @@ namespace PELLERIX.Binary
             byte *data;
             Int32 length = this.getBuffer(&data, withMagic, crypt);
             byte[] result = new byte[length];
-            for (int i = 0; i < length; i = i + 1)
+            for (int i = 0; i < length; i++)
                 result[i] = data[i];
             NativeMemory.Free((void*) data);
             return result;
@@ -801,7 +789,7 @@ namespace PELLERIX.Binary
         {
             this.messageLen = this.currentPosition;
             byte[] body = new byte[(Int32)this.messageLen - 6];
-            for (int i = 0; i < body.Length; i = i + 1)
+            for (int i = 0; i < body.Length; i++)
                 body[i] = *(this.buffer + 6 + i);
             if (crypt && this.cryptor != null)
                 body = this.cryptor.encrypt(body, 0, body.Length);
@@ -810,10 +798,10 @@ namespace PELLERIX.Binary
             int magicLength = withMagic ? this.magic.Length : 0;
             byte *result = (byte*) NativeMemory.Allocate((UInt32)(magicLength + length));
             *buffer = result;
-            for (int i = 0; i < magicLength; i = i + 1)
+            for (int i = 0; i < magicLength; i++)
                 result[i] = this.magic[i];
             NativeMemory.Copy((void*) (result + magicLength), 6, (void*) this.buffer, 6);
-            for (int i = 0; i < body.Length; i = i + 1)
+            for (int i = 0; i < body.Length; i++)
                 result[magicLength + 6 + i] = body[i];
             return magicLength + length;
         }
@@ -829,7 +817,7 @@ namespace PELLERIX.Binary
             if (isCrypted && this.cryptor != null)
             {
                 int i;
-                for (i = 0;i < 6;i = i + 1)
+                for (i = 0;i < 6;i++)
                     *(this.buffer + i) = buf[i];
                 UInt32 length = this.bufferLen;
                 byte[] encrypted = new byte[(Int32) length - 6];
@@ -837,13 +825,11 @@ namespace PELLERIX.Binary
                 for (index = 0;index < this.bufferLen - 6;index++)
                     encrypted[(int) index] = buf[(Int32) index + 6];
                 byte[] decrypted = this.cryptor.decrypt(encrypted, 0, encrypted.Length);
-                int length1 = decrypted.Length;
-                int length2 = encrypted.Length;
-                if (length1 != length2)
+                if (decrypted.Length != encrypted.Length)
                 {
-                    this.messageLen = (UInt32) (length1 - length2) + this.messageLen;
+                    this.messageLen = (UInt32) (decrypted.Length - encrypted.Length) + this.messageLen;
                 }
-                for (i = 0;i < decrypted.Length;i = i + 1)
+                for (i = 0;i < decrypted.Length;i++)
                     *(this.buffer + 6 + i) = decrypted[i];
             }
             else
@@ -871,16 +857,14 @@ namespace PELLERIX.Binary
                 NativeMemory.Copy(memory, this.bufferLen, (void*) buffer, 6);
                 byte[] encrypted = new byte[len - 6];
                 int i;
-                for (i = 0;i < len - 6;i = i + 1)
+                for (i = 0;i < len - 6;i++)
                     encrypted[i] = *(buffer + 6 + i);
                 byte[] decrypted = this.cryptor.decrypt(encrypted, 0, encrypted.Length);
-                int length = decrypted.Length;
-                int length1 = encrypted.Length;
-                if (length != length1)
+                if (decrypted.Length != encrypted.Length)
                 {
-                    this.messageLen = (UInt32) (length - length1) + this.messageLen;
+                    this.messageLen = (UInt32) (decrypted.Length - encrypted.Length) + this.messageLen;
                 }
-                for (i = 0;i < decrypted.Length;i = i + 1)
+                for (i = 0;i < decrypted.Length;i++)
                     *(this.buffer + 6 + i) = decrypted[i];
             }
             else
@@ -917,7 +901,7 @@ namespace PELLERIX.Binary
             byte[] magicCopy = new byte[io.magic.Length];
             this.magic = magicCopy;
             int i;
-            for (i = 0;i < magicCopy.Length;i = i + 1)
+            for (i = 0;i < magicCopy.Length;i++)
                 this.magic[i] = io.magic[i];
             if (io.buffer != null)
             {
@@ -925,7 +909,6 @@ namespace PELLERIX.Binary
                 this.bufferLen = size;
                 memory = NativeMemory.Allocate(size);
                 this.buffer = (byte*)memory;
-                size = this.bufferLen;
                 NativeMemory.Copy(memory, size, (void*) io.buffer, size);
             }
             this.cryptor = io.cryptor;
@@ -937,13 +920,12 @@ namespace PELLERIX.Binary
             byte *old;
             UInt32 newSize;
             UInt32 oldSize = this.bufferLen;
-            int oldLength = (int)oldSize;
             newSize = oldSize * 2;
             this.bufferLen = newSize;
             old = buffer;
             memory = NativeMemory.Allocate(newSize);
             this.buffer = (byte*) memory;
-            NativeMemory.Copy(memory, this.bufferLen, (void*) old, (UInt32) oldLength);
+            NativeMemory.Copy(memory, this.bufferLen, (void*) old, oldSize);
             NativeMemory.Free((void*)old);
         }
 

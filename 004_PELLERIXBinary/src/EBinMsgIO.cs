@@ -22,7 +22,7 @@ namespace PELLERIX.Binary
 
         public unsafe EBinMsgIO()
         {
-            this.buffer = (byte*) null;
+            this.buffer = null;
             this.currentPosition = 0;
             this.bufferLen = 0;
             this.messageLen = 0;
@@ -60,16 +60,7 @@ namespace PELLERIX.Binary
         [return: MarshalAs(UnmanagedType.U1)]
         public bool eof()
         {
-            int num;
-            if (this.currentPosition < (int)this.bufferLen)
-            {
-                num = 0;
-            }
-            else
-            {
-                num = 1;
-            }
-            return num != 0;
+            return this.currentPosition >= this.bufferLen;
         }
 
         public unsafe short getMessageType()
@@ -105,7 +96,7 @@ namespace PELLERIX.Binary
             this.currentPosition = currentPosition + 2;
             if (length < 0 || this.currentPosition + length > this.bufferLen)
                 return "";
-            string result = new string((sbyte*) (this.buffer + this.currentPosition), 0, (int)length, Encoding.ASCII);
+            string result = new string((sbyte*) (this.buffer + this.currentPosition), 0, length, Encoding.ASCII);
             this.currentPosition = length + this.currentPosition;
             return result;
         }
@@ -138,7 +129,7 @@ namespace PELLERIX.Binary
 
         public unsafe void writeShortValue(short val)
         {
-            if (this.currentPosition >= (int)(this.bufferLen - 2))
+            if (this.currentPosition >= (this.bufferLen - 2))
             {
                 this.increaseBufferSize();
             }
@@ -148,7 +139,7 @@ namespace PELLERIX.Binary
 
         public unsafe void writeFloatValue(float val)
         {
-            if (this.currentPosition >= (int)(this.bufferLen - 4))
+            if (this.currentPosition >= (this.bufferLen - 4))
             {
                 this.increaseBufferSize();
             }
@@ -159,13 +150,13 @@ namespace PELLERIX.Binary
         public unsafe void writeStringValue(string val)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(val);
-            if (this.currentPosition >= ((int)this.bufferLen - (bytes.Length + 2)))
+            if (this.currentPosition >= (this.bufferLen - (bytes.Length + 2)))
             {
                 do
                 {
                     this.increaseBufferSize();
                 }
-                while (this.currentPosition >= ((int)this.bufferLen - (bytes.Length + 2)));
+                while (this.currentPosition >= (this.bufferLen - (bytes.Length + 2)));
             }
             this.writeShortValue(checked((short)bytes.Length));
             for (int i = 0; i < bytes.Length; i++)
@@ -176,7 +167,7 @@ namespace PELLERIX.Binary
         }
         public unsafe void writeByteValue(byte val)
         {
-            if (this.currentPosition >= (int)(this.bufferLen - 1))
+            if (this.currentPosition >= (this.bufferLen - 1))
             {
                 this.increaseBufferSize();
             }
