@@ -42,11 +42,6 @@ namespace PELLERIX.FirmwareUpdate
         private void dev_InitDoneEvent(object sender, EventArgs e)
         {
             DataModel.Instance.DeviceInitDone = true;
-            ZalvevexDevice2 device = DataModel.Instance.Device;
-            if (device != null)
-            {
-                bool internalFirmware = device.InconsistentFirmware;
-            }
         }
 
         public void StartFirmwareUpdate()
