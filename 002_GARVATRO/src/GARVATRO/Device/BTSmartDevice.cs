@@ -111,7 +111,7 @@ namespace GARVATRO.Device
         /// and heart-rate services if either is missing, writes any pending target power, and
         /// integrates speed, distance, time and energy. An exception closes both devices, so the next
         /// pass runs init again. The loop ends when canWork is cleared, and working is then set
-        /// false so dcs can stop waiting.
+        /// false so disposeManaged can stop waiting.
         /// </summary>
         private void workerExec()
         {
@@ -583,7 +583,7 @@ namespace GARVATRO.Device
         /// Stops the worker and waits until it has left its loop before closing. This way close()
         /// does not dispose the devices while the worker is using them.
         /// </summary>
-        private void dcs()
+        private void disposeManaged()
         {
             canWork = false;
 
@@ -596,7 +596,7 @@ namespace GARVATRO.Device
             close();
         }
 
-        private void dct()
+        private void disposeUnmanaged()
         {
             close();
         }
@@ -851,7 +851,7 @@ namespace GARVATRO.Device
         protected virtual void Dispose(bool b)
         {
             if (b)
-                dcs();
+                disposeManaged();
             else
             {
                 close();
