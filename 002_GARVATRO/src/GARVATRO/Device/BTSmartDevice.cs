@@ -160,19 +160,19 @@ namespace GARVATRO.Device
                                             BLEUUID uuid;
                                             byte[] data;
 
-                                            uuid = BLEUUID.FromShort(10788);
+                                            uuid = BLEUUID.FromShort((ushort)BLE_17.UUIDs.ModelNumberString);
                                             data = service.GetCharacteristic(uuid).GetValue(false);
                                             _ca = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
-                                            uuid = BLEUUID.FromShort(10789);
+                                            uuid = BLEUUID.FromShort((ushort)BLE_17.UUIDs.SerialNumberString);
                                             data = service.GetCharacteristic(uuid).GetValue(false);
                                             _sn = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
-                                            uuid = BLEUUID.FromShort(10791);
+                                            uuid = BLEUUID.FromShort((ushort)BLE_17.UUIDs.HardwareRevisionString);
                                             data = service.GetCharacteristic(uuid).GetValue(false);
                                             _id = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
-                                            uuid = BLEUUID.FromShort(10792);
+                                            uuid = BLEUUID.FromShort((ushort)BLE_17.UUIDs.SoftwareRevisionString);
                                             data = service.GetCharacteristic(uuid).GetValue(false);
                                             if (data != null)
                                                 _ve = System.Text.Encoding.UTF8.GetString(data, 0, data.Length).Replace(".", "");
@@ -384,15 +384,15 @@ namespace GARVATRO.Device
                             _lastWrite = DateTime.Now.Ticks;
                         }
 
-                        long l = DateTime.Now.Ticks;
+                        long now = DateTime.Now.Ticks;
 
                         // Either too many failed writes or more than 10 s without any notification
                         // drops the connection. The next pass then runs init again.
-                        if (retryCount <= maxFailedWriteAttempts && (l - _lastRead) <= minTimeForUpdate)
+                        if (retryCount <= maxFailedWriteAttempts && (now - _lastRead) <= minTimeForUpdate)
                         {
                             // Ticks since the previous pass. lastCalculation is also updated
                             // outside CM, so time spent outside CM is never integrated later.
-                            long d = l - lastCalculation;
+                            long elapsed = now - lastCalculation;
 
                             if (inCM)
                             {
@@ -423,10 +423,10 @@ namespace GARVATRO.Device
                                     // Ticks divided by 10^7 give seconds. Distance adds s / 3.6
                                     // (m/s) times seconds: at 21.3 km/h over 1 s that is about
                                     // 5.92 m.
-                                    double hours = d / 10000000.0;
-                                    _timeInSeconds += hours;
-                                    _distance += (s / 3.6) * hours;
-                                    _energy += _kjFactor * _currentpower * hours;
+                                    double seconds = elapsed / 10000000.0;
+                                    _timeInSeconds += seconds;
+                                    _distance += (s / 3.6) * seconds;
+                                    _energy += _kjFactor * _currentpower * seconds;
                                 }
                                 else
                                 {
@@ -450,7 +450,7 @@ namespace GARVATRO.Device
                             continue;
                         }
 
-                        lastCalculation = l;
+                        lastCalculation = now;
                     }
 
                     // Short pause so the loop does not spin. Pending power changes are therefore
@@ -490,15 +490,13 @@ namespace GARVATRO.Device
             // The characteristic carries cadence in tenths of a revolution, so 725 means 72.5 rpm.
             _rpm = BLEDevice.ShortFromBytes(value) / 10.0;
             _lastRead = DateTime.Now.Ticks;
-            double d = _rpm;
-            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "RPM: " + d.ToString());
+            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "RPM: " + _rpm.ToString());
         }
         private void CurrentPowerNotification(BLEDevice device, BLEGattCharacteristic characteristic, UInt16 attributeHandle, byte[] value)
         {
             _currentpower = BLEDevice.ShortFromBytes(value);
             _lastRead = DateTime.Now.Ticks;
-            double d = _currentpower;
-            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "CurrentPower: " + d.ToString());
+            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "CurrentPower: " + _currentpower.ToString());
         }
         /// <summary>
         /// Overwrites _power with the value the bike reports. A mismatch with _newPower makes the
@@ -508,16 +506,14 @@ namespace GARVATRO.Device
         {
             _power = BLEDevice.ShortFromBytes(value);
             _lastRead = DateTime.Now.Ticks;
-            int d = _power;
-            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Power: " + d.ToString());
+            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Power: " + _power.ToString());
         }
         private void StatusFlagsNotification(BLEDevice device, BLEGattCharacteristic characteristic, UInt16 attributeHandle, byte[] value)
         {
             // Bit 0 and bit 1 of these flags select the watt field reported by ES1.
             _statusFlags = BLEDevice.IntFromBytes(value);
             _lastRead = DateTime.Now.Ticks;
-            uint d = _statusFlags;
-            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Status flags: " + d.ToString("X"));
+            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Status flags: " + _statusFlags.ToString("X"));
         }
         private void ButtonsNotification(BLEDevice device, BLEGattCharacteristic characteristic, UInt16 attributeHandle, byte[] value)
         {
@@ -548,8 +544,7 @@ namespace GARVATRO.Device
                 _pulse = value[1];
 
             _lastRead = DateTime.Now.Ticks;
-            int d = _pulse;
-            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Pulse: " + d.ToString());
+            DeviceFactory.Instance.emitCommunicationLog("", _portAddress, false, "Pulse: " + _pulse.ToString());
         }
 
         #endregion
@@ -813,8 +808,7 @@ namespace GARVATRO.Device
             // from the logged reply.
             if (result.Length > 2 && cmd3 != "KRE")
             {
-                string empty = "";
-                DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, str.Replace("\r", empty).Replace("\n", empty) + " > " + result.Substring(0, result.Length - 2));
+                DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, str.Replace("\r", "").Replace("\n", "") + " > " + result.Substring(0, result.Length - 2));
             }
 
             outputQueue.Enqueue(result);

@@ -48,7 +48,7 @@ namespace GARVATRO.Device
         unsafe public static void MarshalString(String s, std.an* os)
         {
             char* chars = (char*)Marshal.StringToHGlobalUni(s).ToPointer();
-            char* current = (char*)chars;
+            char* current = chars;
 
             unsafe
             {
@@ -74,7 +74,7 @@ namespace GARVATRO.Device
         unsafe public static void MarshalString(String s, std.ao* os)
         {
             sbyte* chars = (sbyte*)Marshal.StringToHGlobalAnsi(s).ToPointer();
-            sbyte* current = (sbyte*)chars;
+            sbyte* current = chars;
 
             unsafe
             {
@@ -87,7 +87,7 @@ namespace GARVATRO.Device
 
             // ANSI conversion yields one byte per sbyte, so the byte count serves as the length;
             // characters that have no ANSI form are converted lossily.
-            int length = (int)(current - chars) / 1;
+            int length = (int)(current - chars);
             std.basic_string_char.basic_string(os, chars, (uint)length);
             Marshal.FreeHGlobal(new IntPtr(chars));
         }
@@ -173,7 +173,7 @@ namespace GARVATRO.Device
             {
                 try
                 {
-                    PortMapping pm = (PortMapping)portMappings[i];
+                    PortMapping pm = portMappings[i];
                     // Value names under \DEVICE\BT belong to Bluetooth serial ports and are
                     // skipped, so the list holds only non-Bluetooth ports; the match ignores case.
                     if (pm.Key.StartsWith("\\DEVICE\\BT", StringComparison.CurrentCultureIgnoreCase))
@@ -212,7 +212,7 @@ namespace GARVATRO.Device
             List<int> result = new List<int>();
             for (int i = 0; i < portNames.Count; i++)
             {
-                string portName = (string)portNames[i];
+                string portName = portNames[i];
                 int portNum = 0;
                 // Port names are assumed to carry a three-character prefix such as COM, so "COM12"
                 // gives 12; a name shorter than three characters throws, and anything that does
@@ -233,39 +233,39 @@ namespace GARVATRO.Device
             // The address is written as twelve uppercase hex digits, padded with zeros, so that it
             // can be found inside the BTHENUM instance key names; for example 0x1A2B3C would
             // become "0000001A2B3C".
-            String addrg = btAddr.ToString("X12");
+            String addressHex = btAddr.ToString("X12");
             List<string> btPorts = new List<string>();
             try
             {
-                using RegistryKey r = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                using RegistryKey io = r.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
-                if (io != null)
+                using RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                using RegistryKey bthEnum = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
+                if (bthEnum != null)
                 {
-                    string[] subName = ((RegistryKey)io).GetSubKeyNames();
-                    for (int i1 = 0; i1 < subName.Length; i1++)
+                    string[] deviceKeyNames = bthEnum.GetSubKeyNames();
+                    for (int i = 0; i < deviceKeyNames.Length; i++)
                     {
-                        string skName = subName[i1];
-                        using RegistryKey sk = ((RegistryKey)io).OpenSubKey(skName);
-                        if (sk != null)
+                        string deviceKeyName = deviceKeyNames[i];
+                        using RegistryKey deviceKey = bthEnum.OpenSubKey(deviceKeyName);
+                        if (deviceKey != null)
                         {
-                            string[] subName2 = sk.GetSubKeyNames();
-                            for (int j2 = 0; j2 < subName2.Length; j2++)
+                            string[] instanceKeyNames = deviceKey.GetSubKeyNames();
+                            for (int j = 0; j < instanceKeyNames.Length; j++)
                             {
-                                string subName3 = subName2[j2];
+                                string instanceKeyName = instanceKeyNames[j];
                                 // Any instance key whose name contains the address counts, and one
                                 // device can own several ports, so every matching PortName is
                                 // collected.
-                                if (subName3.Contains(addrg))
+                                if (instanceKeyName.Contains(addressHex))
                                 {
-                                    using RegistryKey rk3 = sk.OpenSubKey(subName3);
-                                    if (rk3 != null)
+                                    using RegistryKey instanceKey = deviceKey.OpenSubKey(instanceKeyName);
+                                    if (instanceKey != null)
                                     {
-                                        using RegistryKey rk4 = rk3.OpenSubKey("Device Parameters");
-                                        if (rk4 != null)
+                                        using RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                                        if (parametersKey != null)
                                         {
                                             try
                                             {
-                                                string portname = (string)rk4.GetValue("PortName");
+                                                string portname = (string)parametersKey.GetValue("PortName");
                                                 if (portname != "" && portname != null)
                                                     btPorts.Add(portname);
                                             }
@@ -287,25 +287,25 @@ namespace GARVATRO.Device
             if (protection == null || !PELLERIX.DLLProtection.DLLProtection.IsValid(protection))
                 throw new Exception("NOT INITIALIZED!");
 
-            BTDevice devx;
+            BTDevice device;
             List<BTDevice> btDevices = new List<BTDevice>();
             BluetoothClient btClient = null;
-            BluetoothDeviceInfo[] devs1x = null;
+            BluetoothDeviceInfo[] discovered = null;
 
             try
             {
                 btClient = new BluetoothClient();
                 // Passes 10 as the first argument; the boolean flags ask for authenticated and
                 // remembered devices and leave out unknown ones.
-                devs1x = btClient.DiscoverDevices(10, true, true, false, false);
+                discovered = btClient.DiscoverDevices(10, true, true, false, false);
 
-                foreach (BluetoothDeviceInfo a in devs1x)
+                foreach (BluetoothDeviceInfo info in discovered)
                 {
-                    devx = new BTDevice();
-                    devx.PortAddress = (long)a.DeviceAddress.ToInt64();
-                    devx.Name = a.DeviceName;
-                    devx.IsBTSmartDevice = false;
-                    btDevices.Add(devx);
+                    device = new BTDevice();
+                    device.PortAddress = info.DeviceAddress.ToInt64();
+                    device.Name = info.DeviceName;
+                    device.IsBTSmartDevice = false;
+                    btDevices.Add(device);
                 }
             }
             catch (Exception)
@@ -337,7 +337,7 @@ namespace GARVATRO.Device
                 // Pads to two digits, so 0x0A becomes "0a"; digits are lowercase and bytes are not
                 // separated.
                 if (b < 16) sb.Append("0");
-                sb.Append(Convert.ToString((byte)b, 16));
+                sb.Append(Convert.ToString(b, 16));
             }
             return sb.ToString();
         }
@@ -351,7 +351,7 @@ namespace GARVATRO.Device
             {
                 byte b = buffer[i];
                 if (b < 16) sb.Append("0");
-                sb.Append(Convert.ToString((byte)b, 16));
+                sb.Append(Convert.ToString(b, 16));
             }
             return sb.ToString();
         }
