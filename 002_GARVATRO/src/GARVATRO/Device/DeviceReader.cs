@@ -532,11 +532,8 @@ namespace GARVATRO.Device
 			}
 			if (i < possibleDevices.Count)
 			{
-				GARVATRO.DeviceList.Device d = possibleDevices[i];
-				device = d;
-				string className = device.className;
-				DeviceClass dc = DeviceFactory.DeviceList.getClassByName(className);
-				deviceClass = dc;
+				device = possibleDevices[i];
+				deviceClass = DeviceFactory.DeviceList.getClassByName(device.className);
 			}
 		}
 		private Int32 StringToInt(string s)

@@ -205,7 +205,7 @@ namespace PELLERIX.BrilaNo
         private void initDevice()
         {
             inGARVATROMode = false;
-            inkonsistentState = false;
+            inconsistentState = false;
             lastData = null;
             string id = request("ID", true);
             if (id == null)
@@ -225,14 +225,14 @@ namespace PELLERIX.BrilaNo
             if (_pv < 0)
             {
                 _pv = 0;
-                inkonsistentState = true;
+                inconsistentState = true;
                 DeviceFactory.Instance.emitCommunicationLog("", _portAddress, true, "inconsistent firmware");
             }
             else
             {
                 authenticate();
             }
-            if (!authenticated && !inkonsistentState && !updateMode)
+            if (!authenticated && !inconsistentState && !updateMode)
             {
                 inGARVATROMode = true;
             }
@@ -627,7 +627,7 @@ namespace PELLERIX.BrilaNo
                 serialPort = null;
             }
             if (result == UpdateSucceeded)
-                inkonsistentState = false;
+                inconsistentState = false;
             DeviceFactory.Instance.emitCommunicationLog(updateComPort, _portAddress, true, "firmware update result " + result.ToString());
             if (updateDoneEvent != null)
                 raise(updateDoneEvent, result);

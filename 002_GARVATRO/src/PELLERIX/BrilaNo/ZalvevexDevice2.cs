@@ -144,7 +144,7 @@ namespace PELLERIX.BrilaNo
         private byte[] updateFileBlob = null;
         private string updateComPort = "";
         private int progress;
-        private bool inkonsistentState = false;
+        private bool inconsistentState = false;
 
         /* keys/wheel/panels */
         private byte wheel = 0;
@@ -828,7 +828,7 @@ namespace PELLERIX.BrilaNo
             this.updateFilename = "";
             this.updateFileBlob = null;
             this.updateComPort = "";
-            this.inkonsistentState = false;
+            this.inconsistentState = false;
 
             this.btPort = null;
             this.serialPort = null;
@@ -965,11 +965,9 @@ namespace PELLERIX.BrilaNo
                 }
                 else if (what == "VE")
                 {
-                    int v;
-                    v = this._pv;
                     // Splits the protocol version into its high and low byte, each padded to two
                     // digits. For example, 4376 (0x1118) becomes "17" and "24", giving "1724".
-                    line = ((int)(v >> 8)).ToString("D2") + ((int)(v & 255)).ToString("D2") + "\r\n";
+                    line = (this._pv >> 8).ToString("D2") + (this._pv & 255).ToString("D2") + "\r\n";
                 }
                 else if (what == "SN")
                 {
@@ -1009,37 +1007,37 @@ namespace PELLERIX.BrilaNo
                 }
                 else if (what == "ST")
                 {
-                    int mp, Sec;
+                    int minutes, seconds;
                     // The time is rounded to whole seconds, then split into mm:ss. For example,
                     // 125.4 s gives 125, which becomes "02:05".
-                    Sec = (int)Math.Round(this._timeInSeconds);
-                    mp = Sec / 60;
-                    Sec = Sec - mp * 60;
-                    string time = mp.ToString("D2") + ":" + Sec.ToString("D2");
+                    seconds = (int)Math.Round(this._timeInSeconds);
+                    minutes = seconds / 60;
+                    seconds = seconds - minutes * 60;
+                    string time = minutes.ToString("D2") + ":" + seconds.ToString("D2");
                     // The fields are pulse, rpm, speed×10, distance/100, power (at least three
                     // digits), energy/1000, mm:ss and current power, all tab-separated.
                     line = String.Format("{0}\t{1}\t{2:F0}\t{3:F0}\t{4:D3}\t{5:F0}\t{6}\t{7}\r\n", this._pulse, this._rpm, Math.Round(this._speed * 10), Math.Round(this._distance / 100), this._power, Math.Round(this._energy / 1000), time, Math.Round(this._currentpower));
                 }
                 else if (what3 == "ES1")
                 {
-                    int mp, Sec;
-                    Sec = (int)Math.Round(this._timeInSeconds);
-                    mp = Sec / 60;
+                    int minutes, seconds;
+                    seconds = (int)Math.Round(this._timeInSeconds);
+                    minutes = seconds / 60;
                     // The minute count is not capped, since D2 only pads, so 6000 s gives
                     // "100:00".
-                    Sec = Sec - mp * 60;
-                    String time = mp.ToString("D2") + ":" + Sec.ToString("D2");
+                    seconds = seconds - minutes * 60;
+                    String time = minutes.ToString("D2") + ":" + seconds.ToString("D2");
                     // ES1 puts three zero fields and the pwm value ahead of the same fields that
                     // ST sends.
                     line = String.Format("0\t0\t0\t{8}\t{0}\t{1}\t{2:F0}\t{3:F0}\t{4:D3}\t{5:F0}\t{6}\t{7}\r\n", this._pulse, this._rpm, Math.Round(this._speed * 10), Math.Round(this._distance / 100), this._power, Math.Round(this._energy / 1000), time, Math.Round(this._currentpower), this._pwm);
                 }
                 else if (what3 == "ES3")
                 {
-                    int mp, Sec;
-                    Sec = (int)Math.Round(this._timeInSeconds);
-                    mp = Sec / 60;
-                    Sec = Sec - mp * 60;
-                    String time = mp.ToString("D2") + ":" + Sec.ToString("D2");
+                    int minutes, seconds;
+                    seconds = (int)Math.Round(this._timeInSeconds);
+                    minutes = seconds / 60;
+                    seconds = seconds - minutes * 60;
+                    String time = minutes.ToString("D2") + ":" + seconds.ToString("D2");
                     line = String.Format("{0}\t{1}\t{2}\t{3:F0}\t{4}\t{5}\t{6}\t{7:F0}\t{8}\r\n", this._pulse, this._strokes, this._spm, Math.Round(this._distance / 100), this._brakeLevel, this._avPower, this._maxPower, Math.Round(this._energy / 1000), time);
                 }
                 else if (what == "PW")
@@ -1071,11 +1069,11 @@ namespace PELLERIX.BrilaNo
                             }
                         }
                     }
-                    int mp, Sec;
-                    Sec = (int)Math.Round(this._timeInSeconds);
-                    mp = Sec / 60;
-                    Sec = Sec - mp * 60;
-                    string time = mp.ToString("D2") + ":" + Sec.ToString("D2");
+                    int minutes, seconds;
+                    seconds = (int)Math.Round(this._timeInSeconds);
+                    minutes = seconds / 60;
+                    seconds = seconds - minutes * 60;
+                    string time = minutes.ToString("D2") + ":" + seconds.ToString("D2");
                     line = String.Format("{0}\t{1}\t{2:F0}\t{3:F0}\t{4:D3}\t{5:F0}\t{6}\t{7}\r\n", this._pulse, this._rpm, Math.Round(this._speed * 10), Math.Round(this._distance / 100), this._power, Math.Round(this._energy / 1000), time, Math.Round(this._currentpower));
                 }
                 else if (what == "BR")
@@ -1116,7 +1114,7 @@ namespace PELLERIX.BrilaNo
             {
                 // A firmware update is accepted only from protocol version 4376 on, or when the
                 // firmware is already marked inconsistent, and only while a port is open.
-                if (this._pv >= 4376 || inkonsistentState)
+                if (this._pv >= 4376 || inconsistentState)
                 {
                     // This only records the request and sets doUpdate; the transfer is not started
                     // here. A blob clears any filename, and the filename overload clears any blob.
@@ -1135,7 +1133,7 @@ namespace PELLERIX.BrilaNo
         {
             if (isOpen())
             {
-                if (this._pv >= 4376 || inkonsistentState)
+                if (this._pv >= 4376 || inconsistentState)
                 {
                     this.updateFileBlob = null;
                     this.updateFilename = firmwareFile;
@@ -1353,7 +1351,7 @@ namespace PELLERIX.BrilaNo
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (this.inkonsistentState);
+                return (this.inconsistentState);
             }
         }
 
