@@ -122,8 +122,6 @@ namespace GARVATRO.Device
             res = new List<HeartRateInfo>();
 
             List<BLEDeviceInfo> bleDevs = new List<BLEDeviceInfo>(BLEDevice.GetBLEDevices());
-            BTDeviceInfo        btDev;
-            BLEDeviceInfo       bleDev;
 
             string btMac;
             bool   hasElnerioService;
@@ -178,18 +176,15 @@ namespace GARVATRO.Device
 
         public HeartRateDetail OpenDevice(string id)
         {
-            BTDeviceInfo   d;
             // The detail is added even when no Bluetooth device matches id; it then keeps no name.
             HeartRateDetail res = new HeartRateDetail(id);
             
 
             // Try to retrieve name
-            foreach (BTDeviceInfo f in BLEDevice.GetBTDevices())
+            foreach (BTDeviceInfo d in BLEDevice.GetBTDevices())
             {
-                if (f.HardwareId.StartsWith("BTHLE"))
+                if (d.HardwareId.StartsWith("BTHLE"))
                 {
-                    d = f;
-
                     // id must be in the MAC form returned as HeartRateInfo.ID.
                     if (d.HardwareId.Substring(d.HardwareId.LastIndexOf("_") + 1) == id)
                     {

@@ -187,7 +187,6 @@ namespace PELLERIX.BrilaNo
 
         public void beginOpen()
         {
-            Exception ex = null;
             // pending is set before the call, so a caller polling isPending sees true until
             // ConnectCallback or the catch clears it.
             pending = true;
@@ -197,9 +196,8 @@ namespace PELLERIX.BrilaNo
                 // the NullReferenceException is caught and recorded.
                 client.BeginConnect(deviceAddress, BluetoothService.SerialPort, new AsyncCallback(ConnectCallback), this);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ex = ex1;
                 lastExceptionMessage = ex.Message;
                 pending = false;
             }
