@@ -783,22 +783,22 @@ namespace PELLERIX.BrilaNo
             this.inputQueue = new System.Collections.Generic.Queue<string>();
             this.outputQueue = new System.Collections.Generic.Queue<string>();
             packet = null;
-            // The packet buffer is 1076 bytes. If ConstructPacket throws, tmp5 stays false and the
-            // raw allocation is freed in finally.
-            Packet* testPacket = (Packet*)Native.@new(1076u);
-            bool tmp5 = false;
+            // The packet buffer is 1076 bytes. If ConstructPacket throws, constructed stays false
+            // and the raw allocation is freed in finally.
+            Packet* rawPacket = (Packet*)Native.@new(1076u);
+            bool constructed = false;
             try
             {
-                if (testPacket != null)
+                if (rawPacket != null)
                 {
-                    packet = Native.ConstructPacket(testPacket);
+                    packet = Native.ConstructPacket(rawPacket);
                 }
                 else packet = null;
-                tmp5 = true;
+                constructed = true;
             }
             finally
             {
-                if (!tmp5) Native.delete((void*)testPacket);
+                if (!constructed) Native.delete(rawPacket);
             }
             this.activeKeys = new System.Collections.Generic.List<KeyMasks>();
             this.displayLevels = new Dictionary<DisplayLevelElements, DisplayBrightness>();
