@@ -488,44 +488,35 @@ namespace GARVATRO.Database
                         set.PID = r.GetInt32(1);
                         // Only a stored 1 turns a flag on. For example, 2 or -1 both read as
                         // false.
-                        Byte bMaxPulseOn = (Byte)(r.GetInt32(2) == 1 ? 1 : 0);
-                        set.MaxPulseOn = (bMaxPulseOn != 0);
+                        set.MaxPulseOn = (r.GetInt32(2) == 1);
                         set.MaxPulseValue = r.GetInt32(3);
-                        Byte bTargetDurationOn = (Byte)(r.GetInt32(4) == 1 ? 1 : 0);
-                        set.TargetDurationOn = (bTargetDurationOn != 0);
+                        set.TargetDurationOn = (r.GetInt32(4) == 1);
                         set.TargetDuration = r.GetInt32(5);
-                        Byte bTargetDistanceOn = (Byte)(r.GetInt32(6) == 1 ? 1 : 0);
-                        set.TargetDistanceOn = (bTargetDistanceOn != 0);
+                        set.TargetDistanceOn = (r.GetInt32(6) == 1);
                         set.TargetDistance = r.GetDouble(7);
-                        Byte bTargetEnergyOn = (Byte)(r.GetInt32(8) == 1 ? 1 : 0);
-                        set.TargetEnergyOn = (bTargetEnergyOn != 0);
+                        set.TargetEnergyOn = (r.GetInt32(8) == 1);
                         set.TargetEnergy = r.GetInt32(9);
                         set.TargetPulseValue = r.GetInt32(10);
-                        Byte bShowTargetPulseArea = (Byte)(r.GetInt32(11) == 1 ? 1 : 0);
-                        set.ShowTargetPulseArea = (bShowTargetPulseArea != 0);
+                        set.ShowTargetPulseArea = (r.GetInt32(11) == 1);
                         set.MaxTargetPulse = r.GetInt32(12);
                         set.MinTargetPulse = r.GetInt32(13);
-                        Byte bShowTargetRPMArea = (Byte)(r.GetInt32(14) == 1 ? 1 : 0);
-                        set.ShowTargetRPMArea = (bShowTargetRPMArea != 0);
+                        set.ShowTargetRPMArea = (r.GetInt32(14) == 1);
                         set.MaxTargetRPM = r.GetInt32(15);
                         set.MinTargetRPM = r.GetInt32(16);
                         set.CoolDownTarget = r.GetInt32(17);
-                        Byte bPlayMaxPulseSound = (Byte)(r.GetInt32(18) == 1 ? 1 : 0);
-                        set.PlayMaxPulseSound = (bPlayMaxPulseSound != 0);
+                        set.PlayMaxPulseSound = (r.GetInt32(18) == 1);
                         set.MaxPulseSoundFile = r.GetString(19);
                         set.StartPower = r.GetInt32(20);
                         set.StartSpeed = r.GetDouble(21);
                         set.MaxSpeed = r.GetDouble(22);
                         set.MaxPitch = r.GetDouble(23);
-                        Byte bShowPulseZones = (Byte)(r.GetInt32(24) == 1 ? 1 : 0);
-                        set.ShowPulseZones = (bShowPulseZones != 0);
+                        set.ShowPulseZones = (r.GetInt32(24) == 1);
                         // RecoveryAfterTraining and StartBrakeLevel are the only columns allowed
                         // to be NULL. When they are NULL, the values from the new settings object
                         // are kept.
                         if (!r.IsDBNull(25))
                         {
-                            Byte bRecoveryAfterTraining = (Byte)(r.GetInt32(25) == 1 ? 1 : 0);
-                            set.RecoveryAfterTraining = (bRecoveryAfterTraining != 0);
+                            set.RecoveryAfterTraining = (r.GetInt32(25) == 1);
                         }
                         if (!r.IsDBNull(26))
                         {
