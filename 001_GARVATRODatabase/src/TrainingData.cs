@@ -192,71 +192,39 @@ namespace GARVATRO.Database
                 cmd.CommandText += "BrakeLevel = @brakeLevel ";
                 cmd.CommandText += "WHERE ID = @id";
 
-                int _pointInTime = fpointInTime;
-                cmd.Parameters.AddWithValue("PointInTime", _pointInTime);
-                double _distance = fdistance;
-                cmd.Parameters.AddWithValue("Distance", _distance);
-                double _speed = fspeed;
-                cmd.Parameters.AddWithValue("Speed", _speed);
-                double _power = fpower;
-                cmd.Parameters.AddWithValue("Power", _power);
-                double _energy = fenergy;
-                cmd.Parameters.AddWithValue("Energy", _energy);
-                double _grade = fgrade;
-                cmd.Parameters.AddWithValue("Grade", _grade);
-                double _rpm = frpm;
-                cmd.Parameters.AddWithValue("RPM", _rpm);
-                double _pulse = fpulse;
-                cmd.Parameters.AddWithValue("Pulse", _pulse);
-                int _gear = fgear;
-                cmd.Parameters.AddWithValue("Gear", _gear);
-                double _pulsePercent = fpulsePercent;
-                cmd.Parameters.AddWithValue("PulsePercent", _pulsePercent);
-                int _strokes = fstrokes;
-                cmd.Parameters.AddWithValue("Strokes", _strokes);
-                double _avpower = fAvPower;
-                cmd.Parameters.AddWithValue("AvPower", _avpower);
-                double _maxpower = fmaxpower;
-                cmd.Parameters.AddWithValue("MaxPower", _maxpower);
-                int _strokesperminute = fstrokesperminute;
-                cmd.Parameters.AddWithValue("StrokesPerMinute", _strokesperminute);
+                cmd.Parameters.AddWithValue("PointInTime", fpointInTime);
+                cmd.Parameters.AddWithValue("Distance", fdistance);
+                cmd.Parameters.AddWithValue("Speed", fspeed);
+                cmd.Parameters.AddWithValue("Power", fpower);
+                cmd.Parameters.AddWithValue("Energy", fenergy);
+                cmd.Parameters.AddWithValue("Grade", fgrade);
+                cmd.Parameters.AddWithValue("RPM", frpm);
+                cmd.Parameters.AddWithValue("Pulse", fpulse);
+                cmd.Parameters.AddWithValue("Gear", fgear);
+                cmd.Parameters.AddWithValue("PulsePercent", fpulsePercent);
+                cmd.Parameters.AddWithValue("Strokes", fstrokes);
+                cmd.Parameters.AddWithValue("AvPower", fAvPower);
+                cmd.Parameters.AddWithValue("MaxPower", fmaxpower);
+                cmd.Parameters.AddWithValue("StrokesPerMinute", fstrokesperminute);
                 cmd.Parameters.AddWithValue("CoordX", fposition.X);
                 cmd.Parameters.AddWithValue("CoordY", fposition.Y);
                 cmd.Parameters.AddWithValue("GeoCoordX", PositionGeo.X);
                 cmd.Parameters.AddWithValue("GeoCoordY", PositionGeo.Y);
-                double _height = fheight;
-                cmd.Parameters.AddWithValue("Height", _height);
-                bool _withPulseArea = fwithPulseArea;
+                cmd.Parameters.AddWithValue("Height", fheight);
                 // SQLite has no bool column type, so flags are stored as 0 or 1.
-                int _withPulseAreaInt = (_withPulseArea) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithPulseArea", _withPulseAreaInt);
-                double _pulseAreaMin = fpulseAreaMin;
-                cmd.Parameters.AddWithValue("PulseAreaMin", _pulseAreaMin);
-                double _pulseAreaMax = fpulseAreaMax;
-                cmd.Parameters.AddWithValue("PulseAreaMax", _pulseAreaMax);
-                bool _withMaxPulse = fwithMaxPulse;
-                int _withMaxPulseInt = (_withMaxPulse) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithMaxPulse", _withMaxPulseInt);
-                double _maxPulse = fmaxPulse;
-                cmd.Parameters.AddWithValue("MaxPulse", _maxPulse);
-                bool _withRPMArea = fwithRPMArea;
-                int _withRPMAreaInt = (_withRPMArea) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithRPMArea", _withRPMAreaInt);
-                double _rpmAreaMin = frpmAreaMin;
-                cmd.Parameters.AddWithValue("RPMAreaMin", _rpmAreaMin);
-                double _rpmAreaMax = frpmAreaMax;
-                cmd.Parameters.AddWithValue("RPMAreaMax", _rpmAreaMax);
-                int _autoPower = fAutoPower;
-                cmd.Parameters.AddWithValue("AutoPower", _autoPower);
-                int _rangeType = frangeType;
-                cmd.Parameters.AddWithValue("RangeType", _rangeType);
-                bool _inShadow = finShadow;
-                int _inShadowInt = (_inShadow) ? 1 : 0;
-                cmd.Parameters.AddWithValue("InShadow", _inShadowInt);
-                int _brakeLevel = fbrakeLevel;
-                cmd.Parameters.AddWithValue("brakeLevel", _brakeLevel);
-                long _id = fid;
-                cmd.Parameters.AddWithValue("id", _id);
+                cmd.Parameters.AddWithValue("WithPulseArea", fwithPulseArea ? 1 : 0);
+                cmd.Parameters.AddWithValue("PulseAreaMin", fpulseAreaMin);
+                cmd.Parameters.AddWithValue("PulseAreaMax", fpulseAreaMax);
+                cmd.Parameters.AddWithValue("WithMaxPulse", fwithMaxPulse ? 1 : 0);
+                cmd.Parameters.AddWithValue("MaxPulse", fmaxPulse);
+                cmd.Parameters.AddWithValue("WithRPMArea", fwithRPMArea ? 1 : 0);
+                cmd.Parameters.AddWithValue("RPMAreaMin", frpmAreaMin);
+                cmd.Parameters.AddWithValue("RPMAreaMax", frpmAreaMax);
+                cmd.Parameters.AddWithValue("AutoPower", fAutoPower);
+                cmd.Parameters.AddWithValue("RangeType", frangeType);
+                cmd.Parameters.AddWithValue("InShadow", finShadow ? 1 : 0);
+                cmd.Parameters.AddWithValue("brakeLevel", fbrakeLevel);
+                cmd.Parameters.AddWithValue("id", fid);
 
                 cmd.ExecuteNonQuery();
             }
@@ -280,8 +248,7 @@ namespace GARVATRO.Database
                     cmd.Transaction = Transaction;
 
                 cmd.CommandText = "DELETE FROM TrainingData WHERE ID = @id";
-                long id = fid;
-                cmd.Parameters.AddWithValue("id", id);
+                cmd.Parameters.AddWithValue("id", fid);
 
                 cmd.ExecuteNonQuery();
                 fid = -1;
@@ -310,70 +277,38 @@ namespace GARVATRO.Database
                 cmd.CommandText += "@Strokes, @AvPower, @MaxPower, @StrokesPerMinute, @CoordX, @CoordY, @GeoCoordX, @GeoCoordY, @Height, ";
                 cmd.CommandText += "@WithPulseArea, @PulseAreaMin, @PulseAreaMax, @WithMaxPulse, @MaxPulse, @WithRPMArea, @RPMAreaMin, @RPMAreaMax, @AutoPower, @RangeType, @InShadow, @brakeLevel)";
 
-                int _parentid = fpid;
-                cmd.Parameters.AddWithValue("PID", _parentid);
-                int _pointInTime = fpointInTime;
-                cmd.Parameters.AddWithValue("PointInTime", _pointInTime);
-                double _distance = fdistance;
-                cmd.Parameters.AddWithValue("Distance", _distance);
-                double _speed = fspeed;
-                cmd.Parameters.AddWithValue("Speed", _speed);
-                double _power = fpower;
-                cmd.Parameters.AddWithValue("Power", _power);
-                double _energy = fenergy;
-                cmd.Parameters.AddWithValue("Energy", _energy);
-                double _grade = fgrade;
-                cmd.Parameters.AddWithValue("Grade", _grade);
-                double _rpm = frpm;
-                cmd.Parameters.AddWithValue("RPM", _rpm);
-                double _pulse = fpulse;
-                cmd.Parameters.AddWithValue("Pulse", _pulse);
-                int _gear = fgear;
-                cmd.Parameters.AddWithValue("Gear", _gear);
-                double _pulsePercent = fpulsePercent;
-                cmd.Parameters.AddWithValue("PulsePercent", _pulsePercent);
-                int _strokes = fstrokes;
-                cmd.Parameters.AddWithValue("Strokes", _strokes);
-                double _avpower = fAvPower;
-                cmd.Parameters.AddWithValue("AvPower", _avpower);
-                double _maxpower = fmaxpower;
-                cmd.Parameters.AddWithValue("MaxPower", _maxpower);
-                int _strokesperminute = fstrokesperminute;
-                cmd.Parameters.AddWithValue("StrokesPerMinute", _strokesperminute);
+                cmd.Parameters.AddWithValue("PID", fpid);
+                cmd.Parameters.AddWithValue("PointInTime", fpointInTime);
+                cmd.Parameters.AddWithValue("Distance", fdistance);
+                cmd.Parameters.AddWithValue("Speed", fspeed);
+                cmd.Parameters.AddWithValue("Power", fpower);
+                cmd.Parameters.AddWithValue("Energy", fenergy);
+                cmd.Parameters.AddWithValue("Grade", fgrade);
+                cmd.Parameters.AddWithValue("RPM", frpm);
+                cmd.Parameters.AddWithValue("Pulse", fpulse);
+                cmd.Parameters.AddWithValue("Gear", fgear);
+                cmd.Parameters.AddWithValue("PulsePercent", fpulsePercent);
+                cmd.Parameters.AddWithValue("Strokes", fstrokes);
+                cmd.Parameters.AddWithValue("AvPower", fAvPower);
+                cmd.Parameters.AddWithValue("MaxPower", fmaxpower);
+                cmd.Parameters.AddWithValue("StrokesPerMinute", fstrokesperminute);
                 cmd.Parameters.AddWithValue("CoordX", fposition.X);
                 cmd.Parameters.AddWithValue("CoordY", Position.Y);
                 cmd.Parameters.AddWithValue("GeoCoordX", PositionGeo.X);
                 cmd.Parameters.AddWithValue("GeoCoordY", PositionGeo.Y);
-                double _height = fheight;
-                cmd.Parameters.AddWithValue("Height", _height);
-                bool _withPulseArea = fwithPulseArea;
-                int _withPulseAreaInt = (_withPulseArea) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithPulseArea", _withPulseAreaInt);
-                double _pulseAreaMin = fpulseAreaMin;
-                cmd.Parameters.AddWithValue("PulseAreaMin", _pulseAreaMin);
-                double _pulseAreaMax = fpulseAreaMax;
-                cmd.Parameters.AddWithValue("PulseAreaMax", _pulseAreaMax);
-                bool _withMaxPulse = fwithMaxPulse;
-                int _withMaxPulseInt = (_withMaxPulse) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithMaxPulse", _withMaxPulseInt);
-                double _maxPulse = fmaxPulse;
-                cmd.Parameters.AddWithValue("MaxPulse", _maxPulse);
-                bool _withRPMArea = fwithRPMArea;
-                int _withRPMAreaInt = (_withRPMArea) ? 1 : 0;
-                cmd.Parameters.AddWithValue("WithRPMArea", _withRPMAreaInt);
-                double _rpmAreaMin = frpmAreaMin;
-                cmd.Parameters.AddWithValue("RPMAreaMin", _rpmAreaMin);
-                double _rpmAreaMax = frpmAreaMax;
-                cmd.Parameters.AddWithValue("RPMAreaMax", _rpmAreaMax);
-                int _autoPower = fAutoPower;
-                cmd.Parameters.AddWithValue("AutoPower", _autoPower);
-                int _rangeType = frangeType;
-                cmd.Parameters.AddWithValue("RangeType", _rangeType);
-                bool _inShadow = finShadow;
-                int _inShadowInt = (_inShadow) ? 1 : 0;
-                cmd.Parameters.AddWithValue("InShadow", _inShadowInt);
-                int _brakeLevel = fbrakeLevel;
-                cmd.Parameters.AddWithValue("brakeLevel", _brakeLevel);
+                cmd.Parameters.AddWithValue("Height", fheight);
+                cmd.Parameters.AddWithValue("WithPulseArea", fwithPulseArea ? 1 : 0);
+                cmd.Parameters.AddWithValue("PulseAreaMin", fpulseAreaMin);
+                cmd.Parameters.AddWithValue("PulseAreaMax", fpulseAreaMax);
+                cmd.Parameters.AddWithValue("WithMaxPulse", fwithMaxPulse ? 1 : 0);
+                cmd.Parameters.AddWithValue("MaxPulse", fmaxPulse);
+                cmd.Parameters.AddWithValue("WithRPMArea", fwithRPMArea ? 1 : 0);
+                cmd.Parameters.AddWithValue("RPMAreaMin", frpmAreaMin);
+                cmd.Parameters.AddWithValue("RPMAreaMax", frpmAreaMax);
+                cmd.Parameters.AddWithValue("AutoPower", fAutoPower);
+                cmd.Parameters.AddWithValue("RangeType", frangeType);
+                cmd.Parameters.AddWithValue("InShadow", finShadow ? 1 : 0);
+                cmd.Parameters.AddWithValue("brakeLevel", fbrakeLevel);
 
                 cmd.ExecuteNonQuery();
             }
@@ -400,86 +335,55 @@ namespace GARVATRO.Database
             System.Globalization.NumberFormatInfo formatInfo = new System.Globalization.NumberFormatInfo();
             formatInfo.NumberDecimalSeparator = ".";
 
-            int _pointInTime = fpointInTime;
-            Helper.addElement(refDocument, targetElement, "PointInTime", _pointInTime.ToString());
-            double _distance = fdistance;
-            Helper.addElement(refDocument, targetElement, "Distance", _distance.ToString(formatInfo));
-            double _speed = fspeed;
-            Helper.addElement(refDocument, targetElement, "Speed", _speed.ToString(formatInfo));
-            double _power = fpower;
-            Helper.addElement(refDocument, targetElement, "Power", _power.ToString(formatInfo));
-            int _brakeLevel = fbrakeLevel;
-            Helper.addElement(refDocument, targetElement, "BrakeLevel", _brakeLevel.ToString(formatInfo));
-            double _energy = fenergy;
-            Helper.addElement(refDocument, targetElement, "Energy", _energy.ToString(formatInfo));
-            double _grade = fgrade;
-            Helper.addElement(refDocument, targetElement, "Grade", _grade.ToString(formatInfo));
-            double _rpm = frpm;
-            Helper.addElement(refDocument, targetElement, "RPM", _rpm.ToString(formatInfo));
-            double _pulse = fpulse;
-            Helper.addElement(refDocument, targetElement, "Pulse", _pulse.ToString(formatInfo));
-            int _gear = fgear;
-            Helper.addElement(refDocument, targetElement, "Gear", _gear.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "PointInTime", fpointInTime.ToString());
+            Helper.addElement(refDocument, targetElement, "Distance", fdistance.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Speed", fspeed.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Power", fpower.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "BrakeLevel", fbrakeLevel.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Energy", fenergy.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Grade", fgrade.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "RPM", frpm.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Pulse", fpulse.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Gear", fgear.ToString(formatInfo));
             // A value of 0 or below counts as unset and is skipped when minimizing.
             if (!minimizeData || fpulsePercent > 0)
             {
-                double _pulsePercent = fpulsePercent;
-                Helper.addElement(refDocument, targetElement, "PulsePercent", _pulsePercent.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "PulsePercent", fpulsePercent.ToString(formatInfo));
             }
             if (!minimizeData)
             {
-                int _strokes = fstrokes;
-                Helper.addElement(refDocument, targetElement, "Strokes", _strokes.ToString(formatInfo));
-                double _avpower = fAvPower;
-                Helper.addElement(refDocument, targetElement, "AvPower", _avpower.ToString(formatInfo));
-                double _maxpower = fmaxpower;
-                Helper.addElement(refDocument, targetElement, "MaxPower", _maxpower.ToString(formatInfo));
-                int _strokesperminute = fstrokesperminute;
-                Helper.addElement(refDocument, targetElement, "StrokesPerMinute", _strokesperminute.ToString(formatInfo));
-                double _positionX = fposition.X;
-                Helper.addElement(refDocument, targetElement, "CoordX", _positionX.ToString(formatInfo));
-                double _positionY = fposition.Y;
-                Helper.addElement(refDocument, targetElement, "CoordY", _positionY.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "Strokes", fstrokes.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "AvPower", fAvPower.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "MaxPower", fmaxpower.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "StrokesPerMinute", fstrokesperminute.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "CoordX", fposition.X.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "CoordY", fposition.Y.ToString(formatInfo));
             }
-            double _positionGeoX = fpositionGeo.X;
-            Helper.addElement(refDocument, targetElement, "GeoCoordX", _positionGeoX.ToString(formatInfo));
-            double _positionGeoY = fpositionGeo.Y;
-            Helper.addElement(refDocument, targetElement, "GeoCoordY", _positionGeoY.ToString(formatInfo));
-            double _height = fheight;
-            Helper.addElement(refDocument, targetElement, "Height", _height.ToString(formatInfo));
-            bool _withPulseArea = fwithPulseArea;
-            Helper.addElement(refDocument, targetElement, "WithPulseArea", _withPulseArea.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "GeoCoordX", fpositionGeo.X.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "GeoCoordY", fpositionGeo.Y.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "Height", fheight.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "WithPulseArea", fwithPulseArea.ToString(formatInfo));
             if (!minimizeData || fwithPulseArea)
             {
-                double _pulseAreaMin = fpulseAreaMin;
-                Helper.addElement(refDocument, targetElement, "PulseAreaMin", _pulseAreaMin.ToString(formatInfo));
-                double _pulseAreaMax = fpulseAreaMax;
-                Helper.addElement(refDocument, targetElement, "PulseAreaMax", _pulseAreaMax.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "PulseAreaMin", fpulseAreaMin.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "PulseAreaMax", fpulseAreaMax.ToString(formatInfo));
             }
-            bool _withMaxPulse = fwithMaxPulse;
-            Helper.addElement(refDocument, targetElement, "WithMaxPulse", _withMaxPulse.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "WithMaxPulse", fwithMaxPulse.ToString(formatInfo));
             if (!minimizeData || fwithMaxPulse)
             {
-                double _maxPulse = fmaxPulse;
-                Helper.addElement(refDocument, targetElement, "MaxPulse", _maxPulse.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "MaxPulse", fmaxPulse.ToString(formatInfo));
             }
-            bool _withRPMArea = fwithRPMArea;
-            Helper.addElement(refDocument, targetElement, "WithRPMArea", _withRPMArea.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "WithRPMArea", fwithRPMArea.ToString(formatInfo));
             if (!minimizeData || fwithRPMArea)
             {
-                double _rpmAreaMin = frpmAreaMin;
-                Helper.addElement(refDocument, targetElement, "RPMAreaMin", _rpmAreaMin.ToString(formatInfo));
-                double _rpmAreaMax = frpmAreaMax;
-                Helper.addElement(refDocument, targetElement, "RPMAreaMax", _rpmAreaMax.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "RPMAreaMin", frpmAreaMin.ToString(formatInfo));
+                Helper.addElement(refDocument, targetElement, "RPMAreaMax", frpmAreaMax.ToString(formatInfo));
             }
-            int _autoPower = fAutoPower;
-            Helper.addElement(refDocument, targetElement, "AutoPower", _autoPower.ToString(formatInfo));
-            int _rangeType = frangeType;
-            Helper.addElement(refDocument, targetElement, "RangeType", _rangeType.ToString());
+            Helper.addElement(refDocument, targetElement, "AutoPower", fAutoPower.ToString(formatInfo));
+            Helper.addElement(refDocument, targetElement, "RangeType", frangeType.ToString());
             // Written as "1" or "0" and not as bool text, because fromXML reads InShadow as an int
             // and treats only 1 as true.
-            String _inShadow = (finShadow == true ? "1" : "0");
-            Helper.addElement(refDocument, targetElement, "InShadow", _inShadow);
+            Helper.addElement(refDocument, targetElement, "InShadow", finShadow ? "1" : "0");
         }
 
         /// <summary>
@@ -525,8 +429,7 @@ namespace GARVATRO.Database
             fAutoPower = Helper.getElementIntValue(element, "AutoPower");
             frangeType = Helper.getElementIntValue(element, "RangeType");
             // Any value other than 1 gives false.
-            bool _inShadow = (Helper.getElementIntValue(element, "InShadow") == 1);
-            finShadow = _inShadow;
+            finShadow = (Helper.getElementIntValue(element, "InShadow") == 1);
         }
 
         /// <summary>
@@ -579,21 +482,18 @@ namespace GARVATRO.Database
             }
             if ((dataMask & (uint)TrainingDataMask.TD_MSKPULSEAREAHI) != 0)
             {
-                int _withPulseArea = (fwithPulseArea == true ? 1 : 0);
-                message.writeByteValue((sbyte)_withPulseArea);
+                message.writeByteValue((sbyte)(fwithPulseArea ? 1 : 0));
                 message.writeShortValue((short)Math.Round(fpulseAreaMin));
                 message.writeShortValue((short)Math.Round(fpulseAreaMax));
             }
             if ((dataMask & (uint)TrainingDataMask.TD_MSKMAXPULSE) != 0)
             {
-                int _withMaxPulse = (fwithMaxPulse == true ? 1 : 0);
-                message.writeByteValue((sbyte)_withMaxPulse);
+                message.writeByteValue((sbyte)(fwithMaxPulse ? 1 : 0));
                 message.writeShortValue((short)Math.Round(fmaxPulse));
             }
             if ((dataMask & (uint)TrainingDataMask.TD_MSKRPMAREA) != 0)
             {
-                int _withRPMArea = (fwithRPMArea == true ? 1 : 0);
-                message.writeByteValue((sbyte)_withRPMArea);
+                message.writeByteValue((sbyte)(fwithRPMArea ? 1 : 0));
                 message.writeShortValue((short)Math.Round(frpmAreaMin));
                 message.writeShortValue((short)Math.Round(frpmAreaMax));
             }
@@ -601,8 +501,7 @@ namespace GARVATRO.Database
                 message.writeShortValue((short)frangeType);
             if ((dataMask & (uint)TrainingDataMask.TD_MSKINSHADOW) != 0)
             {
-                int _inShadow = (finShadow == true ? 1 : 0);
-                message.writeByteValue((sbyte)_inShadow);
+                message.writeByteValue((sbyte)(finShadow ? 1 : 0));
             }
             // Brake level is the last value in the message and depends on the strokes bit. Readers
             // at version 10000 stop before it.
@@ -661,21 +560,18 @@ namespace GARVATRO.Database
                     }
                     if ((dataMask & (uint)TrainingDataMask.TD_MSKPULSEAREAHI) != 0)
                     {
-                        bool _withPulseArea = (msg.getByteValue() == 1);
-                        fwithPulseArea = _withPulseArea;
+                        fwithPulseArea = (msg.getByteValue() == 1);
                         fpulseAreaMin = msg.getShortValue();
                         fpulseAreaMax = msg.getShortValue();
                     }
                     if ((dataMask & (uint)TrainingDataMask.TD_MSKMAXPULSE) != 0)
                     {
-                        bool _withMaxPulse = (msg.getByteValue() == 1);
-                        fwithMaxPulse = _withMaxPulse;
+                        fwithMaxPulse = (msg.getByteValue() == 1);
                         fmaxPulse = msg.getShortValue();
                     }
                     if ((dataMask & (uint)TrainingDataMask.TD_MSKRPMAREA) != 0)
                     {
-                        bool _withRPMArea = (msg.getByteValue() == 1);
-                        WithRPMArea = _withRPMArea;
+                        WithRPMArea = (msg.getByteValue() == 1);
                         frpmAreaMin = msg.getShortValue();
                         RPMAreaMax = msg.getShortValue();
                     }
@@ -683,8 +579,7 @@ namespace GARVATRO.Database
                         RangeType = msg.getShortValue();
                     if ((dataMask & (uint)TrainingDataMask.TD_MSKINSHADOW) != 0)
                     {
-                        bool _inShadow = (msg.getByteValue() == 1);
-                        InShadow = _inShadow;
+                        InShadow = (msg.getByteValue() == 1);
                     }
                     // Version 10000 messages have no brake level byte, so reading it there would
                     // run past the end of the data.
