@@ -96,14 +96,10 @@ namespace GARVATRO.Database {
                 // The flag is stored as an integer, 1 for finished and 0 otherwise.
                 int finished = ffinished ? 1 : 0;
                 cmd.Parameters.AddWithValue("Finished", finished);
-                int iint = flastPoint;
-                cmd.Parameters.AddWithValue("LastPoint", iint);
-                iint = flastTime;
-                cmd.Parameters.AddWithValue("LastTime", iint);
-                iint = flastTraining;
-                cmd.Parameters.AddWithValue("LastTraining", iint);
-                iint = fid;
-                cmd.Parameters.AddWithValue("id", iint);
+                cmd.Parameters.AddWithValue("LastPoint", flastPoint);
+                cmd.Parameters.AddWithValue("LastTime", flastTime);
+                cmd.Parameters.AddWithValue("LastTraining", flastTraining);
+                cmd.Parameters.AddWithValue("id", fid);
                 cmd.ExecuteNonQuery();
             }
             finally {

@@ -85,12 +85,12 @@ namespace GARVATRO.Database
                     ftitle = msg.getStringValue();
                     fcolor = Color.FromArgb(msg.getIntValue());
 
-                    ((IDisposable)msg).Dispose();
+                    msg.Dispose();
                     return true;
                 }
             }
 
-            ((IDisposable)msg).Dispose();
+            msg.Dispose();
             return false;
         }
 

@@ -441,8 +441,8 @@ namespace GARVATRO.Database
         {
             BinMsgIOV2 message = new BinMsgIOV2();
             message.initWriter();
-            message.writeMessageType((short)MsgTypes.MSG_TYPE_TRAINING_DATA);
-            message.writeShortValue((short)Common.BinaryExportVersion);
+            message.writeMessageType(MsgTypes.MSG_TYPE_TRAINING_DATA);
+            message.writeShortValue(Common.BinaryExportVersion);
             // The mask is sent so the reader knows which of the optional blocks follow.
             message.writeIntValue((int)dataMask);
             message.writeIntValue(fpointInTime);
@@ -520,7 +520,7 @@ namespace GARVATRO.Database
             // Rewinds the message so reading starts at the type, even if the message was read
             // before.
             msg.reset();
-            if (msg.getMessageType() == (short)MsgTypes.MSG_TYPE_TRAINING_DATA)
+            if (msg.getMessageType() == MsgTypes.MSG_TYPE_TRAINING_DATA)
             {
                 short version = msg.getShortValue();
                 if (version >= 10000)
@@ -586,11 +586,11 @@ namespace GARVATRO.Database
                     if ((version >= 10001) && ((dataMask & (uint)TrainingDataMask.TD_MSKSTROKES) != 0))
                         BrakeLevel = msg.getByteValue();
 
-                    ((IDisposable)msg).Dispose();
+                    msg.Dispose();
                     return true;
                 }
             }
-            ((IDisposable)msg).Dispose();
+            msg.Dispose();
             return false;
         }
 
