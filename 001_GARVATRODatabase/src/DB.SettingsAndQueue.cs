@@ -677,21 +677,21 @@ namespace GARVATRO.Database
                 // {A,B} this builds "SELECT A,B FROM T;" and "INSERT INTO T (A,B) VALUES
                 // (@A,@B);". Each value is bound by its column name.
                 tgtCommand.CommandText = "INSERT INTO " + name + " (";
-                String col2 = "";
+                String paramNames = "";
                 for ( int i = 0; i < columns.Length; i++ )
                 {
                     if ( i > 0 )
                     {
                         srcCommand.CommandText += ",";
-                        col2 += ",";
+                        paramNames += ",";
                         tgtCommand.CommandText += ",";
                     }
                     srcCommand.CommandText += columns[i];
                     tgtCommand.CommandText += columns[i];
-                    col2 += "@" + columns[i];
+                    paramNames += "@" + columns[i];
                 }
                 srcCommand.CommandText += " FROM " + name + ";";
-                tgtCommand.CommandText += ") VALUES (" + col2 + ");";
+                tgtCommand.CommandText += ") VALUES (" + paramNames + ");";
                 reader = srcCommand.ExecuteReader( );
                 int counter = 0;
                 while ( reader.Read( ) )
@@ -716,9 +716,9 @@ namespace GARVATRO.Database
                 }
                 reader.Close( );
             }
-            catch ( Exception xy )
+            catch ( Exception ex )
             {
-                Trace.WriteLine( "DB ERROR in " + name + ": " + xy.Message + "\r\n" + xy.StackTrace );
+                Trace.WriteLine( "DB ERROR in " + name + ": " + ex.Message + "\r\n" + ex.StackTrace );
                 result = false;
             }
             finally

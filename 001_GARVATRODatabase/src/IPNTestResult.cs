@@ -172,15 +172,15 @@ namespace GARVATRO.Database
         /// <summary>
         /// The training id is not part of the XML, so it must be set separately after loading.
         /// </summary>
-        public void fromXml(XmlElement elemnet)
+        public void fromXml(XmlElement element)
         {
-            _pulseResult = Helper.getElementIntValue(elemnet, "PulseResult");
-            _BFResult = Helper.getElementIntValue(elemnet, "BFResult");
-            _powerResult = Helper.getElementIntValue(elemnet, "PowerResult");
-            _chainType = Helper.getElementIntValue(elemnet, "ChainType");
-            _lastSlot = Helper.getElementIntValue(elemnet, "LastSlot");
-            _testAfter12Weeks = Helper.getElementBoolValue(elemnet, "TestAfter12Weeks");
-            _randomSeed = Helper.getElementIntValue(elemnet, "RandomSeed");
+            _pulseResult = Helper.getElementIntValue(element, "PulseResult");
+            _BFResult = Helper.getElementIntValue(element, "BFResult");
+            _powerResult = Helper.getElementIntValue(element, "PowerResult");
+            _chainType = Helper.getElementIntValue(element, "ChainType");
+            _lastSlot = Helper.getElementIntValue(element, "LastSlot");
+            _testAfter12Weeks = Helper.getElementBoolValue(element, "TestAfter12Weeks");
+            _randomSeed = Helper.getElementIntValue(element, "RandomSeed");
         }
 
         /// <summary>
@@ -225,12 +225,12 @@ namespace GARVATRO.Database
                     _testAfter12Weeks = msg.getBoolValue();
                     _randomSeed = msg.getIntValue();
 
-                    ((IDisposable)msg).Dispose();
+                    msg.Dispose();
                     return true;
                 }
             }
 
-            ((IDisposable)msg).Dispose();
+            msg.Dispose();
             return false;
         }
     }

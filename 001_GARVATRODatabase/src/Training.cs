@@ -488,12 +488,12 @@ namespace GARVATRO.Database
             PELLERIX.Binary.BinMsgIOV2 rootMessage = new PELLERIX.Binary.BinMsgIOV2();
             rootMessage.initWriter();
             rootMessage.writeMessageType((short)5);
-            rootMessage.writeShortValue((short)Common.BinaryExportVersion);
+            rootMessage.writeShortValue(Common.BinaryExportVersion);
 
             PELLERIX.Binary.BinMsgIOV2 trainingMessage = new PELLERIX.Binary.BinMsgIOV2();
             trainingMessage.initWriter();
             trainingMessage.writeMessageType((short)6);
-            trainingMessage.writeShortValue((short)Common.BinaryExportVersion);
+            trainingMessage.writeShortValue(Common.BinaryExportVersion);
             trainingMessage.writeStringValue(this.fguid);
             trainingMessage.writeStringValue(this.fcreatedUTC.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             trainingMessage.writeStringValue(this.fname);
@@ -701,8 +701,8 @@ namespace GARVATRO.Database
             // goes on to read IPN and lists from the root and returns true.
             if (trainingMsg.getMessageType() == 6)
             {
-                short vs = trainingMsg.getShortValue();
-                if (vs >= 10000)
+                short sessionVersion = trainingMsg.getShortValue();
+                if (sessionVersion >= 10000)
                 {
                     this.fguid = trainingMsg.getStringValue();
                     // Setting CreatedUTC also derives the local Created value, so the assignment
@@ -760,7 +760,7 @@ namespace GARVATRO.Database
                     this.fnotice.Note = trainingMsg.getStringValue();
                     // Strokes were added in format 10001. Older data leaves fstrokes at its
                     // previous value.
-                    if (vs >= 10001)
+                    if (sessionVersion >= 10001)
                     {
                         this.fstrokes = trainingMsg.getIntValue();
                     }
@@ -1494,7 +1494,7 @@ namespace GARVATRO.Database
                 sql.Parameters.AddWithValue("RecoveryDifference", this.RecoveryDiff);
                 sql.Parameters.AddWithValue("RecoveryNote", this.RecoveryNote);
                 sql.Parameters.AddWithValue("realisticCalculation", this.realCalc ? 1 : 0);
-                sql.Parameters.AddWithValue("PowerFactor", (Int32)(this.powerFactor));
+                sql.Parameters.AddWithValue("PowerFactor", this.powerFactor);
                 sql.Parameters.AddWithValue("UseGeoCoord", (this.useGeoCoord ? 1 : 0));
                 sql.Parameters.AddWithValue("GearSet", (int)this.fgearSet);
                 sql.Parameters.AddWithValue("UseAutoPower", (this.useAutoPower ? 1 : 0));
