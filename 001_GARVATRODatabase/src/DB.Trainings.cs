@@ -571,14 +571,14 @@ namespace GARVATRO.Database
 
             // Only the training ID is queued here; the indexing thread reads the queue and does
             // the actual work.
-            IndexerObject rObj = new IndexerObject(tID);
+            IndexerObject indexer = new IndexerObject(tID);
             // This request is queued with WantTX set to false.
-            rObj.WantTX = false;
+            indexer.WantTX = false;
 
             // The debug markers bracket only the enqueue call, so they measure the queueing, not
             // the indexing.
             PELLERIX.Common.FunctionDebug.BeginFunction("DB::enqueue");
-            queue.Enqueue(rObj);
+            queue.Enqueue(indexer);
             PELLERIX.Common.FunctionDebug.EndFunction("DB::enqueue");
         }
 

@@ -417,10 +417,10 @@ namespace GARVATRO.Database
                     SQLiteDataReader reader = com.ExecuteReader();
                     while (reader.Read())
                     {
-                        IndexerObject lq = new IndexerObject(reader.GetInt32(0));
+                        IndexerObject indexer = new IndexerObject(reader.GetInt32(0));
                         // WantTX is set to false for every queued item.
-                        lq.WantTX = false;
-                        enqueue(lq);
+                        indexer.WantTX = false;
+                        enqueue(indexer);
                     }
                     reader.Close();
                 }
