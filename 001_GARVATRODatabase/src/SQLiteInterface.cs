@@ -156,42 +156,42 @@ namespace GARVATRO.Database {
                     // For these channels a value of 0 is excluded, so idle samples do not lower
                     // the average or minimum. Speed, grade and height keep zeros, since zero or
                     // negative values are real readings there.
-                    AvMinMax Power_Min = new AvMinMax();
-                    Power_Min.ExcludeValue = 0;
-                    AvMinMax Speed_Min = new AvMinMax();
-                    AvMinMax Grade_Min = new AvMinMax();
-                    AvMinMax RPM_Min = new AvMinMax();
-                    RPM_Min.ExcludeValue = 0;
-                    AvMinMax Pulse_Min = new AvMinMax();
-                    Pulse_Min.ExcludeValue = 0;
-                    AvMinMax Gear_Min = new AvMinMax();
-                    Gear_Min.ExcludeValue = 0;
-                    AvMinMax Height_Min = new AvMinMax();
-                    AvMinMax AutoPower_Min = new AvMinMax();
-                    AutoPower_Min.ExcludeValue = 0;
-                    AvMinMax BrakeLevel_Min = new AvMinMax();
-                    BrakeLevel_Min.ExcludeValue = 0;
-                    AvMinMax AvPower_Min = new AvMinMax();
-                    AvPower_Min.ExcludeValue = 0;
-                    AvMinMax MaxPower_Min = new AvMinMax();
-                    MaxPower_Min.ExcludeValue = 0;
-                    AvMinMax StrokesPerMinute_Min = new AvMinMax();
-                    StrokesPerMinute_Min.ExcludeValue = 0;
+                    AvMinMax power = new AvMinMax();
+                    power.ExcludeValue = 0;
+                    AvMinMax speed = new AvMinMax();
+                    AvMinMax grade = new AvMinMax();
+                    AvMinMax rpm = new AvMinMax();
+                    rpm.ExcludeValue = 0;
+                    AvMinMax pulse = new AvMinMax();
+                    pulse.ExcludeValue = 0;
+                    AvMinMax gear = new AvMinMax();
+                    gear.ExcludeValue = 0;
+                    AvMinMax height = new AvMinMax();
+                    AvMinMax autoPower = new AvMinMax();
+                    autoPower.ExcludeValue = 0;
+                    AvMinMax brakeLevel = new AvMinMax();
+                    brakeLevel.ExcludeValue = 0;
+                    AvMinMax avPower = new AvMinMax();
+                    avPower.ExcludeValue = 0;
+                    AvMinMax maxPower = new AvMinMax();
+                    maxPower.ExcludeValue = 0;
+                    AvMinMax strokesPerMinute = new AvMinMax();
+                    strokesPerMinute.ExcludeValue = 0;
                     // NULL samples are skipped for each channel on its own, so channels can differ
                     // in sample count.
                     while (reader.Read()) {
-                        if (!reader.IsDBNull(0)) Power_Min.addValue(reader.GetDouble(0));
-                        if (!reader.IsDBNull(1)) Speed_Min.addValue(reader.GetDouble(1));
-                        if (!reader.IsDBNull(2)) Grade_Min.addValue(reader.GetDouble(2));
-                        if (!reader.IsDBNull(3)) RPM_Min.addValue(reader.GetDouble(3));
-                        if (!reader.IsDBNull(4)) Pulse_Min.addValue(reader.GetDouble(4));
-                        if (!reader.IsDBNull(5)) Gear_Min.addValue(reader.GetInt32(5));
-                        if (!reader.IsDBNull(6)) Height_Min.addValue(reader.GetDouble(6));
-                        if (!reader.IsDBNull(7)) AutoPower_Min.addValue(reader.GetDouble(7));
-                        if (!reader.IsDBNull(8)) BrakeLevel_Min.addValue(reader.GetInt32(8));
-                        if (!reader.IsDBNull(9)) AvPower_Min.addValue(reader.GetDouble(9));
-                        if (!reader.IsDBNull(10)) MaxPower_Min.addValue(reader.GetDouble(10));
-                        if (!reader.IsDBNull(11)) StrokesPerMinute_Min.addValue(reader.GetInt32(11));
+                        if (!reader.IsDBNull(0)) power.addValue(reader.GetDouble(0));
+                        if (!reader.IsDBNull(1)) speed.addValue(reader.GetDouble(1));
+                        if (!reader.IsDBNull(2)) grade.addValue(reader.GetDouble(2));
+                        if (!reader.IsDBNull(3)) rpm.addValue(reader.GetDouble(3));
+                        if (!reader.IsDBNull(4)) pulse.addValue(reader.GetDouble(4));
+                        if (!reader.IsDBNull(5)) gear.addValue(reader.GetInt32(5));
+                        if (!reader.IsDBNull(6)) height.addValue(reader.GetDouble(6));
+                        if (!reader.IsDBNull(7)) autoPower.addValue(reader.GetDouble(7));
+                        if (!reader.IsDBNull(8)) brakeLevel.addValue(reader.GetInt32(8));
+                        if (!reader.IsDBNull(9)) avPower.addValue(reader.GetDouble(9));
+                        if (!reader.IsDBNull(10)) maxPower.addValue(reader.GetDouble(10));
+                        if (!reader.IsDBNull(11)) strokesPerMinute.addValue(reader.GetInt32(11));
                     }
                     reader.Close();
                     cmd.Parameters.Clear();
@@ -227,48 +227,48 @@ namespace GARVATRO.Database {
                     cmd.Parameters.AddWithValue("Distance", Distance);
                     cmd.Parameters.AddWithValue("EnergyUse", EnergyUse);
                     cmd.Parameters.AddWithValue("Strokes", Strokes);
-                    cmd.Parameters.AddWithValue("Power_Avg", Power_Min.Average);
-                    cmd.Parameters.AddWithValue("Power_Min", Power_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Power_Max", Power_Min.Maximum);
+                    cmd.Parameters.AddWithValue("Power_Avg", power.Average);
+                    cmd.Parameters.AddWithValue("Power_Min", power.Minimum);
+                    cmd.Parameters.AddWithValue("Power_Max", power.Maximum);
                     // Columns for integer-valued channels are rounded to whole numbers. For
                     // example, brake levels 3 and 4 average 3.5, which Math.Round makes 4 under
                     // banker's rounding to even.
-                    cmd.Parameters.AddWithValue("BrakeLevel_Avg", (Int32)Math.Round(BrakeLevel_Min.Average));
-                    cmd.Parameters.AddWithValue("BrakeLevel_Min", (Int32)Math.Round(BrakeLevel_Min.Minimum));
-                    cmd.Parameters.AddWithValue("BrakeLevel_Max", (Int32)Math.Round(BrakeLevel_Min.Maximum));
+                    cmd.Parameters.AddWithValue("BrakeLevel_Avg", (Int32)Math.Round(brakeLevel.Average));
+                    cmd.Parameters.AddWithValue("BrakeLevel_Min", (Int32)Math.Round(brakeLevel.Minimum));
+                    cmd.Parameters.AddWithValue("BrakeLevel_Max", (Int32)Math.Round(brakeLevel.Maximum));
                     // Averages of AvPower, MaxPower and strokes per minute stay fractional, while
                     // their minimum and maximum are rounded.
-                    cmd.Parameters.AddWithValue("AvPower_Avg", AvPower_Min.Average);
-                    cmd.Parameters.AddWithValue("AvPower_Min", (Int32)Math.Round(AvPower_Min.Minimum));
-                    cmd.Parameters.AddWithValue("AvPower_Max", (Int32)Math.Round(AvPower_Min.Maximum));
-                    cmd.Parameters.AddWithValue("MaxPower_Avg", MaxPower_Min.Average);
-                    cmd.Parameters.AddWithValue("MaxPower_Min", (Int32)Math.Round(MaxPower_Min.Minimum));
-                    cmd.Parameters.AddWithValue("MaxPower_Max", (Int32)Math.Round(MaxPower_Min.Maximum));
-                    cmd.Parameters.AddWithValue("Speed_Avg", Speed_Min.Average);
-                    cmd.Parameters.AddWithValue("Speed_Min", Speed_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Speed_Max", Speed_Min.Maximum);
-                    cmd.Parameters.AddWithValue("Grade_Avg", Grade_Min.Average);
-                    cmd.Parameters.AddWithValue("Grade_Min", Grade_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Grade_Max", Grade_Min.Maximum);
-                    cmd.Parameters.AddWithValue("RPM_Avg", RPM_Min.Average);
-                    cmd.Parameters.AddWithValue("RPM_Min", RPM_Min.Minimum);
-                    cmd.Parameters.AddWithValue("RPM_Max", RPM_Min.Maximum);
+                    cmd.Parameters.AddWithValue("AvPower_Avg", avPower.Average);
+                    cmd.Parameters.AddWithValue("AvPower_Min", (Int32)Math.Round(avPower.Minimum));
+                    cmd.Parameters.AddWithValue("AvPower_Max", (Int32)Math.Round(avPower.Maximum));
+                    cmd.Parameters.AddWithValue("MaxPower_Avg", maxPower.Average);
+                    cmd.Parameters.AddWithValue("MaxPower_Min", (Int32)Math.Round(maxPower.Minimum));
+                    cmd.Parameters.AddWithValue("MaxPower_Max", (Int32)Math.Round(maxPower.Maximum));
+                    cmd.Parameters.AddWithValue("Speed_Avg", speed.Average);
+                    cmd.Parameters.AddWithValue("Speed_Min", speed.Minimum);
+                    cmd.Parameters.AddWithValue("Speed_Max", speed.Maximum);
+                    cmd.Parameters.AddWithValue("Grade_Avg", grade.Average);
+                    cmd.Parameters.AddWithValue("Grade_Min", grade.Minimum);
+                    cmd.Parameters.AddWithValue("Grade_Max", grade.Maximum);
+                    cmd.Parameters.AddWithValue("RPM_Avg", rpm.Average);
+                    cmd.Parameters.AddWithValue("RPM_Min", rpm.Minimum);
+                    cmd.Parameters.AddWithValue("RPM_Max", rpm.Maximum);
                     // The strokes-per-minute channel is stored in the SPM columns.
-                    cmd.Parameters.AddWithValue("SPM_Avg", StrokesPerMinute_Min.Average);
-                    cmd.Parameters.AddWithValue("SPM_Min", (Int32)Math.Round(StrokesPerMinute_Min.Minimum));
-                    cmd.Parameters.AddWithValue("SPM_Max", (Int32)Math.Round(StrokesPerMinute_Min.Maximum));
-                    cmd.Parameters.AddWithValue("Pulse_Avg", Pulse_Min.Average);
-                    cmd.Parameters.AddWithValue("Pulse_Min", Pulse_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Pulse_Max", Pulse_Min.Maximum);
-                    cmd.Parameters.AddWithValue("Gear_Avg", Gear_Min.Average);
-                    cmd.Parameters.AddWithValue("Gear_Min", Gear_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Gear_Max", Gear_Min.Maximum);
-                    cmd.Parameters.AddWithValue("Height_Avg", Height_Min.Average);
-                    cmd.Parameters.AddWithValue("Height_Min", Height_Min.Minimum);
-                    cmd.Parameters.AddWithValue("Height_Max", Height_Min.Maximum);
-                    cmd.Parameters.AddWithValue("AutoPower_Avg", AutoPower_Min.Average);
-                    cmd.Parameters.AddWithValue("AutoPower_Min", AutoPower_Min.Minimum);
-                    cmd.Parameters.AddWithValue("AutoPower_Max", AutoPower_Min.Maximum);
+                    cmd.Parameters.AddWithValue("SPM_Avg", strokesPerMinute.Average);
+                    cmd.Parameters.AddWithValue("SPM_Min", (Int32)Math.Round(strokesPerMinute.Minimum));
+                    cmd.Parameters.AddWithValue("SPM_Max", (Int32)Math.Round(strokesPerMinute.Maximum));
+                    cmd.Parameters.AddWithValue("Pulse_Avg", pulse.Average);
+                    cmd.Parameters.AddWithValue("Pulse_Min", pulse.Minimum);
+                    cmd.Parameters.AddWithValue("Pulse_Max", pulse.Maximum);
+                    cmd.Parameters.AddWithValue("Gear_Avg", gear.Average);
+                    cmd.Parameters.AddWithValue("Gear_Min", gear.Minimum);
+                    cmd.Parameters.AddWithValue("Gear_Max", gear.Maximum);
+                    cmd.Parameters.AddWithValue("Height_Avg", height.Average);
+                    cmd.Parameters.AddWithValue("Height_Min", height.Minimum);
+                    cmd.Parameters.AddWithValue("Height_Max", height.Maximum);
+                    cmd.Parameters.AddWithValue("AutoPower_Avg", autoPower.Average);
+                    cmd.Parameters.AddWithValue("AutoPower_Min", autoPower.Minimum);
+                    cmd.Parameters.AddWithValue("AutoPower_Max", autoPower.Maximum);
                     cmd.ExecuteNonQuery();
                 }
             }
