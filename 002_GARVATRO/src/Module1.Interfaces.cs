@@ -4,81 +4,81 @@ using GARVATRO.Device;
 
 internal partial class Module1
 {
-	internal static unsafe void cba(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateRPM(InterfaceDemo.DemoDevice* b, double d)
 	{
 		*(double*)((byte*)b + 144) = d;
 	}
 
-	internal static unsafe void cbb(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateCurrentSpeed(InterfaceDemo.DemoDevice* b, double d)
 	{
 		*(double*)((byte*)b + 152) = d;
 	}
 
-	internal static unsafe void cbc(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateStrokes(InterfaceDemo.DemoDevice* b, double d)
 	{
 		*(double*)((byte*)b + 160) = d;
 	}
 
-	internal static unsafe void cbd(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateSPM(InterfaceDemo.DemoDevice* b, double d)
 	{
 		*(double*)((byte*)b + 168) = d;
 	}
 
-	internal static unsafe void cbe(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateZeit(InterfaceDemo.DemoDevice* b, double d)
 	{
 		*(double*)((byte*)b + 176) = d;
 	}
 
-	internal static unsafe void cbf(InterfaceDemo.DemoDevice* c, [MarshalAs(UnmanagedType.U1)] bool b)
+	internal static unsafe void setCounterFirst(InterfaceDemo.DemoDevice* c, [MarshalAs(UnmanagedType.U1)] bool b)
 	{
 		*(bool*)((byte*)c + 16) = b;
 	}
 
-	internal static unsafe void cbg(InterfaceDemo.DemoDevice* b, double dist)
+	internal static unsafe void setBufferedDist(InterfaceDemo.DemoDevice* b, double dist)
 	{
 		*(double*)((byte*)b + 200) = dist;
 	}
 
-	internal static unsafe void cbh(InterfaceDemo.DemoDevice* b, double time)
+	internal static unsafe void setBufferedTime(InterfaceDemo.DemoDevice* b, double time)
 	{
 		*(double*)((byte*)b + 208) = time;
 	}
 
-	internal static unsafe void cbi(InterfaceDemo.DemoDevice* b, double energy)
+	internal static unsafe void setBufferedEnergy(InterfaceDemo.DemoDevice* b, double energy)
 	{
 		*(double*)((byte*)b + 216) = energy;
 	}
 
-	internal static unsafe void cbj(InterfaceDemo.DemoDevice* b, double strokes)
+	internal static unsafe void setBufferedStrokes(InterfaceDemo.DemoDevice* b, double strokes)
 	{
 		*(double*)((byte*)b + 224) = strokes;
 	}
 
-	internal static unsafe void cbk(InterfaceDemo.DemoDevice* b, double rpm)
+	internal static unsafe void setRPM(InterfaceDemo.DemoDevice* b, double rpm)
 	{
 		*(double*)((byte*)b + 192) = rpm;
 	}
 
-	internal static unsafe void cbl(InterfaceDemo* b, int handle, int key)
+	internal static unsafe void demo_keyDown(InterfaceDemo* b, int handle, int key)
 	{
 	}
 
-	internal static unsafe void cbm(InterfaceDemo* b, int handle, int key)
+	internal static unsafe void demo_keyUp(InterfaceDemo* b, int handle, int key)
 	{
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cbn(InterfaceDemo* b, int handle, int key)
+	internal static unsafe bool demo_isKeyPressed(InterfaceDemo* b, int handle, int key)
 	{
 		return false;
 	}
 
-	internal static unsafe void cbo(InterfaceDemo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
+	internal static unsafe void demo_setCockpitFeedback(InterfaceDemo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
 	{
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cbp(InterfaceDemo* b, int Handle)
+	internal static unsafe bool demo_getCockpitFeedback(InterfaceDemo* b, int Handle)
 	{
 		return false;
 	}
@@ -94,7 +94,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cbv(InterfaceDemo* b, sbyte* filename)
+	internal static unsafe bool demo_cockpit_requestProtocol(InterfaceDemo* b, sbyte* filename)
 	{
 		sbyte* p;
 		int len;
@@ -117,71 +117,71 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cbw(InterfaceDemo* b, sbyte* filename)
+	internal static unsafe bool demo_cockpit_requestSimpleProtocol(InterfaceDemo* b, sbyte* filename)
 	{
 		return true;
 	}
 
-	internal static unsafe int cby(InterfaceDemo* b)
+	internal static unsafe int demo_init(InterfaceDemo* b)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cca(InterfaceDemo* b)
+	internal static unsafe int demo_getVersion(InterfaceDemo* b)
 	{
 		// The demo always reports 5 here, independent of any device.
 		return 5;
 	}
 
-	internal static unsafe int ccf(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	internal static unsafe int demo_bindMulti(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
 		return 0;
 	}
 
-	internal static unsafe sbyte* ccg(InterfaceDemo* b, int Handle)
+	internal static unsafe sbyte* demo_name(InterfaceDemo* b, int Handle)
 	{
 		return null;
 	}
 
-	internal static unsafe int cch(InterfaceDemo* b, int index)
+	internal static unsafe int demo_getId(InterfaceDemo* b, int index)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cci(InterfaceDemo* b, int Port, int GeraeteID)
+	internal static unsafe int demo_getHandle(InterfaceDemo* b, int Port, int GeraeteID)
 	{
 		return 0;
 	}
 
-	internal static unsafe void ccj(InterfaceDemo* b, int Handle)
+	internal static unsafe void demo_reset(InterfaceDemo* b, int Handle)
 	{
-		// cdm runs between lockMutex and unlockMutex so the device list is not changed while it is being
+		// resetDevice runs between lockMutex and unlockMutex so the device list is not changed while it is being
 		// processed.
 		lockMutex((InterfaceBase*)b);
-		cdm(b, Handle);
+		resetDevice(b, Handle);
 		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cck(InterfaceDemo* b, int Handle)
+	internal static unsafe bool demo_getErrorState(InterfaceDemo* b, int Handle)
 	{
 		return false;
 	}
 
-	internal static unsafe int ccl(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	internal static unsafe int demo_unbindMulti(InterfaceDemo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
 		return 0;
 	}
 
-	internal static unsafe void ccm(InterfaceDemo* b, int Handle, int Port, int TasterInfos)
+	internal static unsafe void demo_GeraeteBelegung(InterfaceDemo* b, int Handle, int Port, int TasterInfos)
 	{
 	}
 
-	internal static unsafe void ccn(InterfaceDemo* b, int Handle)
+	internal static unsafe void demo_clearErrorState(InterfaceDemo* b, int Handle)
 	{
 	}
 
-	internal static unsafe int cco(InterfaceDemo* b)
+	internal static unsafe int demo_deviceCount(InterfaceDemo* b)
 	{
 		int result;
 
@@ -195,61 +195,61 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool ccr(InterfaceDemo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	internal static unsafe bool demo_getWerte2(InterfaceDemo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
 	{
 		return false;
 	}
 
-	internal static unsafe TypeKursDaten cda(InterfaceDemo* b, int Handle)
+	internal static unsafe TypeKursDaten demo_getWerte3(InterfaceDemo* b, int Handle)
 	{
 		return TypeKursDaten.TKD_NONE;
 	}
 
-	internal static unsafe int cdb(InterfaceDemo* b, int Handle)
+	internal static unsafe int demo_getWattUndPulsLength(InterfaceDemo* b, int Handle)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cdc(InterfaceDemo* b, int Handle, byte* Buffer, int maxDataLen)
+	internal static unsafe int demo_getWattUndPulsMulti(InterfaceDemo* b, int Handle, byte* Buffer, int maxDataLen)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cdd(InterfaceDemo* b, int Handle, byte* Buffer, int DataLen)
+	internal static unsafe int demo_updateWattUndPuls(InterfaceDemo* b, int Handle, byte* Buffer, int DataLen)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cde(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int maxDataLen)
+	internal static unsafe int demo_getWattUndPulsMultiDatei(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int maxDataLen)
 	{
 		return 0;
 	}
 
-	internal static unsafe int cdf(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int DataLen)
+	internal static unsafe int demo_getWattUndPulsMultiDateiNachricht(InterfaceDemo* b, int Handle, sbyte* psDatei, sbyte* Buffer, int DataLen)
 	{
 		return 0;
 	}
 
-	internal static unsafe double cdg(InterfaceDemo* b)
+	internal static unsafe double demo_getHRMReconnectInterval(InterfaceDemo* b)
 	{
 		// Fixed 0.1 returned for the demo, with no device state involved.
 		return 0.1;
 	}
 
-	internal static unsafe int cdh(InterfaceDemo* b, int Handle, int iFunktion, int iParam)
+	internal static unsafe int demo_sendKVData(InterfaceDemo* b, int Handle, int iFunktion, int iParam)
 	{
 		// The demo reports 1 only for function 2; every other function and parameter gives 0.
 		return (iFunktion == 2) ?  (int)1 :  (int)0;
 	}
 
-	internal static unsafe void cdn(InterfaceDemo* b, int handle, [MarshalAs(UnmanagedType.U1)] bool stopped)
+	internal static unsafe void demo_stopTest(InterfaceDemo* b, int handle, [MarshalAs(UnmanagedType.U1)] bool stopped)
 	{
 		lockMutex((InterfaceBase*)b);
 		// The device is looked up inside the lockMutex/unlockMutex bracket, so the list cannot change between
 		// lookup and write.
 		InterfaceDemo.DemoDevice* device;
 
-		device = cdl(b, handle);
+		device = getDeviceByHandle(b, handle);
 		// Only devices whose leading validity byte is non-zero are updated; for an invalid device
 		// the call changes nothing.
 		if (*(byte*)device != 0)
@@ -267,9 +267,9 @@ internal partial class Module1
 
 	/// <summary>
 	/// Resets a device as valid: counters at 4, 8 and 12 and the stored totals at 200 to 224 go to
-	/// 0, the leading validity byte is set to 1, then cdp restores the live defaults.
+	/// 0, the leading validity byte is set to 1, then initDeviceValues restores the live defaults.
 	/// </summary>
-	internal static unsafe InterfaceDemo.DemoDevice* cdo(InterfaceDemo.DemoDevice* b)
+	internal static unsafe InterfaceDemo.DemoDevice* constructDemoDevice(InterfaceDemo.DemoDevice* b)
 	{
 		*(int*)((byte*)b + 4) = 0;
 		*(int*)((byte*)b + 12) = 0;
@@ -279,11 +279,11 @@ internal partial class Module1
 		*(double*)((byte*)b + 216) = 0d;
 		*(double*)((byte*)b + 224) = 0d;
 		*(sbyte*)b = 1;
-		cdp(b);
+		initDeviceValues(b);
 		return b;
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cdo(InterfaceDemo.DemoDevice* b, [MarshalAs(UnmanagedType.U1)] bool invalid)
+	internal static unsafe InterfaceDemo.DemoDevice* constructDemoDevice(InterfaceDemo.DemoDevice* b, [MarshalAs(UnmanagedType.U1)] bool invalid)
 	{
 		*(sbyte*)b = (sbyte)(!invalid ? 1 : 0);
 		*(int*)((byte*)b + 4) = 0;
@@ -293,11 +293,11 @@ internal partial class Module1
 		*(double*)((byte*)b + 208) = 0d;
 		*(double*)((byte*)b + 216) = 0d;
 		*(double*)((byte*)b + 224) = 0d;
-		cdp(b);
+		initDeviceValues(b);
 		return b;
 	}
 
-	internal static unsafe void cdp(InterfaceDemo.DemoDevice* b)
+	internal static unsafe void initDeviceValues(InterfaceDemo.DemoDevice* b)
 	{
 		*(double*)((byte*)b + 24) = 0d;
 		*(double*)((byte*)b + 32) = 0d;
@@ -324,8 +324,8 @@ internal partial class Module1
 		*(sbyte*)((byte*)b + 185) = 1;
 		*(sbyte*)((byte*)b + 184) = 0;
 		// Carries stored totals (distance, energy, strokes, time) into the live fields only when
-		// the stored time at 208 is positive. When reached from either cdo, 208 has just been
-		// zeroed, so the copy happens only if cdp is called on its own after a time was stored.
+		// the stored time at 208 is positive. When reached from either constructDemoDevice overload, 208 has just been
+		// zeroed, so the copy happens only if initDeviceValues is called on its own after a time was stored.
 		if (*(double*)((byte*)b + 208) > 0d)
 		{
 			*(double*)((byte*)b + 56) = *(double*)((byte*)b + 200);
@@ -365,7 +365,7 @@ internal partial class Module1
 
 	internal static unsafe uint cdt(std.gk* b)
 	{
-		// Same element-count rule as cco: (end - begin) / 232, with begin at offset 0 and end at
+		// Same element-count rule as demo_deviceCount: (end - begin) / 232, with begin at offset 0 and end at
 		// offset 4.
 		return (uint)((*(int*)((byte*)b + 4) - *(int*)b) / 232);
 	}
@@ -614,10 +614,10 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe void cgc(InterfaceErgo* b)
+	internal static unsafe void ergo_exit(InterfaceErgo* b)
 	{
 		// This call is made without the lockMutex/unlockMutex bracket, unlike the locked wrappers.
-		bvi(*(int*)((byte*)b + 8));
+		nativeErgoExit(*(int*)((byte*)b + 8));
 	}
 
 	internal static unsafe int cgd(InterfaceErgo* b)
@@ -644,66 +644,66 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe sbyte* cgg(InterfaceErgo* b, int index, TrainerStringInfoType iTSIT_InfoNr)
+	internal static unsafe sbyte* ergo_getTrainerString(InterfaceErgo* b, int index, TrainerStringInfoType iTSIT_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		sbyte* result = bvp(*(int*)((byte*)b + 8), index, iTSIT_InfoNr);
+		sbyte* result = nativeErgoGetTrainerString(*(int*)((byte*)b + 8), index, iTSIT_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe sbyte* cgh(InterfaceErgo* b, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr)
+	internal static unsafe sbyte* ergo_getTrainerStringById(InterfaceErgo* b, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		sbyte* result = bvq(*(int*)((byte*)b + 8), GeraeteID, iTSIT_InfoNr);
+		sbyte* result = nativeErgoGetTrainerStringById(*(int*)((byte*)b + 8), GeraeteID, iTSIT_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe double cgi(InterfaceErgo* b, int index, TrainerInfoType iTIT_InfoNr)
+	internal static unsafe double ergo_getTrainerInfo(InterfaceErgo* b, int index, TrainerInfoType iTIT_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		double result = bvr(*(int*)((byte*)b + 8), index, iTIT_InfoNr);
+		double result = nativeErgoGetTrainerInfo(*(int*)((byte*)b + 8), index, iTIT_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe double cgj(InterfaceErgo* b, int GeraeteID, TrainerInfoType iTIT_InfoNr)
+	internal static unsafe double ergo_getTrainerInfoById(InterfaceErgo* b, int GeraeteID, TrainerInfoType iTIT_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		double result = bvs(*(int*)((byte*)b + 8), GeraeteID, iTIT_InfoNr);
+		double result = nativeErgoGetTrainerInfoById(*(int*)((byte*)b + 8), GeraeteID, iTIT_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe void cgl(InterfaceErgo* b)
+	internal static unsafe void ergo_abortCheckBTDevice(InterfaceErgo* b)
 	{
-		// Called without the lockMutex/unlockMutex bracket, the same as cgc.
-		bvu(*(int*)((byte*)b + 8));
+		// Called without the lockMutex/unlockMutex bracket, the same as ergo_exit.
+		nativeErgoAbortCheckBTDevice(*(int*)((byte*)b + 8));
 	}
 
-	internal static unsafe int cgn(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	internal static unsafe int ergo_bindMulti(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bvx(*(int*)((byte*)b + 8), Port, biOnlyComTest);
+		int result = nativeErgoBindMulti(*(int*)((byte*)b + 8), Port, biOnlyComTest);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe int cgo(InterfaceErgo* b, long btAddr, [MarshalAs(UnmanagedType.U1)] bool isSmart)
+	internal static unsafe int ergo_checkBTDevice(InterfaceErgo* b, long btAddr, [MarshalAs(UnmanagedType.U1)] bool isSmart)
 	{
 		lockMutex((InterfaceBase*)b);
 		// Bluetooth variant: the device address is passed as a 64-bit value, with isSmart
 		// forwarded unchanged.
-		int result = bvw(*(int*)((byte*)b + 8), btAddr, isSmart);
+		int result = nativeErgoCheckBTDevice(*(int*)((byte*)b + 8), btAddr, isSmart);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe sbyte* cgp(InterfaceErgo* b, int Handle)
+	internal static unsafe sbyte* ergo_name(InterfaceErgo* b, int Handle)
 	{
 		lockMutex((InterfaceBase*)b);
-		sbyte* result = bvn(*(int*)((byte*)b + 8), Handle);
+		sbyte* result = nativeErgoName(*(int*)((byte*)b + 8), Handle);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -717,49 +717,49 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe void cgr(InterfaceErgo* b, int handle, int key)
+	internal static unsafe void ergo_keyDown(InterfaceErgo* b, int handle, int key)
 	{
 		lockMutex((InterfaceBase*)b);
-		bwj(*(int*)((byte*)b + 8), handle, key);
+		nativeErgoKeyDown(*(int*)((byte*)b + 8), handle, key);
 		unlockMutex((InterfaceBase*)b);
 	}
 
-	internal static unsafe void cgs(InterfaceErgo* b, int handle, int key)
+	internal static unsafe void ergo_keyUp(InterfaceErgo* b, int handle, int key)
 	{
 		lockMutex((InterfaceBase*)b);
-		bwk(*(int*)((byte*)b + 8), handle, key);
+		nativeErgoKeyUp(*(int*)((byte*)b + 8), handle, key);
 		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cgt(InterfaceErgo* b, int handle, int key)
+	internal static unsafe bool ergo_isKeyPressed(InterfaceErgo* b, int handle, int key)
 	{
 		lockMutex((InterfaceBase*)b);
-		bool result = bwl(*(int*)((byte*)b + 8), handle, key);
+		bool result = nativeErgoIsKeyPressed(*(int*)((byte*)b + 8), handle, key);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe int cgu(InterfaceErgo* b, int index)
+	internal static unsafe int ergo_getId(InterfaceErgo* b, int index)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bvy(*(int*)((byte*)b + 8), index);
+		int result = nativeErgoGetId(*(int*)((byte*)b + 8), index);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe int cgv(InterfaceErgo* b, long btAddr, int GeraeteID, [MarshalAs(UnmanagedType.U1)] bool isSmart)
+	internal static unsafe int ergo_getBTHandle(InterfaceErgo* b, long btAddr, int GeraeteID, [MarshalAs(UnmanagedType.U1)] bool isSmart)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bvz(*(int*)((byte*)b + 8), btAddr, GeraeteID, isSmart);
+		int result = nativeErgoGetBTHandle(*(int*)((byte*)b + 8), btAddr, GeraeteID, isSmart);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe int cgw(InterfaceErgo* b, int Port, int GeraeteID)
+	internal static unsafe int ergo_getHandle(InterfaceErgo* b, int Port, int GeraeteID)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bwa(*(int*)((byte*)b + 8), Port, GeraeteID);
+		int result = nativeErgoGetHandle(*(int*)((byte*)b + 8), Port, GeraeteID);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -780,18 +780,18 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe int cgz(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
+	internal static unsafe int ergo_unbindMulti(InterfaceErgo* b, int Port, [MarshalAs(UnmanagedType.U1)] bool biOnlyComTest)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bwd(*(int*)((byte*)b + 8), Port, biOnlyComTest);
+		int result = nativeErgoUnbindMulti(*(int*)((byte*)b + 8), Port, biOnlyComTest);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
 
-	internal static unsafe void cha(InterfaceErgo* b, int Handle, int Port, int TasterInfos)
+	internal static unsafe void ergo_GeraeteBelegung(InterfaceErgo* b, int Handle, int Port, int TasterInfos)
 	{
 		lockMutex((InterfaceBase*)b);
-		bwe(*(int*)((byte*)b + 8), Handle, Port, TasterInfos);
+		nativeErgoGeraeteBelegung(*(int*)((byte*)b + 8), Handle, Port, TasterInfos);
 		unlockMutex((InterfaceBase*)b);
 	}
 
@@ -802,18 +802,18 @@ internal partial class Module1
 		unlockMutex((InterfaceBase*)b);
 	}
 
-	internal static unsafe void chc(InterfaceErgo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
+	internal static unsafe void ergo_setCockpitFeedback(InterfaceErgo* b, int Handle, [MarshalAs(UnmanagedType.U1)] bool standby)
 	{
 		lockMutex((InterfaceBase*)b);
-		bww(*(int*)((byte*)b + 8), Handle, standby);
+		nativeErgoSetCockpitFeedback(*(int*)((byte*)b + 8), Handle, standby);
 		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool chd(InterfaceErgo* b, int Handle)
+	internal static unsafe bool ergo_getCockpitFeedback(InterfaceErgo* b, int Handle)
 	{
 		lockMutex((InterfaceBase*)b);
-		bool result = bwx(*(int*)((byte*)b + 8), Handle);
+		bool result = nativeErgoGetCockpitFeedback(*(int*)((byte*)b + 8), Handle);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -841,11 +841,11 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool chh(InterfaceErgo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	internal static unsafe bool ergo_getWerte2(InterfaceErgo* b, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
 	{
 		// The button state goes straight through without the lockMutex/unlockMutex bracket; the six flags and
 		// source are written through the caller's pointers, which must be valid.
-		return bwn(*(int*)((byte*)b + 8), Handle, Button1, Button2, Button3, Button4, Button5, Button6, source);
+		return nativeErgoGetWerte2(*(int*)((byte*)b + 8), Handle, Button1, Button2, Button3, Button4, Button5, Button6, source);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -856,10 +856,10 @@ internal partial class Module1
 		return bwm(*(int*)((byte*)b + 8), Handle, keys, wheel, panels, ref isNew);
 	}
 
-	internal static unsafe int chj(InterfaceErgo* b, int Handle, GeraeteHandleInfoType iTGH_InfoNr)
+	internal static unsafe int ergo_getHandleInfo(InterfaceErgo* b, int Handle, GeraeteHandleInfoType iTGH_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bwo(*(int*)((byte*)b + 8), Handle, iTGH_InfoNr);
+		int result = nativeErgoGetHandleInfo(*(int*)((byte*)b + 8), Handle, iTGH_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -873,10 +873,10 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe double chl(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
+	internal static unsafe double ergo_getTrainingsData(InterfaceErgo* b, int Handle, TrainingsDataType iTDG_InfoNr)
 	{
 		lockMutex((InterfaceBase*)b);
-		double result = bwr(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
+		double result = nativeErgoGetTrainingsData(*(int*)((byte*)b + 8), Handle, iTDG_InfoNr);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -891,11 +891,11 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool chn(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert)
+	internal static unsafe bool ergo_setTrainingsData(InterfaceErgo* b, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert)
 	{
 		lockMutex((InterfaceBase*)b);
 		// dWert is forwarded as is; whether it was accepted is known only from the returned bool.
-		bool result = bwt(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr, dWert);
+		bool result = nativeErgoSetTrainingsData(*(int*)((byte*)b + 8), Handle, iTGS_InfoNr, dWert);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}

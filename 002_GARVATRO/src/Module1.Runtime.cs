@@ -149,7 +149,7 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// The communication trace: lines go to System.Diagnostics.Trace until dao stops it.
+	/// The communication trace: lines go to System.Diagnostics.Trace until stopTrace stops it.
 	/// </summary>
 	internal static void TraceWriteLine(string line)
 	{
@@ -162,7 +162,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Stops the communication trace.
 	/// </summary>
-	internal static void dao()
+	internal static void stopTrace()
 	{
 		traceStopped = true;
 		System.Diagnostics.Trace.Flush();
@@ -430,7 +430,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The demo device with this handle; for an unknown handle an invalid dummy (validity byte 0).
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* cdl(InterfaceDemo* b, int handle)
+	internal static InterfaceDemo.DemoDevice* getDeviceByHandle(InterfaceDemo* b, int handle)
 	{
 		for (byte* device = (byte*)(*(int*)((byte*)b + 20)); device < (byte*)(*(int*)((byte*)b + 24)); device += 232)
 		{
@@ -441,27 +441,27 @@ internal unsafe partial class Module1
 		}
 		if (demoDummy == null)
 		{
-			demoDummy = cdo((InterfaceDemo.DemoDevice*)@new(232u), true);
+			demoDummy = constructDemoDevice((InterfaceDemo.DemoDevice*)@new(232u), true);
 		}
 		return demoDummy;
 	}
 
 	/// <summary>
-	/// Resets a valid demo device's live values (cdp); type, id and handle stay.
+	/// Resets a valid demo device's live values (initDeviceValues); type, id and handle stay.
 	/// </summary>
-	internal static void cdm(InterfaceDemo* b, int Handle)
+	internal static void resetDevice(InterfaceDemo* b, int Handle)
 	{
-		InterfaceDemo.DemoDevice* device = cdl(b, Handle);
+		InterfaceDemo.DemoDevice* device = getDeviceByHandle(b, Handle);
 		if (*(byte*)device != 0)
 		{
-			cdp(device);
+			initDeviceValues(device);
 		}
 	}
 
 	/// <summary>
 	/// Adds a demo device for a device ID and returns its new handle.
 	/// </summary>
-	internal static int cdk(InterfaceDemo* b, int id)
+	internal static int demo_addDevice(InterfaceDemo* b, int id)
 	{
 		lockMutex((InterfaceBase*)b);
 		int* devices = (int*)((byte*)b + 20);
@@ -469,7 +469,7 @@ internal unsafe partial class Module1
 		{
 			reserveVector(devices, 1u, 232u);
 		}
-		InterfaceDemo.DemoDevice* device = cdo((InterfaceDemo.DemoDevice*)devices[1]);
+		InterfaceDemo.DemoDevice* device = constructDemoDevice((InterfaceDemo.DemoDevice*)devices[1]);
 		devices[1] = devices[1] + 232;
 		*(int*)((byte*)device + 4) = (int)deviceTypeOf(id);
 		*(int*)((byte*)device + 8) = id;
@@ -483,7 +483,7 @@ internal unsafe partial class Module1
 	/// Adds a replay device for a device ID that plays the given training, and returns its new
 	/// handle.
 	/// </summary>
-	internal static int cmh(InterfaceGhost* interfaceHandle, int id, Training training) {
+	internal static int ghost_addDevice(InterfaceGhost* interfaceHandle, int id, Training training) {
 		lockMutex((InterfaceBase*)interfaceHandle);
 		if (interfaceHandle->m_DevicesLast == interfaceHandle->m_DevicesEnd) {
 			int count = (int)(interfaceHandle->m_DevicesLast - interfaceHandle->m_DevicesFirst);

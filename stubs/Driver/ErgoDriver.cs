@@ -1,4 +1,4 @@
-// STAND-IN for the maker's ergometer driver DLL (its entry points bve…bwx and nativeErgo*, which
+// STAND-IN for the maker's ergometer driver DLL (its entry points bve…bws and nativeErgo*, which
 // Module1 calls with the library handle m_LibHandle). No ergometer is reachable through it here:
 // it binds no device, so a search or a Bluetooth probe finds none and ends through the factory's
 // notifi_* callbacks as the driver's does; keys held and cockpit standby are kept per device handle.
@@ -49,7 +49,7 @@ internal unsafe partial class Module1
 
 	internal static bool bvh(int lib) { return false; }
 
-	internal static void bvi(int lib) { }
+	internal static void nativeErgoExit(int lib) { }
 
 	internal static int bvj(int lib) { return 0; }
 
@@ -57,25 +57,25 @@ internal unsafe partial class Module1
 
 	internal static int bvm(int lib) { return 0; }
 
-	internal static sbyte* bvn(int lib, int Handle) { return null; }
+	internal static sbyte* nativeErgoName(int lib, int Handle) { return null; }
 
 	internal static bool bvo(int lib, int Handle) { return false; }
 
-	internal static sbyte* bvp(int lib, int index, TrainerStringInfoType iTSIT_InfoNr) { return null; }
+	internal static sbyte* nativeErgoGetTrainerString(int lib, int index, TrainerStringInfoType iTSIT_InfoNr) { return null; }
 
-	internal static sbyte* bvq(int lib, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr) { return null; }
+	internal static sbyte* nativeErgoGetTrainerStringById(int lib, int GeraeteID, TrainerStringInfoType iTSIT_InfoNr) { return null; }
 
-	internal static double bvr(int lib, int index, TrainerInfoType iTIT_InfoNr) { return 0.0; }
+	internal static double nativeErgoGetTrainerInfo(int lib, int index, TrainerInfoType iTIT_InfoNr) { return 0.0; }
 
-	internal static double bvs(int lib, int GeraeteID, TrainerInfoType iTIT_InfoNr) { return 0.0; }
+	internal static double nativeErgoGetTrainerInfoById(int lib, int GeraeteID, TrainerInfoType iTIT_InfoNr) { return 0.0; }
 
-	internal static void bvu(int lib) { }
+	internal static void nativeErgoAbortCheckBTDevice(int lib) { }
 
 	/// <summary>
 	/// Starts the Bluetooth probe of btAddr and returns 0: its end (device ID found, 0: none) goes to
 	/// notifi_searchBTDeviceEnd.
 	/// </summary>
-	internal static int bvw(int lib, long btAddr, bool isSmart)
+	internal static int nativeErgoCheckBTDevice(int lib, long btAddr, bool isSmart)
 	{
 		new Thread(() => DeviceFactory.notifi_searchBTDeviceEnd(0, btAddr, isSmart)) { IsBackground = true }.Start();
 		return 0;
@@ -84,21 +84,21 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Searches a port for devices: the count found.
 	/// </summary>
-	internal static int bvx(int lib, int Port, bool biOnlyComTest) { return 0; }
+	internal static int nativeErgoBindMulti(int lib, int Port, bool biOnlyComTest) { return 0; }
 
-	internal static int bvy(int lib, int index) { return 0; }
+	internal static int nativeErgoGetId(int lib, int index) { return 0; }
 
-	internal static int bvz(int lib, long btAddr, int GeraeteID, bool isSmart) { return 0; }
+	internal static int nativeErgoGetBTHandle(int lib, long btAddr, int GeraeteID, bool isSmart) { return 0; }
 
-	internal static int bwa(int lib, int Port, int GeraeteID) { return 0; }
+	internal static int nativeErgoGetHandle(int lib, int Port, int GeraeteID) { return 0; }
 
 	internal static void bwb(int lib, int Handle) { }
 
 	internal static bool bwc(int lib, int Handle) { return false; }
 
-	internal static int bwd(int lib, int Port, bool biOnlyComTest) { return 0; }
+	internal static int nativeErgoUnbindMulti(int lib, int Port, bool biOnlyComTest) { return 0; }
 
-	internal static void bwe(int lib, int Handle, int Port, int TasterInfos) { }
+	internal static void nativeErgoGeraeteBelegung(int lib, int Handle, int Port, int TasterInfos) { }
 
 	internal static void bwf(int lib, int Handle) { }
 
@@ -108,17 +108,17 @@ internal unsafe partial class Module1
 
 	internal static void bwi(int lib) { }
 
-	internal static void bwj(int lib, int handle, int key)
+	internal static void nativeErgoKeyDown(int lib, int handle, int key)
 	{
 		lock (ergoDriver(lib).keys) { ergoDriver(lib).keys.Add(keyOf(handle, key)); }
 	}
 
-	internal static void bwk(int lib, int handle, int key)
+	internal static void nativeErgoKeyUp(int lib, int handle, int key)
 	{
 		lock (ergoDriver(lib).keys) { ergoDriver(lib).keys.Remove(keyOf(handle, key)); }
 	}
 
-	internal static bool bwl(int lib, int handle, int key)
+	internal static bool nativeErgoIsKeyPressed(int lib, int handle, int key)
 	{
 		lock (ergoDriver(lib).keys) { return ergoDriver(lib).keys.Contains(keyOf(handle, key)); }
 	}
@@ -129,22 +129,22 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal static bool bwn(int lib, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
+	internal static bool nativeErgoGetWerte2(int lib, int Handle, bool* Button1, bool* Button2, bool* Button3, bool* Button4, bool* Button5, bool* Button6, int* source)
 	{
 		return false;
 	}
 
-	internal static int bwo(int lib, int Handle, GeraeteHandleInfoType iTGH_InfoNr) { return 0; }
+	internal static int nativeErgoGetHandleInfo(int lib, int Handle, GeraeteHandleInfoType iTGH_InfoNr) { return 0; }
 
 	internal static bool bwq(int lib, int Handle, TrainingsDataType iTDG_InfoNr) { return false; }
 
-	internal static double bwr(int lib, int Handle, TrainingsDataType iTDG_InfoNr) { return 0.0; }
+	internal static double nativeErgoGetTrainingsData(int lib, int Handle, TrainingsDataType iTDG_InfoNr) { return 0.0; }
 
 	internal static bool bws(int lib, int Handle, TrainingsSetDataType iTGS_InfoNr) { return false; }
 
-	internal static bool bwt(int lib, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert) { return false; }
+	internal static bool nativeErgoSetTrainingsData(int lib, int Handle, TrainingsSetDataType iTGS_InfoNr, double dWert) { return false; }
 
-	internal static void bww(int lib, int Handle, bool standby)
+	internal static void nativeErgoSetCockpitFeedback(int lib, int Handle, bool standby)
 	{
 		lock (ergoDriver(lib).standby)
 		{
@@ -152,7 +152,7 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static bool bwx(int lib, int Handle)
+	internal static bool nativeErgoGetCockpitFeedback(int lib, int Handle)
 	{
 		lock (ergoDriver(lib).standby) { return ergoDriver(lib).standby.Contains(Handle); }
 	}

@@ -36,7 +36,7 @@ namespace GARVATRO.Device
             // With no factory ever created this does nothing.
             if (DeviceFactory.instance != null && DeviceFactory.instance.traceCommunication)
             {
-                Module1.dao();
+                Module1.stopTrace();
             }
 
             // Dispose releases the trigger thread and native interface; the static instance is
@@ -91,7 +91,7 @@ namespace GARVATRO.Device
             // The handle returned by the demo interface becomes the key for every per-handle
             // getter and setter below, so two devices sharing a handle would make the later one
             // unreachable by handle lookups, which always stop at the first match.
-            DeviceFactory.FactoryInternDevice factoryInternDevice = new DeviceFactory.FactoryInternDevice(Module1.cdk(this.demoInt, deviceID), deviceID, DeviceFactory.FactoryInternDevice.SourceType.stDemo);
+            DeviceFactory.FactoryInternDevice factoryInternDevice = new DeviceFactory.FactoryInternDevice(Module1.demo_addDevice(this.demoInt, deviceID), deviceID, DeviceFactory.FactoryInternDevice.SourceType.stDemo);
             this.devices.Add(factoryInternDevice);
 
             // The new device is always appended, so its index is Count - 1; e.g. with 3 devices
@@ -104,7 +104,7 @@ namespace GARVATRO.Device
         {
             // Replay devices keep the Training passed here on the native ghost side; their gear
             // and auto power are later read back from ghostInt rather than from the stored fields.
-            DeviceFactory.FactoryInternDevice factoryInternDevice = new DeviceFactory.FactoryInternDevice(Module1.cmh(this.ghostInt, deviceID, training), deviceID, DeviceFactory.FactoryInternDevice.SourceType.stGhost);
+            DeviceFactory.FactoryInternDevice factoryInternDevice = new DeviceFactory.FactoryInternDevice(Module1.ghost_addDevice(this.ghostInt, deviceID, training), deviceID, DeviceFactory.FactoryInternDevice.SourceType.stGhost);
             this.devices.Add(factoryInternDevice);
 
             return this.getDevice(this.devices.Count - 1);
@@ -149,7 +149,7 @@ namespace GARVATRO.Device
         {
             if (this.fdllLoaded)
             {
-                return Module1.cgo(this.dllInt, btAddr, isSmart);
+                return Module1.ergo_checkBTDevice(this.dllInt, btAddr, isSmart);
             }
             return -1;
         }
@@ -162,7 +162,7 @@ namespace GARVATRO.Device
         {
             if (this.fdllLoaded)
             {
-                Module1.cgl(this.dllInt);
+                Module1.ergo_abortCheckBTDevice(this.dllInt);
             }
         }
 
@@ -419,7 +419,7 @@ namespace GARVATRO.Device
         /// <summary>
         /// Order matters: the trigger thread is disposed before the native ergo interface is
         /// released, so the thread no longer runs against an interface that has been handed back
-        /// through Module1.cgc.
+        /// through Module1.ergo_exit.
         /// </summary>
         private unsafe void releaseResources()
         {
@@ -434,7 +434,7 @@ namespace GARVATRO.Device
             // factory releases nothing natively.
             if (this.dllInt != null)
             {
-                Module1.cgc(this.dllInt);
+                Module1.ergo_exit(this.dllInt);
                 this.dllInt = null;
             }
         }
