@@ -112,7 +112,7 @@ internal partial class Module1
 		len = (int)(p - filename);
 		// The name is copied with its explicit length into the string member at offset 40 of the
 		// interface.
-		std.basic_string_char.basic_string((std.ao*)((byte*)b + 40), filename, (uint)len);
+		std.basic_string_char.basic_string((std.string_char*)((byte*)b + 40), filename, (uint)len);
 		return true;
 	}
 
@@ -335,7 +335,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe std.gk* cdq(std.gk* b)
+	internal static unsafe std.vector_DemoDevice* cdq(std.vector_DemoDevice* b)
 	{
 		*(int*)b = 0;
 		*(int*)((byte*)b + 4) = 0;
@@ -343,7 +343,7 @@ internal partial class Module1
 		return b;
 	}
 
-	internal static unsafe void cdr(std.gk* b)
+	internal static unsafe void cdr(std.vector_DemoDevice* b)
 	{
 		// Elements are released via cyu and the block is deleted only when begin is non-null. All
 		// three pointers are then zeroed in either case, so calling this twice does nothing more.
@@ -357,39 +357,39 @@ internal partial class Module1
 		*(int*)((byte*)b + 8) = 0;
 	}
 
-	internal static unsafe std.gl* cds(std.gk* b, std.gl* c)
+	internal static unsafe std.vector_DemoDevice_iterator* cds(std.vector_DemoDevice* b, std.vector_DemoDevice_iterator* c)
 	{
 		*(int*)c = *(int*)b;
 		return c;
 	}
 
-	internal static unsafe uint cdt(std.gk* b)
+	internal static unsafe uint cdt(std.vector_DemoDevice* b)
 	{
 		// Same element-count rule as demo_deviceCount: (end - begin) / 232, with begin at offset 0 and end at
 		// offset 4.
 		return (uint)((*(int*)((byte*)b + 4) - *(int*)b) / 232);
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cdu(std.gk* b, uint _Pos)
+	internal static unsafe InterfaceDemo.DemoDevice* cdu(std.vector_DemoDevice* b, uint _Pos)
 	{
 		// Address of element _Pos is begin + _Pos * 232. There is no bounds check, so _Pos must be
 		// below cdt.
 		return (InterfaceDemo.DemoDevice*)((int)(_Pos * 232u) + *(int*)b);
 	}
 
-	internal static unsafe void cdz(std.gk* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last)
+	internal static unsafe void cdz(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last)
 	{
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cea(std.gk* b, InterfaceDemo.DemoDevice* _Ptr)
+	internal static unsafe bool cea(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr)
 	{
 		// True only for a pointer inside [begin, end). The end pointer itself counts as outside,
 		// and the unsigned compares assume 32-bit addresses.
 		return !((uint)_Ptr >= (uint)*(int*)((byte*)b + 4)) && !((uint)*(int*)b > (uint)_Ptr);
 	}
 
-	internal static unsafe void cec(std.gk* b)
+	internal static unsafe void cec(std.vector_DemoDevice* b)
 	{
 		// Same teardown as cdr: free only a non-null buffer, then always reset begin, end and
 		// capacity to 0.
@@ -403,11 +403,11 @@ internal partial class Module1
 		*(int*)((byte*)b + 8) = 0;
 	}
 
-	internal static unsafe void ced(std.gk* b, InterfaceDemo.DemoDevice* c, InterfaceDemo.DemoDevice* d)
+	internal static unsafe void ced(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* c, InterfaceDemo.DemoDevice* d)
 	{
 	}
 
-	internal static unsafe std.go* cee(std.go* b, std.gm* _Al)
+	internal static unsafe std.vector_val_DemoDevice* cee(std.vector_val_DemoDevice* b, std.allocator_DemoDevice* _Al)
 	{
 		*(int*)b = 0;
 		*(int*)((byte*)b + 4) = 0;
@@ -415,46 +415,46 @@ internal partial class Module1
 		return b;
 	}
 
-	internal static unsafe void cef(std.go* b)
+	internal static unsafe void cef(std.vector_val_DemoDevice* b)
 	{
 	}
 
-	internal static unsafe std.gm* ceg(std.gm* b)
+	internal static unsafe std.allocator_DemoDevice* ceg(std.allocator_DemoDevice* b)
 	{
 		return b;
 	}
 
 	[SpecialName]
-	internal static unsafe std.gm* ceg(std.gm* b, std.gm* c)
+	internal static unsafe std.allocator_DemoDevice* ceg(std.allocator_DemoDevice* b, std.allocator_DemoDevice* c)
 	{
 		return b;
 	}
 
-	internal static unsafe std.gl* ceh(std.gl* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	internal static unsafe std.vector_DemoDevice_iterator* ceh(std.vector_DemoDevice_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
 	{
 		*(int*)b = (int)_Parg;
 		return b;
 	}
 
-	internal static unsafe std.gl* cei(std.gl* b, int _Off)
+	internal static unsafe std.vector_DemoDevice_iterator* cei(std.vector_DemoDevice_iterator* b, int _Off)
 	{
 		*(int*)b = *(int*)b + _Off * 232;
 		return b;
 	}
 
-	internal static unsafe uint cek(std.gk* b)
+	internal static unsafe uint cek(std.vector_DemoDevice* b)
 	{
 		// Capacity uses offset 8, the end of allocated storage, rather than the end of used
 		// elements.
 		return (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
 	}
 
-	internal static unsafe uint cel(std.gk* b)
+	internal static unsafe uint cel(std.vector_DemoDevice* b)
 	{
 		return 18512790u;
 	}
 
-	internal static unsafe uint cem(std.gk* b, uint _Count)
+	internal static unsafe uint cem(std.vector_DemoDevice* b, uint _Count)
 	{
 		uint num;
 		uint num2;
@@ -485,29 +485,29 @@ internal partial class Module1
 		return num4;
 	}
 
-	internal static unsafe void ceo(std.gm* b, InterfaceDemo.DemoDevice* _Ptr, uint count)
+	internal static unsafe void deallocate(std.allocator_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr, uint count)
 	{
 		delete((void*)_Ptr);
 	}
 
-	internal static unsafe std.gj* cep(std.gj* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	internal static unsafe std.vector_DemoDevice_const_iterator* cep(std.vector_DemoDevice_const_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
 	{
 		*(int*)b = (int)_Parg;
 		return b;
 	}
 
-	internal static unsafe std.gj* ceq(std.gj* b, int _Off)
+	internal static unsafe std.vector_DemoDevice_const_iterator* ceq(std.vector_DemoDevice_const_iterator* b, int _Off)
 	{
 		*(int*)b = *(int*)b + _Off * 232;
 		return b;
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cer(std.gm* b, uint _Count)
+	internal static unsafe InterfaceDemo.DemoDevice* allocate(std.allocator_DemoDevice* b, uint _Count)
 	{
-		return cez(_Count, 0u);
+		return allocateDemoDevices(_Count, 0u);
 	}
 
-	internal static unsafe uint ces(std.gm* b)
+	internal static unsafe uint allocatorMaxSize(std.allocator_DemoDevice* b)
 	{
 		return 18512790u;
 	}
@@ -517,14 +517,14 @@ internal partial class Module1
 		return _Val;
 	}
 
-	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.gm* _Al)
+	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al)
 	{
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cey(std.gk* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Ptr)
+	internal static unsafe InterfaceDemo.DemoDevice* cey(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Ptr)
 	{
 		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
-		return cfk(_First, _Last, _Ptr, (std.gm*)((byte*)b + 12), 0, tag);
+		return cfk(_First, _Last, _Ptr, (std.allocator_DemoDevice*)((byte*)b + 12), 0, tag);
 	}
 
 	internal static unsafe InterfaceDemo.DemoDevice* cfb(InterfaceDemo.DemoDevice* _Arg)
@@ -542,11 +542,11 @@ internal partial class Module1
 		return default(std._Nonscalar_ptr_iterator_tag);
 	}
 
-	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.gm* _Al, std._Nonscalar_ptr_iterator_tag tag)
+	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al, std._Nonscalar_ptr_iterator_tag tag)
 	{
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cff(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, std.gm* _Al)
+	internal static unsafe InterfaceDemo.DemoDevice* cff(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, std.allocator_DemoDevice* _Al)
 	{
 		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
 		return cfk(_First, _Last, _Dest, _Al, 0, tag);
@@ -557,7 +557,7 @@ internal partial class Module1
 		return _Arg;
 	}
 
-	internal static unsafe void cfi(std.gm* _Alval, InterfaceDemo.DemoDevice* _Pdest)
+	internal static unsafe void cfi(std.allocator_DemoDevice* _Alval, InterfaceDemo.DemoDevice* _Pdest)
 	{
 	}
 
@@ -566,7 +566,7 @@ internal partial class Module1
 		return null;
 	}
 
-	internal static unsafe void cfl(std.gm* b, InterfaceDemo.DemoDevice* _Ptr)
+	internal static unsafe void cfl(std.allocator_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr)
 	{
 	}
 

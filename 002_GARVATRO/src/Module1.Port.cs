@@ -12,7 +12,7 @@ internal unsafe partial class Module1
 		return *(int*)((byte*)pivot + 4);
 	}
 
-	private static sbyte* StringData(std.ao* s)
+	private static sbyte* StringData(std.string_char* s)
 	{
 		// A capacity of 16 or more means the characters live in a separate heap buffer whose
 		// pointer is held in the first word; below that they sit inline in the object.
@@ -23,12 +23,12 @@ internal unsafe partial class Module1
 		return (sbyte*)s;
 	}
 
-	private static int StringLength(std.ao* s)
+	private static int StringLength(std.string_char* s)
 	{
 		return *(int*)((byte*)s + 16);
 	}
 
-	internal static int ParseInt(int* Start, std.ao* s)
+	internal static int ParseInt(int* Start, std.string_char* s)
 	{
 		int value = 0;
 		bool negative = false;
@@ -97,7 +97,7 @@ internal unsafe partial class Module1
 		return Zahl / factor;
 	}
 
-	internal static void ClearString(PivotObject* pivot, std.ao* s)
+	internal static void ClearString(PivotObject* pivot, std.string_char* s)
 	{
 		// Frees the heap buffer only when one exists, then resets to the empty inline state of
 		// capacity 15 and length 0 with a terminating zero.
@@ -122,18 +122,18 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 72);
 			if (handle != 0u)
 			{
-				bff((ap*)handle).close();
+				bff((gcroot_ZalvevexDevice2*)handle).close();
 				// The handle field is read again after close() because close() may already have
 				// cleared it.
 				handle = *(uint*)(pivotBytes + 72);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csn((ap*)handle);
+					System.IDisposable disposable = csn((gcroot_ZalvevexDevice2*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
-					ap* native = (ap*)*(int*)(pivotBytes + 72);
+					gcroot_ZalvevexDevice2* native = (gcroot_ZalvevexDevice2*)*(int*)(pivotBytes + 72);
 					if (native != null)
 					{
 						csm(native);
@@ -151,16 +151,16 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 76);
 			if (handle != 0u)
 			{
-				bxg((aq*)handle).close();
+				bxg((gcroot_BTSmartDevice*)handle).close();
 				handle = *(uint*)(pivotBytes + 76);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csq((aq*)handle);
+					System.IDisposable disposable = csq((gcroot_BTSmartDevice*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
-					aq* native = (aq*)*(int*)(pivotBytes + 76);
+					gcroot_BTSmartDevice* native = (gcroot_BTSmartDevice*)*(int*)(pivotBytes + 76);
 					if (native != null)
 					{
 						csp(native);
@@ -195,11 +195,11 @@ internal unsafe partial class Module1
 		byte* bytes = (byte*)pivot;
 		if (bytes[9] != 0)
 		{
-			bff((ap*)*(int*)(bytes + 72)).setStandby(on);
+			bff((gcroot_ZalvevexDevice2*)*(int*)(bytes + 72)).setStandby(on);
 		}
 		if (bytes[10] != 0)
 		{
-			bxg((aq*)*(int*)(bytes + 76)).setStandby(on);
+			bxg((gcroot_BTSmartDevice*)*(int*)(bytes + 76)).setStandby(on);
 		}
 	}
 

@@ -22,7 +22,7 @@ internal unsafe partial class Module1
 
 	private static InterfaceDemo.DemoDevice* demoDummy;
 
-	private static bw* portList;
+	private static vector_PivotObject* portList;
 
 	private static bool traceStopped;
 
@@ -205,9 +205,9 @@ internal unsafe partial class Module1
 	{
 		InterfaceDemo* b = (InterfaceDemo*)@new(68u);
 		*(int*)b = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
-		cdq((gk*)((byte*)b + 20));
+		cdq((vector_DemoDevice*)((byte*)b + 20));
 		*(int*)((byte*)b + 36) = (int)GetTickCount();
-		bak((ao*)((byte*)b + 40));
+		constructString((string_char*)((byte*)b + 40));
 		return b;
 	}
 
@@ -219,7 +219,7 @@ internal unsafe partial class Module1
 		InterfaceGhost* interfaceHandle = (InterfaceGhost*)@new((uint)sizeof(InterfaceGhost));
 		interfaceHandle->root = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
 		interfaceHandle->time = (int)GetTickCount();
-		bak(&interfaceHandle->m_ProtocolFile);
+		constructString(&interfaceHandle->m_ProtocolFile);
 		return interfaceHandle;
 	}
 
@@ -275,22 +275,22 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static void bgy(bx* self, uint _Count)
+	internal static void bgy(vector_int* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhf(bz* self, uint _Count)
+	internal static void bhf(vector_Connection* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhu(ce* self, uint _Count)
+	internal static void bhu(vector_string* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 28u);
 	}
 
-	internal static void bib(cf* self, uint _Count)
+	internal static void bib(vector_IXMLDOMNode* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
@@ -305,7 +305,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Frees every string of the vector and its storage.
 	/// </summary>
-	internal static void bhv(ce* self)
+	internal static void bhv(vector_string* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -339,15 +339,15 @@ internal unsafe partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	internal static ao* dfx(ao* self, ao* _Right)
+	internal static string_char* stringAssign(string_char* self, string_char* _Right)
 	{
-		return azt(self, _Right, 0u, uint.MaxValue);
+		return stringAssign(self, _Right, 0u, uint.MaxValue);
 	}
 
 	/// <summary>
 	/// Assigns _Count chars of _Right from _Roff on (at most to its end).
 	/// </summary>
-	internal static ao* azt(ao* self, ao* _Right, uint _Roff, uint _Count)
+	internal static string_char* stringAssign(string_char* self, string_char* _Right, uint _Roff, uint _Count)
 	{
 		uint size = (uint)StringLength(_Right);
 		if (_Roff > size)
@@ -361,7 +361,7 @@ internal unsafe partial class Module1
 		return basic_string_char.basic_string(self, StringData(_Right) + _Roff, _Count);
 	}
 
-	internal static an* dfw(an* self, an* _Right)
+	internal static string_wchar* stringAssign(string_wchar* self, string_wchar* _Right)
 	{
 		char* text = 8u <= (uint)(*(int*)((byte*)_Right + 20)) ? (char*)(*(int*)_Right) : (char*)_Right;
 		return basic_string_wchar.basic_string(self, text, (uint)(*(int*)((byte*)_Right + 16)));
@@ -371,7 +371,7 @@ internal unsafe partial class Module1
 	/// find: the first position from _Off where the _Count chars of _Ptr occur, uint.MaxValue when
 	/// none.
 	/// </summary>
-	internal static uint bfd(ao* self, sbyte* _Ptr, uint _Off, uint _Count)
+	internal static uint stringFind(string_char* self, sbyte* _Ptr, uint _Off, uint _Count)
 	{
 		uint size = (uint)StringLength(self);
 		sbyte* text = StringData(self);
@@ -393,7 +393,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// append: _Count copies of _Ch.
 	/// </summary>
-	internal static ao* bbn(ao* self, uint _Count, sbyte _Ch)
+	internal static string_char* stringAppend(string_char* self, uint _Count, sbyte _Ch)
 	{
 		uint size = (uint)StringLength(self);
 		sbyte* text = (sbyte*)@new(size + _Count + 1u);
@@ -407,12 +407,12 @@ internal unsafe partial class Module1
 		return self;
 	}
 
-	internal static char* bbb(uint _Count, int ptr)
+	internal static char* allocateWChars(uint _Count, int ptr)
 	{
 		return (char*)@new(_Count * 2u);
 	}
 
-	internal static InterfaceDemo.DemoDevice* cez(uint _Count, uint ptr)
+	internal static InterfaceDemo.DemoDevice* allocateDemoDevices(uint _Count, uint ptr)
 	{
 		return (InterfaceDemo.DemoDevice*)@new(_Count * 232u);
 	}
@@ -420,7 +420,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Copies the devices [_First, _Last) to _Dest and returns the end of the copy.
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* cfk(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, gm* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
+	internal static InterfaceDemo.DemoDevice* cfk(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, allocator_DemoDevice* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
 	{
 		uint length = (uint)((byte*)_Last - (byte*)_First);
 		memmove(_Dest, _First, length);
@@ -574,11 +574,11 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The port list, created on first use.
 	/// </summary>
-	internal static bw* ctg()
+	internal static vector_PivotObject* ctg()
 	{
 		if (portList == null)
 		{
-			portList = (bw*)@new(12u);
+			portList = (vector_PivotObject*)@new(12u);
 		}
 		return portList;
 	}
@@ -586,7 +586,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The index of the port object for a port number; one is added when there is none.
 	/// </summary>
-	internal static uint ctl(bw* self, int iPort)
+	internal static uint ctl(vector_PivotObject* self, int iPort)
 	{
 		for (uint i = 0u; i < bfg(self); i++)
 		{
@@ -597,11 +597,11 @@ internal unsafe partial class Module1
 		}
 		int port = (int)@new(1700u);
 		*(int*)port = iPort;
-		bfm((bx*)self, &port);
+		bfm((vector_int*)self, &port);
 		return bfg(self) - 1u;
 	}
 
-	internal static PivotObject* cti(bw* self, uint _Pos)
+	internal static PivotObject* cti(vector_PivotObject* self, uint _Pos)
 	{
 		return (PivotObject*)(*(int*)bfh(self, _Pos));
 	}
@@ -670,18 +670,18 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The handle holds a GCHandle whose target must be a BTSmartDevice (twin of bff).
 	/// </summary>
-	internal static BTSmartDevice bxg(aq* handle)
+	internal static BTSmartDevice bxg(gcroot_BTSmartDevice* handle)
 	{
 		GCHandle target = (GCHandle)new IntPtr(*(int*)handle);
 		return (BTSmartDevice)target.Target;
 	}
 
-	internal static IDisposable csn(ap* handle)
+	internal static IDisposable csn(gcroot_ZalvevexDevice2* handle)
 	{
 		return bff(handle);
 	}
 
-	internal static IDisposable csq(aq* handle)
+	internal static IDisposable csq(gcroot_BTSmartDevice* handle)
 	{
 		return bxg(handle);
 	}
@@ -689,12 +689,12 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// gcroot destructor: frees the GCHandle.
 	/// </summary>
-	internal static void csm(ap* self)
+	internal static void csm(gcroot_ZalvevexDevice2* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}
 
-	internal static void csp(aq* self)
+	internal static void csp(gcroot_BTSmartDevice* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}

@@ -3,7 +3,7 @@
 using System.Runtime.InteropServices;
 using GARVATRO.Device;
 
-// Native types of the module, as the decompiled functions use them: only their size matters, the
+// Native types of the module, as its functions use them: only their size matters, the
 // functions reach their members by byte offsets (32-bit layout: pointers are 4-byte ints).
 namespace std
 {
@@ -12,16 +12,16 @@ namespace std
 	/// it at 0; size at 16.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 28)]
-	public struct ao
+	public struct string_char
 	{
 		private int alignment;
 	}
 
 	/// <summary>
-	/// std::wstring: as ao, with 8 inline chars.
+	/// std::wstring: as string_char, with 8 inline chars.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 28)]
-	public struct an
+	public struct string_wchar
 	{
 		private int alignment;
 	}
@@ -32,7 +32,7 @@ namespace std
 		/// Assigns _Count chars from _Ptr (which may lie inside self): inline below 16 chars, else
 		/// on the heap with capacity _Count.
 		/// </summary>
-		unsafe public static ao* basic_string(ao* self, sbyte* _Ptr, uint _Count)
+		unsafe public static string_char* basic_string(string_char* self, sbyte* _Ptr, uint _Count)
 		{
 			sbyte* text = (sbyte*)Module1.@new(_Count + 1u);
 			Module1.memmove(text, _Ptr, _Count);
@@ -58,7 +58,7 @@ namespace std
 		/// <summary>
 		/// Wide form of basic_string_char.basic_string: inline below 8 chars.
 		/// </summary>
-		unsafe public static an* basic_string(an* self, char* _Ptr, uint _Count)
+		unsafe public static string_wchar* basic_string(string_wchar* self, char* _Ptr, uint _Count)
 		{
 			char* text = (char*)Module1.@new(_Count * 2u + 2u);
 			Module1.memmove(text, _Ptr, _Count * 2u);
@@ -94,10 +94,10 @@ namespace std
 	}
 
 	/// <summary>
-	/// std::vector of InterfaceDemo.DemoDevice: begin, end, capacity end, allocator gm at 12.
+	/// std::vector of InterfaceDemo.DemoDevice: begin, end, capacity end, allocator_DemoDevice at 12.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 16)]
-	public struct gk
+	public struct vector_DemoDevice
 	{
 		private int alignment;
 	}
@@ -106,7 +106,7 @@ namespace std
 	/// Its iterator.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	public struct gl
+	public struct vector_DemoDevice_iterator
 	{
 		private int alignment;
 	}
@@ -115,7 +115,7 @@ namespace std
 	/// Its const iterator.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
-	public struct gj
+	public struct vector_DemoDevice_const_iterator
 	{
 		private int alignment;
 	}
@@ -124,7 +124,7 @@ namespace std
 	/// Its allocator.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
-	public struct gm
+	public struct allocator_DemoDevice
 	{
 	}
 
@@ -132,7 +132,7 @@ namespace std
 	/// Its value holder (begin, end, capacity end).
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 12)]
-	public struct go
+	public struct vector_val_DemoDevice
 	{
 		private int alignment;
 	}
@@ -142,7 +142,7 @@ namespace std
 /// allocator of char.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 1)]
-internal struct ar
+internal struct allocator_char
 {
 }
 
@@ -150,7 +150,7 @@ internal struct ar
 /// The string value holder.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 28)]
-internal struct au
+internal struct string_val
 {
 	private int alignment;
 }
@@ -159,7 +159,7 @@ internal struct au
 /// allocator of wchar_t.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 1)]
-internal struct bd
+internal struct allocator_wchar
 {
 }
 
@@ -167,7 +167,7 @@ internal struct bd
 /// gcroot of an ZalvevexDevice2: a GCHandle at 0.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ap
+internal struct gcroot_ZalvevexDevice2
 {
 	private int alignment;
 }
@@ -176,7 +176,7 @@ internal struct ap
 /// gcroot of a BTSmartDevice: a GCHandle at 0.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct aq
+internal struct gcroot_BTSmartDevice
 {
 	private int alignment;
 }
@@ -203,7 +203,7 @@ internal struct cu
 /// Vector of PivotObject pointers.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct bw
+internal struct vector_PivotObject
 {
 	private int alignment;
 }
@@ -212,7 +212,7 @@ internal struct bw
 /// Vector of int.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct bx
+internal struct vector_int
 {
 	private int alignment;
 }
@@ -221,16 +221,16 @@ internal struct bx
 /// Vector of Connection pointers.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct bz
+internal struct vector_Connection
 {
 	private int alignment;
 }
 
 /// <summary>
-/// Vector of std.ao (28-byte elements).
+/// Vector of std.string_char (28-byte elements).
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct ce
+internal struct vector_string
 {
 	private int alignment;
 }
@@ -239,7 +239,7 @@ internal struct ce
 /// Vector of IXMLDOMNode pointers.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct cf
+internal struct vector_IXMLDOMNode
 {
 	private int alignment;
 }
@@ -285,7 +285,7 @@ public struct InterfaceErgo
 }
 
 /// <summary>
-/// The demo interface: the header, the device vector (std.gk) at 20, the tick time at 36 and the
+/// The demo interface: the header, the device vector (std.vector_DemoDevice) at 20, the tick time at 36 and the
 /// protocol file at 40.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 68)]
@@ -317,7 +317,7 @@ namespace GARVATRO.Device
 		internal GhostDevice* m_DevicesLast;
 		internal GhostDevice* m_DevicesEnd;
 		internal int time;
-		internal std.ao m_ProtocolFile;
+		internal std.string_char m_ProtocolFile;
 	}
 
 	/// <summary>

@@ -10,7 +10,7 @@ using PELLERIX.BrilaNo;
 
 internal partial class Module1
 {
-	unsafe internal static void azj(ao* self)
+	unsafe internal static void ClearString(string_char* self)
 	{
 		// Strings use an inline buffer while capacity (offset 20) is below 16; only then is offset
 		// 0 a heap pointer, so only that case is freed.
@@ -24,22 +24,22 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	unsafe internal static ar* azk(ar* self, ar* other)
+	unsafe internal static allocator_char* constructAllocator(allocator_char* self, allocator_char* other)
 	{
 		return self;
 	}
 
-	unsafe internal static au* azl(au* self, ar* _Al)
+	unsafe internal static string_val* constructStringVal(string_val* self, allocator_char* _Al)
 	{
 		return self;
 	}
 
-	unsafe internal static ar* azk(ar* self)
+	unsafe internal static allocator_char* constructAllocator(allocator_char* self)
 	{
 		return self;
 	}
 
-	unsafe internal static void azm(au* self)
+	unsafe internal static void destroyStringVal(string_val* self)
 	{
 	}
 
@@ -48,7 +48,7 @@ internal partial class Module1
 	/// size (offset 16). Null returns false.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool azn(ao* self, sbyte* _Ptr)
+	unsafe internal static bool stringInside(string_char* self, sbyte* _Ptr)
 	{
 		if (_Ptr != null)
 		{
@@ -84,37 +84,37 @@ internal partial class Module1
 		return false;
 	}
 
-	unsafe internal static uint azo(ao* self)
+	unsafe internal static uint stringSize(string_char* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
 
-	unsafe internal static sbyte* azq(sbyte* _First1, sbyte* _First2, uint _Count)
+	unsafe internal static sbyte* charTraitsMove(sbyte* _First1, sbyte* _First2, uint _Count)
 	{
 		return (sbyte*)memmove(_First1, _First2, _Count);
 	}
 
-	unsafe internal static uint azv(ar* self)
+	unsafe internal static uint allocatorMaxSize(allocator_char* self)
 	{
 		return uint.MaxValue;
 	}
 
-	unsafe internal static uint azw(ao* self)
+	unsafe internal static uint stringMaxSize(string_char* self)
 	{
 		return 4294967294u;
 	}
 
-	unsafe internal static void bad(ar* self, sbyte* _Ptr, uint size)
+	unsafe internal static void deallocate(allocator_char* self, sbyte* _Ptr, uint size)
 	{
 		delete(_Ptr);
 	}
 
-	unsafe internal static void bah(sbyte* _Left, sbyte* _Right)
+	unsafe internal static void charTraitsAssign(sbyte* _Left, sbyte* _Right)
 	{
 		*_Left = *_Right;
 	}
 
-	unsafe internal static uint baj(sbyte* _First)
+	unsafe internal static uint charTraitsLength(sbyte* _First)
 	{
 		sbyte* end = _First;
 		if (*_First != 0)
@@ -134,7 +134,7 @@ internal partial class Module1
 	/// <summary>
 	/// Measures the zero-terminated length and then appends that many chars.
 	/// </summary>
-	unsafe internal static ao* azt(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* stringAssign(string_char* self, sbyte* _Ptr)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -151,7 +151,7 @@ internal partial class Module1
 	/// <summary>
 	/// Starts from an empty string and assigns _Ptr into it.
 	/// </summary>
-	unsafe internal static ao* bak(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* constructString(string_char* self, sbyte* _Ptr)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
@@ -169,7 +169,7 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static ao* bap(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* stringSet(string_char* self, sbyte* _Ptr)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -183,7 +183,7 @@ internal partial class Module1
 		return std.basic_string_char.basic_string(self, _Ptr, (uint)length);
 	}
 
-	unsafe internal static an* baq(an* self, char* _Ptr)
+	unsafe internal static string_wchar* stringSet(string_wchar* self, char* _Ptr)
 	{
 		char* end = _Ptr;
 		if (*((short*)_Ptr) != 0)
@@ -198,11 +198,11 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Wide form of azn: the inline limit is 8 chars and the size is counted in chars, so the end
+	/// Wide form of stringInside: the inline limit is 8 chars and the size is counted in chars, so the end
 	/// is size * 2 bytes past the start.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bar(an* self, char* _Ptr)
+	unsafe internal static bool stringInside(string_wchar* self, char* _Ptr)
 	{
 		if (_Ptr != null)
 		{
@@ -236,7 +236,7 @@ internal partial class Module1
 		return false;
 	}
 
-	unsafe internal static uint bas(an* self)
+	unsafe internal static uint stringSize(string_wchar* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
@@ -246,32 +246,32 @@ internal partial class Module1
 		return (char*)memmove(_S1, _S2, _N * 2);
 	}
 
-	unsafe internal static char* bau(char* _First1, char* _First2, uint _Count)
+	unsafe internal static char* charTraitsMove(char* _First1, char* _First2, uint _Count)
 	{
 		return (char*)memmove(_First1, _First2, _Count * 2);
 	}
 
-	unsafe internal static uint baz(bd* self)
+	unsafe internal static uint allocatorMaxSize(allocator_wchar* self)
 	{
 		return int.MaxValue;
 	}
 
-	unsafe internal static uint bba(an* self)
+	unsafe internal static uint stringMaxSize(string_wchar* self)
 	{
 		return 2147483646u;
 	}
 
-	unsafe internal static char* bbc(bd* self, uint _Count)
+	unsafe internal static char* allocate(allocator_wchar* self, uint _Count)
 	{
-		return bbb(_Count, 0);
+		return allocateWChars(_Count, 0);
 	}
 
-	unsafe internal static void bbe(bd* self, char* _Ptr, uint size)
+	unsafe internal static void deallocate(allocator_wchar* self, char* _Ptr, uint size)
 	{
 		delete(_Ptr);
 	}
 
-	unsafe internal static void bbi(char* _Left, char* _Right)
+	unsafe internal static void charTraitsAssign(char* _Left, char* _Right)
 	{
 		*((short*)_Left) = *((short*)_Right);
 	}
@@ -280,7 +280,7 @@ internal partial class Module1
 	/// Sets the size and writes the terminator at index _Newsize. _Newsize must not exceed the
 	/// capacity, or the zero lands outside the buffer.
 	/// </summary>
-	unsafe internal static void bbj(an* self, uint _Newsize)
+	unsafe internal static void stringSetSize(string_wchar* self, uint _Newsize)
 	{
 		*(int*)((byte*)self + 16) = unchecked((int)_Newsize);
 		char* text;
@@ -295,7 +295,7 @@ internal partial class Module1
 		*(short*)((byte*)text + (int)(_Newsize * 2u)) = 0;
 	}
 
-	unsafe internal static uint bbk(char* _First)
+	unsafe internal static uint charTraitsLength(char* _First)
 	{
 		char* end = _First;
 		if (*((short*)_First) != 0)
@@ -312,7 +312,7 @@ internal partial class Module1
 		return (uint)(int)((nint)end - (nint)_First >> 1);
 	}
 
-	unsafe internal static an* bax(an* self, char* _Ptr)
+	unsafe internal static string_wchar* stringAssign(string_wchar* self, char* _Ptr)
 	{
 		char* end = _Ptr;
 		if (*((short*)_Ptr) != 0)
@@ -326,12 +326,12 @@ internal partial class Module1
 		return std.basic_string_wchar.basic_string(self, _Ptr, length);
 	}
 
-	unsafe internal static ao* bbo(ao* self, sbyte _Ch)
+	unsafe internal static string_char* stringAppend(string_char* self, sbyte _Ch)
 	{
-		return bbn(self, 1u, _Ch);
+		return stringAppend(self, 1u, _Ch);
 	}
 
-	unsafe internal static ao* bak(ao* self)
+	unsafe internal static string_char* constructString(string_char* self)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
@@ -383,7 +383,7 @@ internal partial class Module1
 			uint handle = (uint)(*(int*)((byte*)self + 72));
 			if (handle != 0u)
 			{
-				bff((ap*)handle).HasLightShow = on;
+				bff((gcroot_ZalvevexDevice2*)handle).HasLightShow = on;
 			}
 		}
 	}
@@ -444,7 +444,7 @@ internal partial class Module1
 	/// <summary>
 	/// Frees a heap-held text and resets it to empty. self is not used.
 	/// </summary>
-	unsafe internal static void bcs(Connection* self, ao* text)
+	unsafe internal static void ClearText(Connection* self, string_char* text)
 	{
 		if (16u <= (uint)(*(int*)((byte*)text + 20)))
 		{
@@ -849,26 +849,26 @@ internal partial class Module1
 	/// Starts from an empty string and copies all of _Right, since uint.MaxValue means to the end.
 	/// </summary>
 	[SpecialName]
-	unsafe internal static ao* bak(ao* self, ao* _Right)
+	unsafe internal static string_char* constructString(string_char* self, string_char* _Right)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
 		*((sbyte*)self) = 0;
-		azt(self, _Right, 0u, uint.MaxValue);
+		stringAssign(self, _Right, 0u, uint.MaxValue);
 		return self;
 	}
 
-	unsafe internal static ao* bap(ao* self, ao* _Right)
+	unsafe internal static string_char* stringSet(string_char* self, string_char* _Right)
 	{
-		return dfx(self, _Right);
+		return stringAssign(self, _Right);
 	}
 
-	unsafe internal static uint bfc(ao* self)
+	unsafe internal static uint stringLength(string_char* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
 
-	unsafe internal static uint bfd(ao* self, sbyte* _Ptr, uint _Off)
+	unsafe internal static uint stringFind(string_char* self, sbyte* _Ptr, uint _Off)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -879,19 +879,19 @@ internal partial class Module1
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		return bfd(self, _Ptr, _Off, (uint)length);
+		return stringFind(self, _Ptr, _Off, (uint)length);
 	}
 
-	unsafe internal static an* baq(an* self, an* _Right)
+	unsafe internal static string_wchar* stringSet(string_wchar* self, string_wchar* _Right)
 	{
-		return dfw(self, _Right);
+		return stringAssign(self, _Right);
 	}
 
 	/// <summary>
 	/// The handle holds a GCHandle whose target must be an ZalvevexDevice2, or the cast throws.
 	/// </summary>
 	[SecuritySafeCritical]
-	unsafe internal static ZalvevexDevice2 bff(ap* handle)
+	unsafe internal static ZalvevexDevice2 bff(gcroot_ZalvevexDevice2* handle)
 	{
 		IntPtr handlePointer = new IntPtr(*(int*)handle);
 		GCHandle target = (GCHandle)handlePointer;
@@ -901,17 +901,17 @@ internal partial class Module1
 	/// <summary>
 	/// Element count: (end - begin) / 4 for pointer-sized entries.
 	/// </summary>
-	unsafe internal static uint bfg(bw* self)
+	unsafe internal static uint bfg(vector_PivotObject* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static PivotObject** bfh(bw* self, uint _Pos)
+	unsafe internal static PivotObject** bfh(vector_PivotObject* self, uint _Pos)
 	{
 		return (PivotObject**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
-	unsafe internal static bx* bfi(bx* self)
+	unsafe internal static vector_int* bfi(vector_int* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -922,7 +922,7 @@ internal partial class Module1
 	/// <summary>
 	/// Frees the storage and then clears all three pointers, so a second call does nothing.
 	/// </summary>
-	unsafe internal static void bfj(bx* self)
+	unsafe internal static void bfj(vector_int* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -934,12 +934,12 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfk(bx* self)
+	unsafe internal static uint bfk(vector_int* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static int* bfl(bx* self, uint _Pos)
+	unsafe internal static int* bfl(vector_int* self, uint _Pos)
 	{
 		return (int*)((int)(_Pos * 4u) + *(int*)self);
 	}
@@ -948,7 +948,7 @@ internal partial class Module1
 	/// Appends *_Val. When _Val points into this vector's own storage, its index is saved before
 	/// growing, because growth may move the storage and leave _Val dangling.
 	/// </summary>
-	unsafe internal static void bfm(bx* self, int* _Val)
+	unsafe internal static void bfm(vector_int* self, int* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1027,7 +1027,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static bz* bfo(bz* self)
+	unsafe internal static vector_Connection* bfo(vector_Connection* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1035,7 +1035,7 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bfp(bz* self)
+	unsafe internal static void bfp(vector_Connection* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -1047,12 +1047,12 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfq(bz* self)
+	unsafe internal static uint bfq(vector_Connection* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static Connection** bfr(bz* self, uint _Pos)
+	unsafe internal static Connection** bfr(vector_Connection* self, uint _Pos)
 	{
 		return (Connection**)((int)(_Pos * 4u) + *(int*)self);
 	}
@@ -1060,7 +1060,7 @@ internal partial class Module1
 	/// <summary>
 	/// Same self-referencing append as bfm, for Connection pointers.
 	/// </summary>
-	unsafe internal static void bfs(bz* self, Connection** _Val)
+	unsafe internal static void bfs(vector_Connection* self, Connection** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1138,7 +1138,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static ce* bfz(ce* self)
+	unsafe internal static vector_string* bfz(vector_string* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1147,10 +1147,10 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Append for 28-byte string elements. The new slot is first set to an empty string so that dfx
+	/// Append for 28-byte string elements. The new slot is first set to an empty string so that stringAssign
 	/// copies into a valid object.
 	/// </summary>
-	unsafe internal static void bga(ce* self, ao* _Val)
+	unsafe internal static void bga(vector_string* self, string_char* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1162,8 +1162,8 @@ internal partial class Module1
 		{
 			inside = 0;
 		}
-		ao* target;
-		ao* slot;
+		string_char* target;
+		string_char* slot;
 		if ((byte)inside != 0)
 		{
 			// The element index is the byte distance divided by the element size of 28.
@@ -1172,9 +1172,9 @@ internal partial class Module1
 			{
 				bhu(self, 1u);
 			}
-			ao* source = (ao*)(index * 28 + *(int*)self);
-			target = (ao*)(*(int*)((byte*)self + 4));
-			ao* allocated = target;
+			string_char* source = (string_char*)(index * 28 + *(int*)self);
+			target = (string_char*)(*(int*)((byte*)self + 4));
+			string_char* allocated = target;
 			bool stored = false;
 			try
 			{
@@ -1187,7 +1187,7 @@ internal partial class Module1
 					*(int*)((byte*)target + 20) = 15;
 					*(int*)((byte*)target + 16) = 0;
 					*((sbyte*)target) = 0;
-					dfx(target, source);
+					stringAssign(target, source);
 					stored = true;
 				}
 			}
@@ -1206,8 +1206,8 @@ internal partial class Module1
 			{
 				bhu(self, 1u);
 			}
-			slot = (ao*)(*(int*)((byte*)self + 4));
-			ao* allocated = slot;
+			slot = (string_char*)(*(int*)((byte*)self + 4));
+			string_char* allocated = slot;
 			bool stored = false;
 			try
 			{
@@ -1220,7 +1220,7 @@ internal partial class Module1
 					*(int*)((byte*)slot + 20) = 15;
 					*(int*)((byte*)slot + 16) = 0;
 					*((sbyte*)slot) = 0;
-					dfx(slot, _Val);
+					stringAssign(slot, _Val);
 					stored = true;
 				}
 			}
@@ -1235,7 +1235,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static void bgb(ce* self)
+	unsafe internal static void bgb(vector_string* self)
 	{
 		bhv(self);
 	}
@@ -1243,17 +1243,17 @@ internal partial class Module1
 	/// <summary>
 	/// Element count for 28-byte strings.
 	/// </summary>
-	unsafe internal static uint bgc(ce* self)
+	unsafe internal static uint bgc(vector_string* self)
 	{
 		return unchecked((uint)((*(int*)((byte*)self + 4) - *(int*)self) / 28));
 	}
 
-	unsafe internal static ao* bgd(ce* self, uint _Pos)
+	unsafe internal static string_char* bgd(vector_string* self, uint _Pos)
 	{
-		return (ao*)((int)(_Pos * 28u) + *(int*)self);
+		return (string_char*)((int)(_Pos * 28u) + *(int*)self);
 	}
 
-	unsafe internal static cf* bge(cf* self)
+	unsafe internal static vector_IXMLDOMNode* bge(vector_IXMLDOMNode* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1261,7 +1261,7 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bgf(cf* self)
+	unsafe internal static void bgf(vector_IXMLDOMNode* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -1273,12 +1273,12 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bgg(cf* self)
+	unsafe internal static uint bgg(vector_IXMLDOMNode* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static IXMLDOMNode** bgh(cf* self, uint _Pos)
+	unsafe internal static IXMLDOMNode** bgh(vector_IXMLDOMNode* self, uint _Pos)
 	{
 		return (IXMLDOMNode**)((int)(_Pos * 4u) + *(int*)self);
 	}
@@ -1286,7 +1286,7 @@ internal partial class Module1
 	/// <summary>
 	/// Same self-referencing append as bfm, for node pointers.
 	/// </summary>
-	unsafe internal static void bgi(cf* self, IXMLDOMNode** _Val)
+	unsafe internal static void bgi(vector_IXMLDOMNode* self, IXMLDOMNode** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;

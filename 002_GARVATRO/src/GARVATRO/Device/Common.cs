@@ -45,7 +45,7 @@ namespace GARVATRO.Device
             public string Port;
         }
 
-        unsafe public static void MarshalString(String s, std.an* os)
+        unsafe public static void MarshalString(String s, std.string_wchar* os)
         {
             char* chars = (char*)Marshal.StringToHGlobalUni(s).ToPointer();
             char* current = (char*)chars;
@@ -71,7 +71,7 @@ namespace GARVATRO.Device
             Marshal.FreeHGlobal(new IntPtr(chars)); 
         }
 
-        unsafe public static void MarshalString(String s, std.ao* os)
+        unsafe public static void MarshalString(String s, std.string_char* os)
         {
             sbyte* chars = (sbyte*)Marshal.StringToHGlobalAnsi(s).ToPointer();
             sbyte* current = (sbyte*)chars;
