@@ -335,7 +335,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe std.vector_DemoDevice* cdq(std.vector_DemoDevice* b)
+	internal static unsafe std.vector_DemoDevice* constructVector(std.vector_DemoDevice* b)
 	{
 		*(int*)b = 0;
 		*(int*)((byte*)b + 4) = 0;
@@ -343,13 +343,13 @@ internal partial class Module1
 		return b;
 	}
 
-	internal static unsafe void cdr(std.vector_DemoDevice* b)
+	internal static unsafe void destroyVector(std.vector_DemoDevice* b)
 	{
-		// Elements are released via cyu and the block is deleted only when begin is non-null. All
+		// Elements are released via orphanAll and the block is deleted only when begin is non-null. All
 		// three pointers are then zeroed in either case, so calling this twice does nothing more.
 		if (*(int*)b != 0)
 		{
-			cyu((std._Container_base0*)b);
+			orphanAll((std._Container_base0*)b);
 			delete((void*)*(int*)b);
 		}
 		*(int*)b = 0;
@@ -357,23 +357,23 @@ internal partial class Module1
 		*(int*)((byte*)b + 8) = 0;
 	}
 
-	internal static unsafe std.vector_DemoDevice_iterator* cds(std.vector_DemoDevice* b, std.vector_DemoDevice_iterator* c)
+	internal static unsafe std.vector_DemoDevice_iterator* vectorBegin(std.vector_DemoDevice* b, std.vector_DemoDevice_iterator* c)
 	{
 		*(int*)c = *(int*)b;
 		return c;
 	}
 
-	internal static unsafe uint cdt(std.vector_DemoDevice* b)
+	internal static unsafe uint vectorSize(std.vector_DemoDevice* b)
 	{
 		// Same element-count rule as demo_deviceCount: (end - begin) / 232, with begin at offset 0 and end at
 		// offset 4.
 		return (uint)((*(int*)((byte*)b + 4) - *(int*)b) / 232);
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cdu(std.vector_DemoDevice* b, uint _Pos)
+	internal static unsafe InterfaceDemo.DemoDevice* vectorAt(std.vector_DemoDevice* b, uint _Pos)
 	{
 		// Address of element _Pos is begin + _Pos * 232. There is no bounds check, so _Pos must be
-		// below cdt.
+		// below vectorSize.
 		return (InterfaceDemo.DemoDevice*)((int)(_Pos * 232u) + *(int*)b);
 	}
 
@@ -382,20 +382,20 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cea(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr)
+	internal static unsafe bool vectorInside(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr)
 	{
 		// True only for a pointer inside [begin, end). The end pointer itself counts as outside,
 		// and the unsigned compares assume 32-bit addresses.
 		return !((uint)_Ptr >= (uint)*(int*)((byte*)b + 4)) && !((uint)*(int*)b > (uint)_Ptr);
 	}
 
-	internal static unsafe void cec(std.vector_DemoDevice* b)
+	internal static unsafe void tidyVector(std.vector_DemoDevice* b)
 	{
-		// Same teardown as cdr: free only a non-null buffer, then always reset begin, end and
+		// Same teardown as destroyVector: free only a non-null buffer, then always reset begin, end and
 		// capacity to 0.
 		if (*(int*)b != 0)
 		{
-			cyu((std._Container_base0*)b);
+			orphanAll((std._Container_base0*)b);
 			delete((void*)*(int*)b);
 		}
 		*(int*)b = 0;
@@ -407,7 +407,7 @@ internal partial class Module1
 	{
 	}
 
-	internal static unsafe std.vector_val_DemoDevice* cee(std.vector_val_DemoDevice* b, std.allocator_DemoDevice* _Al)
+	internal static unsafe std.vector_val_DemoDevice* constructVectorVal(std.vector_val_DemoDevice* b, std.allocator_DemoDevice* _Al)
 	{
 		*(int*)b = 0;
 		*(int*)((byte*)b + 4) = 0;
@@ -415,74 +415,74 @@ internal partial class Module1
 		return b;
 	}
 
-	internal static unsafe void cef(std.vector_val_DemoDevice* b)
+	internal static unsafe void destroyVectorVal(std.vector_val_DemoDevice* b)
 	{
 	}
 
-	internal static unsafe std.allocator_DemoDevice* ceg(std.allocator_DemoDevice* b)
+	internal static unsafe std.allocator_DemoDevice* constructAllocator(std.allocator_DemoDevice* b)
 	{
 		return b;
 	}
 
 	[SpecialName]
-	internal static unsafe std.allocator_DemoDevice* ceg(std.allocator_DemoDevice* b, std.allocator_DemoDevice* c)
+	internal static unsafe std.allocator_DemoDevice* constructAllocator(std.allocator_DemoDevice* b, std.allocator_DemoDevice* c)
 	{
 		return b;
 	}
 
-	internal static unsafe std.vector_DemoDevice_iterator* ceh(std.vector_DemoDevice_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	internal static unsafe std.vector_DemoDevice_iterator* constructIterator(std.vector_DemoDevice_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
 	{
 		*(int*)b = (int)_Parg;
 		return b;
 	}
 
-	internal static unsafe std.vector_DemoDevice_iterator* cei(std.vector_DemoDevice_iterator* b, int _Off)
+	internal static unsafe std.vector_DemoDevice_iterator* iteratorAdd(std.vector_DemoDevice_iterator* b, int _Off)
 	{
 		*(int*)b = *(int*)b + _Off * 232;
 		return b;
 	}
 
-	internal static unsafe uint cek(std.vector_DemoDevice* b)
+	internal static unsafe uint vectorCapacity(std.vector_DemoDevice* b)
 	{
 		// Capacity uses offset 8, the end of allocated storage, rather than the end of used
 		// elements.
 		return (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
 	}
 
-	internal static unsafe uint cel(std.vector_DemoDevice* b)
+	internal static unsafe uint vectorMaxSize(std.vector_DemoDevice* b)
 	{
 		return 18512790u;
 	}
 
-	internal static unsafe uint cem(std.vector_DemoDevice* b, uint _Count)
+	internal static unsafe uint vectorGrowTo(std.vector_DemoDevice* b, uint _Count)
 	{
-		uint num;
-		uint num2;
-		uint num3;
+		uint capacity;
+		uint half;
+		uint grown;
 
 		// Current capacity in elements: end-of-storage minus begin, divided by the 232-byte
 		// element size.
-		num = (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
-		num2 = num >> 1;
+		capacity = (uint)((*(int*)((byte*)b + 8) - *(int*)b) / 232);
+		half = capacity >> 1;
 		// Grow by half the current capacity unless that would pass the 18512790 cap, in which case
 		// the growth candidate drops to 0 so the requested count wins below. For example, capacity
 		// 10 gives 10 + 5 = 15; a request for 20 then returns 20, and a request for 12 returns 15.
-		if (18512790u - num2 < num)
+		if (18512790u - half < capacity)
 		{
-			num3 = 0;
+			grown = 0;
 		}
 		else
 		{
-			num3 = num2 + num;
+			grown = half + capacity;
 		}
-		uint num4 = num3;
+		uint result = grown;
 		// Never return less than the caller asked for, so a large single request is satisfied in
 		// one allocation.
-		if (num3 < _Count)
+		if (grown < _Count)
 		{
-			num4 = _Count;
+			result = _Count;
 		}
-		return num4;
+		return result;
 	}
 
 	internal static unsafe void deallocate(std.allocator_DemoDevice* b, InterfaceDemo.DemoDevice* _Ptr, uint count)
@@ -490,13 +490,13 @@ internal partial class Module1
 		delete((void*)_Ptr);
 	}
 
-	internal static unsafe std.vector_DemoDevice_const_iterator* cep(std.vector_DemoDevice_const_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
+	internal static unsafe std.vector_DemoDevice_const_iterator* constructIterator(std.vector_DemoDevice_const_iterator* b, InterfaceDemo.DemoDevice* _Parg, std._Container_base0* _Pvector)
 	{
 		*(int*)b = (int)_Parg;
 		return b;
 	}
 
-	internal static unsafe std.vector_DemoDevice_const_iterator* ceq(std.vector_DemoDevice_const_iterator* b, int _Off)
+	internal static unsafe std.vector_DemoDevice_const_iterator* iteratorAdd(std.vector_DemoDevice_const_iterator* b, int _Off)
 	{
 		*(int*)b = *(int*)b + _Off * 232;
 		return b;
@@ -517,14 +517,14 @@ internal partial class Module1
 		return _Val;
 	}
 
-	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al)
+	internal static unsafe void destroyRange(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al)
 	{
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cey(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Ptr)
+	internal static unsafe InterfaceDemo.DemoDevice* vectorUmove(std.vector_DemoDevice* b, InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Ptr)
 	{
 		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
-		return cfk(_First, _Last, _Ptr, (std.allocator_DemoDevice*)((byte*)b + 12), 0, tag);
+		return uninitializedCopy(_First, _Last, _Ptr, (std.allocator_DemoDevice*)((byte*)b + 12), 0, tag);
 	}
 
 	internal static unsafe InterfaceDemo.DemoDevice* cfb(InterfaceDemo.DemoDevice* _Arg)
@@ -537,19 +537,19 @@ internal partial class Module1
 		return _Arg;
 	}
 
-	internal static unsafe std._Nonscalar_ptr_iterator_tag cfe(InterfaceDemo.DemoDevice* b, InterfaceDemo.DemoDevice* c)
+	internal static unsafe std._Nonscalar_ptr_iterator_tag iteratorCategory(InterfaceDemo.DemoDevice* b, InterfaceDemo.DemoDevice* c)
 	{
 		return default(std._Nonscalar_ptr_iterator_tag);
 	}
 
-	internal static unsafe void cex(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al, std._Nonscalar_ptr_iterator_tag tag)
+	internal static unsafe void destroyRange(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, std.allocator_DemoDevice* _Al, std._Nonscalar_ptr_iterator_tag tag)
 	{
 	}
 
-	internal static unsafe InterfaceDemo.DemoDevice* cff(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, std.allocator_DemoDevice* _Al)
+	internal static unsafe InterfaceDemo.DemoDevice* uninitializedCopy(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, std.allocator_DemoDevice* _Al)
 	{
 		std._Nonscalar_ptr_iterator_tag tag =  default(std._Nonscalar_ptr_iterator_tag);
-		return cfk(_First, _Last, _Dest, _Al, 0, tag);
+		return uninitializedCopy(_First, _Last, _Dest, _Al, 0, tag);
 	}
 
 	internal static unsafe InterfaceDemo.DemoDevice* cfh(InterfaceDemo.DemoDevice* _Arg)
@@ -574,7 +574,7 @@ internal partial class Module1
 	{
 	}
 
-	internal static unsafe void* cfo(InterfaceDemo.DemoDevice* b, uint c)
+	internal static unsafe void* deleteDemoDevice(InterfaceDemo.DemoDevice* b, uint c)
 	{
 		// Bit 0 of the flags decides whether the memory is also freed. The pointer is returned
 		// either way, so callers must not use it after bit 0 was set.
@@ -590,7 +590,7 @@ internal partial class Module1
 		return _Arg;
 	}
 
-	internal static unsafe long cfr(long* _Time)
+	internal static unsafe long time(long* _Time)
 	{
 		return _time64(_Time);
 	}

@@ -205,7 +205,7 @@ internal unsafe partial class Module1
 	{
 		InterfaceDemo* b = (InterfaceDemo*)@new(68u);
 		*(int*)b = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
-		cdq((vector_DemoDevice*)((byte*)b + 20));
+		constructVector((vector_DemoDevice*)((byte*)b + 20));
 		*(int*)((byte*)b + 36) = (int)GetTickCount();
 		constructString((string_char*)((byte*)b + 40));
 		return b;
@@ -275,22 +275,22 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static void bgy(vector_int* self, uint _Count)
+	internal static void reserveVector(vector_int* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhf(vector_Connection* self, uint _Count)
+	internal static void reserveVector(vector_Connection* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhu(vector_string* self, uint _Count)
+	internal static void reserveVector(vector_string* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 28u);
 	}
 
-	internal static void bib(vector_IXMLDOMNode* self, uint _Count)
+	internal static void reserveVector(vector_IXMLDOMNode* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
@@ -298,20 +298,20 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// _Container_base0 keeps no iterators, so there is nothing to orphan.
 	/// </summary>
-	internal static void cyu(_Container_base0* self)
+	internal static void orphanAll(_Container_base0* self)
 	{
 	}
 
 	/// <summary>
 	/// Frees every string of the vector and its storage.
 	/// </summary>
-	internal static void bhv(vector_string* self)
+	internal static void tidyVector(vector_string* self)
 	{
 		if (0 != *(int*)self)
 		{
-			for (uint i = 0u; i < bgc(self); i++)
+			for (uint i = 0u; i < vectorSize(self); i++)
 			{
-				ClearString(null, bgd(self, i));
+				ClearString(null, vectorAt(self, i));
 			}
 			delete((void*)(*(int*)self));
 		}
@@ -323,12 +323,12 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Empties the vector: end goes back to begin.
 	/// </summary>
-	internal static void bgk(bu* self)
+	internal static void clearVector(bu* self)
 	{
 		*(int*)((byte*)self + 4) = *(int*)self;
 	}
 
-	internal static void dab(cu* self)
+	internal static void tidyVector(cu* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -420,7 +420,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Copies the devices [_First, _Last) to _Dest and returns the end of the copy.
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* cfk(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, allocator_DemoDevice* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
+	internal static InterfaceDemo.DemoDevice* uninitializedCopy(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, allocator_DemoDevice* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
 	{
 		uint length = (uint)((byte*)_Last - (byte*)_First);
 		memmove(_Dest, _First, length);
@@ -588,22 +588,22 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static uint ctl(vector_PivotObject* self, int iPort)
 	{
-		for (uint i = 0u; i < bfg(self); i++)
+		for (uint i = 0u; i < vectorSize(self); i++)
 		{
-			if (*(int*)(*(int*)bfh(self, i)) == iPort)
+			if (*(int*)(*(int*)vectorAt(self, i)) == iPort)
 			{
 				return i;
 			}
 		}
 		int port = (int)@new(1700u);
 		*(int*)port = iPort;
-		bfm((vector_int*)self, &port);
-		return bfg(self) - 1u;
+		vectorPushBack((vector_int*)self, &port);
+		return vectorSize(self) - 1u;
 	}
 
 	internal static PivotObject* cti(vector_PivotObject* self, uint _Pos)
 	{
-		return (PivotObject*)(*(int*)bfh(self, _Pos));
+		return (PivotObject*)(*(int*)vectorAt(self, _Pos));
 	}
 
 	/// <summary>

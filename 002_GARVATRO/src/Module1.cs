@@ -805,8 +805,8 @@ internal partial class Module1
 	unsafe internal static void bez(bu* self)
 	{
 		bu* inner = (bu*)((byte*)self + 96);
-		bgk(inner);
-		dab((cu*)inner);
+		clearVector(inner);
+		tidyVector((cu*)inner);
 	}
 
 	/// <summary>
@@ -901,17 +901,17 @@ internal partial class Module1
 	/// <summary>
 	/// Element count: (end - begin) / 4 for pointer-sized entries.
 	/// </summary>
-	unsafe internal static uint bfg(vector_PivotObject* self)
+	unsafe internal static uint vectorSize(vector_PivotObject* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static PivotObject** bfh(vector_PivotObject* self, uint _Pos)
+	unsafe internal static PivotObject** vectorAt(vector_PivotObject* self, uint _Pos)
 	{
 		return (PivotObject**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
-	unsafe internal static vector_int* bfi(vector_int* self)
+	unsafe internal static vector_int* constructVector(vector_int* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -922,11 +922,11 @@ internal partial class Module1
 	/// <summary>
 	/// Frees the storage and then clears all three pointers, so a second call does nothing.
 	/// </summary>
-	unsafe internal static void bfj(vector_int* self)
+	unsafe internal static void destroyVector(vector_int* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -934,12 +934,12 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfk(vector_int* self)
+	unsafe internal static uint vectorSize(vector_int* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static int* bfl(vector_int* self, uint _Pos)
+	unsafe internal static int* vectorAt(vector_int* self, uint _Pos)
 	{
 		return (int*)((int)(_Pos * 4u) + *(int*)self);
 	}
@@ -948,7 +948,7 @@ internal partial class Module1
 	/// Appends *_Val. When _Val points into this vector's own storage, its index is saved before
 	/// growing, because growth may move the storage and leave _Val dangling.
 	/// </summary>
-	unsafe internal static void bfm(vector_int* self, int* _Val)
+	unsafe internal static void vectorPushBack(vector_int* self, int* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -968,7 +968,7 @@ internal partial class Module1
 			// Storage grows only when the end (offset 4) has reached the capacity end (offset 8).
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bgy(self, 1u);
+				reserveVector(self, 1u);
 			}
 			int* source = (int*)(index * 4 + *(int*)self);
 			target = (int*)(*(int*)((byte*)self + 4));
@@ -999,7 +999,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bgy(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			int* allocated = (int*)slot;
@@ -1027,7 +1027,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static vector_Connection* bfo(vector_Connection* self)
+	unsafe internal static vector_Connection* constructVector(vector_Connection* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1035,11 +1035,11 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bfp(vector_Connection* self)
+	unsafe internal static void destroyVector(vector_Connection* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -1047,20 +1047,20 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfq(vector_Connection* self)
+	unsafe internal static uint vectorSize(vector_Connection* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static Connection** bfr(vector_Connection* self, uint _Pos)
+	unsafe internal static Connection** vectorAt(vector_Connection* self, uint _Pos)
 	{
 		return (Connection**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
 	/// <summary>
-	/// Same self-referencing append as bfm, for Connection pointers.
+	/// Same self-referencing append as vectorPushBack, for Connection pointers.
 	/// </summary>
-	unsafe internal static void bfs(vector_Connection* self, Connection** _Val)
+	unsafe internal static void vectorPushBack(vector_Connection* self, Connection** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1079,7 +1079,7 @@ internal partial class Module1
 			nint index = (nint)_Val - *(int*)self >> 2;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhf(self, 1u);
+				reserveVector(self, 1u);
 			}
 			Connection** source = (Connection**)(index * 4 + *(int*)self);
 			target = (Connection**)(*(int*)((byte*)self + 4));
@@ -1110,7 +1110,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhf(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			Connection** allocated = (Connection**)slot;
@@ -1138,7 +1138,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static vector_string* bfz(vector_string* self)
+	unsafe internal static vector_string* constructVector(vector_string* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1150,7 +1150,7 @@ internal partial class Module1
 	/// Append for 28-byte string elements. The new slot is first set to an empty string so that stringAssign
 	/// copies into a valid object.
 	/// </summary>
-	unsafe internal static void bga(vector_string* self, string_char* _Val)
+	unsafe internal static void vectorPushBack(vector_string* self, string_char* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1170,7 +1170,7 @@ internal partial class Module1
 			nint index = ((nint)_Val - *(int*)self) / 28;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhu(self, 1u);
+				reserveVector(self, 1u);
 			}
 			string_char* source = (string_char*)(index * 28 + *(int*)self);
 			target = (string_char*)(*(int*)((byte*)self + 4));
@@ -1204,7 +1204,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhu(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (string_char*)(*(int*)((byte*)self + 4));
 			string_char* allocated = slot;
@@ -1235,25 +1235,25 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static void bgb(vector_string* self)
+	unsafe internal static void destroyVector(vector_string* self)
 	{
-		bhv(self);
+		tidyVector(self);
 	}
 
 	/// <summary>
 	/// Element count for 28-byte strings.
 	/// </summary>
-	unsafe internal static uint bgc(vector_string* self)
+	unsafe internal static uint vectorSize(vector_string* self)
 	{
 		return unchecked((uint)((*(int*)((byte*)self + 4) - *(int*)self) / 28));
 	}
 
-	unsafe internal static string_char* bgd(vector_string* self, uint _Pos)
+	unsafe internal static string_char* vectorAt(vector_string* self, uint _Pos)
 	{
 		return (string_char*)((int)(_Pos * 28u) + *(int*)self);
 	}
 
-	unsafe internal static vector_IXMLDOMNode* bge(vector_IXMLDOMNode* self)
+	unsafe internal static vector_IXMLDOMNode* constructVector(vector_IXMLDOMNode* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1261,11 +1261,11 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bgf(vector_IXMLDOMNode* self)
+	unsafe internal static void destroyVector(vector_IXMLDOMNode* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -1273,20 +1273,20 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bgg(vector_IXMLDOMNode* self)
+	unsafe internal static uint vectorSize(vector_IXMLDOMNode* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static IXMLDOMNode** bgh(vector_IXMLDOMNode* self, uint _Pos)
+	unsafe internal static IXMLDOMNode** vectorAt(vector_IXMLDOMNode* self, uint _Pos)
 	{
 		return (IXMLDOMNode**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
 	/// <summary>
-	/// Same self-referencing append as bfm, for node pointers.
+	/// Same self-referencing append as vectorPushBack, for node pointers.
 	/// </summary>
-	unsafe internal static void bgi(vector_IXMLDOMNode* self, IXMLDOMNode** _Val)
+	unsafe internal static void vectorPushBack(vector_IXMLDOMNode* self, IXMLDOMNode** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1305,7 +1305,7 @@ internal partial class Module1
 			nint index = (nint)_Val - *(int*)self >> 2;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bib(self, 1u);
+				reserveVector(self, 1u);
 			}
 			IXMLDOMNode** source = (IXMLDOMNode**)(index * 4 + *(int*)self);
 			target = (IXMLDOMNode**)(*(int*)((byte*)self + 4));
@@ -1336,7 +1336,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bib(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			IXMLDOMNode** allocated = (IXMLDOMNode**)slot;
