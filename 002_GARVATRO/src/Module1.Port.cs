@@ -88,7 +88,7 @@ internal unsafe partial class Module1
 
 	internal static double RoundTo(double Zahl, int Stellen)
 	{
-		double factor = csv(10.0, Stellen);
+		double factor = pow(10.0, Stellen);
 		Zahl = factor * Zahl;
 		// Rounds half away from zero: 2.345 with 2 decimals becomes 234.5, then 235, then 2.35;
 		// -2.345 becomes -2.35. A binary double can land just below the half, so results near .5
@@ -122,13 +122,13 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 72);
 			if (handle != 0u)
 			{
-				bff((gcroot_ZalvevexDevice2*)handle).close();
+				getZalvevexDevice((gcroot_ZalvevexDevice2*)handle).close();
 				// The handle field is read again after close() because close() may already have
 				// cleared it.
 				handle = *(uint*)(pivotBytes + 72);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csn((gcroot_ZalvevexDevice2*)handle);
+					System.IDisposable disposable = asDisposable((gcroot_ZalvevexDevice2*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -136,7 +136,7 @@ internal unsafe partial class Module1
 					gcroot_ZalvevexDevice2* native = (gcroot_ZalvevexDevice2*)*(int*)(pivotBytes + 72);
 					if (native != null)
 					{
-						csm(native);
+						freeGcroot(native);
 						delete((void*)native);
 					}
 				}
@@ -151,11 +151,11 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 76);
 			if (handle != 0u)
 			{
-				bxg((gcroot_BTSmartDevice*)handle).close();
+				getBTSmartDevice((gcroot_BTSmartDevice*)handle).close();
 				handle = *(uint*)(pivotBytes + 76);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csq((gcroot_BTSmartDevice*)handle);
+					System.IDisposable disposable = asDisposable((gcroot_BTSmartDevice*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -163,7 +163,7 @@ internal unsafe partial class Module1
 					gcroot_BTSmartDevice* native = (gcroot_BTSmartDevice*)*(int*)(pivotBytes + 76);
 					if (native != null)
 					{
-						csp(native);
+						freeGcroot(native);
 						delete((void*)native);
 					}
 				}
@@ -195,11 +195,11 @@ internal unsafe partial class Module1
 		byte* bytes = (byte*)pivot;
 		if (bytes[9] != 0)
 		{
-			bff((gcroot_ZalvevexDevice2*)*(int*)(bytes + 72)).setStandby(on);
+			getZalvevexDevice((gcroot_ZalvevexDevice2*)*(int*)(bytes + 72)).setStandby(on);
 		}
 		if (bytes[10] != 0)
 		{
-			bxg((gcroot_BTSmartDevice*)*(int*)(bytes + 76)).setStandby(on);
+			getBTSmartDevice((gcroot_BTSmartDevice*)*(int*)(bytes + 76)).setStandby(on);
 		}
 	}
 
@@ -215,7 +215,7 @@ internal unsafe partial class Module1
 		// The two type flags are exclusive, so exactly one of them is set.
 		bytes[9] = (byte)(isSmart ? 0 : 1);
 		*(bool*)(bytes + 10) = isSmart;
-		return cpy(pivot, (TportParam*)pivot, 0, 0);
+		return openPort(pivot, (TportParam*)pivot, 0, 0);
 	}
 
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -233,7 +233,7 @@ internal unsafe partial class Module1
 		{
 			ComPort = -ComPort;
 		}
-		return cpy(pivot, (TportParam*)pivot, ComPort, 0);
+		return openPort(pivot, (TportParam*)pivot, ComPort, 0);
 	}
 
 	internal static void SetBaudRate(PivotObject* pivot, int iBaud)
@@ -243,7 +243,7 @@ internal unsafe partial class Module1
 		// 8 ignore the request.
 		if (iBaud != *(int*)(bytes + 4) && bytes[8] == 0 && bytes[9] == 0 && bytes[10] == 0)
 		{
-			cpy(pivot, (TportParam*)pivot, *(int*)pivot, iBaud);
+			openPort(pivot, (TportParam*)pivot, *(int*)pivot, iBaud);
 		}
 	}
 
@@ -347,11 +347,11 @@ internal unsafe partial class Module1
 		// Option bit 4 (byte 67) chooses the alternate decoding.
 		if (bytes[67] != 0)
 		{
-			signals = DecodeAltSignals(pivot, (int)cqq(pivot));
+			signals = DecodeAltSignals(pivot, (int)getModemStatusAlt(pivot));
 		}
 		else
 		{
-			signals = DecodeSignals(pivot, (int)cqo(pivot));
+			signals = DecodeSignals(pivot, (int)getModemStatus(pivot));
 		}
 		if (signals != *(int*)(bytes + 60))
 		{
@@ -437,8 +437,8 @@ internal unsafe partial class Module1
 		*(bool*)((byte*)pivot + 1488) = bSperren;
 		if (bSperren)
 		{
-			// While locked, the pending work in cre is drained until it reports none left.
-			while (cre(pivot))
+			// While locked, the pending work in processInput is drained until it reports none left.
+			while (processInput(pivot))
 			{
 			}
 		}
@@ -465,7 +465,7 @@ internal unsafe partial class Module1
 	{
 		// Pending work is processed before the flag is read, so the answer reflects the latest
 		// input.
-		cre(pivot);
+		processInput(pivot);
 		return ((byte*)pivot)[(int)iAF * 72 + 396] != 0;
 	}
 

@@ -11,7 +11,7 @@ using GhostDevice = GARVATRO.Device.InterfaceGhost.GhostDevice;
 
 internal unsafe partial class Module1
 {
-	internal static ConnectionList* td;
+	internal static ConnectionList* connectionList;
 
 	internal static int th;
 
@@ -124,7 +124,7 @@ internal unsafe partial class Module1
 		return now;
 	}
 
-	internal static double csv(double _X, int _Y)
+	internal static double pow(double _X, int _Y)
 	{
 		return Math.Pow(_X, _Y);
 	}
@@ -139,12 +139,12 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// At exit the shared connection list is freed.
 	/// </summary>
-	internal static void bcn()
+	internal static void freeConnectionList()
 	{
-		if (td != null)
+		if (connectionList != null)
 		{
-			delete(td);
-			td = null;
+			delete(connectionList);
+			connectionList = null;
 		}
 	}
 
@@ -530,7 +530,7 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static ConnectionList* bej(ConnectionList* self)
+	internal static ConnectionList* constructConnectionList(ConnectionList* self)
 	{
 		return self;
 	}
@@ -538,14 +538,14 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Clears the counters of the shared list.
 	/// </summary>
-	internal static void beo(ConnectionList* self)
+	internal static void clearCounters(ConnectionList* self)
 	{
 		*(int*)((byte*)self + 44) = 0;
 	}
 
-	internal static void bdb(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	internal static void setLightShow(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
-		bbz((PivotObject*)(*(int*)((byte*)self + 316)), on);
+		setLightShow((PivotObject*)(*(int*)((byte*)self + 316)), on);
 	}
 
 	internal static double csg(PivotObject* self, int value)
@@ -562,7 +562,7 @@ internal unsafe partial class Module1
 	/// Reads course data from the device into Buffer: the count of values read, -1 on failure.
 	/// Without an open port nothing is read.
 	/// </summary>
-	internal static int cry(PivotObject* self, short* Buffer, int maxDataLen)
+	internal static int readCourseData(PivotObject* self, short* Buffer, int maxDataLen)
 	{
 		if (!IsOpen(self))
 		{
@@ -574,7 +574,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The port list, created on first use.
 	/// </summary>
-	internal static vector_PivotObject* ctg()
+	internal static vector_PivotObject* getPortList()
 	{
 		if (portList == null)
 		{
@@ -586,7 +586,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The index of the port object for a port number; one is added when there is none.
 	/// </summary>
-	internal static uint ctl(vector_PivotObject* self, int iPort)
+	internal static uint findPort(vector_PivotObject* self, int iPort)
 	{
 		for (uint i = 0u; i < vectorSize(self); i++)
 		{
@@ -601,7 +601,7 @@ internal unsafe partial class Module1
 		return vectorSize(self) - 1u;
 	}
 
-	internal static PivotObject* cti(vector_PivotObject* self, uint _Pos)
+	internal static PivotObject* portAt(vector_PivotObject* self, uint _Pos)
 	{
 		return (PivotObject*)(*(int*)vectorAt(self, _Pos));
 	}
@@ -611,7 +611,7 @@ internal unsafe partial class Module1
 	/// classic, 76 smart). Port and baud rate of 0 keep the stored ones.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cpy(PivotObject* pivot, TportParam* rPort, int iPort, int iBaud)
+	internal static bool openPort(PivotObject* pivot, TportParam* rPort, int iPort, int iBaud)
 	{
 		byte* portBytes = (byte*)rPort;
 		if (iPort != 0)
@@ -644,7 +644,7 @@ internal unsafe partial class Module1
 	/// port.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cre(PivotObject* pivot)
+	internal static bool processInput(PivotObject* pivot)
 	{
 		return false;
 	}
@@ -652,7 +652,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The modem status bits (CTS 16, DSR 32, RING 64, RLSD 128) of the COM port.
 	/// </summary>
-	internal static uint cqo(PivotObject* pivot)
+	internal static uint getModemStatus(PivotObject* pivot)
 	{
 		uint status = 0u;
 		if (IsOpen(pivot))
@@ -662,39 +662,39 @@ internal unsafe partial class Module1
 		return status;
 	}
 
-	internal static uint cqq(PivotObject* pivot)
+	internal static uint getModemStatusAlt(PivotObject* pivot)
 	{
-		return cqo(pivot);
+		return getModemStatus(pivot);
 	}
 
 	/// <summary>
-	/// The handle holds a GCHandle whose target must be a BTSmartDevice (twin of bff).
+	/// The handle holds a GCHandle whose target must be a BTSmartDevice (twin of getZalvevexDevice).
 	/// </summary>
-	internal static BTSmartDevice bxg(gcroot_BTSmartDevice* handle)
+	internal static BTSmartDevice getBTSmartDevice(gcroot_BTSmartDevice* handle)
 	{
 		GCHandle target = (GCHandle)new IntPtr(*(int*)handle);
 		return (BTSmartDevice)target.Target;
 	}
 
-	internal static IDisposable csn(gcroot_ZalvevexDevice2* handle)
+	internal static IDisposable asDisposable(gcroot_ZalvevexDevice2* handle)
 	{
-		return bff(handle);
+		return getZalvevexDevice(handle);
 	}
 
-	internal static IDisposable csq(gcroot_BTSmartDevice* handle)
+	internal static IDisposable asDisposable(gcroot_BTSmartDevice* handle)
 	{
-		return bxg(handle);
+		return getBTSmartDevice(handle);
 	}
 
 	/// <summary>
 	/// gcroot destructor: frees the GCHandle.
 	/// </summary>
-	internal static void csm(gcroot_ZalvevexDevice2* self)
+	internal static void freeGcroot(gcroot_ZalvevexDevice2* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}
 
-	internal static void csp(gcroot_BTSmartDevice* self)
+	internal static void freeGcroot(gcroot_BTSmartDevice* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}

@@ -350,24 +350,24 @@ internal partial class Module1
 		return *((byte*)self + 8) != 0;
 	}
 
-	unsafe internal static void bbv(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	unsafe internal static void setBluetoothLink(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(bool*)((byte*)pivot + 9) = value;
 	}
 
-	unsafe internal static void bbw(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	unsafe internal static void setSmartLink(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(bool*)((byte*)pivot + 10) = value;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bbx(PivotObject* self)
+	unsafe internal static bool isBluetoothLink(PivotObject* self)
 	{
 		return *((byte*)self + 9) != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bby(PivotObject* self)
+	unsafe internal static bool isSmartLink(PivotObject* self)
 	{
 		return *((byte*)self + 10) != 0;
 	}
@@ -376,25 +376,25 @@ internal partial class Module1
 	/// Changes the device light show only when the flag at offset 9 is set and a device handle
 	/// exists.
 	/// </summary>
-	unsafe internal static void bbz(PivotObject* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	unsafe internal static void setLightShow(PivotObject* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
 		if (*((byte*)self + 9) != 0)
 		{
 			uint handle = (uint)(*(int*)((byte*)self + 72));
 			if (handle != 0u)
 			{
-				bff((gcroot_ZalvevexDevice2*)handle).HasLightShow = on;
+				getZalvevexDevice((gcroot_ZalvevexDevice2*)handle).HasLightShow = on;
 			}
 		}
 	}
 
-	unsafe internal static int bca(PivotObject* self)
+	unsafe internal static int getComPort(PivotObject* self)
 	{
 		return *(int*)((byte*)self + 1692);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bcb(PivotObject* self)
+	unsafe internal static bool usesAltSignals(PivotObject* self)
 	{
 		return *((byte*)self + 67) != 0;
 	}
@@ -431,9 +431,9 @@ internal partial class Module1
 		return *((byte*)self + 57) != 0;
 	}
 
-	unsafe internal static void bcm()
+	unsafe internal static void registerFreeConnectionList()
 	{
-		_atexit_m((delegate*<void>)&bcn);
+		_atexit_m((delegate*<void>)&freeConnectionList);
 	}
 
 	internal static int bco()
@@ -459,9 +459,9 @@ internal partial class Module1
 	/// Binds the connection to a port. Port numbers of 0 or below are stored but get no port setup
 	/// or flags.
 	/// </summary>
-	unsafe internal static void bcw(Connection* self, int iNewTPport, int iTPflags)
+	unsafe internal static void setPort(Connection* self, int iNewTPport, int iTPflags)
 	{
-		PivotObject* port = cti(ctg(), ctl(ctg(), iNewTPport));
+		PivotObject* port = portAt(getPortList(), findPort(getPortList(), iNewTPport));
 		*(int*)((byte*)self + 320) = (int)port;
 		*(int*)((byte*)self + 312) = iNewTPport;
 		if (0 < iNewTPport)
@@ -469,8 +469,8 @@ internal partial class Module1
 			OpenComPort(port, iNewTPport);
 			SetOptions((PivotObject*)(*(int*)((byte*)self + 320)), iTPflags);
 		}
-		// The shared list is created on first use, as in bfb.
-		if (td == null)
+		// The shared list is created on first use, as in getConnectionList.
+		if (connectionList == null)
 		{
 			ConnectionList* memory = (ConnectionList*)@new(136u);
 			bool constructed = false;
@@ -479,7 +479,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					list = bej(memory);
+					list = constructConnectionList(memory);
 					constructed = true;
 				}
 				else
@@ -495,15 +495,15 @@ internal partial class Module1
 					delete(memory);
 				}
 			}
-			td = list;
+			connectionList = list;
 		}
 		// Counters are cleared so completeness starts fresh on the new port.
-		beo(td);
+		clearCounters(connectionList);
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
 	}
 
-	unsafe internal static int bcx(Connection* self)
+	unsafe internal static int getPortOptions(Connection* self)
 	{
 		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
@@ -525,7 +525,7 @@ internal partial class Module1
 	/// Milliseconds since dwStart, kept to the low 28 bits. Example: start 100, now 350 gives 250.
 	/// A tick count below dwStart gives a negative result.
 	/// </summary>
-	internal static int bcz(uint dwStart)
+	internal static int ticksSince(uint dwStart)
 	{
 		uint tickCount = GetTickCount();
 		if (tickCount >= dwStart)
@@ -539,13 +539,13 @@ internal partial class Module1
 	/// Scans the ten short entries at offsets 58 to 76 of the shared list for eIndex.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bdh(Connection* self, eTypErgo eIndex)
+	unsafe internal static bool inPriorityList(Connection* self, eTypErgo eIndex)
 	{
 		bool found = false;
 		int offset = 58;
 		do
 		{
-			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			if (*(short*)((byte*)getConnectionList() + offset) == (int)eIndex)
 			{
 				found = true;
 			}
@@ -559,7 +559,7 @@ internal partial class Module1
 	/// Moves eIndex to the front of the ten-entry priority list and shifts the earlier entries back
 	/// by one.
 	/// </summary>
-	unsafe internal static void bdi(Connection* self, eTypErgo eIndex, [MarshalAs(UnmanagedType.U1)] bool bAllowNew)
+	unsafe internal static void prioritize(Connection* self, eTypErgo eIndex, [MarshalAs(UnmanagedType.U1)] bool bAllowNew)
 	{
 		// When eIndex is absent, entries 0 to 8 shift into 1 to 9 and the last entry drops off.
 		// Absent with bAllowNew false leaves the list unchanged.
@@ -569,7 +569,7 @@ internal partial class Module1
 		bool found = false;
 		do
 		{
-			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			if (*(short*)((byte*)getConnectionList() + offset) == (int)eIndex)
 			{
 				found = true;
 				break;
@@ -594,23 +594,23 @@ internal partial class Module1
 			int slotOffset = slot * 2 + 58;
 			do
 			{
-				if (*(short*)((byte*)bfb() + slotOffset) != (int)eIndex)
+				if (*(short*)((byte*)getConnectionList() + slotOffset) != (int)eIndex)
 				{
-					ConnectionList* source = (ConnectionList*)((byte*)bfb() + slotOffset);
-					*(short*)((byte*)bfb() + slotOffset + 2) = *(short*)source;
+					ConnectionList* source = (ConnectionList*)((byte*)getConnectionList() + slotOffset);
+					*(short*)((byte*)getConnectionList() + slotOffset + 2) = *(short*)source;
 				}
 				slot--;
 				slotOffset = slotOffset - 2;
 			}
 			while (0 <= slot);
 		}
-		*(short*)((byte*)bfb() + 58) = unchecked((short)((int)eIndex));
+		*(short*)((byte*)getConnectionList() + 58) = unchecked((short)((int)eIndex));
 	}
 
 	/// <summary>
 	/// Converts one training value and stores it as an int at offset 608 + iTDS_InfoNr * 4.
 	/// </summary>
-	unsafe internal static void bdk(Connection* self, int iTDS_InfoNr, double fWert)
+	unsafe internal static void setTrainingValue(Connection* self, int iTDS_InfoNr, double fWert)
 	{
 		switch (iTDS_InfoNr - 1)
 		{
@@ -661,7 +661,7 @@ internal partial class Module1
 			{
 				isOn = 0;
 			}
-			bdb(self, isOn != 0);
+			setLightShow(self, isOn != 0);
 			break;
 		}
 		*(int*)((byte*)self + iTDS_InfoNr * 4 + 608) = (int)RoundTo(fWert, 0);
@@ -671,7 +671,7 @@ internal partial class Module1
 	/// Fills the display fields from the stored raw values. Integer division happens before
 	/// rounding, so 1234 / 100 gives 12.
 	/// </summary>
-	unsafe internal static void bdp(Connection* self)
+	unsafe internal static void fillDisplayValues(Connection* self)
 	{
 		GARVATRO.DeviceList.DeviceClass deviceClass = DeviceFactory.DeviceList.classes[*(int*)((byte*)self + 12)];
 		// Device type 4 reports in a tenfold finer unit than the other types.
@@ -692,7 +692,7 @@ internal partial class Module1
 		*(int*)((byte*)self + 620) = 0;
 	}
 
-	unsafe internal static void bdq(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	unsafe internal static void setConnectionStandby(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
 		*(bool*)((byte*)self + 4) = on;
 		SetStandby((PivotObject*)(*(int*)((byte*)self + 316)), on);
@@ -702,7 +702,7 @@ internal partial class Module1
 	/// A feature counts only when the device type at offset 0 matches the type at offset 340.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bdu(Connection* self, [MarshalAs(UnmanagedType.U1)] bool bFeature)
+	unsafe internal static bool isFeatureSupported(Connection* self, [MarshalAs(UnmanagedType.U1)] bool bFeature)
 	{
 		byte supported;
 		if (*(int*)self == *(int*)((byte*)self + 340) && bFeature)
@@ -720,7 +720,7 @@ internal partial class Module1
 	/// Reads course data into Buffer. It returns -4 when the buffer is shorter than 384, -21 when
 	/// the device lacks the binary course format, and -1 for any failure from the device.
 	/// </summary>
-	unsafe internal static int bdv(Connection* self, short* Buffer, int maxDataLen)
+	unsafe internal static int readCourseData(Connection* self, short* Buffer, int maxDataLen)
 	{
 		int result;
 		if (maxDataLen < 384)
@@ -745,7 +745,7 @@ internal partial class Module1
 			}
 			else
 			{
-				result = cry((PivotObject*)(*(int*)((byte*)self + 316)), Buffer, *(int*)((byte*)bfb() + 124));
+				result = readCourseData((PivotObject*)(*(int*)((byte*)self + 316)), Buffer, *(int*)((byte*)getConnectionList() + 124));
 				if (result < 0)
 				{
 					result = -1;
@@ -755,7 +755,7 @@ internal partial class Module1
 		return result;
 	}
 
-	unsafe internal static PivotObject* beb(Connection* self)
+	unsafe internal static PivotObject* getPivot(Connection* self)
 	{
 		return (PivotObject*)(*(int*)((byte*)self + 316));
 	}
@@ -765,17 +765,17 @@ internal partial class Module1
 		return *(int*)((byte*)self + 308);
 	}
 
-	unsafe internal static eTypErgo bed(Connection* self)
+	unsafe internal static eTypErgo getErgoType(Connection* self)
 	{
 		return (eTypErgo)(*(int*)self);
 	}
 
-	unsafe internal static int bee(Connection* self)
+	unsafe internal static int getPort(Connection* self)
 	{
 		return *(int*)((byte*)self + 312);
 	}
 
-	unsafe internal static int bef(Connection* self)
+	unsafe internal static int getTPflags(Connection* self)
 	{
 		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
@@ -797,7 +797,7 @@ internal partial class Module1
 		return (byte)(complete ? 1 : 0) != 0;
 	}
 
-	unsafe internal static int bei(Connection* self)
+	unsafe internal static int getDeviceIndex(Connection* self)
 	{
 		return *(int*)((byte*)self + 8);
 	}
@@ -813,9 +813,9 @@ internal partial class Module1
 	/// Returns the shared list, creating it on first use. If the constructor throws, the finally
 	/// block frees the raw memory so it cannot leak.
 	/// </summary>
-	unsafe internal static ConnectionList* bfb()
+	unsafe internal static ConnectionList* getConnectionList()
 	{
-		if (td == null)
+		if (connectionList == null)
 		{
 			ConnectionList* memory = (ConnectionList*)@new(136u);
 			bool constructed = false;
@@ -824,7 +824,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					list = bej(memory);
+					list = constructConnectionList(memory);
 					constructed = true;
 				}
 				else
@@ -840,9 +840,9 @@ internal partial class Module1
 					delete(memory);
 				}
 			}
-			td = list;
+			connectionList = list;
 		}
-		return td;
+		return connectionList;
 	}
 
 	/// <summary>
@@ -891,7 +891,7 @@ internal partial class Module1
 	/// The handle holds a GCHandle whose target must be an ZalvevexDevice2, or the cast throws.
 	/// </summary>
 	[SecuritySafeCritical]
-	unsafe internal static ZalvevexDevice2 bff(gcroot_ZalvevexDevice2* handle)
+	unsafe internal static ZalvevexDevice2 getZalvevexDevice(gcroot_ZalvevexDevice2* handle)
 	{
 		IntPtr handlePointer = new IntPtr(*(int*)handle);
 		GCHandle target = (GCHandle)handlePointer;
