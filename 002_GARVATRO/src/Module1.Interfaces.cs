@@ -4,59 +4,59 @@ using GARVATRO.Device;
 
 internal partial class Module1
 {
-	internal static unsafe void updateRPM(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateRPM(InterfaceDemo.DemoDevice* device, double value)
 	{
-		*(double*)((byte*)b + 144) = d;
+		*(double*)((byte*)device + 144) = value;
 	}
 
-	internal static unsafe void updateCurrentSpeed(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateCurrentSpeed(InterfaceDemo.DemoDevice* device, double value)
 	{
-		*(double*)((byte*)b + 152) = d;
+		*(double*)((byte*)device + 152) = value;
 	}
 
-	internal static unsafe void updateStrokes(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateStrokes(InterfaceDemo.DemoDevice* device, double value)
 	{
-		*(double*)((byte*)b + 160) = d;
+		*(double*)((byte*)device + 160) = value;
 	}
 
-	internal static unsafe void updateSPM(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateSPM(InterfaceDemo.DemoDevice* device, double value)
 	{
-		*(double*)((byte*)b + 168) = d;
+		*(double*)((byte*)device + 168) = value;
 	}
 
-	internal static unsafe void updateZeit(InterfaceDemo.DemoDevice* b, double d)
+	internal static unsafe void updateZeit(InterfaceDemo.DemoDevice* device, double value)
 	{
-		*(double*)((byte*)b + 176) = d;
+		*(double*)((byte*)device + 176) = value;
 	}
 
-	internal static unsafe void setCounterFirst(InterfaceDemo.DemoDevice* c, [MarshalAs(UnmanagedType.U1)] bool b)
+	internal static unsafe void setCounterFirst(InterfaceDemo.DemoDevice* device, [MarshalAs(UnmanagedType.U1)] bool counterFirst)
 	{
-		*(bool*)((byte*)c + 16) = b;
+		*(bool*)((byte*)device + 16) = counterFirst;
 	}
 
-	internal static unsafe void setBufferedDist(InterfaceDemo.DemoDevice* b, double dist)
+	internal static unsafe void setBufferedDist(InterfaceDemo.DemoDevice* device, double dist)
 	{
-		*(double*)((byte*)b + 200) = dist;
+		*(double*)((byte*)device + 200) = dist;
 	}
 
-	internal static unsafe void setBufferedTime(InterfaceDemo.DemoDevice* b, double time)
+	internal static unsafe void setBufferedTime(InterfaceDemo.DemoDevice* device, double time)
 	{
-		*(double*)((byte*)b + 208) = time;
+		*(double*)((byte*)device + 208) = time;
 	}
 
-	internal static unsafe void setBufferedEnergy(InterfaceDemo.DemoDevice* b, double energy)
+	internal static unsafe void setBufferedEnergy(InterfaceDemo.DemoDevice* device, double energy)
 	{
-		*(double*)((byte*)b + 216) = energy;
+		*(double*)((byte*)device + 216) = energy;
 	}
 
-	internal static unsafe void setBufferedStrokes(InterfaceDemo.DemoDevice* b, double strokes)
+	internal static unsafe void setBufferedStrokes(InterfaceDemo.DemoDevice* device, double strokes)
 	{
-		*(double*)((byte*)b + 224) = strokes;
+		*(double*)((byte*)device + 224) = strokes;
 	}
 
-	internal static unsafe void setRPM(InterfaceDemo.DemoDevice* b, double rpm)
+	internal static unsafe void setRPM(InterfaceDemo.DemoDevice* device, double rpm)
 	{
-		*(double*)((byte*)b + 192) = rpm;
+		*(double*)((byte*)device + 192) = rpm;
 	}
 
 	internal static unsafe void demo_keyDown(InterfaceDemo* b, int handle, int key)
@@ -239,7 +239,7 @@ internal partial class Module1
 	internal static unsafe int demo_sendKVData(InterfaceDemo* b, int Handle, int iFunktion, int iParam)
 	{
 		// The demo reports 1 only for function 2; every other function and parameter gives 0.
-		return (iFunktion == 2) ?  (int)1 :  (int)0;
+		return iFunktion == 2 ? 1 : 0;
 	}
 
 	internal static unsafe void demo_stopTest(InterfaceDemo* b, int handle, [MarshalAs(UnmanagedType.U1)] bool stopped)
@@ -574,15 +574,15 @@ internal partial class Module1
 	{
 	}
 
-	internal static unsafe void* deleteDemoDevice(InterfaceDemo.DemoDevice* b, uint c)
+	internal static unsafe void* deleteDemoDevice(InterfaceDemo.DemoDevice* device, uint flags)
 	{
 		// Bit 0 of the flags decides whether the memory is also freed. The pointer is returned
 		// either way, so callers must not use it after bit 0 was set.
-		if ((c & 1u) != 0u)
+		if ((flags & 1u) != 0u)
 		{
-			delete((void*)b);
+			delete((void*)device);
 		}
-		return (void*)b;
+		return (void*)device;
 	}
 
 	internal static unsafe InterfaceDemo.DemoDevice* cfp(InterfaceDemo.DemoDevice* _Arg)
@@ -764,18 +764,18 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe void cgx(InterfaceErgo* b, int Handle)
+	internal static unsafe void ergo_reset(InterfaceErgo* b, int Handle)
 	{
 		lockMutex((InterfaceBase*)b);
-		bwb(*(int*)((byte*)b + 8), Handle);
+		nativeErgoReset(*(int*)((byte*)b + 8), Handle);
 		unlockMutex((InterfaceBase*)b);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool cgy(InterfaceErgo* b, int Handle)
+	internal static unsafe bool ergo_getErrorState(InterfaceErgo* b, int Handle)
 	{
 		lockMutex((InterfaceBase*)b);
-		bool result = bwc(*(int*)((byte*)b + 8), Handle);
+		bool result = nativeErgoGetErrorState(*(int*)((byte*)b + 8), Handle);
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}
@@ -795,10 +795,10 @@ internal partial class Module1
 		unlockMutex((InterfaceBase*)b);
 	}
 
-	internal static unsafe void chb(InterfaceErgo* b, int Handle)
+	internal static unsafe void ergo_clearErrorState(InterfaceErgo* b, int Handle)
 	{
 		lockMutex((InterfaceBase*)b);
-		bwf(*(int*)((byte*)b + 8), Handle);
+		nativeErgoClearErrorState(*(int*)((byte*)b + 8), Handle);
 		unlockMutex((InterfaceBase*)b);
 	}
 
@@ -818,10 +818,10 @@ internal partial class Module1
 		return result;
 	}
 
-	internal static unsafe int che(InterfaceErgo* b)
+	internal static unsafe int ergo_deviceCount(InterfaceErgo* b)
 	{
 		lockMutex((InterfaceBase*)b);
-		int result = bwg(*(int*)((byte*)b + 8));
+		int result = nativeErgoDeviceCount(*(int*)((byte*)b + 8));
 		unlockMutex((InterfaceBase*)b);
 		return result;
 	}

@@ -518,7 +518,7 @@ internal partial class Module1
 		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
-		return (byte)(complete ? 1 : 0) != 0;
+		return complete;
 	}
 
 	/// <summary>
@@ -794,7 +794,7 @@ internal partial class Module1
 		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
-		return (byte)(complete ? 1 : 0) != 0;
+		return complete;
 	}
 
 	unsafe internal static int getDeviceIndex(Connection* self)

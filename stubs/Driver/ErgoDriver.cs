@@ -92,17 +92,17 @@ internal unsafe partial class Module1
 
 	internal static int nativeErgoGetHandle(int lib, int Port, int GeraeteID) { return 0; }
 
-	internal static void bwb(int lib, int Handle) { }
+	internal static void nativeErgoReset(int lib, int Handle) { }
 
-	internal static bool bwc(int lib, int Handle) { return false; }
+	internal static bool nativeErgoGetErrorState(int lib, int Handle) { return false; }
 
 	internal static int nativeErgoUnbindMulti(int lib, int Port, bool biOnlyComTest) { return 0; }
 
 	internal static void nativeErgoGeraeteBelegung(int lib, int Handle, int Port, int TasterInfos) { }
 
-	internal static void bwf(int lib, int Handle) { }
+	internal static void nativeErgoClearErrorState(int lib, int Handle) { }
 
-	internal static int bwg(int lib) { return 0; }
+	internal static int nativeErgoDeviceCount(int lib) { return 0; }
 
 	internal static int bwh(int lib, int Index) { return 0; }
 
