@@ -203,12 +203,12 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static InterfaceDemo* initDemoInterface(TriggerThread tthread)
 	{
-		InterfaceDemo* b = (InterfaceDemo*)@new(68u);
-		*(int*)b = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
-		constructVector((vector_DemoDevice*)((byte*)b + 20));
-		*(int*)((byte*)b + 36) = (int)GetTickCount();
-		constructString((string_char*)((byte*)b + 40));
-		return b;
+		InterfaceDemo* demo = (InterfaceDemo*)@new(68u);
+		*(int*)demo = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
+		constructVector((vector_DemoDevice*)((byte*)demo + 20));
+		*(int*)((byte*)demo + 36) = (int)GetTickCount();
+		constructString((string_char*)((byte*)demo + 40));
+		return demo;
 	}
 
 	/// <summary>
@@ -430,9 +430,9 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The demo device with this handle; for an unknown handle an invalid dummy (validity byte 0).
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* getDeviceByHandle(InterfaceDemo* b, int handle)
+	internal static InterfaceDemo.DemoDevice* getDeviceByHandle(InterfaceDemo* demo, int handle)
 	{
-		for (byte* device = (byte*)(*(int*)((byte*)b + 20)); device < (byte*)(*(int*)((byte*)b + 24)); device += 232)
+		for (byte* device = (byte*)(*(int*)((byte*)demo + 20)); device < (byte*)(*(int*)((byte*)demo + 24)); device += 232)
 		{
 			if (*(int*)(device + 12) == handle)
 			{
@@ -449,9 +449,9 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Resets a valid demo device's live values (initDeviceValues); type, id and handle stay.
 	/// </summary>
-	internal static void resetDevice(InterfaceDemo* b, int Handle)
+	internal static void resetDevice(InterfaceDemo* demo, int Handle)
 	{
-		InterfaceDemo.DemoDevice* device = getDeviceByHandle(b, Handle);
+		InterfaceDemo.DemoDevice* device = getDeviceByHandle(demo, Handle);
 		if (*(byte*)device != 0)
 		{
 			initDeviceValues(device);
@@ -461,10 +461,10 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Adds a demo device for a device ID and returns its new handle.
 	/// </summary>
-	internal static int demo_addDevice(InterfaceDemo* b, int id)
+	internal static int demo_addDevice(InterfaceDemo* demo, int id)
 	{
-		lockMutex((InterfaceBase*)b);
-		int* devices = (int*)((byte*)b + 20);
+		lockMutex((InterfaceBase*)demo);
+		int* devices = (int*)((byte*)demo + 20);
 		if (devices[1] == devices[2])
 		{
 			reserveVector(devices, 1u, 232u);
@@ -475,7 +475,7 @@ internal unsafe partial class Module1
 		*(int*)((byte*)device + 8) = id;
 		int handle = Interlocked.Increment(ref lastHandle);
 		*(int*)((byte*)device + 12) = handle;
-		unlockMutex((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)demo);
 		return handle;
 	}
 
