@@ -677,21 +677,20 @@ internal unsafe partial class Module1
 	internal static void ghost_start(InterfaceGhost* interfaceHandle, int handle, int time, double startDistance) {
 		GhostDevice* dev = getDeviceByHandle(interfaceHandle, handle);
 		if (dev != null) {
-			TrainingData training = null;
-			GhostDevice* me = dev;
+			TrainingData point = null;
 			try {
-				me->Zeit = time;
+				dev->Zeit = time;
 				double s = startDistance > -1 ? startDistance : 0.0;
-				me->StartStrecke = s;
-				me->StartZeit = 0;
-				me->StartKJ = 0.0;
+				dev->StartStrecke = s;
+				dev->StartZeit = 0;
+				dev->StartKJ = 0.0;
 				// The scan starts one point after the stored progress, so the point at the current
 				// progress is not considered.
-				int pos = getProgress(me);
+				int pos = getProgress(dev);
 				pos++;
-				training = getDevicePoint(me, pos);
-				if (training != null) {
-					double startPosition = getTraining(me).StartPosition;
+				point = getDevicePoint(dev, pos);
+				if (point != null) {
+					double startPosition = getTraining(dev).StartPosition;
 					if (startPosition < 0) {
 						startPosition = 0;
 					}
@@ -702,80 +701,80 @@ internal unsafe partial class Module1
 					// that point.
 					if (startDistance > -1) {
 						startDistance = startDistance - startPosition;
-						me->StartStrecke = startDistance;
-						while (training != null) {
-							if (training.Distance > startDistance) {
-								me->StartZeit = training.PointInTime;
-								me->StartKJ = training.Energy;
+						dev->StartStrecke = startDistance;
+						while (point != null) {
+							if (point.Distance > startDistance) {
+								dev->StartZeit = point.PointInTime;
+								dev->StartKJ = point.Energy;
 								break;
 							}
 							pos++;
-							training = getDevicePoint(me, pos);
+							point = getDevicePoint(dev, pos);
 						}
 					}
-					// If the distance search ran past the last point, training is null here. The
+					// If the distance search ran past the last point, point is null here. The
 					// resulting exception is caught below, and the replay is treated as finished.
-					if (me->StartZeit + me->Zeit < training.PointInTime) {
+					if (dev->StartZeit + dev->Zeit < point.PointInTime) {
 						pos--;
-						training = getDevicePoint(me, pos);
+						point = getDevicePoint(dev, pos);
 					}
 					// Advances to the first point whose PointInTime is not earlier than StartZeit
 					// + Zeit. For example, StartZeit 600 and Zeit 30 stop at the first point at or
 					// after 630.
-					while (training != null) {
-						if (!(me->StartZeit + me->Zeit > training.PointInTime)) {
+					while (point != null) {
+						if (!(dev->StartZeit + dev->Zeit > point.PointInTime)) {
 							break;
 						}
 						pos++;
-						training = getDevicePoint(me, pos);
+						point = getDevicePoint(dev, pos);
 					}
-					if (training != null) {
-						me->CurrentSpeed = training.Speed;
-						me->Neigung = training.Grade;
-						me->Grade = training.Grade;
+					if (point != null) {
+						dev->CurrentSpeed = point.Speed;
+						dev->Neigung = point.Grade;
+						dev->Grade = point.Grade;
 						// On rowing devices BrakeLevel is reported as power in place of the
 						// profile's Power.
-						if (me->type == DeviceType.dtRuderGeraet) {
-							me->Power = training.BrakeLevel;
+						if (dev->type == DeviceType.dtRuderGeraet) {
+							dev->Power = point.BrakeLevel;
 						}
 						else {
-							me->Power = training.Power;
+							dev->Power = point.Power;
 						}
-						me->Speed = training.Speed;
+						dev->Speed = point.Speed;
 						// Profile distance and energy are taken relative to the start point and
 						// scaled by 1000. For example, Distance 3.5 with StartStrecke 3 gives 500.
-						me->Distanz = (training.Distance - me->StartStrecke) * 1000.0;
-						DeviceFactory.Instance.setHeightDistance(me->handle, training.Distance - me->StartStrecke);
-						me->Energie = (training.Energy - me->StartKJ) * 1000.0;
-						me->MaxPower = training.MaxPower;
-						if (me->type == DeviceType.dtRuderGeraet) {
-							me->Watt = training.BrakeLevel;
+						dev->Distanz = (point.Distance - dev->StartStrecke) * 1000.0;
+						DeviceFactory.Instance.setHeightDistance(dev->handle, point.Distance - dev->StartStrecke);
+						dev->Energie = (point.Energy - dev->StartKJ) * 1000.0;
+						dev->MaxPower = point.MaxPower;
+						if (dev->type == DeviceType.dtRuderGeraet) {
+							dev->Watt = point.BrakeLevel;
 						}
 						else {
-							me->Watt = training.Power;
+							dev->Watt = point.Power;
 						}
-						me->Puls = training.Pulse;
-						me->RPM = training.RPM;
-						me->SPM = training.StrokesPerMinute;
-						me->AvgPower = training.AvPower;
-						me->Strokes = training.Strokes;
+						dev->Puls = point.Pulse;
+						dev->RPM = point.RPM;
+						dev->SPM = point.StrokesPerMinute;
+						dev->AvgPower = point.AvPower;
+						dev->Strokes = point.Strokes;
 						// Zeit becomes relative to the start point, so the replay clock starts
 						// near 0 at the start distance.
-						me->Zeit = training.PointInTime - me->StartZeit;
+						dev->Zeit = point.PointInTime - dev->StartZeit;
 						// Stores the point index reached, so that getGear and getAutoPower read
 						// the same point.
-						setProgress(me, pos);
-						setCounterFirst(me, true);
+						setProgress(dev, pos);
+						setCounterFirst(dev, true);
 					}
 				}
 			}
 			catch (Exception) {
-				training = null;
+				point = null;
 			}
-			if (training == null) {
-				me->stopped = true;
-				DeviceFactory.Instance.setAtEnd(me->handle, true);
-				me->CounterFirst = true;
+			if (point == null) {
+				dev->stopped = true;
+				DeviceFactory.Instance.setAtEnd(dev->handle, true);
+				dev->CounterFirst = true;
 			}
 		}
 	}
