@@ -10,7 +10,7 @@ using PELLERIX.BrilaNo;
 
 internal partial class Module1
 {
-	unsafe internal static void azj(ao* self)
+	unsafe internal static void ClearString(string_char* self)
 	{
 		// Strings use an inline buffer while capacity (offset 20) is below 16; only then is offset
 		// 0 a heap pointer, so only that case is freed.
@@ -24,22 +24,22 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	unsafe internal static ar* azk(ar* self, ar* other)
+	unsafe internal static allocator_char* constructAllocator(allocator_char* self, allocator_char* other)
 	{
 		return self;
 	}
 
-	unsafe internal static au* azl(au* self, ar* _Al)
+	unsafe internal static string_val* constructStringVal(string_val* self, allocator_char* _Al)
 	{
 		return self;
 	}
 
-	unsafe internal static ar* azk(ar* self)
+	unsafe internal static allocator_char* constructAllocator(allocator_char* self)
 	{
 		return self;
 	}
 
-	unsafe internal static void azm(au* self)
+	unsafe internal static void destroyStringVal(string_val* self)
 	{
 	}
 
@@ -48,7 +48,7 @@ internal partial class Module1
 	/// size (offset 16). Null returns false.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool azn(ao* self, sbyte* _Ptr)
+	unsafe internal static bool stringInside(string_char* self, sbyte* _Ptr)
 	{
 		if (_Ptr != null)
 		{
@@ -84,37 +84,37 @@ internal partial class Module1
 		return false;
 	}
 
-	unsafe internal static uint azo(ao* self)
+	unsafe internal static uint stringSize(string_char* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
 
-	unsafe internal static sbyte* azq(sbyte* _First1, sbyte* _First2, uint _Count)
+	unsafe internal static sbyte* charTraitsMove(sbyte* _First1, sbyte* _First2, uint _Count)
 	{
 		return (sbyte*)memmove(_First1, _First2, _Count);
 	}
 
-	unsafe internal static uint azv(ar* self)
+	unsafe internal static uint allocatorMaxSize(allocator_char* self)
 	{
 		return uint.MaxValue;
 	}
 
-	unsafe internal static uint azw(ao* self)
+	unsafe internal static uint stringMaxSize(string_char* self)
 	{
 		return 4294967294u;
 	}
 
-	unsafe internal static void bad(ar* self, sbyte* _Ptr, uint size)
+	unsafe internal static void deallocate(allocator_char* self, sbyte* _Ptr, uint size)
 	{
 		delete(_Ptr);
 	}
 
-	unsafe internal static void bah(sbyte* _Left, sbyte* _Right)
+	unsafe internal static void charTraitsAssign(sbyte* _Left, sbyte* _Right)
 	{
 		*_Left = *_Right;
 	}
 
-	unsafe internal static uint baj(sbyte* _First)
+	unsafe internal static uint charTraitsLength(sbyte* _First)
 	{
 		sbyte* end = _First;
 		if (*_First != 0)
@@ -134,7 +134,7 @@ internal partial class Module1
 	/// <summary>
 	/// Measures the zero-terminated length and then appends that many chars.
 	/// </summary>
-	unsafe internal static ao* azt(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* stringAssign(string_char* self, sbyte* _Ptr)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -151,7 +151,7 @@ internal partial class Module1
 	/// <summary>
 	/// Starts from an empty string and assigns _Ptr into it.
 	/// </summary>
-	unsafe internal static ao* bak(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* constructString(string_char* self, sbyte* _Ptr)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
@@ -169,7 +169,7 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static ao* bap(ao* self, sbyte* _Ptr)
+	unsafe internal static string_char* stringSet(string_char* self, sbyte* _Ptr)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -183,7 +183,7 @@ internal partial class Module1
 		return std.basic_string_char.basic_string(self, _Ptr, (uint)length);
 	}
 
-	unsafe internal static an* baq(an* self, char* _Ptr)
+	unsafe internal static string_wchar* stringSet(string_wchar* self, char* _Ptr)
 	{
 		char* end = _Ptr;
 		if (*((short*)_Ptr) != 0)
@@ -198,11 +198,11 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Wide form of azn: the inline limit is 8 chars and the size is counted in chars, so the end
+	/// Wide form of stringInside: the inline limit is 8 chars and the size is counted in chars, so the end
 	/// is size * 2 bytes past the start.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bar(an* self, char* _Ptr)
+	unsafe internal static bool stringInside(string_wchar* self, char* _Ptr)
 	{
 		if (_Ptr != null)
 		{
@@ -236,7 +236,7 @@ internal partial class Module1
 		return false;
 	}
 
-	unsafe internal static uint bas(an* self)
+	unsafe internal static uint stringSize(string_wchar* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
@@ -246,32 +246,32 @@ internal partial class Module1
 		return (char*)memmove(_S1, _S2, _N * 2);
 	}
 
-	unsafe internal static char* bau(char* _First1, char* _First2, uint _Count)
+	unsafe internal static char* charTraitsMove(char* _First1, char* _First2, uint _Count)
 	{
 		return (char*)memmove(_First1, _First2, _Count * 2);
 	}
 
-	unsafe internal static uint baz(bd* self)
+	unsafe internal static uint allocatorMaxSize(allocator_wchar* self)
 	{
 		return int.MaxValue;
 	}
 
-	unsafe internal static uint bba(an* self)
+	unsafe internal static uint stringMaxSize(string_wchar* self)
 	{
 		return 2147483646u;
 	}
 
-	unsafe internal static char* bbc(bd* self, uint _Count)
+	unsafe internal static char* allocate(allocator_wchar* self, uint _Count)
 	{
-		return bbb(_Count, 0);
+		return allocateWChars(_Count, 0);
 	}
 
-	unsafe internal static void bbe(bd* self, char* _Ptr, uint size)
+	unsafe internal static void deallocate(allocator_wchar* self, char* _Ptr, uint size)
 	{
 		delete(_Ptr);
 	}
 
-	unsafe internal static void bbi(char* _Left, char* _Right)
+	unsafe internal static void charTraitsAssign(char* _Left, char* _Right)
 	{
 		*((short*)_Left) = *((short*)_Right);
 	}
@@ -280,7 +280,7 @@ internal partial class Module1
 	/// Sets the size and writes the terminator at index _Newsize. _Newsize must not exceed the
 	/// capacity, or the zero lands outside the buffer.
 	/// </summary>
-	unsafe internal static void bbj(an* self, uint _Newsize)
+	unsafe internal static void stringSetSize(string_wchar* self, uint _Newsize)
 	{
 		*(int*)((byte*)self + 16) = unchecked((int)_Newsize);
 		char* text;
@@ -295,7 +295,7 @@ internal partial class Module1
 		*(short*)((byte*)text + (int)(_Newsize * 2u)) = 0;
 	}
 
-	unsafe internal static uint bbk(char* _First)
+	unsafe internal static uint charTraitsLength(char* _First)
 	{
 		char* end = _First;
 		if (*((short*)_First) != 0)
@@ -312,7 +312,7 @@ internal partial class Module1
 		return (uint)(int)((nint)end - (nint)_First >> 1);
 	}
 
-	unsafe internal static an* bax(an* self, char* _Ptr)
+	unsafe internal static string_wchar* stringAssign(string_wchar* self, char* _Ptr)
 	{
 		char* end = _Ptr;
 		if (*((short*)_Ptr) != 0)
@@ -326,12 +326,12 @@ internal partial class Module1
 		return std.basic_string_wchar.basic_string(self, _Ptr, length);
 	}
 
-	unsafe internal static ao* bbo(ao* self, sbyte _Ch)
+	unsafe internal static string_char* stringAppend(string_char* self, sbyte _Ch)
 	{
-		return bbn(self, 1u, _Ch);
+		return stringAppend(self, 1u, _Ch);
 	}
 
-	unsafe internal static ao* bak(ao* self)
+	unsafe internal static string_char* constructString(string_char* self)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
@@ -350,24 +350,24 @@ internal partial class Module1
 		return *((byte*)self + 8) != 0;
 	}
 
-	unsafe internal static void bbv(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	unsafe internal static void setBluetoothLink(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(bool*)((byte*)pivot + 9) = value;
 	}
 
-	unsafe internal static void bbw(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
+	unsafe internal static void setSmartLink(PivotObject* pivot, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(bool*)((byte*)pivot + 10) = value;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bbx(PivotObject* self)
+	unsafe internal static bool isBluetoothLink(PivotObject* self)
 	{
 		return *((byte*)self + 9) != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bby(PivotObject* self)
+	unsafe internal static bool isSmartLink(PivotObject* self)
 	{
 		return *((byte*)self + 10) != 0;
 	}
@@ -376,25 +376,25 @@ internal partial class Module1
 	/// Changes the device light show only when the flag at offset 9 is set and a device handle
 	/// exists.
 	/// </summary>
-	unsafe internal static void bbz(PivotObject* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	unsafe internal static void setLightShow(PivotObject* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
 		if (*((byte*)self + 9) != 0)
 		{
 			uint handle = (uint)(*(int*)((byte*)self + 72));
 			if (handle != 0u)
 			{
-				bff((ap*)handle).HasLightShow = on;
+				getZalvevexDevice((gcroot_ZalvevexDevice2*)handle).HasLightShow = on;
 			}
 		}
 	}
 
-	unsafe internal static int bca(PivotObject* self)
+	unsafe internal static int getComPort(PivotObject* self)
 	{
 		return *(int*)((byte*)self + 1692);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bcb(PivotObject* self)
+	unsafe internal static bool usesAltSignals(PivotObject* self)
 	{
 		return *((byte*)self + 67) != 0;
 	}
@@ -431,9 +431,9 @@ internal partial class Module1
 		return *((byte*)self + 57) != 0;
 	}
 
-	unsafe internal static void bcm()
+	unsafe internal static void registerFreeConnectionList()
 	{
-		_atexit_m((delegate*<void>)&bcn);
+		_atexit_m((delegate*<void>)&freeConnectionList);
 	}
 
 	internal static int bco()
@@ -444,7 +444,7 @@ internal partial class Module1
 	/// <summary>
 	/// Frees a heap-held text and resets it to empty. self is not used.
 	/// </summary>
-	unsafe internal static void bcs(Connection* self, ao* text)
+	unsafe internal static void ClearText(Connection* self, string_char* text)
 	{
 		if (16u <= (uint)(*(int*)((byte*)text + 20)))
 		{
@@ -459,9 +459,9 @@ internal partial class Module1
 	/// Binds the connection to a port. Port numbers of 0 or below are stored but get no port setup
 	/// or flags.
 	/// </summary>
-	unsafe internal static void bcw(Connection* self, int iNewTPport, int iTPflags)
+	unsafe internal static void setPort(Connection* self, int iNewTPport, int iTPflags)
 	{
-		PivotObject* port = cti(ctg(), ctl(ctg(), iNewTPport));
+		PivotObject* port = portAt(getPortList(), findPort(getPortList(), iNewTPport));
 		*(int*)((byte*)self + 320) = (int)port;
 		*(int*)((byte*)self + 312) = iNewTPport;
 		if (0 < iNewTPport)
@@ -469,8 +469,8 @@ internal partial class Module1
 			OpenComPort(port, iNewTPport);
 			SetOptions((PivotObject*)(*(int*)((byte*)self + 320)), iTPflags);
 		}
-		// The shared list is created on first use, as in bfb.
-		if (td == null)
+		// The shared list is created on first use, as in getConnectionList.
+		if (connectionList == null)
 		{
 			ConnectionList* memory = (ConnectionList*)@new(136u);
 			bool constructed = false;
@@ -479,7 +479,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					list = bej(memory);
+					list = constructConnectionList(memory);
 					constructed = true;
 				}
 				else
@@ -495,15 +495,15 @@ internal partial class Module1
 					delete(memory);
 				}
 			}
-			td = list;
+			connectionList = list;
 		}
 		// Counters are cleared so completeness starts fresh on the new port.
-		beo(td);
+		clearCounters(connectionList);
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
 	}
 
-	unsafe internal static int bcx(Connection* self)
+	unsafe internal static int getPortOptions(Connection* self)
 	{
 		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
@@ -518,14 +518,14 @@ internal partial class Module1
 		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
-		return (byte)(complete ? 1 : 0) != 0;
+		return complete;
 	}
 
 	/// <summary>
 	/// Milliseconds since dwStart, kept to the low 28 bits. Example: start 100, now 350 gives 250.
 	/// A tick count below dwStart gives a negative result.
 	/// </summary>
-	internal static int bcz(uint dwStart)
+	internal static int ticksSince(uint dwStart)
 	{
 		uint tickCount = GetTickCount();
 		if (tickCount >= dwStart)
@@ -539,13 +539,13 @@ internal partial class Module1
 	/// Scans the ten short entries at offsets 58 to 76 of the shared list for eIndex.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bdh(Connection* self, eTypErgo eIndex)
+	unsafe internal static bool inPriorityList(Connection* self, eTypErgo eIndex)
 	{
 		bool found = false;
 		int offset = 58;
 		do
 		{
-			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			if (*(short*)((byte*)getConnectionList() + offset) == (int)eIndex)
 			{
 				found = true;
 			}
@@ -559,7 +559,7 @@ internal partial class Module1
 	/// Moves eIndex to the front of the ten-entry priority list and shifts the earlier entries back
 	/// by one.
 	/// </summary>
-	unsafe internal static void bdi(Connection* self, eTypErgo eIndex, [MarshalAs(UnmanagedType.U1)] bool bAllowNew)
+	unsafe internal static void prioritize(Connection* self, eTypErgo eIndex, [MarshalAs(UnmanagedType.U1)] bool bAllowNew)
 	{
 		// When eIndex is absent, entries 0 to 8 shift into 1 to 9 and the last entry drops off.
 		// Absent with bAllowNew false leaves the list unchanged.
@@ -569,7 +569,7 @@ internal partial class Module1
 		bool found = false;
 		do
 		{
-			if (*(short*)((byte*)bfb() + offset) == (int)eIndex)
+			if (*(short*)((byte*)getConnectionList() + offset) == (int)eIndex)
 			{
 				found = true;
 				break;
@@ -594,23 +594,23 @@ internal partial class Module1
 			int slotOffset = slot * 2 + 58;
 			do
 			{
-				if (*(short*)((byte*)bfb() + slotOffset) != (int)eIndex)
+				if (*(short*)((byte*)getConnectionList() + slotOffset) != (int)eIndex)
 				{
-					ConnectionList* source = (ConnectionList*)((byte*)bfb() + slotOffset);
-					*(short*)((byte*)bfb() + slotOffset + 2) = *(short*)source;
+					ConnectionList* source = (ConnectionList*)((byte*)getConnectionList() + slotOffset);
+					*(short*)((byte*)getConnectionList() + slotOffset + 2) = *(short*)source;
 				}
 				slot--;
 				slotOffset = slotOffset - 2;
 			}
 			while (0 <= slot);
 		}
-		*(short*)((byte*)bfb() + 58) = unchecked((short)((int)eIndex));
+		*(short*)((byte*)getConnectionList() + 58) = unchecked((short)((int)eIndex));
 	}
 
 	/// <summary>
 	/// Converts one training value and stores it as an int at offset 608 + iTDS_InfoNr * 4.
 	/// </summary>
-	unsafe internal static void bdk(Connection* self, int iTDS_InfoNr, double fWert)
+	unsafe internal static void setTrainingValue(Connection* self, int iTDS_InfoNr, double fWert)
 	{
 		switch (iTDS_InfoNr - 1)
 		{
@@ -661,7 +661,7 @@ internal partial class Module1
 			{
 				isOn = 0;
 			}
-			bdb(self, isOn != 0);
+			setLightShow(self, isOn != 0);
 			break;
 		}
 		*(int*)((byte*)self + iTDS_InfoNr * 4 + 608) = (int)RoundTo(fWert, 0);
@@ -671,7 +671,7 @@ internal partial class Module1
 	/// Fills the display fields from the stored raw values. Integer division happens before
 	/// rounding, so 1234 / 100 gives 12.
 	/// </summary>
-	unsafe internal static void bdp(Connection* self)
+	unsafe internal static void fillDisplayValues(Connection* self)
 	{
 		GARVATRO.DeviceList.DeviceClass deviceClass = DeviceFactory.DeviceList.classes[*(int*)((byte*)self + 12)];
 		// Device type 4 reports in a tenfold finer unit than the other types.
@@ -692,7 +692,7 @@ internal partial class Module1
 		*(int*)((byte*)self + 620) = 0;
 	}
 
-	unsafe internal static void bdq(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	unsafe internal static void setConnectionStandby(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
 		*(bool*)((byte*)self + 4) = on;
 		SetStandby((PivotObject*)(*(int*)((byte*)self + 316)), on);
@@ -702,7 +702,7 @@ internal partial class Module1
 	/// A feature counts only when the device type at offset 0 matches the type at offset 340.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	unsafe internal static bool bdu(Connection* self, [MarshalAs(UnmanagedType.U1)] bool bFeature)
+	unsafe internal static bool isFeatureSupported(Connection* self, [MarshalAs(UnmanagedType.U1)] bool bFeature)
 	{
 		byte supported;
 		if (*(int*)self == *(int*)((byte*)self + 340) && bFeature)
@@ -720,7 +720,7 @@ internal partial class Module1
 	/// Reads course data into Buffer. It returns -4 when the buffer is shorter than 384, -21 when
 	/// the device lacks the binary course format, and -1 for any failure from the device.
 	/// </summary>
-	unsafe internal static int bdv(Connection* self, short* Buffer, int maxDataLen)
+	unsafe internal static int readCourseData(Connection* self, short* Buffer, int maxDataLen)
 	{
 		int result;
 		if (maxDataLen < 384)
@@ -745,7 +745,7 @@ internal partial class Module1
 			}
 			else
 			{
-				result = cry((PivotObject*)(*(int*)((byte*)self + 316)), Buffer, *(int*)((byte*)bfb() + 124));
+				result = readCourseData((PivotObject*)(*(int*)((byte*)self + 316)), Buffer, *(int*)((byte*)getConnectionList() + 124));
 				if (result < 0)
 				{
 					result = -1;
@@ -755,7 +755,7 @@ internal partial class Module1
 		return result;
 	}
 
-	unsafe internal static PivotObject* beb(Connection* self)
+	unsafe internal static PivotObject* getPivot(Connection* self)
 	{
 		return (PivotObject*)(*(int*)((byte*)self + 316));
 	}
@@ -765,17 +765,17 @@ internal partial class Module1
 		return *(int*)((byte*)self + 308);
 	}
 
-	unsafe internal static eTypErgo bed(Connection* self)
+	unsafe internal static eTypErgo getErgoType(Connection* self)
 	{
 		return (eTypErgo)(*(int*)self);
 	}
 
-	unsafe internal static int bee(Connection* self)
+	unsafe internal static int getPort(Connection* self)
 	{
 		return *(int*)((byte*)self + 312);
 	}
 
-	unsafe internal static int bef(Connection* self)
+	unsafe internal static int getTPflags(Connection* self)
 	{
 		return GetOptions((PivotObject*)(*(int*)((byte*)self + 320)));
 	}
@@ -794,10 +794,10 @@ internal partial class Module1
 		bool complete = (*(int*)((byte*)self + 36) & 15) == 15;
 		*(int*)((byte*)self + 36) = 0;
 		*(int*)((byte*)self + 32) = 0;
-		return (byte)(complete ? 1 : 0) != 0;
+		return complete;
 	}
 
-	unsafe internal static int bei(Connection* self)
+	unsafe internal static int getDeviceIndex(Connection* self)
 	{
 		return *(int*)((byte*)self + 8);
 	}
@@ -805,17 +805,17 @@ internal partial class Module1
 	unsafe internal static void bez(bu* self)
 	{
 		bu* inner = (bu*)((byte*)self + 96);
-		bgk(inner);
-		dab((cu*)inner);
+		clearVector(inner);
+		tidyVector((cu*)inner);
 	}
 
 	/// <summary>
 	/// Returns the shared list, creating it on first use. If the constructor throws, the finally
 	/// block frees the raw memory so it cannot leak.
 	/// </summary>
-	unsafe internal static ConnectionList* bfb()
+	unsafe internal static ConnectionList* getConnectionList()
 	{
-		if (td == null)
+		if (connectionList == null)
 		{
 			ConnectionList* memory = (ConnectionList*)@new(136u);
 			bool constructed = false;
@@ -824,7 +824,7 @@ internal partial class Module1
 			{
 				if (memory != null)
 				{
-					list = bej(memory);
+					list = constructConnectionList(memory);
 					constructed = true;
 				}
 				else
@@ -840,35 +840,35 @@ internal partial class Module1
 					delete(memory);
 				}
 			}
-			td = list;
+			connectionList = list;
 		}
-		return td;
+		return connectionList;
 	}
 
 	/// <summary>
 	/// Starts from an empty string and copies all of _Right, since uint.MaxValue means to the end.
 	/// </summary>
 	[SpecialName]
-	unsafe internal static ao* bak(ao* self, ao* _Right)
+	unsafe internal static string_char* constructString(string_char* self, string_char* _Right)
 	{
 		*(int*)((byte*)self + 20) = 15;
 		*(int*)((byte*)self + 16) = 0;
 		*((sbyte*)self) = 0;
-		azt(self, _Right, 0u, uint.MaxValue);
+		stringAssign(self, _Right, 0u, uint.MaxValue);
 		return self;
 	}
 
-	unsafe internal static ao* bap(ao* self, ao* _Right)
+	unsafe internal static string_char* stringSet(string_char* self, string_char* _Right)
 	{
-		return dfx(self, _Right);
+		return stringAssign(self, _Right);
 	}
 
-	unsafe internal static uint bfc(ao* self)
+	unsafe internal static uint stringLength(string_char* self)
 	{
 		return (uint)(*(int*)((byte*)self + 16));
 	}
 
-	unsafe internal static uint bfd(ao* self, sbyte* _Ptr, uint _Off)
+	unsafe internal static uint stringFind(string_char* self, sbyte* _Ptr, uint _Off)
 	{
 		sbyte* end = _Ptr;
 		if (*_Ptr != 0)
@@ -879,19 +879,19 @@ internal partial class Module1
 			} while (*end != 0);
 		}
 		int length = (int)((nint)end - (nint)_Ptr);
-		return bfd(self, _Ptr, _Off, (uint)length);
+		return stringFind(self, _Ptr, _Off, (uint)length);
 	}
 
-	unsafe internal static an* baq(an* self, an* _Right)
+	unsafe internal static string_wchar* stringSet(string_wchar* self, string_wchar* _Right)
 	{
-		return dfw(self, _Right);
+		return stringAssign(self, _Right);
 	}
 
 	/// <summary>
 	/// The handle holds a GCHandle whose target must be an ZalvevexDevice2, or the cast throws.
 	/// </summary>
 	[SecuritySafeCritical]
-	unsafe internal static ZalvevexDevice2 bff(ap* handle)
+	unsafe internal static ZalvevexDevice2 getZalvevexDevice(gcroot_ZalvevexDevice2* handle)
 	{
 		IntPtr handlePointer = new IntPtr(*(int*)handle);
 		GCHandle target = (GCHandle)handlePointer;
@@ -901,17 +901,17 @@ internal partial class Module1
 	/// <summary>
 	/// Element count: (end - begin) / 4 for pointer-sized entries.
 	/// </summary>
-	unsafe internal static uint bfg(bw* self)
+	unsafe internal static uint vectorSize(vector_PivotObject* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static PivotObject** bfh(bw* self, uint _Pos)
+	unsafe internal static PivotObject** vectorAt(vector_PivotObject* self, uint _Pos)
 	{
 		return (PivotObject**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
-	unsafe internal static bx* bfi(bx* self)
+	unsafe internal static vector_int* constructVector(vector_int* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -922,11 +922,11 @@ internal partial class Module1
 	/// <summary>
 	/// Frees the storage and then clears all three pointers, so a second call does nothing.
 	/// </summary>
-	unsafe internal static void bfj(bx* self)
+	unsafe internal static void destroyVector(vector_int* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -934,12 +934,12 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfk(bx* self)
+	unsafe internal static uint vectorSize(vector_int* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static int* bfl(bx* self, uint _Pos)
+	unsafe internal static int* vectorAt(vector_int* self, uint _Pos)
 	{
 		return (int*)((int)(_Pos * 4u) + *(int*)self);
 	}
@@ -948,7 +948,7 @@ internal partial class Module1
 	/// Appends *_Val. When _Val points into this vector's own storage, its index is saved before
 	/// growing, because growth may move the storage and leave _Val dangling.
 	/// </summary>
-	unsafe internal static void bfm(bx* self, int* _Val)
+	unsafe internal static void vectorPushBack(vector_int* self, int* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -968,7 +968,7 @@ internal partial class Module1
 			// Storage grows only when the end (offset 4) has reached the capacity end (offset 8).
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bgy(self, 1u);
+				reserveVector(self, 1u);
 			}
 			int* source = (int*)(index * 4 + *(int*)self);
 			target = (int*)(*(int*)((byte*)self + 4));
@@ -999,7 +999,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bgy(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			int* allocated = (int*)slot;
@@ -1027,7 +1027,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static bz* bfo(bz* self)
+	unsafe internal static vector_Connection* constructVector(vector_Connection* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1035,11 +1035,11 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bfp(bz* self)
+	unsafe internal static void destroyVector(vector_Connection* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -1047,20 +1047,20 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bfq(bz* self)
+	unsafe internal static uint vectorSize(vector_Connection* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static Connection** bfr(bz* self, uint _Pos)
+	unsafe internal static Connection** vectorAt(vector_Connection* self, uint _Pos)
 	{
 		return (Connection**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
 	/// <summary>
-	/// Same self-referencing append as bfm, for Connection pointers.
+	/// Same self-referencing append as vectorPushBack, for Connection pointers.
 	/// </summary>
-	unsafe internal static void bfs(bz* self, Connection** _Val)
+	unsafe internal static void vectorPushBack(vector_Connection* self, Connection** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1079,7 +1079,7 @@ internal partial class Module1
 			nint index = (nint)_Val - *(int*)self >> 2;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhf(self, 1u);
+				reserveVector(self, 1u);
 			}
 			Connection** source = (Connection**)(index * 4 + *(int*)self);
 			target = (Connection**)(*(int*)((byte*)self + 4));
@@ -1110,7 +1110,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhf(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			Connection** allocated = (Connection**)slot;
@@ -1138,7 +1138,7 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static ce* bfz(ce* self)
+	unsafe internal static vector_string* constructVector(vector_string* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1147,10 +1147,10 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Append for 28-byte string elements. The new slot is first set to an empty string so that dfx
+	/// Append for 28-byte string elements. The new slot is first set to an empty string so that stringAssign
 	/// copies into a valid object.
 	/// </summary>
-	unsafe internal static void bga(ce* self, ao* _Val)
+	unsafe internal static void vectorPushBack(vector_string* self, string_char* _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1162,19 +1162,19 @@ internal partial class Module1
 		{
 			inside = 0;
 		}
-		ao* target;
-		ao* slot;
+		string_char* target;
+		string_char* slot;
 		if ((byte)inside != 0)
 		{
 			// The element index is the byte distance divided by the element size of 28.
 			nint index = ((nint)_Val - *(int*)self) / 28;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhu(self, 1u);
+				reserveVector(self, 1u);
 			}
-			ao* source = (ao*)(index * 28 + *(int*)self);
-			target = (ao*)(*(int*)((byte*)self + 4));
-			ao* allocated = target;
+			string_char* source = (string_char*)(index * 28 + *(int*)self);
+			target = (string_char*)(*(int*)((byte*)self + 4));
+			string_char* allocated = target;
 			bool stored = false;
 			try
 			{
@@ -1187,7 +1187,7 @@ internal partial class Module1
 					*(int*)((byte*)target + 20) = 15;
 					*(int*)((byte*)target + 16) = 0;
 					*((sbyte*)target) = 0;
-					dfx(target, source);
+					stringAssign(target, source);
 					stored = true;
 				}
 			}
@@ -1204,10 +1204,10 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bhu(self, 1u);
+				reserveVector(self, 1u);
 			}
-			slot = (ao*)(*(int*)((byte*)self + 4));
-			ao* allocated = slot;
+			slot = (string_char*)(*(int*)((byte*)self + 4));
+			string_char* allocated = slot;
 			bool stored = false;
 			try
 			{
@@ -1220,7 +1220,7 @@ internal partial class Module1
 					*(int*)((byte*)slot + 20) = 15;
 					*(int*)((byte*)slot + 16) = 0;
 					*((sbyte*)slot) = 0;
-					dfx(slot, _Val);
+					stringAssign(slot, _Val);
 					stored = true;
 				}
 			}
@@ -1235,25 +1235,25 @@ internal partial class Module1
 		}
 	}
 
-	unsafe internal static void bgb(ce* self)
+	unsafe internal static void destroyVector(vector_string* self)
 	{
-		bhv(self);
+		tidyVector(self);
 	}
 
 	/// <summary>
 	/// Element count for 28-byte strings.
 	/// </summary>
-	unsafe internal static uint bgc(ce* self)
+	unsafe internal static uint vectorSize(vector_string* self)
 	{
 		return unchecked((uint)((*(int*)((byte*)self + 4) - *(int*)self) / 28));
 	}
 
-	unsafe internal static ao* bgd(ce* self, uint _Pos)
+	unsafe internal static string_char* vectorAt(vector_string* self, uint _Pos)
 	{
-		return (ao*)((int)(_Pos * 28u) + *(int*)self);
+		return (string_char*)((int)(_Pos * 28u) + *(int*)self);
 	}
 
-	unsafe internal static cf* bge(cf* self)
+	unsafe internal static vector_IXMLDOMNode* constructVector(vector_IXMLDOMNode* self)
 	{
 		*(int*)self = 0;
 		*(int*)((byte*)self + 4) = 0;
@@ -1261,11 +1261,11 @@ internal partial class Module1
 		return self;
 	}
 
-	unsafe internal static void bgf(cf* self)
+	unsafe internal static void destroyVector(vector_IXMLDOMNode* self)
 	{
 		if (0 != *(int*)self)
 		{
-			cyu((_Container_base0*)self);
+			orphanAll((_Container_base0*)self);
 			delete((void*)(*(int*)self));
 		}
 		*(int*)self = 0;
@@ -1273,20 +1273,20 @@ internal partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	unsafe internal static uint bgg(cf* self)
+	unsafe internal static uint vectorSize(vector_IXMLDOMNode* self)
 	{
 		return unchecked((uint)(*(int*)((byte*)self + 4) - *(int*)self >> 2));
 	}
 
-	unsafe internal static IXMLDOMNode** bgh(cf* self, uint _Pos)
+	unsafe internal static IXMLDOMNode** vectorAt(vector_IXMLDOMNode* self, uint _Pos)
 	{
 		return (IXMLDOMNode**)((int)(_Pos * 4u) + *(int*)self);
 	}
 
 	/// <summary>
-	/// Same self-referencing append as bfm, for node pointers.
+	/// Same self-referencing append as vectorPushBack, for node pointers.
 	/// </summary>
-	unsafe internal static void bgi(cf* self, IXMLDOMNode** _Val)
+	unsafe internal static void vectorPushBack(vector_IXMLDOMNode* self, IXMLDOMNode** _Val)
 	{
 		uint last = (uint)(*(int*)((byte*)self + 4));
 		int inside;
@@ -1305,7 +1305,7 @@ internal partial class Module1
 			nint index = (nint)_Val - *(int*)self >> 2;
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bib(self, 1u);
+				reserveVector(self, 1u);
 			}
 			IXMLDOMNode** source = (IXMLDOMNode**)(index * 4 + *(int*)self);
 			target = (IXMLDOMNode**)(*(int*)((byte*)self + 4));
@@ -1336,7 +1336,7 @@ internal partial class Module1
 		{
 			if ((int)last == *(int*)((byte*)self + 8))
 			{
-				bib(self, 1u);
+				reserveVector(self, 1u);
 			}
 			slot = (void*)(*(int*)((byte*)self + 4));
 			IXMLDOMNode** allocated = (IXMLDOMNode**)slot;

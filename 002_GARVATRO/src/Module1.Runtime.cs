@@ -11,7 +11,7 @@ using GhostDevice = GARVATRO.Device.InterfaceGhost.GhostDevice;
 
 internal unsafe partial class Module1
 {
-	internal static ConnectionList* td;
+	internal static ConnectionList* connectionList;
 
 	internal static int th;
 
@@ -22,7 +22,7 @@ internal unsafe partial class Module1
 
 	private static InterfaceDemo.DemoDevice* demoDummy;
 
-	private static bw* portList;
+	private static vector_PivotObject* portList;
 
 	private static bool traceStopped;
 
@@ -124,7 +124,7 @@ internal unsafe partial class Module1
 		return now;
 	}
 
-	internal static double csv(double _X, int _Y)
+	internal static double pow(double _X, int _Y)
 	{
 		return Math.Pow(_X, _Y);
 	}
@@ -139,17 +139,17 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// At exit the shared connection list is freed.
 	/// </summary>
-	internal static void bcn()
+	internal static void freeConnectionList()
 	{
-		if (td != null)
+		if (connectionList != null)
 		{
-			delete(td);
-			td = null;
+			delete(connectionList);
+			connectionList = null;
 		}
 	}
 
 	/// <summary>
-	/// The communication trace: lines go to System.Diagnostics.Trace until dao stops it.
+	/// The communication trace: lines go to System.Diagnostics.Trace until stopTrace stops it.
 	/// </summary>
 	internal static void TraceWriteLine(string line)
 	{
@@ -162,7 +162,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Stops the communication trace.
 	/// </summary>
-	internal static void dao()
+	internal static void stopTrace()
 	{
 		traceStopped = true;
 		System.Diagnostics.Trace.Flush();
@@ -203,12 +203,12 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal static InterfaceDemo* initDemoInterface(TriggerThread tthread)
 	{
-		InterfaceDemo* b = (InterfaceDemo*)@new(68u);
-		*(int*)b = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
-		cdq((gk*)((byte*)b + 20));
-		*(int*)((byte*)b + 36) = (int)GetTickCount();
-		bak((ao*)((byte*)b + 40));
-		return b;
+		InterfaceDemo* demo = (InterfaceDemo*)@new(68u);
+		*(int*)demo = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
+		constructVector((vector_DemoDevice*)((byte*)demo + 20));
+		*(int*)((byte*)demo + 36) = (int)GetTickCount();
+		constructString((string_char*)((byte*)demo + 40));
+		return demo;
 	}
 
 	/// <summary>
@@ -219,7 +219,7 @@ internal unsafe partial class Module1
 		InterfaceGhost* interfaceHandle = (InterfaceGhost*)@new((uint)sizeof(InterfaceGhost));
 		interfaceHandle->root = gcrootIndex(GCHandle.Alloc(new InterfaceTrigger(tthread)));
 		interfaceHandle->time = (int)GetTickCount();
-		bak(&interfaceHandle->m_ProtocolFile);
+		constructString(&interfaceHandle->m_ProtocolFile);
 		return interfaceHandle;
 	}
 
@@ -275,22 +275,22 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static void bgy(bx* self, uint _Count)
+	internal static void reserveVector(vector_int* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhf(bz* self, uint _Count)
+	internal static void reserveVector(vector_Connection* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
 
-	internal static void bhu(ce* self, uint _Count)
+	internal static void reserveVector(vector_string* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 28u);
 	}
 
-	internal static void bib(cf* self, uint _Count)
+	internal static void reserveVector(vector_IXMLDOMNode* self, uint _Count)
 	{
 		reserveVector((int*)self, _Count, 4u);
 	}
@@ -298,20 +298,20 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// _Container_base0 keeps no iterators, so there is nothing to orphan.
 	/// </summary>
-	internal static void cyu(_Container_base0* self)
+	internal static void orphanAll(_Container_base0* self)
 	{
 	}
 
 	/// <summary>
 	/// Frees every string of the vector and its storage.
 	/// </summary>
-	internal static void bhv(ce* self)
+	internal static void tidyVector(vector_string* self)
 	{
 		if (0 != *(int*)self)
 		{
-			for (uint i = 0u; i < bgc(self); i++)
+			for (uint i = 0u; i < vectorSize(self); i++)
 			{
-				ClearString(null, bgd(self, i));
+				ClearString(null, vectorAt(self, i));
 			}
 			delete((void*)(*(int*)self));
 		}
@@ -323,12 +323,12 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Empties the vector: end goes back to begin.
 	/// </summary>
-	internal static void bgk(bu* self)
+	internal static void clearVector(bu* self)
 	{
 		*(int*)((byte*)self + 4) = *(int*)self;
 	}
 
-	internal static void dab(cu* self)
+	internal static void tidyVector(cu* self)
 	{
 		if (0 != *(int*)self)
 		{
@@ -339,15 +339,15 @@ internal unsafe partial class Module1
 		*(int*)((byte*)self + 8) = 0;
 	}
 
-	internal static ao* dfx(ao* self, ao* _Right)
+	internal static string_char* stringAssign(string_char* self, string_char* _Right)
 	{
-		return azt(self, _Right, 0u, uint.MaxValue);
+		return stringAssign(self, _Right, 0u, uint.MaxValue);
 	}
 
 	/// <summary>
 	/// Assigns _Count chars of _Right from _Roff on (at most to its end).
 	/// </summary>
-	internal static ao* azt(ao* self, ao* _Right, uint _Roff, uint _Count)
+	internal static string_char* stringAssign(string_char* self, string_char* _Right, uint _Roff, uint _Count)
 	{
 		uint size = (uint)StringLength(_Right);
 		if (_Roff > size)
@@ -361,7 +361,7 @@ internal unsafe partial class Module1
 		return basic_string_char.basic_string(self, StringData(_Right) + _Roff, _Count);
 	}
 
-	internal static an* dfw(an* self, an* _Right)
+	internal static string_wchar* stringAssign(string_wchar* self, string_wchar* _Right)
 	{
 		char* text = 8u <= (uint)(*(int*)((byte*)_Right + 20)) ? (char*)(*(int*)_Right) : (char*)_Right;
 		return basic_string_wchar.basic_string(self, text, (uint)(*(int*)((byte*)_Right + 16)));
@@ -371,7 +371,7 @@ internal unsafe partial class Module1
 	/// find: the first position from _Off where the _Count chars of _Ptr occur, uint.MaxValue when
 	/// none.
 	/// </summary>
-	internal static uint bfd(ao* self, sbyte* _Ptr, uint _Off, uint _Count)
+	internal static uint stringFind(string_char* self, sbyte* _Ptr, uint _Off, uint _Count)
 	{
 		uint size = (uint)StringLength(self);
 		sbyte* text = StringData(self);
@@ -393,7 +393,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// append: _Count copies of _Ch.
 	/// </summary>
-	internal static ao* bbn(ao* self, uint _Count, sbyte _Ch)
+	internal static string_char* stringAppend(string_char* self, uint _Count, sbyte _Ch)
 	{
 		uint size = (uint)StringLength(self);
 		sbyte* text = (sbyte*)@new(size + _Count + 1u);
@@ -407,12 +407,12 @@ internal unsafe partial class Module1
 		return self;
 	}
 
-	internal static char* bbb(uint _Count, int ptr)
+	internal static char* allocateWChars(uint _Count, int ptr)
 	{
 		return (char*)@new(_Count * 2u);
 	}
 
-	internal static InterfaceDemo.DemoDevice* cez(uint _Count, uint ptr)
+	internal static InterfaceDemo.DemoDevice* allocateDemoDevices(uint _Count, uint ptr)
 	{
 		return (InterfaceDemo.DemoDevice*)@new(_Count * 232u);
 	}
@@ -420,7 +420,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Copies the devices [_First, _Last) to _Dest and returns the end of the copy.
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* cfk(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, gm* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
+	internal static InterfaceDemo.DemoDevice* uninitializedCopy(InterfaceDemo.DemoDevice* _First, InterfaceDemo.DemoDevice* _Last, InterfaceDemo.DemoDevice* _Dest, allocator_DemoDevice* _Al, int ptr, _Nonscalar_ptr_iterator_tag tag)
 	{
 		uint length = (uint)((byte*)_Last - (byte*)_First);
 		memmove(_Dest, _First, length);
@@ -430,9 +430,9 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The demo device with this handle; for an unknown handle an invalid dummy (validity byte 0).
 	/// </summary>
-	internal static InterfaceDemo.DemoDevice* cdl(InterfaceDemo* b, int handle)
+	internal static InterfaceDemo.DemoDevice* getDeviceByHandle(InterfaceDemo* demo, int handle)
 	{
-		for (byte* device = (byte*)(*(int*)((byte*)b + 20)); device < (byte*)(*(int*)((byte*)b + 24)); device += 232)
+		for (byte* device = (byte*)(*(int*)((byte*)demo + 20)); device < (byte*)(*(int*)((byte*)demo + 24)); device += 232)
 		{
 			if (*(int*)(device + 12) == handle)
 			{
@@ -441,41 +441,41 @@ internal unsafe partial class Module1
 		}
 		if (demoDummy == null)
 		{
-			demoDummy = cdo((InterfaceDemo.DemoDevice*)@new(232u), true);
+			demoDummy = constructDemoDevice((InterfaceDemo.DemoDevice*)@new(232u), true);
 		}
 		return demoDummy;
 	}
 
 	/// <summary>
-	/// Resets a valid demo device's live values (cdp); type, id and handle stay.
+	/// Resets a valid demo device's live values (initDeviceValues); type, id and handle stay.
 	/// </summary>
-	internal static void cdm(InterfaceDemo* b, int Handle)
+	internal static void resetDevice(InterfaceDemo* demo, int Handle)
 	{
-		InterfaceDemo.DemoDevice* device = cdl(b, Handle);
+		InterfaceDemo.DemoDevice* device = getDeviceByHandle(demo, Handle);
 		if (*(byte*)device != 0)
 		{
-			cdp(device);
+			initDeviceValues(device);
 		}
 	}
 
 	/// <summary>
 	/// Adds a demo device for a device ID and returns its new handle.
 	/// </summary>
-	internal static int cdk(InterfaceDemo* b, int id)
+	internal static int demo_addDevice(InterfaceDemo* demo, int id)
 	{
-		lockMutex((InterfaceBase*)b);
-		int* devices = (int*)((byte*)b + 20);
+		lockMutex((InterfaceBase*)demo);
+		int* devices = (int*)((byte*)demo + 20);
 		if (devices[1] == devices[2])
 		{
 			reserveVector(devices, 1u, 232u);
 		}
-		InterfaceDemo.DemoDevice* device = cdo((InterfaceDemo.DemoDevice*)devices[1]);
+		InterfaceDemo.DemoDevice* device = constructDemoDevice((InterfaceDemo.DemoDevice*)devices[1]);
 		devices[1] = devices[1] + 232;
 		*(int*)((byte*)device + 4) = (int)deviceTypeOf(id);
 		*(int*)((byte*)device + 8) = id;
 		int handle = Interlocked.Increment(ref lastHandle);
 		*(int*)((byte*)device + 12) = handle;
-		unlockMutex((InterfaceBase*)b);
+		unlockMutex((InterfaceBase*)demo);
 		return handle;
 	}
 
@@ -483,7 +483,7 @@ internal unsafe partial class Module1
 	/// Adds a replay device for a device ID that plays the given training, and returns its new
 	/// handle.
 	/// </summary>
-	internal static int cmh(InterfaceGhost* interfaceHandle, int id, Training training) {
+	internal static int ghost_addDevice(InterfaceGhost* interfaceHandle, int id, Training training) {
 		lockMutex((InterfaceBase*)interfaceHandle);
 		if (interfaceHandle->m_DevicesLast == interfaceHandle->m_DevicesEnd) {
 			int count = (int)(interfaceHandle->m_DevicesLast - interfaceHandle->m_DevicesFirst);
@@ -530,7 +530,7 @@ internal unsafe partial class Module1
 		}
 	}
 
-	internal static ConnectionList* bej(ConnectionList* self)
+	internal static ConnectionList* constructConnectionList(ConnectionList* self)
 	{
 		return self;
 	}
@@ -538,14 +538,14 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Clears the counters of the shared list.
 	/// </summary>
-	internal static void beo(ConnectionList* self)
+	internal static void clearCounters(ConnectionList* self)
 	{
 		*(int*)((byte*)self + 44) = 0;
 	}
 
-	internal static void bdb(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
+	internal static void setLightShow(Connection* self, [MarshalAs(UnmanagedType.U1)] bool on)
 	{
-		bbz((PivotObject*)(*(int*)((byte*)self + 316)), on);
+		setLightShow((PivotObject*)(*(int*)((byte*)self + 316)), on);
 	}
 
 	internal static double csg(PivotObject* self, int value)
@@ -562,7 +562,7 @@ internal unsafe partial class Module1
 	/// Reads course data from the device into Buffer: the count of values read, -1 on failure.
 	/// Without an open port nothing is read.
 	/// </summary>
-	internal static int cry(PivotObject* self, short* Buffer, int maxDataLen)
+	internal static int readCourseData(PivotObject* self, short* Buffer, int maxDataLen)
 	{
 		if (!IsOpen(self))
 		{
@@ -574,11 +574,11 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The port list, created on first use.
 	/// </summary>
-	internal static bw* ctg()
+	internal static vector_PivotObject* getPortList()
 	{
 		if (portList == null)
 		{
-			portList = (bw*)@new(12u);
+			portList = (vector_PivotObject*)@new(12u);
 		}
 		return portList;
 	}
@@ -586,24 +586,24 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The index of the port object for a port number; one is added when there is none.
 	/// </summary>
-	internal static uint ctl(bw* self, int iPort)
+	internal static uint findPort(vector_PivotObject* self, int iPort)
 	{
-		for (uint i = 0u; i < bfg(self); i++)
+		for (uint i = 0u; i < vectorSize(self); i++)
 		{
-			if (*(int*)(*(int*)bfh(self, i)) == iPort)
+			if (*(int*)(*(int*)vectorAt(self, i)) == iPort)
 			{
 				return i;
 			}
 		}
 		int port = (int)@new(1700u);
 		*(int*)port = iPort;
-		bfm((bx*)self, &port);
-		return bfg(self) - 1u;
+		vectorPushBack((vector_int*)self, &port);
+		return vectorSize(self) - 1u;
 	}
 
-	internal static PivotObject* cti(bw* self, uint _Pos)
+	internal static PivotObject* portAt(vector_PivotObject* self, uint _Pos)
 	{
-		return (PivotObject*)(*(int*)bfh(self, _Pos));
+		return (PivotObject*)(*(int*)vectorAt(self, _Pos));
 	}
 
 	/// <summary>
@@ -611,7 +611,7 @@ internal unsafe partial class Module1
 	/// classic, 76 smart). Port and baud rate of 0 keep the stored ones.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cpy(PivotObject* pivot, TportParam* rPort, int iPort, int iBaud)
+	internal static bool openPort(PivotObject* pivot, TportParam* rPort, int iPort, int iBaud)
 	{
 		byte* portBytes = (byte*)rPort;
 		if (iPort != 0)
@@ -644,7 +644,7 @@ internal unsafe partial class Module1
 	/// port.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cre(PivotObject* pivot)
+	internal static bool processInput(PivotObject* pivot)
 	{
 		return false;
 	}
@@ -652,7 +652,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// The modem status bits (CTS 16, DSR 32, RING 64, RLSD 128) of the COM port.
 	/// </summary>
-	internal static uint cqo(PivotObject* pivot)
+	internal static uint getModemStatus(PivotObject* pivot)
 	{
 		uint status = 0u;
 		if (IsOpen(pivot))
@@ -662,39 +662,39 @@ internal unsafe partial class Module1
 		return status;
 	}
 
-	internal static uint cqq(PivotObject* pivot)
+	internal static uint getModemStatusAlt(PivotObject* pivot)
 	{
-		return cqo(pivot);
+		return getModemStatus(pivot);
 	}
 
 	/// <summary>
-	/// The handle holds a GCHandle whose target must be a BTSmartDevice (twin of bff).
+	/// The handle holds a GCHandle whose target must be a BTSmartDevice (twin of getZalvevexDevice).
 	/// </summary>
-	internal static BTSmartDevice bxg(aq* handle)
+	internal static BTSmartDevice getBTSmartDevice(gcroot_BTSmartDevice* handle)
 	{
 		GCHandle target = (GCHandle)new IntPtr(*(int*)handle);
 		return (BTSmartDevice)target.Target;
 	}
 
-	internal static IDisposable csn(ap* handle)
+	internal static IDisposable asDisposable(gcroot_ZalvevexDevice2* handle)
 	{
-		return bff(handle);
+		return getZalvevexDevice(handle);
 	}
 
-	internal static IDisposable csq(aq* handle)
+	internal static IDisposable asDisposable(gcroot_BTSmartDevice* handle)
 	{
-		return bxg(handle);
+		return getBTSmartDevice(handle);
 	}
 
 	/// <summary>
 	/// gcroot destructor: frees the GCHandle.
 	/// </summary>
-	internal static void csm(ap* self)
+	internal static void freeGcroot(gcroot_ZalvevexDevice2* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}
 
-	internal static void csp(aq* self)
+	internal static void freeGcroot(gcroot_BTSmartDevice* self)
 	{
 		((GCHandle)new IntPtr(*(int*)self)).Free();
 	}

@@ -12,7 +12,7 @@ internal unsafe partial class Module1
 		return *(int*)((byte*)pivot + 4);
 	}
 
-	private static sbyte* StringData(std.ao* s)
+	private static sbyte* StringData(std.string_char* s)
 	{
 		// A capacity of 16 or more means the characters live in a separate heap buffer whose
 		// pointer is held in the first word; below that they sit inline in the object.
@@ -23,12 +23,12 @@ internal unsafe partial class Module1
 		return (sbyte*)s;
 	}
 
-	private static int StringLength(std.ao* s)
+	private static int StringLength(std.string_char* s)
 	{
 		return *(int*)((byte*)s + 16);
 	}
 
-	internal static int ParseInt(int* Start, std.ao* s)
+	internal static int ParseInt(int* Start, std.string_char* s)
 	{
 		int value = 0;
 		bool negative = false;
@@ -88,7 +88,7 @@ internal unsafe partial class Module1
 
 	internal static double RoundTo(double Zahl, int Stellen)
 	{
-		double factor = csv(10.0, Stellen);
+		double factor = pow(10.0, Stellen);
 		Zahl = factor * Zahl;
 		// Rounds half away from zero: 2.345 with 2 decimals becomes 234.5, then 235, then 2.35;
 		// -2.345 becomes -2.35. A binary double can land just below the half, so results near .5
@@ -97,7 +97,7 @@ internal unsafe partial class Module1
 		return Zahl / factor;
 	}
 
-	internal static void ClearString(PivotObject* pivot, std.ao* s)
+	internal static void ClearString(PivotObject* pivot, std.string_char* s)
 	{
 		// Frees the heap buffer only when one exists, then resets to the empty inline state of
 		// capacity 15 and length 0 with a terminating zero.
@@ -122,21 +122,21 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 72);
 			if (handle != 0u)
 			{
-				bff((ap*)handle).close();
+				getZalvevexDevice((gcroot_ZalvevexDevice2*)handle).close();
 				// The handle field is read again after close() because close() may already have
 				// cleared it.
 				handle = *(uint*)(pivotBytes + 72);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csn((ap*)handle);
+					System.IDisposable disposable = asDisposable((gcroot_ZalvevexDevice2*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
-					ap* native = (ap*)*(int*)(pivotBytes + 72);
+					gcroot_ZalvevexDevice2* native = (gcroot_ZalvevexDevice2*)*(int*)(pivotBytes + 72);
 					if (native != null)
 					{
-						csm(native);
+						freeGcroot(native);
 						delete((void*)native);
 					}
 				}
@@ -151,19 +151,19 @@ internal unsafe partial class Module1
 			uint handle = *(uint*)(pivotBytes + 76);
 			if (handle != 0u)
 			{
-				bxg((aq*)handle).close();
+				getBTSmartDevice((gcroot_BTSmartDevice*)handle).close();
 				handle = *(uint*)(pivotBytes + 76);
 				if (handle != 0u)
 				{
-					System.IDisposable disposable = csq((aq*)handle);
+					System.IDisposable disposable = asDisposable((gcroot_BTSmartDevice*)handle);
 					if (disposable != null)
 					{
 						disposable.Dispose();
 					}
-					aq* native = (aq*)*(int*)(pivotBytes + 76);
+					gcroot_BTSmartDevice* native = (gcroot_BTSmartDevice*)*(int*)(pivotBytes + 76);
 					if (native != null)
 					{
-						csp(native);
+						freeGcroot(native);
 						delete((void*)native);
 					}
 				}
@@ -195,11 +195,11 @@ internal unsafe partial class Module1
 		byte* bytes = (byte*)pivot;
 		if (bytes[9] != 0)
 		{
-			bff((ap*)*(int*)(bytes + 72)).setStandby(on);
+			getZalvevexDevice((gcroot_ZalvevexDevice2*)*(int*)(bytes + 72)).setStandby(on);
 		}
 		if (bytes[10] != 0)
 		{
-			bxg((aq*)*(int*)(bytes + 76)).setStandby(on);
+			getBTSmartDevice((gcroot_BTSmartDevice*)*(int*)(bytes + 76)).setStandby(on);
 		}
 	}
 
@@ -215,7 +215,7 @@ internal unsafe partial class Module1
 		// The two type flags are exclusive, so exactly one of them is set.
 		bytes[9] = (byte)(isSmart ? 0 : 1);
 		*(bool*)(bytes + 10) = isSmart;
-		return cpy(pivot, (TportParam*)pivot, 0, 0);
+		return openPort(pivot, (TportParam*)pivot, 0, 0);
 	}
 
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -233,7 +233,7 @@ internal unsafe partial class Module1
 		{
 			ComPort = -ComPort;
 		}
-		return cpy(pivot, (TportParam*)pivot, ComPort, 0);
+		return openPort(pivot, (TportParam*)pivot, ComPort, 0);
 	}
 
 	internal static void SetBaudRate(PivotObject* pivot, int iBaud)
@@ -243,7 +243,7 @@ internal unsafe partial class Module1
 		// 8 ignore the request.
 		if (iBaud != *(int*)(bytes + 4) && bytes[8] == 0 && bytes[9] == 0 && bytes[10] == 0)
 		{
-			cpy(pivot, (TportParam*)pivot, *(int*)pivot, iBaud);
+			openPort(pivot, (TportParam*)pivot, *(int*)pivot, iBaud);
 		}
 	}
 
@@ -347,11 +347,11 @@ internal unsafe partial class Module1
 		// Option bit 4 (byte 67) chooses the alternate decoding.
 		if (bytes[67] != 0)
 		{
-			signals = DecodeAltSignals(pivot, (int)cqq(pivot));
+			signals = DecodeAltSignals(pivot, (int)getModemStatusAlt(pivot));
 		}
 		else
 		{
-			signals = DecodeSignals(pivot, (int)cqo(pivot));
+			signals = DecodeSignals(pivot, (int)getModemStatus(pivot));
 		}
 		if (signals != *(int*)(bytes + 60))
 		{
@@ -437,8 +437,8 @@ internal unsafe partial class Module1
 		*(bool*)((byte*)pivot + 1488) = bSperren;
 		if (bSperren)
 		{
-			// While locked, the pending work in cre is drained until it reports none left.
-			while (cre(pivot))
+			// While locked, the pending work in processInput is drained until it reports none left.
+			while (processInput(pivot))
 			{
 			}
 		}
@@ -465,7 +465,7 @@ internal unsafe partial class Module1
 	{
 		// Pending work is processed before the flag is read, so the answer reflects the latest
 		// input.
-		cre(pivot);
+		processInput(pivot);
 		return ((byte*)pivot)[(int)iAF * 72 + 396] != 0;
 	}
 
