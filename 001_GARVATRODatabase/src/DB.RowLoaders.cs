@@ -133,8 +133,7 @@ namespace GARVATRO.Database
             {
                 // Only exactly 1 counts as true; 0, 2 or -1 all give false. The other flags read
                 // here follow the same rule.
-                bool tmp = (reader.GetInt32(22) == 1 ? true : false);
-                user.EnableGradeFromPitchCross = tmp;
+                user.EnableGradeFromPitchCross = reader.GetInt32(22) == 1;
             }
 
             if (!reader.IsDBNull(23))
@@ -154,8 +153,7 @@ namespace GARVATRO.Database
 
             if (!reader.IsDBNull(26))
             {
-                bool tmp = (reader.GetInt32(26) == 1 ? true : false);
-                user.UseAutoGear = tmp;
+                user.UseAutoGear = reader.GetInt32(26) == 1;
             }
 
             if (!reader.IsDBNull(27))
@@ -181,8 +179,7 @@ namespace GARVATRO.Database
 
             if (!reader.IsDBNull(32))
             {
-                bool tmp = (reader.GetInt32(32) == 1 ? true : false);
-                user.UseAutoGearCross = tmp;
+                user.UseAutoGearCross = reader.GetInt32(32) == 1;
             }
 
             if (!reader.IsDBNull(33))
@@ -252,8 +249,7 @@ namespace GARVATRO.Database
 
             if (!reader.IsDBNull(46))
             {
-                bool tmp = (reader.GetInt32(46) == 1 ? true : false);
-                user.SyncUser = tmp;
+                user.SyncUser = reader.GetInt32(46) == 1;
             }
 
             if (!reader.IsDBNull(47))
@@ -341,8 +337,7 @@ namespace GARVATRO.Database
             if (!reader.IsDBNull(12))
             {
                 // Only exactly 1 gives true, as with the other flags in this method.
-                bool tmp = (reader.GetInt32(12) == 1 ? true : false);
-                track.OnlineCourse = tmp;
+                track.OnlineCourse = reader.GetInt32(12) == 1;
             }
 
             if (!reader.IsDBNull(13))
@@ -351,13 +346,11 @@ namespace GARVATRO.Database
             }
             if (!reader.IsDBNull(14))
             {
-                bool tmp = (reader.GetInt32(14) == 1 ? true : false);
-                track.Customizable = tmp;
+                track.Customizable = reader.GetInt32(14) == 1;
             }
             if (!reader.IsDBNull(15))
             {
-                bool tmp = (reader.GetInt32(15) == 1 ? true : false);
-                track.HasRLV = tmp;
+                track.HasRLV = reader.GetInt32(15) == 1;
             }
             if (!reader.IsDBNull(16))
             {

@@ -63,17 +63,17 @@ namespace GARVATRO.Database
         /// <returns>The group list</returns>
         public List<UserGroup> getSubGroups(int groupID)
         {
-            List<UserGroup> tmp = new List<UserGroup>();
+            List<UserGroup> result = new List<UserGroup>();
             // When there is no open connection, an empty list is returned, without even the import
             // group.
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             // Add "Import" Group always at the beginning at root
             if (groupID == -1)
             {
                 UserGroup ig = this.getImportRoot("");
-                tmp.Add(ig);
+                result.Add(ig);
             }
 
             try
@@ -93,7 +93,7 @@ namespace GARVATRO.Database
                         // A row that fails to convert, for example one with a NULL name, is
                         // skipped and the other groups are still returned.
                         UserGroup group = new UserGroup(dr.GetInt32(0), dr.GetString(1), dr.GetInt32(2),this);
-                        tmp.Add(group);
+                        result.Add(group);
                     }
                     catch (Exception) { }
                 }
@@ -105,7 +105,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Get the training for the specified ID
@@ -292,9 +292,9 @@ namespace GARVATRO.Database
         /// <returns>The track sync list</returns>
         public List<TrackSync> getTrackSync(int userID)
         {
-            List<TrackSync> tmp = new List<TrackSync>();
+            List<TrackSync> result = new List<TrackSync>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -322,7 +322,7 @@ namespace GARVATRO.Database
                         // Only the stored value 1 counts as deleted; 0, or any other value, reads
                         // as not deleted.
                         ts.Deleted = dr.GetInt32(6) == 1;
-                        tmp.Add(ts);
+                        result.Add(ts);
                     }
                     catch (Exception) { }
                 }
@@ -334,7 +334,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Add a new track sync object to the database for internal sync of the tracks on the computer
@@ -463,9 +463,9 @@ namespace GARVATRO.Database
         /// </summary>
         public List<PortalTrack> getPortalTracks()
         {
-            List<PortalTrack> tmp = new List<PortalTrack>();
+            List<PortalTrack> result = new List<PortalTrack>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -535,7 +535,7 @@ namespace GARVATRO.Database
                         tr.HasMap = dr.GetInt32(29) == 1;                        
                         tr.GUID = dr.GetString(30);
                         tr.Changed = Convert.ToDateTime(dr.GetString(31));
-                        tmp.Add(tr);
+                        result.Add(tr);
                     }
                     catch (Exception ex)
                     {
@@ -552,7 +552,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
 
 
@@ -588,9 +588,9 @@ namespace GARVATRO.Database
         /// <param name="trainingID">Training ID</param>
         public List<TrainingData> getTrainingData(int trainingID)
         {
-            List<TrainingData> tmp = new List<TrainingData>();
+            List<TrainingData> result = new List<TrainingData>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -702,7 +702,7 @@ namespace GARVATRO.Database
                         if (!dr.IsDBNull(31))
                             td.BrakeLevel = dr.GetInt32(31);
 
-                        tmp.Add(td);
+                        result.Add(td);
                     }
                     catch (Exception) { }
                 }
@@ -714,7 +714,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Get all cool down marks for the specified training session
@@ -722,9 +722,9 @@ namespace GARVATRO.Database
         /// <param name="trainingID">ID of the training to search the cool down for</param>
         public List<TrainingCoolDown> getCoolDown(int trainingID)
         {
-            List<TrainingCoolDown> tmp = new List<TrainingCoolDown>();
+            List<TrainingCoolDown> result = new List<TrainingCoolDown>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -754,7 +754,7 @@ namespace GARVATRO.Database
                             System.Drawing.Color tmpColor = System.Drawing.Color.FromArgb(dr.GetInt32(3));
                             tm.MarkerColor = tmpColor;
                         }
-                        tmp.Add(tm);
+                        result.Add(tm);
                     }
                     catch (Exception) { }
                 }
@@ -766,7 +766,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Get a list of all trainings that where continued
@@ -774,9 +774,9 @@ namespace GARVATRO.Database
         /// <param name="trainingID">Search for this training id</param>
         public List<ContinuedTraining> getContinuedTraining(int trainingID)
         {
-            List<ContinuedTraining> tmp = new List<ContinuedTraining>();
+            List<ContinuedTraining> result = new List<ContinuedTraining>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -798,8 +798,7 @@ namespace GARVATRO.Database
                             // Dates are stored as text and parsed with the current culture's
                             // rules, so the stored format must be one that Convert.ToDateTime
                             // accepts on this machine.
-                            DateTime tmp1 = Convert.ToDateTime(dr.GetString(0));
-                            ct.setCreatedRaw(tmp1);
+                            ct.setCreatedRaw(Convert.ToDateTime(dr.GetString(0)));
                         }
                         if (!dr.IsDBNull(1))
                             ct.StartIndex = dr.GetInt32(1);
@@ -807,19 +806,18 @@ namespace GARVATRO.Database
                             ct.StartDistance = dr.GetDouble(2);
                         if (!dr.IsDBNull(3))
                         {
-                            DateTime tmp1 = Convert.ToDateTime(dr.GetString(3));
-                            ct.setCreatedUTCRaw(tmp1);
+                            ct.setCreatedUTCRaw(Convert.ToDateTime(dr.GetString(3)));
                         }
                         else 
                         {
                             // Backward compatible - derive the UTC time from the local creation time
-                            DateTime tmp1 = ct.Created.ToUniversalTime();
+                            DateTime createdUTC = ct.Created.ToUniversalTime();
                             // Older rows have no CreatedUTC value, so it is derived from the local
                             // Created time. If Created was also NULL, this converts the default
                             // DateTime instead.
-                            ct.setCreatedUTCRaw(tmp1);
+                            ct.setCreatedUTCRaw(createdUTC);
                         }
-                        tmp.Add(ct);
+                        result.Add(ct);
                     }
                     catch (Exception) { }
                 }
@@ -831,7 +829,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         #endregion
 
@@ -841,9 +839,9 @@ namespace GARVATRO.Database
         /// </summary>
         public List<Training> getUserTrainings(int userID, string orderBy)
         {
-            List<Training> tmp = new List<Training>();
+            List<Training> result = new List<Training>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -869,7 +867,7 @@ namespace GARVATRO.Database
                     // Rows for which loadTraining returns false are left out, so the list can be
                     // shorter than the number of matching rows.
                     if (this.loadTraining(td, dr))
-                        tmp.Add(td);
+                        result.Add(td);
                 }
                 dr.Close();
             }
@@ -879,7 +877,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Get all trainings for a specific user
@@ -896,9 +894,9 @@ namespace GARVATRO.Database
         /// <param name="userID">UID of the user</param>
         public List<Training> getChangedUserTrainings(int userID)
         {
-            List<Training> tmp = new List<Training>();
+            List<Training> result = new List<Training>();
             if ((sqlCon == null) || (sqlCon.State != System.Data.ConnectionState.Open))
-                return tmp;
+                return result;
 
             try
             {
@@ -923,7 +921,7 @@ namespace GARVATRO.Database
                     // As in getUserTrainings, only rows that loadTraining accepts are added to the
                     // result.
                     if (this.loadTraining(td, dr))
-                        tmp.Add(td);
+                        result.Add(td);
                 }
                 dr.Close();
             }
@@ -933,7 +931,7 @@ namespace GARVATRO.Database
                 sqlConMutex.ReleaseMutex();
             }
 
-            return tmp;
+            return result;
         }
         /// <summary>
         /// Count changed trainings that are not synced => SyncVersion <= 0
